@@ -1,0 +1,2 @@
+/// <summary>Outcome of a clip request.</summary>
+internal enum ClipOutcome { Saved, RequestedNoFile, NoFolder, MeldOffline }
