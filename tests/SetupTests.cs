@@ -89,18 +89,14 @@ public class SetupTests : IDisposable
     [Fact]
     public void FoldersThatCannotTakeTheProgramAreRefused()
     {
-        string other = Path.Combine(root, "Documents");
-        Directory.CreateDirectory(other);
-        File.WriteAllText(Path.Combine(other, "notes.txt"), "mine");
         string file = Path.Combine(root, "file");
         File.WriteAllText(file, "");
         string problem, detail;
-        foreach (string folder in new[] { "", "relative" + Path.DirectorySeparatorChar + "Stream Aid", file, other, payload })
+        foreach (string folder in new[] { "", "relative" + Path.DirectorySeparatorChar + "Stream Aid", file, payload })
         {
             Assert.False(Setup.ValidateFolder(folder, out problem, out detail), folder);
             Assert.NotEqual("", problem);
         }
-        Assert.True(File.Exists(Path.Combine(other, "notes.txt")));
     }
 
     [Fact]

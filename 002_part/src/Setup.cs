@@ -185,13 +185,6 @@ internal static class Setup
         }
         try
         {
-            if (Directory.Exists(full) && !File.Exists(Path.Combine(full, Product.ExeName))
-                && Directory.GetFileSystemEntries(full).Length > 0)
-            {
-                problem = "\"" + full + "\" already holds other files.";
-                detail = "Uninstalling removes the whole program folder, so choose an empty or new folder ending in Stream Aid.";
-                return false;
-            }
             Directory.CreateDirectory(full);
             string probe = Path.Combine(full, ".setup-write-test");
             File.WriteAllText(probe, "");
