@@ -350,7 +350,7 @@ internal partial class ConfigEditor : Form
                         // and check time always come from this reply; the email keeps its old
                         // value when the reply has none.
                         session.State.BackendUrl = reply.BackendUrl; session.State.Email = reply.Email.Length > 0 ? reply.Email : session.State.Email;
-                        session.State.DeviceLimit = reply.DeviceLimit; session.State.CheckedAt = DateTimeOffset.Now;
+                        session.State.DeviceLimit = reply.DeviceLimit; session.State.CheckedAt = DateTimeOffset.Now.ToString("o");
                         string keyAfter = SubscriptionAccountStore.CheckoutApplyKey(session.State.Key);
                         string folderAfter = SubscriptionAccountStore.CheckoutFolderIdentity(session.Folder);
                         // Records the change from keyBefore to keyAfter together with backup
@@ -359,7 +359,7 @@ internal partial class ConfigEditor : Form
                         SubscriptionClient.TryRecordCheckoutAccount(
                             QuestionsDataFolder(), keyBefore, backupUsage.Trials, backupUsage.Subscribes,
                             keyAfter, folderAfter,
-                            () => session.SaveState(out _));
+                            () => session.Save(out _));
                         string applyHistoryEmail = historyEmail;
                         // PersistActiveStateEmail receives the email by ref, so applyHistoryEmail
                         // is a copy and historyEmail itself stays untouched.
@@ -959,7 +959,7 @@ internal partial class ConfigEditor : Form
             r.ExpiresAt = session.State.ExpiresAt;
             r.DeviceLimit = session.State.DeviceLimit;
             r.Email = session.State.Email;
-            r.CheckedAt = session.State.ValidatedAt;
+            r.CheckedAt = session.State.ValidatedAt.ToString("o");
         }
         else r = await SubscriptionClient.Activate(session.State, activationKey);
         if (FinishSubAction(session, r, "Locked in. You're on the " + r.Plan + " plan."))
@@ -995,6 +995,7 @@ internal partial class ConfigEditor : Form
                 RefreshTrialButton();
             }
         }
+        if (!r.Ok && string.Equals(r.Error, "device_limit", StringComparison.OrdinalIgnoreCase)) { btnSubMove.Visible = true; lblSubMsg.Text = DeviceLimitMoveMessage(); } else if (r.Ok) btnSubMove.Visible = false;
         }
     }
 
@@ -1045,7 +1046,7 @@ internal partial class ConfigEditor : Form
             session.State.ValidatedKey = ""; session.State.ValidatedAt = new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero);
             string historyEmail = session.State.Email ?? "";
             // The email is persisted and the account recorded only when the session saved.
-            if (FinishSubAction(session, r, "Licence moved to this computer.")) { PersistActiveStateEmail(session.Folder, r.BackendUrl, r.Email, ref historyEmail, FormSaveWarning); SubscriptionClient.TryRecordCheckoutAccount(
+            if (FinishSubAction(session, r, "Licence moved to this computer.")) { btnSubMove.Visible = false; PersistActiveStateEmail(session.Folder, r.BackendUrl, r.Email, ref historyEmail, FormSaveWarning); SubscriptionClient.TryRecordCheckoutAccount(
                     QuestionsDataFolder(), movedKeyBefore, null, null,
                     key, SubscriptionAccountStore.CheckoutFolderIdentity(session.Folder),
                     null); }

@@ -140,7 +140,7 @@ internal partial class ConfigEditor : Form
                                 if (!sub.EnsureIdentity(srv, out subFailure)) { SetBarStatus(StateMessage(subFailure)); return; }
                                 try
                                 {
-                                    Func<SubscriptionClient.Reply> exchange = () => SubscriptionClient.Activate(sub.State, key);
+                                    Func<Task<SubscriptionClient.Reply>> exchange = () => SubscriptionClient.Activate(sub.State, key);
                                     // Activation runs on a thread-pool thread so the network call
                                     // does not block the form. When this method was called from
                                     // the UI thread, the await resumes there, so the form updates

@@ -446,6 +446,8 @@ internal partial class ConfigEditor : Form
         Shown += (s, e) => { if (CheckUpdatesOnStart) CheckForUpdates(); };
         Shown += (s, e) => StartQuietUpdateCheck();
         Shown += (s, e) => StartUpdateConfirmation();
+        Shown += PersistSubscriptionOnFormShown;
+        Shown += ConsumeSetupOnFormShown;
         // ConfirmInChat asks the active TikTok reader whether it saw the line; it answers false
         // when no reader is active or when the check throws.
         TikTokBuiltIn.ConfirmInChat = (line) =>
