@@ -1,4 +1,7 @@
 using System;
+
+// WinForms, the registry emulation and DPAPI under Mono are process-wide: run test classes one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 using System.IO;
 using Xunit;
 
