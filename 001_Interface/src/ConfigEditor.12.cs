@@ -449,7 +449,7 @@ internal partial class ConfigEditor : Form {
         CloudFailureInfo info = FailureFromBot();
         lastCloudFailure = info;
         ThreadPool.QueueUserWorkItem(delegate { SendAnonymousFailure(info); });
-        try { f.BeginInvoke((Action)delegate { f.lblStatus.Text = "Issue found - report sent (no personal data)."; f.lblStatus.ForeColor = Theme.ErrText; }); }
+        try { f.BeginInvoke((Action)delegate { f.ShowFailureNotice(info); f.lblStatus.Text = "Issue found - report sent (no personal data)."; f.lblStatus.ForeColor = Theme.ErrText; }); }
         catch { }
     }
     /// <summary>

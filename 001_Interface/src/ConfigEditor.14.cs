@@ -207,7 +207,7 @@ partial class ConfigEditor
             {
                 foreach (var probe in probes)
                 {
-                    FeatureStatus item = ToFeatureStatus(probe.Name, probe.Run());
+                    FeatureStatus item = probe.Run();
                     // Without a window handle there is nowhere to post, so the result is dropped
                     // and the loop moves on.
                     if (!IsHandleReady(this)) continue;
