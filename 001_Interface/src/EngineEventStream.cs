@@ -8,7 +8,7 @@ using System.Collections.Generic;
 
 // A small thread-safe ring of recent engine events.  Recording is cheap (a
 // lock and an array store).
-internal sealed class EngineEventStream {
+internal sealed class EngineEventStream : IEngineEventSink {
     internal const int Capacity = 500;
 
     private readonly object gate = new object();
@@ -18,7 +18,7 @@ internal sealed class EngineEventStream {
 
     internal event Action<EngineEvent> Changed;
 
-    internal void Emit(EngineEvent e) {
+    public void Emit(EngineEvent e) {
         if (e == null) return;
         // An unset time is stamped here; this changes the caller's event object.
         if (e.AtUtc == DateTime.MinValue) e.AtUtc = DateTime.UtcNow;
