@@ -225,14 +225,16 @@ internal sealed class DashboardGrid : Panel
             using (Pen pen = new Pen(customize ? Theme.Accent : Theme.Border) { DashStyle = customize ? DashStyle.Dash : DashStyle.Solid })
                 e.Graphics.DrawRectangle(pen, 0, 0, c.Width - 1, c.Height - 1);
         };
-        c.Caption = new Label { Text = def.Title, Dock = DockStyle.Top, Height = 24, AutoEllipsis = true, Font = Theme.DashboardCardTitle, ForeColor = Theme.Text };
+        Panel head = new Panel { Dock = DockStyle.Top, Height = 26, BackColor = Theme.Card };
+        c.Caption = new Label { Text = def.Title, Dock = DockStyle.Fill, AutoEllipsis = true, Font = Theme.DashboardCardTitle, ForeColor = Theme.Text };
         c.Subtitle = new Label { Text = def.Subtitle + "\r\nDrag to move or swap; Size changes its size.", Dock = DockStyle.Fill, Visible = false, Font = Theme.DashboardMeta, ForeColor = Theme.Muted };
         c.SizeButton = Theme.Secondary("Size", 56);
-        c.SizeButton.Height = 24;
+        c.SizeButton.Font = Theme.DashboardMeta;
         c.SizeButton.Dock = DockStyle.Right;
         c.SizeButton.Visible = false;
         c.SizeButton.Click += delegate { CycleSize(c); };
-        c.Caption.Controls.Add(c.SizeButton);
+        head.Controls.Add(c.Caption);
+        head.Controls.Add(c.SizeButton);
         c.Body = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Card };
         foreach (Control grip in new Control[] { c, c.Caption, c.Subtitle })
         {
@@ -242,7 +244,7 @@ internal sealed class DashboardGrid : Panel
         // Docking runs from the last control added, so the caption goes in last to sit on top.
         c.Controls.Add(c.Body);
         c.Controls.Add(c.Subtitle);
-        c.Controls.Add(c.Caption);
+        c.Controls.Add(head);
         BuildBody(c);
         Controls.Add(c);
         return c;
@@ -469,7 +471,7 @@ internal sealed class DashboardGrid : Panel
 
     private Action<DashboardData> SettingRow(FlowLayoutPanel rows, string key)
     {
-        Label label = new Label { AutoSize = false, Width = Math.Max(160, rows.ClientSize.Width - 110), Height = 28, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, Font = Theme.DashboardBody, ForeColor = Theme.Text, Margin = new Padding(0) };
+        Label label = new Label { AutoSize = false, Width = Math.Max(160, rows.ClientSize.Width - 110), Height = 24, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, Font = Theme.DashboardBody, ForeColor = Theme.Text, Margin = new Padding(0) };
         FlowLayoutPanel row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Theme.Card, Margin = new Padding(0, 0, 0, 2) };
         row.Controls.Add(label);
         Button toggle = null;
@@ -477,6 +479,7 @@ internal sealed class DashboardGrid : Panel
         {
             toggle = Act("Turn on", () => owner.DashboardToggleSetting(key));
             toggle.Margin = new Padding(0);
+            toggle.Height = 24;
             row.Controls.Add(toggle);
         }
         rows.Controls.Add(row);
