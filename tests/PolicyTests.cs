@@ -1,9 +1,9 @@
 using System;
+using System.IO;
+using Xunit;
 
 // WinForms, the registry emulation and DPAPI under Mono are process-wide: run test classes one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-using System.IO;
-using Xunit;
 
 // Rules that the chat, music and live-link jobs rest on, through the app's own policy classes.
 public class ChatFilterTests
