@@ -17,41 +17,6 @@ using Microsoft.Web.WebView2.WinForms;
 
 internal partial class ConfigEditor : Form
 {
-    internal static TikTokBuiltIn TikTok
-    {
-        get;
-    }
-
-    private TextBox txtDataDir;
-
-    private TextBox txtIgnored;
-
-    private TextBox txtMaxChars;
-
-    private TextBox txtFallback;
-
-    private TextBox txtPersona;
-
-    private TextBox txtMods;
-
-    private TextBox txtTriggerCommand;
-
-    private TextBox txtStreamerName;
-
-    private Label lblTriggerCommand;
-
-    private Button btnResetTrigger;
-
-    private CheckBox chkUsePersona;
-
-    private ComboBox cmbPersona;
-
-    private ComboBox cmbModFormat;
-
-    private Label lblAutoMods;
-
-    private int generalLayoutWidth;
-
     /// <summary>
     /// Lists names from mods_auto.txt in the settings folder, keeping the first spelling of each
     /// name and skipping blank and id: lines. Any exception while reading is swallowed, so the

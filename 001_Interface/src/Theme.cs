@@ -154,6 +154,13 @@ internal static class Theme {
     /// Controls holding it keep the old value until the property is read again.
     /// </summary>
     public static Color OverlayNote { get { return current.OverlayNote; } }
+    // Role names used by the cards and status lines; each reads an existing token.
+    public static Color CardHover { get { return current.Hover; } }
+    public static Color CardBorder { get { return current.Border; } }
+    public static Color Line { get { return current.Border; } }
+    public static Color StatusWarn { get { return current.WarnText; } }
+    // The running version, as sent in User-Agent headers.
+    public static string AppVer { get { return Product.Version; } }
 
     // Typography — Segoe UI throughout.
     public static readonly Font Title = new Font("Segoe UI", 16f, FontStyle.Bold);
@@ -467,6 +474,30 @@ internal static class Theme {
     }
     public static Forms.TextBox Field(int width = 300) {
         return new Forms.TextBox { Width = width, Font = Body, Margin = new Forms.Padding(0, 0, S8, 0) };
+    }
+
+    // One-pixel outline just inside the control's bounds, read at paint time so it follows the mode.
+    public static void DrawCardBorder(Forms.Control card, Graphics g) {
+        if (card == null || g == null || card.Width < 2 || card.Height < 2) return;
+        using (Pen pen = new Pen(Border)) g.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1);
+    }
+
+    // Fills r with rounded corners of the given radius, anti-aliased.
+    public static void FillRounded(Graphics g, Brush b, Rectangle r, int radius) {
+        if (g == null || b == null || r.Width <= 0 || r.Height <= 0) return;
+        int d = Math.Max(0, Math.Min(radius * 2, Math.Min(r.Width, r.Height)));
+        if (d == 0) { g.FillRectangle(b, r); return; }
+        SmoothingMode old = g.SmoothingMode;
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        using (GraphicsPath path = new GraphicsPath()) {
+            path.AddArc(r.Left, r.Top, d, d, 180, 90);
+            path.AddArc(r.Right - d - 1, r.Top, d, d, 270, 90);
+            path.AddArc(r.Right - d - 1, r.Bottom - d - 1, d, d, 0, 90);
+            path.AddArc(r.Left, r.Bottom - d - 1, d, d, 90, 90);
+            path.CloseFigure();
+            g.FillPath(b, path);
+        }
+        g.SmoothingMode = old;
     }
 
     // Surface card with a thin outline in the palette's border tone.
