@@ -363,7 +363,7 @@ internal partial class ConfigEditor : Form
                 }
                 byte[] data;
                 using (System.IO.Stream rs = resp.GetResponseStream())
-                    if (!UpdateBounds.TryReadAll(rs, maxBytes, out data))
+                    if (!global::UpdateBounds.TryReadAll(rs, maxBytes, out data))
                     {
                         error = "The update note is larger than this copy of Stream Aid will read.";
                         return false;
@@ -787,9 +787,9 @@ internal partial class ConfigEditor : Form
                 };
                 try
                 {
-                    UpdateBounds.Copy(rs, fs, maxBytes, copied);
+                    global::UpdateBounds.Copy(rs, fs, maxBytes, copied);
                 }
-                catch (UpdateBounds.TooLargeException)
+                catch (global::UpdateBounds.TooLargeException)
                 {
                     // The byte cap hit mid-stream is reported as an `IOException`, the same type
                     // as the other failures here.

@@ -175,31 +175,6 @@ internal partial class ConfigEditor : Form
         };
     }
 
-    private Action ResetSettingsScroll(bool resetVertical)
-    {
-        return delegate
-        {
-            // Each scroll reset is in its own try, so one failure does not skip the rest.
-            try { settingsHost.AutoScrollPosition = new Point(0, 0); } catch { }
-            try { settingsHost.HorizontalScroll.Value = settingsHost.HorizontalScroll.Minimum; } catch { }
-            if (resetVertical)
-            {
-                try { settingsHost.VerticalScroll.Value = settingsHost.VerticalScroll.Minimum; } catch { }
-            }
-            if (settingsPages != null)
-            {
-                foreach (Panel page in settingsPages)
-                {
-                    // Pages are moved back to x = 0 always, and to y = 0 only when the vertical
-                    // reset is asked for.
-                    page.Left = 0;
-                    if (resetVertical) page.Top = 0;
-                }
-            }
-            HideSettingsHorizontalScroll();
-        };
-    }
-
     private EventHandler HelpTopicClick(string topic)
     {
         return delegate { ShowHelpTopic(topic); };

@@ -95,7 +95,7 @@ internal partial class ConfigEditor : Form
         ConfigEditor.Current = this;
         // The session host gets the TikTok reader and sender factories; its third argument is
         // passed as null.
-        tiktokSessionHost = new TikTokSessionHost(ConfigEditor.CreateTikTokReader, ConfigEditor.CreateTikTokSender, (Action<Action>)null);
+        tiktokSessionHost = new TikTokSessionHost(CreateTikTokReader, CreateTikTokSender, (Action<Action>)null);
         InitEngine();
         try
         {
@@ -169,18 +169,18 @@ internal partial class ConfigEditor : Form
         // Platforms, Dashboard, Health. The registry below indexes into this order.
         List<TabPage> settingsPages = BuildSettingsPages();
         foreach (var pg in settingsPages) tabs.TabPages.Add(pg);
-        TabPage aiTab = BuildAiTab();
+        aiTab = BuildAiTab();
         tabs.TabPages.Add(aiTab);
         tabs.TabPages.Add(BuildQuestionsTab());
         tabs.TabPages.Add(BuildSubscriptionTab());
-        TabPage platformsTab = BuildPlatformsTab();
+        platformsTab = BuildPlatformsTab();
         tabs.TabPages.Add(platformsTab);
         var dash = BuildDashboardTab();
         tabs.TabPages.Add(dash);
         // This handler is subscribed before the NavigateToPage one, so on each tab change the
         // settings section is fitted before navigation runs.
         tabs.SelectedIndexChanged += (s, e) => FitSettingsSection();
-        TabPage healthTab = BuildHealthTab();
+        healthTab = BuildHealthTab();
         healthTab.Text = "Health";
         tabs.TabPages.Add(healthTab);
         PageRegistry.Clear();
