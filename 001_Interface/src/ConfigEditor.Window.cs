@@ -253,11 +253,14 @@ internal partial class ConfigEditor : Form
         testChatGrid.RowStyles.Add(new RowStyle(SizeType.Absolute, 38));
         testChatGrid.RowStyles.Add(new RowStyle(SizeType.Absolute, 22));
 
-        testChatTitle = new Label { Text = "Test Chat", Font = Theme.Section, ForeColor = Theme.Text, AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(0) };
-        lblTestInfo = new Label { Text = "Private rehearsal: nothing is posted to your chat.", Font = Theme.HelperMain, ForeColor = Theme.Muted, AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleRight, Margin = new Padding(0) };
-        testChatGrid.Controls.Add(testChatTitle, 0, 0);
-        testChatGrid.Controls.Add(lblTestInfo, 1, 0);
-        testChatGrid.SetColumnSpan(lblTestInfo, 1);
+        // Title row: the title on the left, the reminder that nothing is posted beside it.
+        Panel header = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Card, Margin = new Padding(0) };
+        testChatTitle = new Label { Text = "Test Chat", Font = Theme.Section, ForeColor = Theme.Text, AutoSize = true, Dock = DockStyle.Left, TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(0) };
+        lblTestInfo = new Label { Text = "Private rehearsal: nothing is posted to your chat.", Font = Theme.HelperMain, ForeColor = Theme.Muted, AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(12, 0, 0, 0), AutoEllipsis = true };
+        header.Controls.Add(lblTestInfo);
+        header.Controls.Add(testChatTitle);
+        testChatGrid.Controls.Add(header, 0, 0);
+        testChatGrid.SetColumnSpan(header, 2);
 
         transcriptCard = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Transcript, Padding = new Padding(8, 4, 4, 4), Margin = new Padding(0, 0, 0, 6) };
         testChatRule = new Panel { Dock = DockStyle.Top, Height = 1, BackColor = Theme.Border };
@@ -341,8 +344,7 @@ internal partial class ConfigEditor : Form
         {
             testChatGrid.RowStyles[0].Height = compact ? 0 : 28;
             testChatGrid.RowStyles[3].Height = compact ? 0 : 22;
-            if (testChatTitle != null) testChatTitle.Visible = !compact;
-            if (lblTestInfo != null) lblTestInfo.Visible = !compact;
+            if (testChatTitle != null && testChatTitle.Parent != null) testChatTitle.Parent.Visible = !compact;
             if (lblTestStatus != null) lblTestStatus.Visible = !compact;
             if (testChatPanel != null) testChatPanel.Padding = compact ? new Padding(12, 4, 12, 4) : new Padding(16, 8, 16, 8);
         }
