@@ -2,7 +2,7 @@
  * Shows the worst Health level on the window's taskbar button: a red dot for a failure (level 3
  * and up), an amber dot for a warning (level 2), no badge otherwise. It goes through the Windows
  * shell's taskbar list (ITaskbarList3.SetOverlayIcon). The same level is not sent twice in a row,
- * and where the shell object cannot be made (no Windows taskbar, as under Mono) nothing is shown.
+ * and off Windows, or where the shell object cannot be made, nothing is shown.
  */
 using System;
 using System.Collections.Generic;
@@ -14,7 +14,9 @@ using System.Windows.Forms;
 internal static class TaskbarState {
     private static readonly Dictionary<IntPtr, int> shown = new Dictionary<IntPtr, int>();
     private static ITaskbarList3 taskbar;
-    private static bool unavailable;
+    // The shell object exists only on Windows; elsewhere (Mono on Linux aborts the whole process
+    // when asked to create it) nothing is tried.
+    private static bool unavailable = Environment.OSVersion.Platform != PlatformID.Win32NT;
 
     internal static void Apply(Form form, int level) {
         if (form == null || form.IsDisposed || !form.IsHandleCreated || unavailable) return;
