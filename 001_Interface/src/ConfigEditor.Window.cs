@@ -144,12 +144,6 @@ internal partial class ConfigEditor : Form
         lblBarStatus.Text = s;
     }
 
-    // Takes the pool thread's result of creating the public widget link (WidgetLinkMade holds the work).
-    private void FinishWidgetCreate(string made)
-    {
-        WidgetLinkMade(made ?? "")();
-    }
-
     // Saves the editor's settings to the config file without any prompt.
     private void SaveSettings()
     {
