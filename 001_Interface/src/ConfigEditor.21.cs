@@ -547,7 +547,7 @@ internal partial class ConfigEditor : Form {
     private void OnConfigEditorS(object s, EventArgs e) {
         if (OpenClipOnStart.Length == 0) return;
         string openClip = OpenClipOnStart; OpenClipOnStart = "";
-        BeginInvoke((MethodInvoker)delegate { OpenClip(null, openClip); });
+        BeginInvoke((MethodInvoker)delegate { StartClipEditorLoad(openClip); });
     }
     private void OnConfigEditorT(object s, EventArgs e) { if (LocalFallbackPolicy.ShouldWarmAtStartup(LocalFallbackModeValue(), chkOllamaOn != null && chkOllamaOn.Checked)) WarmUpOllama(); }
     private void OnConfigEditorU(object s, EventArgs e) { if (!UiTest && LocalFallbackPolicy.ShouldWarmAtStartup(LocalFallbackModeValue(), chkOllamaOn != null && chkOllamaOn.Checked)) liveTimer.Start(); }
