@@ -378,10 +378,10 @@ TabPage BuildPlatformsTab()
         ForeColor = Theme.Text, Margin = new Padding(0, 2, 0, 2) });
     rulesGroup.Controls.Add(cmbTikWho);
     // The box accepts 0 to 120 seconds, so the saved cooldown must be in that range when the tab
-    // is built, or setting Value throws. Each change is sent to the running session at once and
-    // saved a little later through ScheduleAutoSave.
+    // is built, or setting Value throws. Each change is saved and sent to the running session at
+    // once, and the config is saved a little later through ScheduleAutoSave.
     NumericUpDown waitBox = new NumericUpDown { Minimum = 0, Maximum = 120, Width = 70, Value = LoadTikTokCooldownSeconds(), Font = Theme.Body, Margin = new Padding(0, 0, 6, 6) };
-    waitBox.ValueChanged += new System.EventHandler((s, e) => { TikTokSessionController().ApplyConfiguration(); ScheduleAutoSave(); });
+    waitBox.ValueChanged += new System.EventHandler((s, e) => { SaveTikTokCooldownSeconds((int)waitBox.Value); TikTokSessionController().ApplyConfiguration(); ScheduleAutoSave(); });
     rulesGroup.Controls.Add(new Label { Text = "Wait between answers to the same person", AutoSize = true, Font = Theme.Body,
         ForeColor = Theme.Text, Margin = new Padding(0, 2, 0, 2) });
     FlowRow(rulesGroup, waitBox, new Label { Text = "seconds", AutoSize = true, Font = Theme.Body, ForeColor = Theme.Muted });

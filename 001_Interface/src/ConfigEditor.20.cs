@@ -106,11 +106,11 @@ internal partial class ConfigEditor : Form
         // on the UI thread.
         System.Threading.ThreadPool.QueueUserWorkItem(delegate
         {
-            // `cleared` is the negation of what `ClearProfile` returns, and it alone picks the
-            // wording and colour shown. `clearReply` is always true here, so both folders are
-            // always attempted.
-            bool cleared = !TikTokBuiltIn.ClearProfile(dir);
-            bool clearedReply = !clearReply || !TikTokBuiltIn.ClearProfile(replyDir);
+            // `ClearProfile` answers whether the folder is gone, and that alone picks the wording
+            // and colour shown. `clearReply` is always true here, so both folders are always
+            // attempted.
+            bool cleared = TikTokBuiltIn.ClearProfile(dir);
+            bool clearedReply = !clearReply || TikTokBuiltIn.ClearProfile(replyDir);
             Invoke(new MethodInvoker(delegate
             {
                 SetTikStatus(cleared ? "Not signed in" : "Could not clear the sign-in - close other windows and try again", cleared ? Theme.Muted : Warn);

@@ -157,7 +157,7 @@ internal partial class ConfigEditor : Form
                 Action<string> twitchSend = twitchLive
                     ? new Action<string>(TwitchChat.SendMessage) : null;
                 Action<string> tiktokSend = tiktokLive
-                    ? new Action<string>(TikTokConnection.SendSongMessage)
+                    ? TikTokNowPlayingSender(send)
                     : null;
                 AnnounceNowPlaying(announcement, twitchSend, tiktokSend);
                 // The event names TikTok whenever its room is live, including when Twitch got the

@@ -59,6 +59,7 @@ internal interface ITikTokSessionController {
     TikTokStatus Status();
     TikTokControlPlan SetPaused(bool paused);
     TikTokControlPlan SwitchHandle(string requested);
+    void ApplyConfiguration();
 }
 
 /// <summary>

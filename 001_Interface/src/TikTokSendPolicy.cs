@@ -74,4 +74,10 @@ internal sealed class ConfigEditorTikTokSessionController : ITikTokSessionContro
         if (plan.StopAll) StopAll();
         return plan;
     }
+
+    /// <summary>Hands the saved wait between answers to the same viewer to the readers' gate.</summary>
+    public void ApplyConfiguration()
+    {
+        ViewerCooldown.SetMinSeconds(ConfigEditor.LoadTikTokCooldownSeconds());
+    }
 }

@@ -82,7 +82,9 @@ internal sealed class TikTokWebView2Host : IDisposable
         // will not keep the process alive.
         if (!ready.Wait(45000)) throw new Exception("the built-in TikTok browser did not start");
         // Only the message is kept, so the original exception type and stack trace are lost here.
-        if (startupError != null) throw new Exception(startupError.Message);
+        // The window that failed to start its browser is closed first, so no empty login window
+        // is left on screen.
+        if (startupError != null) { Dispose(); throw new Exception(startupError.Message); }
         alive = true;
     }
 
