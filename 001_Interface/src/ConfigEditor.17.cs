@@ -181,11 +181,11 @@ TabPage BuildPlatformsTab()
             return;
         }
         SaveTikTokHandle(typedName);
-        // DecideStart is given the saved pause flag. When it says not to start, the click clears
-        // pause, both in the saved setting and on the checkbox, and skips starting the reader
+        // DecideStart is given the saved pause flag. When it says to clear pause, the click
+        // clears it, both in the saved setting and on the checkbox, before starting the reader
         // below.
         LivePolicy.StartDecision decision = LivePolicy.DecideStart(TikTokBuiltIn.LoadTikTokPaused(), true);
-        if (!decision.Start) {
+        if (decision.ClearPause) {
             bool persisted = TikTokBuiltIn.SaveTikTokPaused(false);
             if (chkTikPause != null) {
                 // suppressPauseTick makes the checkbox handler only refresh status. Without it,
@@ -202,9 +202,7 @@ TabPage BuildPlatformsTab()
                 MessageBox.Show(message, "Pause TikTok", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
-        // The reply flag comes from the checkbox when it exists, and is false otherwise. The
-        // decision is not checked again after pause was cleared, so a paused start needs a second
-        // click.
+        // The reply flag comes from the checkbox when it exists, and is false otherwise.
         if (decision.Start) TikTokSessionController().StartReader(typedName, chkTikSend != null && chkTikSend.Checked, false);
         RefreshPlatformStatus();
     });
