@@ -85,6 +85,7 @@ public class TikTokSessionTests
         Assert.StartsWith(TikTokReaderPolicy.FailureText(TikTokReadFallback.LaunchFailed), statuses[statuses.Count - 1]);
         Assert.False(r.Alive);
         Assert.False(r.CanSend);
+        Assert.Equal(TikTokReaderPolicy.FailureText(TikTokReadFallback.LaunchFailed), r.PostBlockReason());
         r.Stop();
     }
 }
