@@ -65,7 +65,7 @@ internal partial class ConfigEditor
     {
         try
         {
-            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Stream Aid");
+            string dir = Product.DefaultDataDir;
             Directory.CreateDirectory(dir);
             File.AppendAllText(Path.Combine(dir, "tiktok-builtin.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
                 + "  [reply account] " + (level ?? "info") + ": " + message + "\r\n");
