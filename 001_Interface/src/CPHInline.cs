@@ -110,7 +110,10 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
     private static volatile Cfg current;
     internal static string LastFailurePlatform = "", LastFailureSurface = "", LastFailureKind = "", LastQuestionText = "";
     internal static int LastFailureMessageLength;
-    internal static string LastFailureProvider = "", LastFailureClass = "", LastFailureShortLine = "";
+    internal static string LastFailureProvider = "", LastFailureClass = "";
+    /// <summary>The short fallback line went to chat after the cloud failed.</summary>
+    internal static bool LastFailureShortLine;
+    private static string lastFailureLine = "";
     internal static int LastFailureStatus, LastFailureMs, LastFailureRetries;
     internal static bool LastFailureLocalAnswered;
     internal static bool LastCloudFailed;
@@ -430,9 +433,10 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
         }
         if (fallback)
         {
-            CPH.LogWarn("AI failure: no usable answer" + (LastFailureShortLine.Length > 0 && LastCloudFailed ? " (" + LastFailureShortLine + ")" : "") + "; sent the fallback reply.");
+            CPH.LogWarn("AI failure: no usable answer" + (LastCloudFailed ? " (" + lastFailureLine + ")" : "") + "; sent the fallback reply.");
             reply = cfg.FallbackReply;
             LastAnswerEngine = "fallback";
+            LastFailureShortLine = LastCloudFailed;
         }
         else
         {
@@ -627,7 +631,7 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
     private string AskCloud(string prompt, string q, DateTime deadline, StringBuilder attempts, out string engine)
     {
         engine = "";
-        LastFailureProvider = ""; LastFailureClass = ""; LastFailureShortLine = ""; LastFailureStatus = 0; LastFailureMs = 0; LastFailureRetries = 0;
+        LastFailureProvider = ""; LastFailureClass = ""; lastFailureLine = ""; LastFailureShortLine = false; LastFailureStatus = 0; LastFailureMs = 0; LastFailureRetries = 0;
         int tries = 0;
         string geminiKey = cfg.GeminiEnabled ? Secret(cfg.GeminiSecrets, "api_key") : "";
         if (geminiKey.Length > 0 && !ModelProviders.IsDead("cloud:gemini") && GeminiAllowed())
@@ -688,7 +692,7 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
             attempts.Append(name + ":" + (status > 0 ? status.ToString(CultureInfo.InvariantCulture) : cls) + " ");
             LastFailureProvider = name; LastFailureClass = cls; LastFailureStatus = status; LastFailureMs = (int)sw.ElapsedMilliseconds;
             LastFailureRetries = tries - 1; LastBackendError = cls;
-            LastFailureShortLine = name + " " + cls.Replace('_', ' ') + (status > 0 ? " (" + status + ")" : "");
+            lastFailureLine = name + " " + cls.Replace('_', ' ') + (status > 0 ? " (" + status + ")" : "");
             CPH.LogWarn(name + " failed: " + RedactSecrets(BotDiagnostics.OneLine(ex.Message)));
             BotDiagnostics.Diag(cfg, name + " failed: " + cls + " status=" + status + " ms=" + LastFailureMs + " paused " + cool + "s");
             return "";
