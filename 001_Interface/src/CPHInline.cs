@@ -505,9 +505,9 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
             case "queue": case "queued": case "list": return SpotifyCommands.SpotifyQueue(twitch);
             case "current": case "playing": return SpotifyCommands.SpotifyCurrent();
         }
-        if (!mod) return "Only moderators can control playback.";
-        if (cmd == "volume" || cmd == "vol") return SpotifyCommands.SpotifyVolume(rest);
-        return SpotifyCommands.SpotifyPlayback(cmd == "pause" || cmd == "stop");
+        if (cmd == "resume") return SpotifyCommands.SpotifyResume(ViewerName(), key, mod, false);
+        if (cmd == "pause" || cmd == "stop") return SpotifyCommands.SpotifyPause(ViewerName(), key, mod, false);
+        return mod ? SpotifyCommands.SpotifyVolume(rest) : "Only moderators can change the volume.";
     }
 
     private string RequesterKey(bool twitch)

@@ -993,6 +993,19 @@ internal static class SpotifyCommands
         } catch (Exception ex) { Diag("spotify error: " + ex.Message); Diag("spotify command failed: " + ex.Message); return "Spotify could not do that just now. Try again."; }
     }
 
+    /// <summary>
+    /// Pause and resume for a chat command or the dashboard: moderators and the owner's own
+    /// buttons may, other viewers get a fixed refusal.
+    /// </summary>
+    internal static string SpotifyPause(string viewer, string viewerKey, bool isMod, bool ownerAction)
+    {
+        return isMod || ownerAction ? SpotifyPlayback(true) : "Only moderators can pause the music.";
+    }
+    internal static string SpotifyResume(string viewer, string viewerKey, bool isMod, bool ownerAction)
+    {
+        return isMod || ownerAction ? SpotifyPlayback(false) : "Only moderators can resume the music.";
+    }
+
     internal static string SpotifyVolume(string arg)
     {
         if (!File.Exists(C.SpotifySecrets)) return "Spotify is not set up on the PC.";
