@@ -135,17 +135,29 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
     /// <summary>Set when the message was a viewer read-aloud line, so no chat reply follows.</summary>
     internal bool ViewerTtsHandled;
 
+    /// <summary>
+    /// Loads the settings, reusing the last load while the file is the same and unchanged: a
+    /// load also resets the trigger, the muted viewers and viewer memory from the file, which the
+    /// speech worker's own instances must not undo between saves.
+    /// </summary>
     internal CPHInline()
     {
-        cfg = BotConfigLoader.LoadConfig(BotConfigLoader.FindConfigPath());
-        Use(cfg);
+        string path = BotConfigLoader.FindConfigPath();
+        string stamp = path ?? "";
+        try { if (path != null) stamp += "|" + File.GetLastWriteTimeUtc(path).Ticks; } catch { }
+        lock (loadGate)
+        {
+            if (current == null || stamp != loadedStamp)
+            {
+                current = BotConfigLoader.LoadConfig(path);
+                loadedStamp = stamp;
+                OllamaService.Config = SpeechService.Config = SpotifyCommands.Config = ViewerTtsWorker.Config = () => current;
+            }
+            cfg = current;
+        }
     }
-
-    private static void Use(Cfg c)
-    {
-        current = c;
-        OllamaService.Config = SpeechService.Config = SpotifyCommands.Config = ViewerTtsWorker.Config = () => current;
-    }
+    private static readonly object loadGate = new object();
+    private static string loadedStamp;
 
     /// <summary>The settings in force, loading them on first use.</summary>
     private static Cfg Current { get { if (current == null) new CPHInline(); return current; } }
@@ -410,7 +422,8 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
         else
         {
             reply = "";
-            PokemonLookup.Result poke = PokemonLookup.TryAnswer(q, out reply);
+            // The Pokédex patterns also fit "number 5" in any question, so only Pokémon questions go there.
+            PokemonLookup.Result poke = PokemonWord.IsMatch(q) ? PokemonLookup.TryAnswer(q, out reply) : PokemonLookup.Result.NotApplicable;
             if (poke == PokemonLookup.Result.Found) engine = "pokeapi";
             else if (poke == PokemonLookup.Result.NotFound) { reply = "That one is not in the National Pokédex."; engine = "pokeapi"; }
             else if ((reply = SportsLookup.TryAnswer(q, DateTime.Now, SportsLookup.HttpGet, out source)).Length > 0) engine = "espn";
@@ -449,6 +462,8 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
             + BotDiagnostics.HealthSummary(cfg, ModelProviders.IsDead, stickyGemini, _lastProvider ?? "", (int)sw.ElapsedMilliseconds));
         return true;
     }
+
+    private static readonly Regex PokemonWord = new Regex(@"\bpok[eé](mon|dex)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     private string MemoryKey(string platform)
     {
@@ -549,7 +564,9 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
                 string k = FaqKey(AiJson.JStr(e, "q", "")), a = AiJson.JStr(e, "a", "").Trim();
                 if (k.Length < 3 || a.Length == 0) continue;
                 if (nq.Trim() == k) return a;
-                if (nq.Contains(" " + k + " ") && k.Length > bestLen) { best = a; bestLen = k.Length; }
+                // A question holding a saved one of two or more words ("so what game is this")
+                // gets its answer too; one-word entries must match whole.
+                if (k.IndexOf(' ') > 0 && nq.Contains(" " + k + " ") && k.Length > bestLen) { best = a; bestLen = k.Length; }
             }
             return best;
         }
