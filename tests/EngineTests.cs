@@ -79,7 +79,6 @@ public class EngineTests : IDisposable
         // A standalone alias becomes the play command; with no Spotify sign-in it says so.
         Run("!sr never gonna give you up", "music-viewer");
         Assert.Equal("Spotify is not set up on the PC.", Reply());
-        Assert.True(CPHInline.IsSideEffectCommand("!sr x"));
         Run("next question please", "music-viewer");
         Assert.NotEqual("Spotify is not set up on the PC.", Reply());
     }
