@@ -175,6 +175,7 @@ internal partial class ConfigEditor : Form
         };
     }
 
+#if REPEATED_COPIES // A repeat of ResetSettingsScroll (ConfigEditor.3.cs holds the one that is called).
     private Action ResetSettingsScroll(bool resetVertical)
     {
         return delegate
@@ -199,6 +200,7 @@ internal partial class ConfigEditor : Form
             HideSettingsHorizontalScroll();
         };
     }
+#endif
 
     private EventHandler HelpTopicClick(string topic)
     {
