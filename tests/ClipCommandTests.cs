@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Streamer.bot.Plugin.Interface;
 using Xunit;
 
@@ -29,8 +30,12 @@ public class ClipCommandTests : IDisposable
     public void AnUnreadableStateFileLetsTheClipGoAheadAndStoresItsTime()
     {
         File.WriteAllText(state, "not a time");
+        Capture.Clear();
         ClipCommands.StartClip(new CPHInline(), Cfg(), true);
         DateTime stored = DateTime.Parse(File.ReadAllText(state), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
         Assert.InRange((DateTime.UtcNow - stored).TotalSeconds, 0, 10);
+        // The recording replies from the thread pool (at most ClipService.WaitSeconds later).
+        for (int i = 0; i < 250 && !Capture.All().Any(e => e[0] == "send"); i++) Thread.Sleep(100);
+        Assert.DoesNotContain("cooldown", Capture.All().Single(e => e[0] == "send")[1]);
     }
 }

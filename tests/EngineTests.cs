@@ -75,6 +75,8 @@ public class EngineTests : IDisposable
         File.WriteAllText(Path.Combine(dir, "clip_last.txt"), DateTime.UtcNow.ToString("o"));
         Config("\"clips\":{\"enabled\":true,\"cooldownSeconds\":60},\"spotify\":{\"enabled\":true,\"standalone\":{\"enabled\":true}}");
         Run("clip", "clip-viewer");
+        Assert.Equal("Only moderators can save a clip.", Reply());
+        Run("clip", "clip-mod", null, new Dictionary<string, object> { { "isModerator", true } });
         Assert.StartsWith("Clip is on cooldown, try again in ", Reply());
         // A standalone alias becomes the play command; with no Spotify sign-in it says so.
         Run("!sr never gonna give you up", "music-viewer");

@@ -496,6 +496,7 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
         if (cmd == "clip")
         {
             if (!cfg.ClipsOn) return "Clips are switched off.";
+            if (!mod) return "Only moderators can save a clip.";
             ClipCommands.StartClip(this, cfg, twitch);
             return "";
         }
