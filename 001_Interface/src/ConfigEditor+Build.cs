@@ -672,7 +672,7 @@ internal partial class ConfigEditor
         {
             bool live;
             // A failed check counts as not live.
-            try { live = TwitchChat.CheckLive(account); }
+            try { live = TwitchChat.ChannelIsLive(account); }
             catch { live = false; }
             try
             {

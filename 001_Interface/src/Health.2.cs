@@ -435,6 +435,8 @@ internal sealed class TwitchStatus
     {
         Account = account ?? ""; Connected = connected; SendBroken = sendBroken; CapturedUtc = capturedUtc; Error = error ?? "";
     }
+    /// <summary>No account and no connection, as before any sign-in.</summary>
+    internal static readonly TwitchStatus NotSetUp = new TwitchStatus("", false, false, DateTime.MinValue, "");
 }
 
 /// <summary>

@@ -96,6 +96,11 @@ internal sealed class TwitchChat : ITwitchStatusSource
     /// </summary>
     internal static Action<string> SubscribeTest;   // test seam
     /// <summary>
+    /// The connected instance: set by Start on success and cleared by Stop, so SendMessage can post
+    /// as the signed-in account from code that holds no instance.
+    /// </summary>
+    private static TwitchChat current;
+    /// <summary>
     /// Incremented by every SignIn and CancelSignIn under signInGate; a worker compares its
     /// captured number with it before it touches shared sign-in state or reports anything, so only
     /// the newest attempt acts.
@@ -958,8 +963,45 @@ internal sealed class TwitchChat : ITwitchStatusSource
             Save();   // new scopes field
         // running is set before the thread starts so Loop's first check passes.
         running = true;
+        current = this;
         new Thread(Loop) { IsBackground = true }.Start();
         return null;
+    }
+
+    /// <summary>
+    /// Posts a line (a now-playing announcement) through the connected instance; without one it
+    /// does nothing.
+    /// </summary>
+    internal static void SendMessage(string message)
+    {
+        TwitchChat chat = current;
+        if (chat != null) chat.SendChat(message);
+    }
+
+    /// <summary>
+    /// One field of the saved sign-in, with tokens unprotected; empty when the file, the field or
+    /// the decryption is missing.
+    /// </summary>
+    internal static string Saved(string key)
+    {
+        try
+        {
+            var dict = new JavaScriptSerializer()
+                .Deserialize<Dictionary<string, object>>(File.ReadAllText(File_()));
+            string value = dict != null && dict.ContainsKey(key) ? Convert.ToString(dict[key]) : "";
+            return key.EndsWith("Token", StringComparison.Ordinal) ? Unprotect(value) : value;
+        }
+        catch { return ""; }
+    }
+
+    /// <summary>
+    /// Renews the saved sign-in with its refresh token outside a running connection, keeping the
+    /// saved avatar; false when there is no readable sign-in or Twitch refuses.
+    /// </summary>
+    internal static bool RefreshSaved(Action<string> log)
+    {
+        var chat = new TwitchChat(null, log) { avatarUrl = SavedAvatar() };
+        return chat.Load() && chat.Refresh();
     }
 
     public void Stop()
@@ -967,6 +1009,7 @@ internal sealed class TwitchChat : ITwitchStatusSource
         // Clearing running before the abort means that when the abort surfaces in Loop as an
         // exception, Loop returns without sleeping or reconnecting.
         running = false;
+        Interlocked.CompareExchange(ref current, null, this);
         // A failed viewer-memory reset is ignored so the socket is still aborted.
         try { CPHInline.ResetViewerMemory(); } catch { }
         try { if (ws != null) ws.Abort(); } catch { }
@@ -1789,6 +1832,31 @@ internal sealed class TwitchChat : ITwitchStatusSource
             // Errors in parsing or dispatch are logged and the message is dropped, leaving the
             // socket loop running.
             log("chat handler error: " + ex.Message);
+        }
+    }
+}
+
+/// <summary>
+/// Twitch's token check. ValidateAsync throws unless Twitch accepts the token as one issued to
+/// clientId.
+/// </summary>
+internal static class TwitchApi
+{
+    internal static async System.Threading.Tasks.Task ValidateAsync(string token, string clientId)
+    {
+        using (var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) })
+        using (var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, "https://id.twitch.tv/oauth2/validate"))
+        {
+            // The validate endpoint takes the OAuth prefix, like ReadTokenScopes.
+            req.Headers.TryAddWithoutValidation("Authorization", "OAuth " + token);
+            using (var resp = await http.SendAsync(req))
+            {
+                resp.EnsureSuccessStatusCode();
+                var d = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(
+                    await resp.Content.ReadAsStringAsync());
+                if (d == null || !d.ContainsKey("client_id") || Convert.ToString(d["client_id"]) != clientId)
+                    throw new InvalidOperationException("the Twitch token belongs to another client");
+            }
         }
     }
 }
