@@ -41,7 +41,7 @@ public class TwitchTests : IDisposable
     {
         Frame("notification", "{\"event\":{\"chatter_user_name\":\"Viewer\",\"chatter_user_id\":\"" + userId +
             "\",\"message_id\":\"m-" + Guid.NewGuid() + "\",\"message\":{\"text\":\"" + text +
-            "\",\"badges\":[{\"set_id\":\"moderator\"}]}}}");
+            "\"},\"badges\":[{\"set_id\":\"moderator\",\"id\":\"1\"}]}}");
     }
 
     [Fact]

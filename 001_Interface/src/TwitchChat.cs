@@ -1761,7 +1761,9 @@ internal sealed class TwitchChat : ITwitchStatusSource
             if (music) question = musicCommand;
             if (question.Length == 0) return;
 
-            object badges = m != null && m.ContainsKey("badges") ? m["badges"] : null;
+            // EventSub carries badges on the event; a copy inside the message is read when absent.
+            object badges = ev.ContainsKey("badges") ? ev["badges"]
+                : m != null && m.ContainsKey("badges") ? m["badges"] : null;
             bool broadcaster, moderator, subscriber, vip;
             ReadBadgesWithLog(badges, log, out broadcaster, out moderator, out subscriber, out vip);
             // Twitch may leave the broadcaster badge out even on their

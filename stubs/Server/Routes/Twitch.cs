@@ -50,7 +50,9 @@ public static class Twitch
     static CancellationTokenSource pump = new CancellationTokenSource();
 
     static string Login() { return (Store.Get("twitch.login") ?? "streamer").ToLowerInvariant(); }
-    static string UserId() { return "1" + (Math.Abs(Login().GetHashCode() % 100000)).ToString("00000"); }
+    /// <summary>A numeric id that stays the same for a name across runs: "1..." the owner, "2..." viewers.</summary>
+    static string IdFor(string prefix, string name) { return prefix + (name.ToLowerInvariant().Aggregate(7, (h, c) => (h * 31 + c) % 100000)).ToString("00000"); }
+    static string UserId() { return IdFor("1", Login()); }
     static string DisplayName() { string l = Login(); return char.ToUpperInvariant(l[0]) + l.Substring(1); }
     static string Random(int bytes) { return Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant(); }
     static IResult Fail(int status, string message) { return Stub.Json(new { status, message }, status); }
@@ -131,7 +133,7 @@ public static class Twitch
             var json = Stub.Parse(line);
             bool structured = json is System.Text.Json.Nodes.JsonObject && Stub.Str(json, "text").Length > 0;
             string user = structured && Stub.Str(json, "user").Length > 0 ? Stub.Str(json, "user") : "viewer1";
-            string id = structured && Stub.Str(json, "id").Length > 0 ? Stub.Str(json, "id") : "2" + (Math.Abs(user.ToLowerInvariant().GetHashCode() % 100000)).ToString("00000");
+            string id = structured && Stub.Str(json, "id").Length > 0 ? Stub.Str(json, "id") : IdFor("2", user);
             var badges = structured && json["badges"] is System.Text.Json.Nodes.JsonArray a ? a.Select(b => b?.ToString() ?? "").ToList() : new List<string>();
             string frame = ChatFrame(id, user, structured ? Stub.Str(json, "text") : line.Trim(), badges);
             while (!Deliver(frame)) await Task.Delay(200, ct);
