@@ -455,6 +455,7 @@ TabPage BuildPlatformsTab()
     // The state label starts as not connected. Status refresh code is expected to update it and to
     // switch the Connect and Remove buttons, since Remove starts hidden.
     lblSpotifyState = FlowText(card3Body, "Not connected (optional).", Theme.Muted);
+    card3Body.Controls.Add(lblSpotifyWho = new Label { AutoSize = true, ForeColor = Theme.OkText, Margin = new Padding(0, 0, 0, 6) });
     card3Body.Controls.Add(TikHelper("A Spotify developer Client ID is needed for this. The setup steps are below."));
     txtSpotifyClient = new TextBox { Width = 330 };
     FlowRow(card3Body, new Label { Text = "Client ID", AutoSize = true, ForeColor = Theme.Text, Width = 60 }, txtSpotifyClient);
