@@ -58,7 +58,7 @@ internal static class SpotifyAuth
                     + "&code_challenge_method=S256&code_challenge=" + challenge
                     + "&state=" + state + "&scope=" + Uri.EscapeDataString(Scopes);
                 progress("Log in to Spotify in your browser and press Agree.");
-                string code = SpotifySetup.WaitForCode(url, state);
+                string code = SpotifySetup.WaitForCode(url, state, progress);
                 progress("Finishing the Spotify sign-in...");
                 Token token = RequestToken("grant_type=authorization_code&code=" + Uri.EscapeDataString(code)
                     + "&redirect_uri=" + Uri.EscapeDataString(SpotifySetup.RedirectUri)

@@ -1,8 +1,9 @@
 /*
- * The browser step of the Spotify sign-in. The sign-in page is opened in the default browser, and
- * after the streamer presses Agree, Spotify sends the browser back to the redirect URI the
- * streamer's Spotify app lists (http://127.0.0.1:8888/callback), where a loopback listener takes
- * the code. One such step runs at a time; CancelInteractiveSetup stops the one that is waiting.
+ * The browser step of the Spotify sign-in. The sign-in page is opened in the default browser (its
+ * address is shown when none opens), and after the streamer presses Agree, Spotify sends the
+ * browser back to the redirect URI the streamer's Spotify app lists
+ * (http://127.0.0.1:8888/callback), where a loopback listener takes the code. One such step runs
+ * at a time; CancelInteractiveSetup stops the one that is waiting.
  */
 using System;
 using System.Diagnostics;
@@ -36,7 +37,7 @@ internal static class SpotifySetup
     /// Opens the sign-in page and waits for the redirect that carries this state. Returns the code,
     /// or throws with a plain reason (refused, cancelled, timed out).
     /// </summary>
-    internal static string WaitForCode(string authorizeUrl, string state)
+    internal static string WaitForCode(string authorizeUrl, string state, Action<string> progress)
     {
         var listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:8888/");
@@ -49,7 +50,9 @@ internal static class SpotifySetup
         }
         try
         {
-            try { Process.Start(authorizeUrl); } catch { }
+            // With no browser to open, the address is shown instead, to be opened by hand.
+            try { Process.Start(authorizeUrl); }
+            catch { progress("Your browser did not open. Open this address in it to connect Spotify: " + authorizeUrl); }
             DateTime until = DateTime.UtcNow + Wait;
             while (true)
             {
