@@ -181,11 +181,11 @@ TabPage BuildPlatformsTab()
             return;
         }
         SaveTikTokHandle(typedName);
-        // DecideStart is given the saved pause flag. When it says not to start, the click clears
-        // pause, both in the saved setting and on the checkbox, and skips starting the reader
+        // DecideStart is given the saved pause flag. When it says to clear pause, the click
+        // clears it, both in the saved setting and on the checkbox, before starting the reader
         // below.
         LivePolicy.StartDecision decision = LivePolicy.DecideStart(TikTokBuiltIn.LoadTikTokPaused(), true);
-        if (!decision.Start) {
+        if (decision.ClearPause) {
             bool persisted = TikTokBuiltIn.SaveTikTokPaused(false);
             if (chkTikPause != null) {
                 // suppressPauseTick makes the checkbox handler only refresh status. Without it,
@@ -202,9 +202,7 @@ TabPage BuildPlatformsTab()
                 MessageBox.Show(message, "Pause TikTok", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
-        // The reply flag comes from the checkbox when it exists, and is false otherwise. The
-        // decision is not checked again after pause was cleared, so a paused start needs a second
-        // click.
+        // The reply flag comes from the checkbox when it exists, and is false otherwise.
         if (decision.Start) TikTokSessionController().StartReader(typedName, chkTikSend != null && chkTikSend.Checked, false);
         RefreshPlatformStatus();
     });
@@ -378,10 +376,10 @@ TabPage BuildPlatformsTab()
         ForeColor = Theme.Text, Margin = new Padding(0, 2, 0, 2) });
     rulesGroup.Controls.Add(cmbTikWho);
     // The box accepts 0 to 120 seconds, so the saved cooldown must be in that range when the tab
-    // is built, or setting Value throws. Each change is sent to the running session at once and
-    // saved a little later through ScheduleAutoSave.
+    // is built, or setting Value throws. Each change is saved and sent to the running session at
+    // once, and the config is saved a little later through ScheduleAutoSave.
     NumericUpDown waitBox = new NumericUpDown { Minimum = 0, Maximum = 120, Width = 70, Value = LoadTikTokCooldownSeconds(), Font = Theme.Body, Margin = new Padding(0, 0, 6, 6) };
-    waitBox.ValueChanged += new System.EventHandler((s, e) => { TikTokSessionController().ApplyConfiguration(); ScheduleAutoSave(); });
+    waitBox.ValueChanged += new System.EventHandler((s, e) => { SaveTikTokCooldownSeconds((int)waitBox.Value); TikTokSessionController().ApplyConfiguration(); ScheduleAutoSave(); });
     rulesGroup.Controls.Add(new Label { Text = "Wait between answers to the same person", AutoSize = true, Font = Theme.Body,
         ForeColor = Theme.Text, Margin = new Padding(0, 2, 0, 2) });
     FlowRow(rulesGroup, waitBox, new Label { Text = "seconds", AutoSize = true, Font = Theme.Body, ForeColor = Theme.Muted });

@@ -106,11 +106,11 @@ internal partial class ConfigEditor : Form
         // on the UI thread.
         System.Threading.ThreadPool.QueueUserWorkItem(delegate
         {
-            // `cleared` is the negation of what `ClearProfile` returns, and it alone picks the
-            // wording and colour shown. `clearReply` is always true here, so both folders are
-            // always attempted.
-            bool cleared = !TikTokBuiltIn.ClearProfile(dir);
-            bool clearedReply = !clearReply || !TikTokBuiltIn.ClearProfile(replyDir);
+            // `ClearProfile` answers whether the folder is gone, and that alone picks the wording
+            // and colour shown. `clearReply` is always true here, so both folders are always
+            // attempted.
+            bool cleared = TikTokBuiltIn.ClearProfile(dir);
+            bool clearedReply = !clearReply || TikTokBuiltIn.ClearProfile(replyDir);
             Invoke(new MethodInvoker(delegate
             {
                 SetTikStatus(cleared ? "Not signed in" : "Could not clear the sign-in - close other windows and try again", cleared ? Theme.Muted : Warn);
@@ -363,7 +363,7 @@ internal partial class ConfigEditor : Form
                 }
                 byte[] data;
                 using (System.IO.Stream rs = resp.GetResponseStream())
-                    if (!UpdateBounds.TryReadAll(rs, maxBytes, out data))
+                    if (!global::UpdateBounds.TryReadAll(rs, maxBytes, out data))
                     {
                         error = "The update note is larger than this copy of Stream Aid will read.";
                         return false;
@@ -787,9 +787,9 @@ internal partial class ConfigEditor : Form
                 };
                 try
                 {
-                    UpdateBounds.Copy(rs, fs, maxBytes, copied);
+                    global::UpdateBounds.Copy(rs, fs, maxBytes, copied);
                 }
-                catch (UpdateBounds.TooLargeException)
+                catch (global::UpdateBounds.TooLargeException)
                 {
                     // The byte cap hit mid-stream is reported as an `IOException`, the same type
                     // as the other failures here.

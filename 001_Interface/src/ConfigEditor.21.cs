@@ -476,6 +476,7 @@ internal partial class ConfigEditor : Form {
                 }
             }) { IsBackground = true }.Start();
         }
+#if REPEATED_COPIES // Unwired named copies of the constructor's lambdas (ConfigEditor_tmp.cs); the lambdas are the built copy.
 
     private void OnConfigEditorA(object s, EventArgs e) { OpenConfig(); }
     private void OnConfigEditorB(object s, EventArgs e) { SaveConfig(false); }
@@ -594,4 +595,5 @@ internal partial class ConfigEditor : Form {
                 "Yes", "No")) e.Cancel = true;
         } catch { }
     }
+#endif
 }
