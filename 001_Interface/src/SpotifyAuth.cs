@@ -70,6 +70,7 @@ internal static class SpotifyAuth
                 ok = true;
                 message = name;
             }
+            catch (WebException e) { message = "Spotify sign-in failed. " + SpotifyCommands.SpotifyErrorDetail(e); }
             catch (Exception e) { message = e is TimeoutException || e is OperationCanceledException || e is InvalidOperationException ? e.Message : "Spotify sign-in failed: " + e.Message; }
             done(ok, message);
         });

@@ -182,6 +182,7 @@ internal static class SpotifyCommands
             // Only read the TRACK list (not album/artist entries).
             // Collect up to 5 results and drop explicit ones unless they are allowed.
             var tracks = ParseTracks(raw, raw.IndexOf("\"tracks\"", StringComparison.Ordinal));
+            if (tracks.Count == 0) return "I couldn't find that song on Spotify. Try the artist and the title.";
             // Unless explicit tracks are allowed, results flagged "1" in the fourth slot are
             // removed and the first remaining result is used. For example, with results [E, C, E],
             // C is queued.
@@ -190,8 +191,6 @@ internal static class SpotifyCommands
                 foreach (var t in tracks) if (t.Length < 4 || t[3] != "1") safe.Add(t);
                 tracks = safe;
             }
-            // This line is also returned when the search found no tracks at all, because both
-            // cases leave the list empty.
             if (tracks.Count == 0)
                 return "That song is explicit, so it is not available in this stream.";
             string bestUri = tracks[0][0];

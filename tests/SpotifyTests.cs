@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Threading;
+using Xunit;
+
+// Song requests: the search reply's parsing, the queue mirror that keeps requester credit, the
+// one-skip-per-play rule, and (with the stand-ins) sign-in, requests, skip and pause end to end.
+public class SpotifyTests : IDisposable
+{
+    readonly string dir = Path.Combine(Path.GetTempPath(), "spotify-" + Guid.NewGuid().ToString("N"));
+    readonly CPHInline.Cfg cfg = new CPHInline.Cfg();
+
+    public SpotifyTests()
+    {
+        Directory.CreateDirectory(dir);
+        cfg.DataDir = dir;
+        cfg.SpotifySecrets = SpotifyAuth.SecretsPath(dir);
+        cfg.SpotifyRequests = Path.Combine(dir, "sr_requests.txt");
+        cfg.SpotifyQueueFile = Path.Combine(dir, "song-queue.json");
+        SpotifyCommands.Config = () => cfg;
+        SkipProvenance.ResetForTests();
+    }
+
+    public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
+
+    static string Item(string id, string title, string artist, bool isExplicit)
+    {
+        return "{\"album\":{\"name\":\"An Album\",\"uri\":\"spotify:album:a" + id + "\"},\"artists\":[{\"name\":\"" + artist
+            + "\",\"uri\":\"spotify:artist:x\"}],\"explicit\":" + (isExplicit ? "true" : "false") + ",\"name\":\"" + title
+            + "\",\"uri\":\"spotify:track:" + id + "\"}";
+    }
+
+    [Fact]
+    public void SearchReplyGivesEachTrackItsOwnNameArtistAndExplicitFlag()
+    {
+        string json = SpotifyCommands.CompactJson("{\"tracks\" : {\"items\":[" + Item("1", "Dirty Talk", "Cass", true) + ","
+            + Item("2", "Neon Rain", "Kofi", false) + "]}}");
+        var tracks = SpotifyCommands.ParseTracks(json, json.IndexOf("\"tracks\"", StringComparison.Ordinal));
+        Assert.Equal(2, tracks.Count);
+        Assert.Equal(new[] { "spotify:track:1", "Dirty Talk", "Cass", "1" }, tracks[0]);
+        Assert.Equal(new[] { "spotify:track:2", "Neon Rain", "Kofi", "0" }, tracks[1]);
+        Assert.Empty(SpotifyCommands.ParseTracks(json, -1));
+    }
+
+    [Fact]
+    public void QueueMirrorKeepsCreditUntilTheTrackPlaysOrLeavesTheQueue()
+    {
+        var rows = new List<SpotifyCommands.QueueRequest> {
+            new SpotifyCommands.QueueRequest { Uri = "spotify:track:a", Name = "A", User = "ann", RequesterKey = "twitch|1" },
+            new SpotifyCommands.QueueRequest { Uri = "spotify:track:b", Name = "B", User = "bob", RequesterKey = "twitch|2" },
+            new SpotifyCommands.QueueRequest { Uri = "spotify:track:c", Name = "C", User = "cat", RequesterKey = "twitch|3" } };
+        SpotifyCommands.SaveQueueMirror(rows, "spotify:track:z");
+        var loaded = SpotifyCommands.LoadQueueMirror();
+        Assert.Equal(new[] { "A", "B", "C" }, loaded.ConvertAll(r => r.Name));
+        Assert.Equal("spotify:track:z", SpotifyCommands.SpotifyLastPlayedId());
+        Assert.Equal("bob", SpotifyCommands.SpotifyRequesterFor("spotify:track:b"));
+
+        // A plays now and C has left Spotify's queue: only B keeps its credit.
+        SpotifyCommands.PruneQueueMirror(loaded, new List<string[]> { new[] { "spotify:track:b" } }, "spotify:track:a");
+        Assert.Equal(new[] { "B" }, loaded.ConvertAll(r => r.Name));
+        // An empty live queue is no proof the rows played: only the playing one goes.
+        SpotifyCommands.PruneQueueMirror(loaded, new List<string[]>(), "spotify:track:x");
+        Assert.Single(loaded);
+        SpotifyCommands.PruneQueueMirror(loaded, null, "spotify:track:b");
+        Assert.Single(loaded);
+    }
+
+    [Fact]
+    public void APlayIsSkippedOnceOnly()
+    {
+        SkipProvenance.RecordPendingRequest("spotify:track:r", "twitch|7");
+        var context = new SkipContext { Uri = "spotify:track:r", ProgressMs = 5000, DurationMs = 180000, Playing = true,
+            Enabled = true, SkipWho = "requester", ViewerKey = "twitch|7", SnapshotTimestampMs = 1000 };
+        int skips = 0;
+        Assert.Equal("Skipped!", SkipCore.Execute(context, () => skips++));
+        context.SnapshotTimestampMs = 2000;
+        Assert.Equal(SkipPolicy.UnknownProvenanceRefusal, SkipCore.Execute(context, () => skips++));
+        Assert.Equal(1, skips);
+    }
+
+    static string Control(string method, string path, string body = "")
+    {
+        using (var wc = new WebClient())
+            return method == "GET" ? wc.DownloadString("http://127.0.0.1:18080" + path) : wc.UploadString("http://127.0.0.1:18080" + path, method, body);
+    }
+
+    [StubsFact]
+    public void SignInThenRequestSkipAndPauseAgainstTheStandIn()
+    {
+        Control("POST", "/reset");
+        var done = new ManualResetEvent(false);
+        bool ok = false;
+        string who = "";
+        // No browser runs here: the sign-in shows its address, and the stand-in's control port
+        // opens it and presses Agree.
+        SpotifyAuth.Connect("tests-client-1", dir, msg =>
+        {
+            int at = msg.IndexOf("https://", StringComparison.Ordinal);
+            if (at >= 0) ThreadPool.QueueUserWorkItem(_ => { try { Control("POST", "/spotify/agree", msg.Substring(at)); } catch { } });
+        }, (success, msg) => { ok = success; who = msg; done.Set(); });
+        Assert.True(done.WaitOne(30000));
+        Assert.True(ok, who);
+        Assert.Equal("Stand-in Listener", who);
+        Assert.True(SpotifyAuth.IsConnected(dir));
+
+        Assert.Equal("Added to queue at #1 for @alice: Neon Rain by Kofi & The Static", SpotifyCommands.SpotifyPlay("neon rain", "alice", "twitch|11", true));
+        Assert.Equal("I couldn't find that song on Spotify. Try the artist and the title.", SpotifyCommands.SpotifyPlay("zzqx nothing here", "alice", "twitch|11", true));
+        Assert.Equal("That song is explicit, so it is not available in this stream.", SpotifyCommands.SpotifyPlay("dirty money talk", "alice", "twitch|11", true));
+
+        Control("POST", "/spotify/next");   // the streamer moves on; the request plays
+        Assert.Equal("Now playing: Neon Rain by Kofi & The Static", SpotifyCommands.SpotifyCurrent());
+        Assert.Equal(SkipPolicy.Refusal, SpotifyCommands.SpotifySkip("bob", "twitch|12", false));
+        Assert.Equal("Skipped!", SpotifyCommands.SpotifySkip("alice", "twitch|11", false));
+        Assert.DoesNotContain("Neon Rain", Control("GET", "/spotify/player"));
+
+        Assert.Equal("Paused.", SpotifyCommands.SpotifyPause("Engine", "dashboard|owner", true, true));
+        Assert.Contains("\"is_playing\":false", Control("GET", "/spotify/player"));
+        Assert.Equal("Playing!", SpotifyCommands.SpotifyResume("Engine", "dashboard|owner", true, true));
+    }
+}
