@@ -166,6 +166,65 @@ internal static class PiperVoiceStore
         catch (Exception ex) { error = ex.Message; return false; }
     }
 
+    /// <summary>
+    /// Download's stages and the band of the overall percentage each one fills. EnsureVoice reports
+    /// a stage with its own percent (-1 for none), and OverallPercent maps it back onto the bar.
+    /// </summary>
+    private static readonly string[] Stages = { "Piper runtime", "checking the runtime", "voice model", "voice settings", "done" };
+    private static readonly int[] StageLow = { 0, 21, 25, 97, 100 }, StageHigh = { 20, 21, 95, 97, 100 };
+
+    internal static int OverallPercent(string what, int pct) {
+        int i = Array.IndexOf(Stages, what);
+        if (i < 0) return -1;
+        return pct < 0 ? StageLow[i] : StageLow[i] + Math.Min(100, pct) * (StageHigh[i] - StageLow[i]) / 100;
+    }
+
+    /// <summary>
+    /// Makes a voice ready to launch: Download fetches and checks what is missing (only when
+    /// download is true), then LaunchPath checks the files. On success sha is the model's SHA-256
+    /// and cached its size in bytes; otherwise gateFailure says why.
+    /// </summary>
+    internal static bool EnsureVoice(string dataDir, PiperVoiceInfo v, Action<string, int> progress, Func<bool> cancelled,
+                                     bool download, out string sha, out string gateFailure, out long cached) {
+        sha = ""; cached = 0;
+        if (v == null) { gateFailure = "Unknown Piper voice."; return false; }
+        if (!VoiceReady(dataDir, v)) {
+            if (!download) { gateFailure = "Voice is not downloaded."; return false; }
+            Action<int, string> stage = (p, text) => {
+                if (progress == null) return;
+                int i = Stages.Length - 1;
+                while (i > 0 && p < StageLow[i]) i--;
+                int span = StageHigh[i] - StageLow[i];
+                progress(Stages[i], span == 0 ? -1 : Math.Min(100, (p - StageLow[i]) * 100 / span));
+            };
+            if (!Download(v.Display, dataDir, stage, cancelled, out gateFailure)) return false;
+        }
+        string model = LaunchPath(dataDir, v, out gateFailure);
+        if (model == null) return false;
+        try {
+            cached = new FileInfo(model).Length;
+            using (var h = SHA256.Create()) using (var fs = File.OpenRead(model))
+                sha = BitConverter.ToString(h.ComputeHash(fs)).Replace("-", "");
+            return true;
+        } catch (Exception ex) { gateFailure = ex.Message; return false; }
+    }
+
+    /// <summary>
+    /// The gate before piper.exe starts: the model path when the runtime and the voice's files are
+    /// in place and the model still has the catalog's MD5, else null with the reason. A model that
+    /// fails is deleted, so the next download fetches it again instead of trusting it.
+    /// </summary>
+    internal static string LaunchPath(string dataDir, PiperVoiceInfo v, out string gateFailure) {
+        gateFailure = "";
+        if (v == null) { gateFailure = "Unknown Piper voice."; return null; }
+        if (!VoiceReady(dataDir, v)) { gateFailure = "Voice is not downloaded."; return null; }
+        string model = ModelPath(dataDir, v);
+        if (Md5Equals(model, v.ModelMd5)) return model;
+        try { File.Delete(model); } catch { }
+        gateFailure = "Voice model checksum did not match.";
+        return null;
+    }
+
     private static void Report(Action<int, string> progress, int p, string text) {
         // Clamping keeps callers in 0..100 even when a download reads more bytes than expected.
         if (progress != null) progress(Math.Max(0, Math.Min(100, p)), text);
