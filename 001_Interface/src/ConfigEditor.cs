@@ -290,7 +290,7 @@ internal partial class ConfigEditor : Form
     private TextBox txtClipCooldown;
     private TextBox txtClipState;
     private Label lblClipStatus;
-    private string lastClipResult = "";
+    private string lastClipResult;
 
     // Stream-overlay tab: transparent WebView2 overlay design, scale, accent colour,
     // localhost port and whether it is enabled.
