@@ -6,6 +6,7 @@
  * IsOurTempDir confirms both its location and its prefix.
  */
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -20,6 +21,22 @@ internal static class UpdateInstallerPolicy
     internal const long MaxInstallerBytes = 256L * 1024L * 1024L;
     internal const int MaxEntries = 1000;
     internal const string TempPrefix = "MelmeRio-installer-";
+    // The installer inside a downloaded archive: a Windows Installer package, or else setup.
+    internal const string AssetName = "StreamAidSetup.msi";
+    internal const string ExeName = "StreamAidSetup.exe";
+
+    // Starts the unpacked installer once its download marker is gone.
+    internal static void LaunchInner(string path)
+    {
+        if (!UpdateStaging.TryClearInternetMark(path))
+            throw new IOException("The installer download marker could not be removed, so the installer was not started.");
+        ProcessStartInfo psi = path.EndsWith(".msi", StringComparison.OrdinalIgnoreCase)
+            ? new ProcessStartInfo("msiexec.exe", "/i \"" + path + "\"")
+            : new ProcessStartInfo(path);
+        psi.UseShellExecute = false;
+        psi.WorkingDirectory = Path.GetDirectoryName(path);
+        Process.Start(psi);
+    }
 
     // Download page shown when no package link is available.
     internal static string DownloadPage

@@ -23,7 +23,7 @@ internal static class UpdateRecovery
         if (d == null || d.PendingVersion.Length == 0) return RecoveryDecision.None;
         // An old state file left by something else, or a build installed by other
         // means: do not guess.
-        if (!String.Equals((runningSha256 ?? "").Trim(), d.PendingSha256, StringComparison.OrdinalIgnoreCase))
+        if (!String.Equals((runningSha256 ?? "").Trim(), d.PendingToSha256, StringComparison.OrdinalIgnoreCase))
             return RecoveryDecision.None;
         // A running build older than the pending one is a leftover record as well.
         if (!UpdatePolicy.IsVersionString(runningVersion) || UpdatePolicy.Compare(runningVersion, d.PendingVersion) < 0)

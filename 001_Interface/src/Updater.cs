@@ -1,8 +1,8 @@
 /// <summary>
-/// Declares three update enums; NoUpdate, Held and Run are the zero defaults.
+/// Declares three update enums; UpToDate, Held and Run are the zero defaults.
 /// </summary>
 internal enum UpdateDecision {
-    NoUpdate,
+    UpToDate,
     Install,
     NeedsInstaller,
     NeedsNewerUpdater,
