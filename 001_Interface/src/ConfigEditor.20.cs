@@ -363,7 +363,7 @@ internal partial class ConfigEditor : Form
                 }
                 byte[] data;
                 using (System.IO.Stream rs = resp.GetResponseStream())
-                    if (!UpdateBounds.TryReadAll(rs, maxBytes, out data))
+                    if (!global::UpdateBounds.TryReadAll(rs, maxBytes, out data))
                     {
                         error = "The update note is larger than this copy of Stream Aid will read.";
                         return false;
@@ -684,8 +684,8 @@ internal partial class ConfigEditor : Form
                     // The protected updater takes over only when it is enabled, the manifest names
                     // an installer, this copy is below `UpdateFloader.MinVersion`, and staging
                     // succeeds. Otherwise the in-place staging below is used.
-                    if (ProtectedUpdater.Enabled && !string.IsNullOrWhiteSpace(info.Installer) &&
-                        VersionCompare.LessThan(runningVersion, UpdateFloader.MinVersion) &&
+                    if (ProtectedUpdater.Enabled && info.Installer != null &&
+                        UpdatePolicy.Compare(runningVersion, UpdateFloader.MinVersion) < 0 &&
                         ProtectedUpdater.TryStage(info.Installer, info.Version, info.Sha256))
                     {
                         ProtectedUpdater.HandOffWhenUiClosed();
@@ -694,26 +694,22 @@ internal partial class ConfigEditor : Form
                     }
 
                     string old = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
-                    string staged = System.IO.Path.Combine(old, "app-update-next.exe");
-                    string backup = System.IO.Path.Combine(old, "StreamAid.old.exe");
+                    string staged = System.IO.Path.Combine(old, UpdateStaging.StagedName);
+                    string backup = System.Windows.Forms.Application.ExecutablePath + ".old";
+                    string oldSha;
                     try
                     {
                         CleanupOldUpdateFiles(old);
-                        // `File.Copy` is called with overwrite false, so an older staged file is
-                        // deleted first.
-                        if (System.IO.File.Exists(staged)) System.IO.File.Delete(staged);
-                        System.IO.File.Copy(newExe, staged, false);
-                        UpdateStateData state = UpdateState.Load(UpdateState.DefaultPath());
-                        // Pending state records the target version, the lowercased target hash to
-                        // match the lowercase output of `Sha256Of`, the hash of the trusted
-                        // predecessor, zero attempts and the start time. `CheckPendingRecovery`
-                        // reads these on the next launch.
-                        state.PendingVersion = info.Version == null ? "" : info.Version.Trim();
-                        state.PendingToSha256 = info.Sha256 == null ? "" : info.Sha256.Trim().ToLowerInvariant();
-                        state.PendingFromSha256 = Sha256Of(LegacyUpdateBootstrap.Predecessors(info.Version).TrustedSha256);
-                        state.PendingAttempts = 0;
-                        state.PendingStartedUtc = DateTime.UtcNow;
-                        UpdateState.SavePending(UpdateState.DefaultPath(), state);
+                        // Staging copies the verified download beside this program and backs this
+                        // program up, checking both copies by hash. The pending record then holds
+                        // the target version and hash, the hash of this build, zero attempts and
+                        // the start time. `CheckPendingRecovery` reads these on the next launch.
+                        string failure;
+                        if (!UpdateStaging.Stage(System.Windows.Forms.Application.ExecutablePath, newExe, info.Sha256,
+                                out staged, out backup, out oldSha, out failure))
+                            throw new IOException(failure);
+                        if (!UpdateState.BeginPending(UpdateState.DefaultPath(), runningVersion, oldSha, info.Version, info.Sha256))
+                            throw new IOException("The update could not be recorded on this PC.");
                     }
                     catch (Exception ex)
                     {
@@ -730,8 +726,9 @@ internal partial class ConfigEditor : Form
                         return;
                     }
 
-                    // The app exits only after the pending record has been saved.
-                    Application.Exit();
+                    // The swap script starts only after the pending record has been saved; the
+                    // app exits once it is running.
+                    StartSwap(staged, backup, oldSha, info);
                 }));
             }
             catch (Exception ex)
@@ -787,7 +784,7 @@ internal partial class ConfigEditor : Form
                 };
                 try
                 {
-                    UpdateBounds.Copy(rs, fs, maxBytes, copied);
+                    global::UpdateBounds.Copy(rs, fs, maxBytes, copied);
                 }
                 catch (UpdateBounds.TooLargeException)
                 {

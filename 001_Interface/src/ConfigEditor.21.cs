@@ -84,7 +84,7 @@ internal partial class ConfigEditor : Form {
             int verified = -1;        // 0 = mismatch, 1 = matched, -1 = could not check
             try {
                 WebClient wc = new WebClient();
-                wc.Headers.Add("User-Agent", "StreamAid-Installer/" + Updates.Version);
+                wc.Headers.Add("User-Agent", "StreamAid-Installer/" + Product.Version);
                 wc.DownloadFile(url, zip);
                 using (WebClient cs = new WebClient()) {
                     string[] part = cs.DownloadString(baseUrl + "/checksums.txt").Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
