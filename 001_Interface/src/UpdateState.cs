@@ -48,6 +48,8 @@ internal static class UpdateState
         if (!File.Exists(path)) return d;
         string text = File.ReadAllText(path, Encoding.UTF8);
         Dictionary<string, object> root;
+        // Mono's parser accepts a cut-off object, so a file that does not close is refused here.
+        if (!text.Trim().EndsWith("}", StringComparison.Ordinal)) throw new InvalidDataException("The update state file is incomplete.");
         try { root = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text); }
         catch (Exception ex) { throw new InvalidDataException("The update state file could not be read.", ex); }
         if (root == null) throw new InvalidDataException("The update state file is empty.");
