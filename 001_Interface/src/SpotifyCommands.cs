@@ -182,6 +182,7 @@ internal static class SpotifyCommands
             // Only read the TRACK list (not album/artist entries).
             // Collect up to 5 results and drop explicit ones unless they are allowed.
             var tracks = ParseTracks(raw, raw.IndexOf("\"tracks\"", StringComparison.Ordinal));
+            if (tracks.Count == 0) return "I couldn't find that song on Spotify. Try the artist and the title.";
             // Unless explicit tracks are allowed, results flagged "1" in the fourth slot are
             // removed and the first remaining result is used. For example, with results [E, C, E],
             // C is queued.
@@ -190,8 +191,6 @@ internal static class SpotifyCommands
                 foreach (var t in tracks) if (t.Length < 4 || t[3] != "1") safe.Add(t);
                 tracks = safe;
             }
-            // This line is also returned when the search found no tracks at all, because both
-            // cases leave the list empty.
             if (tracks.Count == 0)
                 return "That song is explicit, so it is not available in this stream.";
             string bestUri = tracks[0][0];
@@ -991,6 +990,19 @@ internal static class SpotifyCommands
             SpotifySend("PUT", "https://api.spotify.com/v1/me/player/" + (pause ? "pause" : "play"), token, device);
             return pause ? "Paused." : "Playing!";
         } catch (Exception ex) { Diag("spotify error: " + ex.Message); Diag("spotify command failed: " + ex.Message); return "Spotify could not do that just now. Try again."; }
+    }
+
+    /// <summary>
+    /// Pause and resume for a chat command or the dashboard: moderators and the owner's own
+    /// buttons may, other viewers get a fixed refusal.
+    /// </summary>
+    internal static string SpotifyPause(string viewer, string viewerKey, bool isMod, bool ownerAction)
+    {
+        return isMod || ownerAction ? SpotifyPlayback(true) : "Only moderators can pause the music.";
+    }
+    internal static string SpotifyResume(string viewer, string viewerKey, bool isMod, bool ownerAction)
+    {
+        return isMod || ownerAction ? SpotifyPlayback(false) : "Only moderators can resume the music.";
     }
 
     internal static string SpotifyVolume(string arg)
