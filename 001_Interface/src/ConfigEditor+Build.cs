@@ -529,8 +529,8 @@ internal partial class ConfigEditor
                 Color warnColor = Theme.WarnText;
                 // The notice uses its own priority, different from the card's. A problem held by
                 // the sender outranks the checking and not-live texts, and a note shows in the OK
-                // colour. Paused keeps the default warning colour. When no rule matches, the
-                // notice is hidden.
+                // colour. Paused keeps the default warning colour. When no rule matches, or the
+                // chosen text is empty, the notice is hidden.
                 if (!viewerLogin)
                 {
                     warn = "Not signed in. Press Log in to TikTok.";
@@ -550,7 +550,10 @@ internal partial class ConfigEditor
                 else if (checking) { warn = "Checking for live... Replies status is pending."; warnColor = Theme.Muted; }
                 else if (liveNo) { warn = "Not live yet. Replies start by themselves when your TikTok live begins."; warnColor = Theme.Muted; }
                 else if (paused) warn = "TikTok is paused. Press Resume TikTok.";
-                else if (!replying) warn = "Read-only: TikTok chat is readable, but replies cannot be posted"
+                // Chat is readable only while observing; a reader that is not reading shows the
+                // session's own reason instead, such as its failure to start.
+                else if (!replying) warn = !observing ? (ts.SenderExists ? ts.PostReason.Trim() : "")
+                                    : "Read-only: TikTok chat is readable, but replies cannot be posted"
                                     + (noReplyReason.Length > 0 ? " (" + noReplyReason + ")" : "") + ".";
                 lblTikSendNotice.Visible = warn.Length > 0;
                 // The text is assigned only when it changes, which avoids repainting and resizing

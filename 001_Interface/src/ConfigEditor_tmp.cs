@@ -496,6 +496,8 @@ internal partial class ConfigEditor : Form
                 // stands aside whenever this handle is set.
                 if (OpenTikTokLoginOnStart.Length == 0) return;
                 SaveTikTokHandle(OpenTikTokLoginOnStart);
+                // The box was filled before this save; it shows the handle now read.
+                if (txtTikHandle != null) txtTikHandle.Text = LoadTikTokHandle();
                 SaveTikTokSendReplies(true);
                 StartBuiltInTikTok(OpenTikTokLoginOnStart, true, true);
             }
