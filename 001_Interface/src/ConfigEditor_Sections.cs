@@ -325,6 +325,10 @@ partial class ConfigEditor
         // loading line and the frame and caption stay hidden. After a successful load, the frame
         // and caption show instead.
         if (lblOverlayPreviewUnavailable != null) { lblOverlayPreviewUnavailable.Visible = !on ? false : previewBad;
+            // A failure shows its own message in place of the loading line.
+            if (previewBad) { lblOverlayPreviewUnavailable.Text = overlayPreviewError; lblOverlayPreviewUnavailable.ForeColor = Theme.WarnText;
+                lblOverlayPreviewUnavailable.Height = Math.Max(20, TextRenderer.MeasureText(overlayPreviewError, lblOverlayPreviewUnavailable.Font,
+                    new Size(lblOverlayPreviewUnavailable.Width, 4000), TextFormatFlags.WordBreak).Height + 2); }
             if (!previewBad && !overlayPreviewReady) { lblOverlayPreviewUnavailable.Text = "Preview is loading..."; lblOverlayPreviewUnavailable.ForeColor = Theme.Muted; lblOverlayPreviewUnavailable.Visible = on; } }
         // The caption shows only beside a rendered, error-free preview.
         if (lblOverlayPreviewCaption != null) { lblOverlayPreviewCaption.Visible = on && !previewBad && overlayPreviewReady;
