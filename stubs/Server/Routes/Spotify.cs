@@ -11,6 +11,7 @@
  * one, the page a browser last opened at /authorize) and pressing Agree, or refusing when the body
  * starts with "deny". The stand-in then follows the app's redirect (redirect_uri?code=..&state=..)
  * as the browser would, and answers with what the app said.
+ * Album covers (i.scdn.co/image/<album id>) are small images drawn from the id.
  * Also on the control port: POST /spotify/next (the streamer presses next in Spotify) and
  * GET /spotify/player (the player as JSON). The app's player commands are recorded on channel
  * spotify.player. Refresh tokens are kept in stubs/run/spotify-refresh.txt across restarts.
@@ -88,6 +89,9 @@ public static class Spotify
             if (!int.TryParse(req.Query["volume_percent"], out v) || v < 0 || v > 100) return Error(400, "Invalid volume_percent");
             return Command(req.Query["device_id"], "volume " + v, () => volume = v);
         }));
+
+        // Album covers, as the Web API names them (album.images[].url).
+        Stub.OnHost(app, "i.scdn.co").MapGet("/image/{id}", (string id) => Cover(id));
 
         var control = Stub.OnPort(app, Control.Port);
         control.MapPost("/spotify/agree", async (HttpRequest req) =>
@@ -247,7 +251,8 @@ public static class Spotify
         // relies on the album coming first and the track's own name just before its uri).
         return new
         {
-            album = new { album_type = "album", images = new object[0], name = t.Album, uri = "spotify:album:" + AlbumId(t.Album) },
+            album = new { album_type = "album", images = new[] { new { height = 64, url = "https://i.scdn.co/image/" + AlbumId(t.Album), width = 64 } },
+                name = t.Album, uri = "spotify:album:" + AlbumId(t.Album) },
             artists = new[] { new { name = t.Artist, type = "artist", uri = "spotify:artist:" + AlbumId(t.Artist) } },
             duration_ms = t.Ms,
             @explicit = t.Explicit,
@@ -256,6 +261,30 @@ public static class Spotify
             type = "track",
             uri = t.Uri
         };
+    }
+
+    /// <summary>
+    /// A 64x64 cover for an album id of this list (404 for any other): a 24-bit BMP whose two
+    /// colours come from the id, a diagonal split between them.
+    /// </summary>
+    static IResult Cover(string id)
+    {
+        if (!tracks.Any(t => AlbumId(t.Album) == id)) return Results.NotFound();
+        byte[] c = Convert.FromHexString(id.Substring(0, 12));
+        const int side = 64, size = 54 + side * side * 3;
+        var bmp = new byte[size];
+        bmp[0] = (byte)'B'; bmp[1] = (byte)'M';
+        BitConverter.GetBytes(size).CopyTo(bmp, 2);
+        BitConverter.GetBytes(54).CopyTo(bmp, 10);
+        BitConverter.GetBytes(40).CopyTo(bmp, 14);
+        BitConverter.GetBytes(side).CopyTo(bmp, 18);
+        BitConverter.GetBytes(side).CopyTo(bmp, 22);
+        BitConverter.GetBytes((short)1).CopyTo(bmp, 26);
+        BitConverter.GetBytes((short)24).CopyTo(bmp, 28);
+        for (int y = 0; y < side; y++)
+            for (int x = 0; x < side; x++)
+                Array.Copy(c, x + y < side ? 0 : 3, bmp, 54 + (y * side + x) * 3, 3);
+        return Results.Bytes(bmp, "image/bmp");
     }
 
     static string AlbumId(string name) { return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(name))).Substring(0, 22).ToLowerInvariant(); }
