@@ -519,6 +519,7 @@ internal partial class ConfigEditor : Form
         // pages are not laid out.
         host.ClientSizeChanged += delegate { if (host.Visible) { FitSection(section, host.ClientSize.Width); ResetSettingsScroll(true); } };
         p.VisibleChanged += delegate { if (p.Visible && host.Visible) host.Focus(); };
+        p.VisibleChanged += VisibleSettingsSectionFit(p, host, section);
         return p;
     }
 
