@@ -62,6 +62,7 @@ internal partial class ConfigEditor : Form
     private async void ConsumeSetupOnFormShown(object s, EventArgs e)
     {
         await ConsumePendingSetup();
+        await InitAsyncTail();
     }
 
     private static Action OpenFolderAt(string path)

@@ -385,7 +385,9 @@ internal partial class ConfigEditor
     {
         foreach (Control c in parent.Controls)
         {
-            if (c is Label || c is Button || c is CheckBox || c is RadioButton || c is GroupBox)
+            // Controls with a template were already rewritten from it above; replacing the old
+            // trigger in them again would double a trigger that extends the old one (!geck -> !geckoo).
+            if ((c is Label || c is Button || c is CheckBox || c is RadioButton || c is GroupBox) && !triggerTextTemplates.ContainsKey(c))
             {
                 string text = c.Text ?? "";
                 // With no old trigger, "!ai" is replaced; otherwise the old trigger is.
