@@ -1,8 +1,12 @@
 using System;
+using System.IO;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
-// Rules of the window's own parts: the single-instance lock and the slider's value rules.
+// Rules of the window's own parts: the single-instance lock, the slider's value rules and the
+// trigger wording in the window's labels.
 public class WindowTests
 {
     [Fact]
@@ -43,5 +47,48 @@ public class WindowTests
             Assert.Equal(4, s.Value);
             Assert.Equal(3, changes);
         }
+    }
+
+    [Fact]
+    public void TypedTriggerReplacesTheWordingInLabelsOnce()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "window-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "bot_config.json"), "{}");
+        bool uiTest = ConfigEditor.UiTest;
+        string configPath = ConfigEditor.BotConfigPath;
+        ConfigEditor.UiTest = true;
+        ConfigEditor.BotConfigPath = Path.Combine(dir, "bot_config.json");
+        try
+        {
+            using (ConfigEditor editor = new ConfigEditor())
+            {
+                TextBox box = (TextBox)typeof(ConfigEditor).GetField("txtTriggerCommand", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(editor);
+                // Typed a letter at a time, each trigger extends the one before it.
+                foreach (string typed in new[] { "!g", "!ge", "!gec" }) box.Text = typed;
+                string all = LabelText(editor);
+                Assert.Contains("!gec", all);
+                Assert.DoesNotContain("!gecc", all);
+                Assert.DoesNotContain("!gee", all);
+            }
+        }
+        finally
+        {
+            TriggerCommand.Reset();
+            ConfigEditor.UiTest = uiTest;
+            ConfigEditor.BotConfigPath = configPath;
+            try { Directory.Delete(dir, true); } catch { }
+        }
+    }
+
+    static string LabelText(Control parent)
+    {
+        string text = "";
+        foreach (Control c in parent.Controls)
+        {
+            if (c is Label) text += c.Text + "\n";
+            text += LabelText(c);
+        }
+        return text;
     }
 }
