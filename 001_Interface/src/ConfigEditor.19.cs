@@ -393,8 +393,8 @@ internal partial class ConfigEditor : Form
                 }
             });
         };
-        // Deactivate sends the request for this computer; FinishSubAction returns true whenever
-        // the session saved, whatever reply.Ok was, so the block below runs for any saved reply.
+        // Deactivate sends the request for this computer; the page switches to the deactivated
+        // layout only when the server accepted it, otherwise FinishSubAction's refusal stays shown.
         btnSubDeactivate = SubButton("Deactivate this computer", false);
         btnSubDeactivate.Margin = new Padding(0, 0, 8, 8);
         btnSubDeactivate.Click += async delegate
@@ -405,7 +405,7 @@ internal partial class ConfigEditor : Form
                 using (session)
                 {
                 SubscriptionClient.Reply reply = await SubscriptionClient.Deactivate(session.State);
-                if (FinishSubAction(session, reply, "Deactivated. Cloud AI is off on this computer."))
+                if (FinishSubAction(session, reply, "Deactivated. Cloud AI is off on this computer.") && reply.Ok)
                 {
                     lblSubStatus.Text = "Deactivated"; lblSubCredits.Text = "";
                     lblSubMsg.Text = WithFolderWarning(session, "Deactivated. Cloud AI is off on this computer."); lblSubMsg.ForeColor = Theme.OkText; lblSubCredits.ForeColor = Theme.OkText;
@@ -962,7 +962,7 @@ internal partial class ConfigEditor : Form
             r.CheckedAt = session.State.ValidatedAt.ToString("o");
         }
         else r = await SubscriptionClient.Activate(session.State, activationKey);
-        if (FinishSubAction(session, r, "Locked in. You're on the " + r.Plan + " plan."))
+        if (FinishSubAction(session, r, "Locked in. You're on the " + r.Plan + " plan.") && r.Ok)
         {
             lblSubStatus.ForeColor = Theme.OkText;
             btnSubActivate.Visible = false;
@@ -1081,7 +1081,11 @@ internal partial class ConfigEditor : Form
                 (string Trials, string Subscribes) backupUsage = SubscriptionClient.BackupUsage(session.Folder);
                 string keyBefore = SubscriptionAccountStore.CheckoutApplyKey(session.State.Key);
                 SubscriptionClient.Reply r = await SubscriptionClient.StartTrial(session.State, email);
-                if (FinishSubAction(session, r, "Free trial started. Check your email for your licence key."))
+                // The already-used wording appears only when this PC had already used the trial
+                // and the server message says so; otherwise the issued-by-email text is shown.
+                bool trialLine = trialAlreadyUsed && r.Message.IndexOf("already been used", StringComparison.OrdinalIgnoreCase) >= 0;
+                // Any other refusal keeps the server's message that FinishSubAction showed.
+                if (FinishSubAction(session, r, "Free trial started. Check your email for your licence key.") && (r.Ok || trialLine))
                 {
                 string parsed = "";
                 // A key is accepted when the reply key starts with AID-, or, for a successful
@@ -1097,14 +1101,11 @@ internal partial class ConfigEditor : Form
                     QuestionsDataFolder(), keyBefore, backupUsage.Trials, backupUsage.Subscribes,
                     keyAfter, folderAfter,
                     null);
-                // The already-used wording appears only when this PC had already used the trial
-                // and the server message says so; otherwise the issued-by-email text is shown.
-                bool trialLine = trialAlreadyUsed && r.Message.IndexOf("already been used", StringComparison.OrdinalIgnoreCase) >= 0;
                 lblSubMsg.Text = WithFolderWarning(session, (trialLine
                     ? "You've already used the free trial on this computer. That offer is based on the email address, and this one has already been used."
                     : "Licence issued by email.") + " If you don't see it, check your spam or junk folder.");
-                // Marks the trial as used in the session's folder after any saved reply, whether
-                // or not a key came back.
+                // Marks the trial as used in the session's folder after an accepted or already-used
+                // reply, whether or not a key came back.
                 MarkTrialUsed(session.Folder); RefreshTrialButton();
                 // Fills the key box from values("key") only when the box is empty.
                 if (txtSubKey.Text.Trim().Length == 0 && values("key").Length > 0) txtSubKey.Text = values("key");
