@@ -6,7 +6,8 @@
  * payment, and nothing (setting, control port, body) changes that.
  *   licence server, JSON POSTs: /v1/licence/activate, /status, /deactivate, /move, /v1/trial,
  *     /v1/widget/register, /v1/widget/state -> 403 {"ok":false,"error":"licence_refused",...}
- *     (a body that is not a JSON object -> 400 bad_request)
+ *     (a body that is not a JSON object -> 400 bad_request); PUT /state/licence.error on the
+ *     control port names another refusal code (for example device_limit), still a 403 refusal
  *   checkout site: POST /v1/checkout/join -> a checkout session (joinUrl on this site, session and
  *     polling tokens, 30 minutes); POST /v1/checkout/poll -> "unpaid" for a session it issued and
  *     the matching polling token, 404 not_found otherwise; GET /checkout/{id} -> a plain page
@@ -43,7 +44,7 @@ public static class Licence
             {
                 var body = await Read(req, call);
                 if (body == null) return Stub.Json(new { ok = false, error = "bad_request", message = "The request body must be a JSON object." }, 400);
-                return Stub.Json(new { ok = false, error = "licence_refused", message = "The licence server refused to " + what + ": it grants no licence, trial or widget." }, 403);
+                return Stub.Json(new { ok = false, error = Store.Get("licence.error") ?? "licence_refused", message = "The licence server refused to " + what + ": it grants no licence, trial or widget." }, 403);
             });
 
         var site = Stub.OnHost(app, Site);
