@@ -62,6 +62,8 @@ internal partial class ConfigEditor : Form
     private async void ConsumeSetupOnFormShown(object s, EventArgs e)
     {
         await ConsumePendingSetup();
+        // Then the hand-offs the setup wizard writes (pending-tiktok, -twitch, -license, -spotify).
+        await InitAsyncTail();
     }
 
     private static Action OpenFolderAt(string path)
