@@ -72,7 +72,8 @@ public static class Ollama
         var g = Stub.OnPort(app, Port);
         g.MapGet("/", () => "Ollama is running");
 
-        g.MapGet("/api/tags", () => Stub.Json(new
+        // A forced status stands for a stopped server: every call fails, the listings too.
+        g.MapGet("/api/tags", () => Stub.ForcedStatus("ollama") != 0 ? Stub.Json(Error("stand-in set to fail"), Stub.ForcedStatus("ollama")) : Stub.Json(new
         {
             models = Installed.Values.OrderBy(m => m.Name).Select(m => new
             {
@@ -81,7 +82,7 @@ public static class Ollama
             }),
         }));
 
-        g.MapGet("/api/ps", () => Stub.Json(new
+        g.MapGet("/api/ps", () => Stub.ForcedStatus("ollama") != 0 ? Stub.Json(Error("stand-in set to fail"), Stub.ForcedStatus("ollama")) : Stub.Json(new
         {
             models = Installed.Values.Where(m => m.LoadedUntil > DateTime.UtcNow).OrderBy(m => m.Name).Select(m => new
             {
