@@ -1,7 +1,7 @@
 /*
  * The licence, checkout and NFL jobs over the wire, through the app's own network code against
- * the stand-ins of stubs/ at the addresses the app uses (api.licence-server.example,
- * licence-server.example, site.api.espn.com over HTTPS). Skipped like StubsTests when the
+ * the stand-ins of stubs/ at the addresses the app uses (api.streamaid.example,
+ * streamaid.example, site.api.espn.com over HTTPS). Skipped like StubsTests when the
  * stand-ins are not running, except under STUBS_REQUIRED=1.
  */
 using System;

@@ -110,7 +110,7 @@ internal partial class ConfigEditor : Form
             // Fall back to the saved value if the box happens to be empty.
             try { u = SubscriptionClient.Load(QuestionsDataFolder()).BackendUrl; } catch { }
         }
-        if (u.Length == 0) u = "https://api.licensing.example";
+        if (u.Length == 0) u = Product.DefaultApiBase;
         return Product.Normalize(u);
     }
 

@@ -703,7 +703,7 @@ internal partial class ConfigEditor : Form
 
     internal static string DefaultLicenceUrl
     {
-        get { return "https://api.licence-server.example"; }
+        get { return Product.DefaultApiBase; }
     }
 
     /// <summary>

@@ -23,7 +23,7 @@ internal static class SubscriptionClient
     internal const string StateFileName = "subscription.json";
     internal const string AccountFileName = "licence-accounts.json";
     // The page's default server (ConfigEditor.DefaultLicenceUrl), for a state not yet bound to one.
-    internal const string DefaultBackend = "https://api.licence-server.example";
+    internal const string DefaultBackend = Product.DefaultApiBase;
     const string Unreachable = "Could not reach the licence server. Local AI still works.";
     const string Unreadable = "The licence server sent a reply that could not be read. Try again later.";
 

@@ -27,7 +27,7 @@ internal static class Setup
     /// <summary>The per-user uninstall entry that Settings > Apps lists and DetectInstalled reads.</summary>
     internal static string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\StreamAid";
     /// <summary>The licence server the app falls back to (ConfigEditor.DefaultLicenceUrl).</summary>
-    internal const string LicenceServer = "https://api.licence-server.example";
+    internal const string LicenceServer = Product.DefaultApiBase;
     internal const string ShortcutName = "Stream Aid.lnk";
     internal static readonly string LogPath = Path.Combine(Path.GetTempPath(), "StreamAidSetup.log");
 

@@ -1,6 +1,6 @@
 /*
- * Stands in for the product's licence server (https://api.licence-server.example, the app's
- * default licence address, and setup's) and its checkout site (https://licence-server.example, the
+ * Stands in for the product's licence server (https://api.streamaid.example, Product.DefaultApiBase:
+ * the app's default licence address, and setup's) and its checkout site (https://streamaid.example, the
  * same address without "api.", where SubscriptionClient prepares and polls a checkout). Licences
  * and billing are not rebuilt here: the licence server always refuses and checkout never takes a
  * payment, and nothing (setting, control port, body) changes that.
@@ -24,7 +24,7 @@ namespace Stubs.Routes;
 
 public static class Licence
 {
-    const string Backend = "api.licence-server.example", Site = "licence-server.example";
+    const string Backend = "api.streamaid.example", Site = "streamaid.example";
     sealed class Checkout { public string PollingToken, Plan; public DateTimeOffset ExpiresAt; }
     static readonly ConcurrentDictionary<string, Checkout> Checkouts = new ConcurrentDictionary<string, Checkout>();
 
