@@ -184,4 +184,11 @@ public class UpdateTests : IDisposable
             Assert.False(UpdateSignature.TryVerify(Envelope(rsa, AppUpdateKeys.Current.Fingerprint, payload), AppUpdateKeys.All(), out signed, out error));
         }
     }
+
+    [Fact]
+    public void UpdateChecksDefaultToAnAddressTheUpdateGateAccepts()
+    {
+        // The check asks the licence-server box's address, which starts as the default licence server.
+        Assert.True(Product.IsAllowedBaseUrl(ConfigEditor.DefaultLicenceUrl));
+    }
 }
