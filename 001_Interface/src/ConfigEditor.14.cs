@@ -298,6 +298,9 @@ partial class ConfigEditor
         {
             if (string.Equals(lastStatuses[i].Name, item.Name, StringComparison.Ordinal))
             {
+                // The report's line for this row follows the network result, so Copy report
+                // copies what the page shows.
+                txtHealthReport.Text = txtHealthReport.Text.Replace(ReportLine(lastStatuses[i]), ReportLine(item));
                 lastStatuses[i] = item;
                 replaced = true;
                 break;
@@ -427,6 +430,12 @@ partial class ConfigEditor
         if (level == 2) return Theme.WarnText;
         if (level == 3) return Theme.ErrText;
         return Theme.Disabled;
+    }
+
+    // One report line, as HealthService.Build writes it.
+    static string ReportLine(FeatureStatus item)
+    {
+        return item.Name + ": " + LevelWord(item.Level) + " - " + item.Text;
     }
 
     static string LevelWord(int level)
