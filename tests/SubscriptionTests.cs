@@ -201,6 +201,8 @@ public class SubscriptionTests : IDisposable
     [Theory]
     [InlineData(" AID-ABCDEFGHJKLMNPQRSTUV\r\n", true)]
     [InlineData("code AID-ABCDEFGHJKLMNPQRSTUV", false)]
+    [InlineData(" SB-AAAA-BBBB-CCCC-DDDD ", true)]
+    [InlineData("SB-AAAA-BBBB", false)]
     [InlineData("AID-ABCDEFGHJKLMNPQRSTUV!", false)]
     [InlineData("", false)]
     public void OnlyAWholeKeyLooksLikeACode(string value, bool code)

@@ -94,13 +94,16 @@ internal static class SubscriptionClient
         return m.Success;
     }
 
-    /// <summary>True when the whole trimmed value is one licence key, as setup's access code is.</summary>
+    /// <summary>True when the whole trimmed value is one licence key, or setup's access code
+    /// (SB-XXXX-XXXX-XXXX-XXXX, the form the setup wizard asks for).</summary>
     internal static bool LooksLikeCode(string value)
     {
         string v = (value ?? "").Trim();
         string key;
-        return TryParseKey(v, out key) && key == v;
+        return (TryParseKey(v, out key) && key == v) || setupCodePattern.IsMatch(v);
     }
+
+    static readonly Regex setupCodePattern = new Regex(@"^SB(-[A-Za-z0-9]{4,}){4}$", RegexOptions.IgnoreCase);
 
     internal static string BodyString(Dictionary<string, object> body, string name)
     {
