@@ -851,7 +851,7 @@ internal partial class ConfigEditor
             if (btnSpotifyConnect != null)
             {
                 btnSpotifyConnect.Visible = !connected;
-                btnSpotifyConnect.Enabled = !connected;
+                btnSpotifyConnect.Enabled = !connected && !spotifyConnecting;
             }
             if (btnSpotifyRemove != null) btnSpotifyRemove.Visible = connected;
             if (chkSpotifyOn != null) chkSpotifyOn.Visible = connected;
@@ -894,7 +894,8 @@ internal partial class ConfigEditor
     /// </summary>
     void UpdateSpotifyStatusOnly()
     {
-        if (lblSpotifyState == null) return;
+        // While a sign-in runs, its progress (and the address to open) stays on the state line.
+        if (lblSpotifyState == null || spotifyConnecting) return;
         bool connected = SpotifyAuth.IsConnected(QuestionsDataFolder());
         bool wantRequests = chkSpotifyOn != null && chkSpotifyOn.Checked;
         // The device message is read only when connected; when disconnected, idle is always false.

@@ -47,12 +47,18 @@ internal partial class ConfigEditor : Form
         // start while one is pending. That callback re-enables it whether the sign-in succeeded or
         // failed.
         btnSpotifyConnect.Enabled = false;
+        spotifyConnecting = true;
         lblSpotifyState.Text = "Opening Spotify in your browser...";
         lblSpotifyState.ForeColor = Theme.Muted;
         // Progress messages arrive through the first delegate and are posted to the UI thread
         // before the label is changed.
         SpotifyAuth.Connect(clientId, dataFolder, delegate(string msg) {
-            BeginInvoke(new Action(delegate { lblSpotifyState.Text = msg; }));
+            BeginInvoke(new Action(delegate {
+                lblSpotifyState.Text = msg;
+                // A sign-in address too long for the line is also put on the clipboard, to be pasted into a browser.
+                int at = msg.IndexOf("https://", StringComparison.Ordinal);
+                if (at >= 0) { try { Clipboard.SetText(msg.Substring(at)); } catch { } }
+            }));
         }, delegate(bool ok, string msg) {
             // Guarded: if the sign-in finishes after the window has closed, an
             // unguarded invoke here would throw on a worker thread.
@@ -62,6 +68,7 @@ internal partial class ConfigEditor : Form
                 apply = delegate {
                     try
                     {
+                        spotifyConnecting = false;
                         lblSpotifyState.Text = msg;
                         lblSpotifyState.ForeColor = ok ? Theme.Ok : Theme.Bad;
                         // On success the message itself is the account name. It fills both the

@@ -20,6 +20,8 @@ internal partial class ConfigEditor : Form
     private DateTime spotifyAccessTokenExpiryUtc = DateTime.MinValue;
     /// <summary>"Connected as ..." under the Spotify state line, filled by a finished sign-in.</summary>
     private Label lblSpotifyWho;
+    /// <summary>True from Connect Spotify until its sign-in ends; the status pass then leaves the state line and button alone.</summary>
+    private bool spotifyConnecting;
 
     /// <summary>The saved sign-in's refresh token, "" when Spotify is not connected.</summary>
     private string spotifyRefreshToken
