@@ -149,8 +149,9 @@ internal partial class ConfigEditor : Form
                 {
                     // Nobody is live to hear it: retire the track without
                     // sending, so a streamer who goes live mid-song never gets
-                    // a stale announcement.
+                    // a stale announcement. Requests that have played leave the mirror as below.
                     CPHInline.SpotifyMarkAnnounced(track);
+                    CPHInline.SpotifyPruneMirror(track);
                     return;
                 }
 
