@@ -894,9 +894,11 @@ internal partial class ConfigEditor
     /// </summary>
     void UpdateSpotifyStatusOnly()
     {
-        // While a sign-in runs, its progress (and the address to open) stays on the state line.
+        // While a sign-in runs, its progress (and the address to open) stays on the state line, and
+        // after one that failed, its reason.
         if (lblSpotifyState == null || spotifyConnecting) return;
         bool connected = SpotifyAuth.IsConnected(QuestionsDataFolder());
+        if (spotifyConnectNote && !connected) return;
         bool wantRequests = chkSpotifyOn != null && chkSpotifyOn.Checked;
         // The device message is read only when connected; when disconnected, idle is always false.
         string idleReason = connected ? (CPHInline.SpotifyDeviceStatus ?? "") : "";

@@ -41,6 +41,7 @@ internal partial class ConfigEditor : Form
             if (btnSpotifyCopyRedirect != null) btnSpotifyCopyRedirect.Text = "Copied";
             lblSpotifyState.Text = "Add the Client ID first - the four steps are just below. The redirect URI is copied.";
             lblSpotifyState.ForeColor = Theme.WarnText;
+            spotifyConnectNote = true;
             return;
         }
         // The button stays disabled until the completion callback runs, so a second sign-in cannot
@@ -69,6 +70,7 @@ internal partial class ConfigEditor : Form
                     try
                     {
                         spotifyConnecting = false;
+                        spotifyConnectNote = !ok;
                         lblSpotifyState.Text = msg;
                         lblSpotifyState.ForeColor = ok ? Theme.Ok : Theme.Bad;
                         // On success the message itself is the account name. It fills both the

@@ -22,6 +22,8 @@ internal partial class ConfigEditor : Form
     private Label lblSpotifyWho;
     /// <summary>True from Connect Spotify until its sign-in ends; the status pass then leaves the state line and button alone.</summary>
     private bool spotifyConnecting;
+    /// <summary>True while the state line shows why the last Connect did not connect; the status pass keeps it until a sign-in is saved.</summary>
+    private bool spotifyConnectNote;
 
     /// <summary>The saved sign-in's refresh token, "" when Spotify is not connected.</summary>
     private string spotifyRefreshToken
