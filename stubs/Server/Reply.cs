@@ -16,13 +16,10 @@ public static class Reply
         "would", "could", "should", "will", "were", "been", "being", "some", "any", "tell", "please", "just",
     };
 
-    /// <summary>The viewer's question inside a prompt: the last <<<...>>> (the engine wraps it so), else
-    /// the last line with a question mark, else the last line with text; a short leading "Label:"
-    /// (Viewer:, Question:, a name) is dropped.</summary>
+    /// <summary>The viewer's question inside a prompt: the last line with a question mark, else
+    /// the last line with text; a short leading "Label:" (Viewer:, Question:, a name) is dropped.</summary>
     public static string Question(string prompt)
     {
-        var wrapped = Regex.Matches(prompt ?? "", "<<<(.*?)>>>", RegexOptions.Singleline);
-        if (wrapped.Count > 0) prompt = wrapped[wrapped.Count - 1].Groups[1].Value;
         var lines = (prompt ?? "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
         if (lines.Count == 0) return "";
         string q = lines.LastOrDefault(l => l.Contains('?')) ?? lines[lines.Count - 1];
