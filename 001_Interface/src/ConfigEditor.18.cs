@@ -41,18 +41,25 @@ internal partial class ConfigEditor : Form
             if (btnSpotifyCopyRedirect != null) btnSpotifyCopyRedirect.Text = "Copied";
             lblSpotifyState.Text = "Add the Client ID first - the four steps are just below. The redirect URI is copied.";
             lblSpotifyState.ForeColor = Theme.WarnText;
+            spotifyConnectNote = true;
             return;
         }
         // The button stays disabled until the completion callback runs, so a second sign-in cannot
         // start while one is pending. That callback re-enables it whether the sign-in succeeded or
         // failed.
         btnSpotifyConnect.Enabled = false;
+        spotifyConnecting = true;
         lblSpotifyState.Text = "Opening Spotify in your browser...";
         lblSpotifyState.ForeColor = Theme.Muted;
         // Progress messages arrive through the first delegate and are posted to the UI thread
         // before the label is changed.
         SpotifyAuth.Connect(clientId, dataFolder, delegate(string msg) {
-            BeginInvoke(new Action(delegate { lblSpotifyState.Text = msg; }));
+            BeginInvoke(new Action(delegate {
+                lblSpotifyState.Text = msg;
+                // A sign-in address too long for the line is also put on the clipboard, to be pasted into a browser.
+                int at = msg.IndexOf("https://", StringComparison.Ordinal);
+                if (at >= 0) { try { Clipboard.SetText(msg.Substring(at)); } catch { } }
+            }));
         }, delegate(bool ok, string msg) {
             // Guarded: if the sign-in finishes after the window has closed, an
             // unguarded invoke here would throw on a worker thread.
@@ -62,6 +69,8 @@ internal partial class ConfigEditor : Form
                 apply = delegate {
                     try
                     {
+                        spotifyConnecting = false;
+                        spotifyConnectNote = !ok;
                         lblSpotifyState.Text = msg;
                         lblSpotifyState.ForeColor = ok ? Theme.Ok : Theme.Bad;
                         // On success the message itself is the account name. It fills both the
