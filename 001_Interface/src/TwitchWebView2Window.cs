@@ -49,12 +49,19 @@ internal sealed class TwitchWebView2Window : IDisposable
         thread.Start();
         // Waits up to 45 seconds for either the Shown handler's finally block or the outer catch
         // in ThreadMain to set the event.
+        // A window that did not start is closed before the constructor throws.
         if (!ready.Wait(45000))
+        {
+            Dispose();
             throw new Exception("the built-in Twitch browser did not start");
+        }
         // startupError is written before ready.Set, so it is already visible here; only its
         // message is carried into the new exception.
         if (startupError != null)
+        {
+            Dispose();
             throw new Exception(startupError.Message);
+        }
         // alive becomes true only after a successful startup, so a constructor that throws never
         // leaves a live-looking window.
         alive = true;
