@@ -119,14 +119,6 @@ public class SubscriptionTests : IDisposable
     }
 
     [Fact]
-    public async Task StatusCheckWithoutALicenceSendsNothing()
-    {
-        SubscriptionClient.Reply r = await SubscriptionClient.FetchStatus(new SubscriptionClient.State { BackendUrl = "http://127.0.0.1:" + FreePort() });
-        Assert.False(r.Ok);
-        Assert.True(r.Reachable);
-    }
-
-    [Fact]
     public void UnpaidCheckoutIsNotApplied()
     {
         Assert.False(SubscriptionClient.CanApplyCheckout(SubscriptionClient.ParseReply(200, "{\"ok\":true,\"result\":\"unpaid\"}", "http://x")));

@@ -251,8 +251,7 @@ internal static class SubscriptionClient
 
     internal static async Task<Reply> FetchStatus(State s)
     {
-        if (!HasToken(s)) return new Reply { Message = "This computer is not activated yet.", Error = "not_activated" };
-        Dictionary<string, object> p = Device(s); p["key"] = s.Key;
+        Dictionary<string, object> p = Device(s); p["key"] = s.Key ?? "";
         Reply r = await Post(s.BackendUrl, "/v1/licence/status", p).ConfigureAwait(false);
         if (r.Ok) Apply(s, r, s.Key);
         else if (r.Reachable && BodyString(r.Body, "status").Length > 0)
