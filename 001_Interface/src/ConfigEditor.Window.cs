@@ -199,15 +199,9 @@ internal partial class ConfigEditor : Form
             {
                 string body = "{\"model\":\"" + AiJson.Escape(model) + "\",\"prompt\":\"\",\"stream\":false,\"keep_alive\":\"30m\""
                     + (options.Length > 0 ? ",\"options\":{" + options + "}" : "") + "}";
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url + "/api/generate");
-                req.Method = "POST";
-                req.ContentType = "application/json";
                 // Loading a model from disk can take a minute or two.
-                req.Timeout = 120000; req.ReadWriteTimeout = 120000;
-                byte[] bytes = Encoding.UTF8.GetBytes(body);
-                using (Stream rs = req.GetRequestStream()) rs.Write(bytes, 0, bytes.Length);
-                using (HttpWebResponse r = (HttpWebResponse)req.GetResponse())
-                using (StreamReader s = new StreamReader(r.GetResponseStream())) s.ReadToEnd();
+                int status;
+                ModelProviders.HttpPost(url + "/api/generate", body, "application/json", null, 120000, out status);
             }
             catch { all = false; }
         }
