@@ -4,8 +4,9 @@
  * the bot settings (Cfg) through BotConfigLoader and points the services' Config delegates at
  * them. Execute runs one message through, in order: ignored viewers, viewer read-aloud, the clip
  * and music commands, who may ask, the per-viewer cooldown, the word filters, the FAQ file, the
- * fixed answers (host questions, Pokédex, NFL), then the AI route: the cloud providers (Gemini and
- * the OpenAI-style fallbacks) within the time budget and their breakers, and the local model
+ * fixed answers (host questions, Pokédex, NFL), then the AI route: the cloud providers (the
+ * licence's backend when subscription.json holds a licence, Gemini and the OpenAI-style
+ * fallbacks) within the time budget and their breakers, and the local model
  * through OllamaService as the fallback mode allows. An answer must pass AnswerAcceptance, is
  * tidied and clamped, and otherwise the fallback reply is sent. The outcome of the last question
  * is kept in the static Last* fields for AskBot, the health page and the failure report.
@@ -411,7 +412,7 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
                 return true;
             }
             string why;
-            if (!ViewerCooldown.Allow(who, DateTime.UtcNow, out why)) { BotDiagnostics.Diag(cfg, "cooldown: " + why); return true; }
+            if (!ViewerCooldown.Allow(who, DateTime.UtcNow, out why, cfg.ViewerCooldownSeconds)) { BotDiagnostics.Diag(cfg, "cooldown: " + why); return true; }
         }
 
         if (IsBlocked(q) || ChatFilters.IsSexual(q)) { BotDiagnostics.Diag(cfg, "refused: blocked word"); CPH.LogInfo("AI chatbot: question not answered (blocked word)"); return true; }
@@ -645,12 +646,14 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
         return ok;
     }
 
-    /// <summary>Gemini models then the enabled fallbacks, each skipped while its breaker is open; "" when none answered acceptably.</summary>
+    /// <summary>The licence's backend, then Gemini models, then the enabled fallbacks, each skipped while its breaker is open; "" when none answered acceptably.</summary>
     private string AskCloud(string prompt, string q, DateTime deadline, StringBuilder attempts, out string engine)
     {
         engine = "";
         LastFailureProvider = ""; LastFailureClass = ""; lastFailureLine = ""; LastFailureShortLine = false; LastFailureStatus = 0; LastFailureMs = 0; LastFailureRetries = 0;
         int tries = 0;
+        string backend = AskBackend(prompt, q, deadline, attempts, ref tries);
+        if (backend.Length > 0) { engine = "backend"; _lastProvider = "backend"; return backend; }
         string geminiKey = cfg.GeminiEnabled ? Secret(cfg.GeminiSecrets, "api_key") : "";
         if (geminiKey.Length > 0 && !ModelProviders.IsDead("cloud:gemini") && GeminiAllowed())
         {
@@ -686,6 +689,28 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
         return "";
     }
 
+    /// <summary>
+    /// The licence's cloud AI: asked first when subscription.json holds a licence, at its backend
+    /// (the saved server, else the default one). Only an answer the server accepted is used; a
+    /// licence refusal is recorded as "licence", any other failure as a cloud failure.
+    /// </summary>
+    private string AskBackend(string prompt, string q, DateTime deadline, StringBuilder attempts, ref int tries)
+    {
+        SubscriptionClient.State licence = SubscriptionClient.Load(Path.GetDirectoryName(cfg.SubscriptionFile));
+        int left = (int)(deadline - DateTime.UtcNow).TotalMilliseconds;
+        if (!SubscriptionClient.HasToken(licence) || ModelProviders.IsDead("cloud:backend") || left < 800) return "";
+        var style = new BotProfile { Vibe = cfg.BotVibe, CustomVibe = cfg.BotCustomVibe };
+        style.Normalize();
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        tries++;
+        SubscriptionClient.Reply r = SubscriptionClient.Answer(licence, q.Length > 0 ? q : prompt, style.Vibe, style.CustomVibe, Math.Min(cfg.GeminiTimeoutMs, left));
+        string a = r.Ok ? SubscriptionClient.BodyString(r.Body, "answer").Trim() : "";
+        if (r.Ok) { attempts.Append("backend:" + (a.Length > 0 ? "ok" : "empty") + " "); return a.Length > 0 && Accepted(q, a) ? a : ""; }
+        string cls = SubscriptionClient.IsLicenceRefusal(r) ? "licence" : !r.Reachable ? "network" : r.HttpStatus == 429 ? "rate_limit" : "http_error";
+        Failed("backend", "cloud:backend", cls, r.HttpStatus, (int)sw.ElapsedMilliseconds, attempts, tries, r.Error + " " + r.Message);
+        return "";
+    }
+
     /// <summary>One provider call; a failure opens that provider's breaker for the configured time and is recorded in the Last* fields.</summary>
     private string Call(string name, string breaker, string url, string body, IDictionary<string, string> headers, int timeoutMs, string path,
         StringBuilder attempts, ref int tries)
@@ -705,16 +730,23 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
         {
             string cls = status == 429 ? "rate_limit" : status == 401 || status == 403 ? "bad_key" : status == 0 && ex is System.Net.WebException
                 && ((System.Net.WebException)ex).Status == System.Net.WebExceptionStatus.Timeout ? "timeout" : status > 0 ? "http_error" : "network";
-            int cool = cls == "rate_limit" ? cfg.CooldownRateLimit : cls == "bad_key" ? cfg.CooldownBadKey : cfg.CooldownError;
-            ModelProviders.MarkDead(breaker, cool);
-            attempts.Append(name + ":" + (status > 0 ? status.ToString(CultureInfo.InvariantCulture) : cls) + " ");
-            LastFailureProvider = name; LastFailureClass = cls; LastFailureStatus = status; LastFailureMs = (int)sw.ElapsedMilliseconds;
-            LastFailureRetries = tries - 1; LastBackendError = cls;
-            lastFailureLine = name + " " + cls.Replace('_', ' ') + (status > 0 ? " (" + status + ")" : "");
-            CPH.LogWarn(name + " failed: " + RedactSecrets(BotDiagnostics.OneLine(ex.Message)));
-            BotDiagnostics.Diag(cfg, name + " failed: " + cls + " status=" + status + " ms=" + LastFailureMs + " paused " + cool + "s");
+            Failed(name, breaker, cls, status, (int)sw.ElapsedMilliseconds, attempts, tries, ex.Message);
             return "";
         }
+    }
+
+    /// <summary>Opens the breaker for the configured time and records the failure in the Last* fields; a licence refusal stays the backend error.</summary>
+    private void Failed(string name, string breaker, string cls, int status, int ms, StringBuilder attempts, int tries, string why)
+    {
+        int cool = cls == "rate_limit" ? cfg.CooldownRateLimit : cls == "bad_key" || cls == "licence" ? cfg.CooldownBadKey : cfg.CooldownError;
+        ModelProviders.MarkDead(breaker, cool);
+        attempts.Append(name + ":" + (status > 0 ? status.ToString(CultureInfo.InvariantCulture) : cls) + " ");
+        LastFailureProvider = name; LastFailureClass = cls; LastFailureStatus = status; LastFailureMs = ms;
+        LastFailureRetries = tries - 1;
+        if (LastBackendError != "licence") LastBackendError = cls;
+        lastFailureLine = name + " " + cls.Replace('_', ' ') + (status > 0 ? " (" + status + ")" : "");
+        CPH.LogWarn(name + " failed: " + RedactSecrets(BotDiagnostics.OneLine(why)));
+        BotDiagnostics.Diag(cfg, name + " failed: " + cls + " status=" + status + " ms=" + ms + " paused " + cool + "s");
     }
 
     private bool GeminiAllowed()

@@ -331,32 +331,8 @@ internal partial class ConfigEditor : System.Windows.Forms.Form {
             }
         }
         catch (Exception e) { SetBarStatus("Setup failed: " + e.Message, true); }
-        // A pending licence file is applied only when this install has no identity of its own,
-        // and it is consumed only after it was applied or when it holds no access code.
-        try
-        {
-            string apply = PendingFile("pending-license.txt");
-            string stamp = null;
-            // This step runs when no licence hand-off has been recorded, or when the file's value
-            // differs from the recorded pendingLicenceFile.
-            if (pendingLicenceFile.Length == 0 || LicenceFileValue(apply) != pendingLicenceFile)
-            {
-                SubscriptionClient.State none = SubscriptionClient.Load(QuestionsDataFolder());
-                // An install that already has its own token never adopts the pending licence.
-                if (!SubscriptionClient.HasToken(none))
-                {
-                    // Try the adoption before consuming the file, so a transient failure keeps the file for a retry.
-                    bool valueIsCode = SubscriptionClient.LooksLikeCode(LicenceFileValue(apply));
-                    // The && short-circuits, so a value that does not look like a code is never
-                    // applied; it is only consumed.
-                    bool applied = valueIsCode && await ApplyPendingLicenceAsync(apply);
-                    // A code whose adoption failed is neither applied nor consumed, so it is tried
-                    // again on a later run.
-                    if (applied || !valueIsCode) SubscriptionClient.ConsumePendingLicenceFile(ref apply, ref stamp);
-                }
-            }
-        }
-        catch { }
+        // Setup's licence code (pending-license.txt with pending-server.txt) is activated once, by
+        // InitAsyncTail, which runs next.
         // The legacy migration runs last in its own try, so a failure in the steps above cannot
         // stop it.
         try { MigrateLegacyPendingLicense(); } catch { }

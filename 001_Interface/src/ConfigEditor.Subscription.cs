@@ -1,8 +1,7 @@
 /*
  * The Subscription page's remaining members: reading the saved form (values), choosing and keeping
- * the email that goes with an active licence, applying the licence code that setup left behind,
- * the silent status check when the window opens (moved here from ConfigEditor.25.cs, which stays
- * out of the build), and handing a created public song link back to the page.
+ * the email that goes with an active licence, the silent status check when the window opens
+ * (moved here from ConfigEditor.25.cs, which stays out of the build), and handing a created public song link back to the page.
  */
 using System;
 using System.Collections.Generic;
@@ -12,9 +11,6 @@ using System.Windows.Forms;
 
 internal partial class ConfigEditor : Form
 {
-    /// <summary>The value of the licence hand-off that was applied; "" while none was.</summary>
-    private string pendingLicenceFile = "";
-
     Dictionary<string, object> SubFormValues(string formJson)
     {
         try { return js.Deserialize<Dictionary<string, object>>(formJson) ?? new Dictionary<string, object>(); }
@@ -87,48 +83,6 @@ internal partial class ConfigEditor : Form
         }
         else if (lblSubMsg.Text.IndexOf(warning, StringComparison.Ordinal) < 0)
             SafeSetMessage(lblSubMsg.Text.Length > 0 ? lblSubMsg.Text + "\r\n" + warning : warning);
-    }
-
-    /// <summary>The trimmed licence code in setup's hand-off file; "" when it is missing or unreadable.</summary>
-    string LicenceFileValue(string path)
-    {
-        string value;
-        return PendingSecret.TryRead(path, out value) ? value.Trim() : "";
-    }
-
-    /// <summary>
-    /// Activates setup's licence code on this computer, against the server setup named (or the
-    /// saved, typed or default one), as ConfigEditor.23.cs does. True only when the server
-    /// accepted it and the state was saved; the caller then consumes the file.
-    /// </summary>
-    async Task<bool> ApplyPendingLicenceAsync(string path)
-    {
-        string key = LicenceFileValue(path);
-        SubscriptionUpdateSession sub; string failure;
-        if (!SubscriptionUpdateSession.TryOpen(QuestionsDataFolder(), out sub, out failure)) { SetBarStatus(StateMessage(failure)); return false; }
-        using (sub)
-        {
-            if (SubscriptionClient.HasToken(sub.State)) return false;
-            string serverFile = Path.Combine(Path.GetDirectoryName(path), "pending-server.txt");
-            string srv = sub.InitiallyMissing ? "" : sub.State.BackendUrl.Trim();
-            if (srv.Length == 0 && File.Exists(serverFile)) { try { srv = File.ReadAllText(serverFile).Trim(); } catch { } }
-            if (srv.Length == 0) srv = (txtSubUrl != null && txtSubUrl.Text.Trim().Length > 0) ? txtSubUrl.Text.Trim() : DefaultLicenceUrl;
-            if (!sub.EnsureIdentity(srv, out failure)) { SetBarStatus(StateMessage(failure)); return false; }
-            SubscriptionClient.Reply r = await SubscriptionClient.Activate(sub.State, key);
-            if (!r.Ok)
-            {
-                SetBarStatus(!r.Reachable ? "Could not reach the licence server. The code is saved - activate it in the Subscription tab when you are online."
-                    : "The access code was not accepted: " + (r.Message.Length > 0 ? r.Message : "check it and try again in the Subscription tab."));
-                return false;
-            }
-            if (!sub.Save(out failure)) { SetBarStatus(ResultSaveMessage(failure)); return false; }
-            bool keyPersisted = SaveSubForm(key);
-            if (txtSubKey != null) txtSubKey.Text = SubscriptionFormStore.PendingKeyForDisplay(keyPersisted, key);
-            RefreshSubscriptionView();
-            SetBarStatus(WithFolderWarning(sub, keyPersisted ? "Access code activated. Cloud answers are on for this computer." : "Access code activated. " + FormSaveWarning));
-            pendingLicenceFile = key;
-            return true;
-        }
     }
 
     async Task AutoCheckSubscription() {

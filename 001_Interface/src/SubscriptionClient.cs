@@ -290,6 +290,33 @@ internal static class SubscriptionClient
         return r;
     }
 
+    // ---- cloud AI ----
+
+    // Refusals that are about the licence itself rather than the answer.
+    static readonly string[] licenceErrors = { "licence_refused", "device_limit", "revoked", "suspended", "expired", "deactivated", "not_activated" };
+
+    /// <summary>
+    /// Asks the licence's backend to answer a viewer's question with the licence's cloud AI (its
+    /// credits). Style: the preset vibe name, and the custom text only with Custom. Only a reply
+    /// the server accepted (Ok) carries an answer, in "answer".
+    /// </summary>
+    internal static Reply Answer(State s, string question, string vibe, string customVibe, int timeoutMs)
+    {
+        Dictionary<string, object> p = Device(s); p["key"] = s.Key ?? ""; p["question"] = question ?? ""; p["vibe"] = vibe ?? "";
+        if (string.Equals((vibe ?? "").Trim(), "custom", StringComparison.OrdinalIgnoreCase)) p["customVibe"] = customVibe ?? "";
+        using (CancellationTokenSource cut = new CancellationTokenSource(Math.Max(1, timeoutMs)))
+        {
+            try { return Post(s.BackendUrl, "/v1/ai/answer", p, cut.Token).GetAwaiter().GetResult(); }
+            catch (OperationCanceledException) { return ParseReply(0, null, s.BackendUrl); }
+        }
+    }
+
+    /// <summary>A 401 or 403, or one of the server's licence error codes.</summary>
+    internal static bool IsLicenceRefusal(Reply r)
+    {
+        return r != null && !r.Ok && (r.HttpStatus == 401 || r.HttpStatus == 403 || Array.IndexOf(licenceErrors, r.Error) >= 0);
+    }
+
     // ---- checkout ----
 
     internal static async Task<JoinModal> PrepareJoin(string site)

@@ -35,9 +35,11 @@ internal static class ViewerCooldown
 
     internal static int MinSeconds { get { return minSeconds; } }
 
-    // Returns false when this ask should be dropped.
-    internal static bool Allow(string viewer, DateTime now, out string reason)
+    // Returns false when this ask should be dropped. gapSeconds, when given, replaces the shared
+    // gap for this ask (the engine's viewerCooldownSeconds), clamped the same way.
+    internal static bool Allow(string viewer, DateTime now, out string reason, int gapSeconds = -1)
     {
+        int gap = gapSeconds < 0 ? minSeconds : Math.Min(gapSeconds, 120);
         reason = "";
         // " @Alice" and "alice" become the same key; the dictionary is also case-insensitive.
         string name = (viewer ?? "").Trim().TrimStart('@').ToLowerInvariant();
@@ -49,9 +51,9 @@ internal static class ViewerCooldown
             List<DateTime> times;
             if (!seen.TryGetValue(name, out times)) { times = new List<DateTime>(); seen[name] = times; }
 
-            if (minSeconds > 0 && times.Count > 0 && (now - times[times.Count - 1]).TotalSeconds < minSeconds)
+            if (gap > 0 && times.Count > 0 && (now - times[times.Count - 1]).TotalSeconds < gap)
             {
-                reason = "asked again within " + minSeconds + " seconds";
+                reason = "asked again within " + gap + " seconds";
                 return false;
             }
 

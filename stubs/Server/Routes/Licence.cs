@@ -5,7 +5,7 @@
  * and billing are not rebuilt here: the licence server always refuses and checkout never takes a
  * payment, and nothing (setting, control port, body) changes that.
  *   licence server, JSON POSTs: /v1/licence/activate, /status, /deactivate, /move, /v1/trial,
- *     /v1/widget/register, /v1/widget/state -> 403 {"ok":false,"error":"licence_refused",...}
+ *     /v1/widget/register, /v1/widget/state, /v1/ai/answer (the licence's cloud AI) -> 403 {"ok":false,"error":"licence_refused",...}
  *     (a body that is not a JSON object -> 400 bad_request); PUT /state/licence.error on the
  *     control port names another refusal code (for example device_limit), still a 403 refusal
  *   checkout site: POST /v1/checkout/join -> a checkout session (joinUrl on this site, session and
@@ -13,7 +13,7 @@
  *     the matching polling token, 404 not_found otherwise; GET /checkout/{id} -> a plain page
  *     saying payment is not available here.
  * Every call's body is recorded on the control port: GET /sent/licence.<call>, for example
- * licence.activate, licence.widget.register, licence.checkout.poll.
+ * licence.activate, licence.widget.register, licence.ai.answer, licence.checkout.poll.
  */
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -38,13 +38,13 @@ public static class Licence
             ("/v1/licence/activate", "activate", "activate this licence"), ("/v1/licence/status", "status", "confirm this licence"),
             ("/v1/licence/deactivate", "deactivate", "release this licence"), ("/v1/licence/move", "move", "move this licence"),
             ("/v1/trial", "trial", "start a trial"), ("/v1/widget/register", "widget.register", "register a public song link"),
-            ("/v1/widget/state", "widget.state", "publish the song link"),
+            ("/v1/widget/state", "widget.state", "publish the song link"), ("/v1/ai/answer", "ai.answer", "answer with the licence's cloud AI"),
         })
             api.MapPost(path, async (HttpRequest req) =>
             {
                 var body = await Read(req, call);
                 if (body == null) return Stub.Json(new { ok = false, error = "bad_request", message = "The request body must be a JSON object." }, 400);
-                return Stub.Json(new { ok = false, error = Store.Get("licence.error") ?? "licence_refused", message = "The licence server refused to " + what + ": it grants no licence, trial or widget." }, 403);
+                return Stub.Json(new { ok = false, error = Store.Get("licence.error") ?? "licence_refused", message = "The licence server refused to " + what + ": it grants no licence, trial, widget or cloud answer." }, 403);
             });
 
         var site = Stub.OnHost(app, Site);
