@@ -68,6 +68,8 @@ partial class ConfigEditor : Form
             for (int k = 0; k < ign.Length; k++) ign[k] = ign[k].Trim();
             c["ignoredUsers"] = ign;
             c["maxReplyChars"] = Num(txtMaxChars.Text, 240);
+            // The engine's per-viewer gap has no control here, so the file's value is kept.
+            if (existing != null && existing.ContainsKey("viewerCooldownSeconds")) c["viewerCooldownSeconds"] = existing["viewerCooldownSeconds"];
             c["fallbackReply"] = txtFallback.Text;
             string trigCommand;
             string trigErr;
