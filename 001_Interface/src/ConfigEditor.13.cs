@@ -319,7 +319,9 @@ internal partial class ConfigEditor : Form
         ctx.WatchdogLine = WatchdogLine(tikTokStatus);
         ctx.RepliesOn = RepliesOn;
         ctx.DiagLines = RecentLines(ctx.DiagFile, 600);
-        ctx.CloudVersionUrl = "https://api.service.example/v1/version";
+        // The version check answering means the cloud is back, unless the licence's backend has
+        // just refused the licence: then there is no cloud to check.
+        ctx.CloudVersionUrl = CPHInline.LastBackendError == "licence" ? "" : "https://api.service.example/v1/version";
         // Network checks are passed as delegates, so HealthService decides when to run them while
         // the form supplies the HTTP, port and live-channel implementations.
         ctx.HttpGet = (url, timeout) => HttpGetQuick(url, timeout);
