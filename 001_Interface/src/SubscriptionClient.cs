@@ -1,7 +1,7 @@
 /*
  * Talks to the licence server named in the Subscription page and keeps the saved licence state.
- * Every call is a JSON POST to the server (the backend address for the licence, trial and widget
- * calls, the web site address for checkout); the reply is read into a Reply, which is a refusal
+ * Every call is a JSON POST to the server (the backend address for the licence, trial, widget and
+ * cloud AI calls, the web site address for checkout); the reply is read into a Reply, which is a refusal
  * unless the server answered 2xx with "ok": true. A server that cannot be reached, or that answers
  * with something that is not a JSON object, gives a refusal too. The state lives in
  * subscription.json in the data folder; SubscriptionUpdateSession writes it, Load only reads it.
