@@ -411,8 +411,10 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
                 if (twitch || TikTokRulesPolicy.RefusalDue(who, DateTime.UtcNow)) SendReply(DeniedText(gate, twitch), twitch);
                 return true;
             }
+            // A TikTok ask has already passed the reader's own cooldown (TikTokBuiltIn); asking
+            // the shared table again would find that ask and drop it.
             string why;
-            if (!ViewerCooldown.Allow(who, DateTime.UtcNow, out why, cfg.ViewerCooldownSeconds)) { BotDiagnostics.Diag(cfg, "cooldown: " + why); return true; }
+            if (twitch && !ViewerCooldown.Allow(who, DateTime.UtcNow, out why, cfg.ViewerCooldownSeconds)) { BotDiagnostics.Diag(cfg, "cooldown: " + why); return true; }
         }
 
         if (IsBlocked(q) || ChatFilters.IsSexual(q)) { BotDiagnostics.Diag(cfg, "refused: blocked word"); CPH.LogInfo("AI chatbot: question not answered (blocked word)"); return true; }
