@@ -4,6 +4,8 @@
 # .NET SDK; it installs nothing. Generated files go to stubs/run/. Stop with stubs/stop.sh.
 #  1. a throwaway CA (made once) and a server certificate for the names in stubs/hosts.txt;
 #  2. Mono trusts the CA for this $HOME (cert-sync --user): run the app and tests with the same HOME;
+#     so does Chromium (the WebView2 stand-in's browser), through the NSS store $HOME/.pki/nssdb
+#     (certutil, Debian package libnss3-tools);
 #  3. those names map to 127.0.0.1 in a marked block of /etc/hosts;
 #  4. stubs/Server is built and started in the background; its PID goes to stubs/run/server.pid.
 # Ports (environment): STUB_HTTPS_PORT 443, STUB_OLLAMA_PORT 11434, STUB_CONTROL_PORT 18080.
@@ -39,6 +41,16 @@ store=$HOME/.config/.mono
 if ! grep -rqsF "$fp" "$store/new-certs/Trust"; then
   { grep -rlasF "$ca_name" "$store/new-certs/Trust" "$store/certs/Trust" 2>/dev/null || true; } | xargs -r rm -f
   cert-sync --quiet --user "$run/ca.pem" >/dev/null
+fi
+
+nssdb=sql:$HOME/.pki/nssdb
+if ! command -v certutil >/dev/null; then
+  echo "certutil (libnss3-tools) is missing: Chromium will not trust the stand-ins' pages" >&2
+elif [ "$(certutil -d "$nssdb" -L -n "$ca_name" -a 2>/dev/null | openssl x509 -noout -fingerprint -sha1 2>/dev/null | cut -d= -f2)" != "$fp" ]; then
+  mkdir -p "$HOME/.pki/nssdb"
+  [ -s "$HOME/.pki/nssdb/cert9.db" ] || certutil -d "$nssdb" -N --empty-password
+  certutil -d "$nssdb" -D -n "$ca_name" 2>/dev/null || true
+  certutil -d "$nssdb" -A -t C,, -n "$ca_name" -i "$run/ca.pem"
 fi
 
 # 3. /etc/hosts, rewritten in place (it may be a mount) only when the block differs.

@@ -1,6 +1,8 @@
 /*
- * Stands in for Twitch (id.twitch.tv, api.twitch.tv, eventsub.wss.twitch.tv) for the calls
- * TwitchChat.cs makes: the device-code sign-in and token refresh (/oauth2/device, /oauth2/token),
+ * Stands in for Twitch (id.twitch.tv, api.twitch.tv, eventsub.wss.twitch.tv, www.twitch.tv) for the
+ * calls TwitchChat.cs makes: the device-code sign-in and token refresh (/oauth2/device, /oauth2/token),
+ * the activation page its sign-in window opens (www.twitch.tv/activate?device-code=...: shows the
+ * code and whether it waits for approval; the approval itself is decided as below),
  * /oauth2/validate, Helix users, streams, channels/followers, chat/messages and
  * eventsub/subscriptions, and the EventSub WebSocket (/ws). One channel and its owner, whose
  * login is twitch.login on the control port (default "streamer"). Control port:
@@ -181,6 +183,21 @@ public static class Twitch
         return ws.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None);
     }
 
+    static IResult ActivatePage(string userCode)
+    {
+        Device d = Devices.Values.FirstOrDefault(x => x.UserCode.Equals(userCode, StringComparison.OrdinalIgnoreCase) && x.Expires > DateTime.UtcNow);
+        string state = d == null ? "This code is not valid or has expired."
+            : d.Denied ? "This device was refused."
+            : d.Approved ? "This device is connected to " + DisplayName() + ". You can close this window."
+            : Store.Get("twitch.approval") == "control" ? "Waiting for approval: POST /inject/twitch.approve with this code on the control port."
+            : "Approved for " + DisplayName() + " on the app's next check.";
+        string html = "<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>Activate Your Device | Twitch</title></head><body>"
+            + "<h1>Activate your device</h1><p>Enter the code shown on your device.</p>"
+            + "<input id=\"code\" value=\"" + System.Net.WebUtility.HtmlEncode(userCode) + "\" readonly><p id=\"state\">"
+            + System.Net.WebUtility.HtmlEncode(state) + "</p></body></html>";
+        return Results.Content(html, "text/html; charset=utf-8");
+    }
+
     public static void Map(WebApplication app)
     {
         Store.Resetting += () =>
@@ -298,5 +315,6 @@ public static class Twitch
         });
 
         Stub.OnHost(app, "eventsub.wss.twitch.tv").Map("/ws", Socket);
+        Stub.OnHost(app, "www.twitch.tv").MapGet("/activate", (HttpRequest req) => ActivatePage(req.Query["device-code"].ToString().Trim()));
     }
 }
