@@ -86,13 +86,13 @@ namespace Microsoft.Web.WebView2.Core
     public sealed class CoreWebView2
     {
         private readonly Chromium browser;
-        private readonly SynchronizationContext ui;
+        private readonly Control owner;
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
-        internal CoreWebView2(Chromium browser, SynchronizationContext ui)
+        internal CoreWebView2(Chromium browser, Control owner)
         {
             this.browser = browser;
-            this.ui = ui;
+            this.owner = owner;
             Settings = new CoreWebView2Settings();
             DocumentTitle = "";
             browser.Event = OnEvent;
@@ -120,16 +120,28 @@ namespace Microsoft.Web.WebView2.Core
             });
         }
 
-        public async Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
+        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
         {
-            string reply = await browser.Call("Page.addScriptToEvaluateOnNewDocument",
-                json.Serialize(new Dictionary<string, object> { { "source", javaScript } }));
-            return Text(Parse(reply), "identifier");
+            return Answered(() => Text(Parse(browser.Wait(browser.Call("Page.addScriptToEvaluateOnNewDocument",
+                json.Serialize(new Dictionary<string, object> { { "source", javaScript } })))), "identifier"));
         }
 
         public Task<string> CallDevToolsProtocolMethodAsync(string methodName, string parametersAsJson)
         {
-            return browser.Call(methodName, string.IsNullOrEmpty(parametersAsJson) ? "{}" : parametersAsJson);
+            return Answered(() => browser.Wait(browser.Call(methodName, string.IsNullOrEmpty(parametersAsJson) ? "{}" : parametersAsJson)));
+        }
+
+        /// <summary>
+        /// The reply is waited for here, so the task the app awaits has already ended: under Mono every
+        /// WinForms continuation is posted to the first thread that used WinForms, which need not be
+        /// the caller's (or alive), so an await that had to wait could resume elsewhere or never.
+        /// </summary>
+        internal static Task<T> Answered<T>(Func<T> work)
+        {
+            var done = new TaskCompletionSource<T>();
+            try { done.SetResult(work()); }
+            catch (Exception ex) { done.SetException(ex is AggregateException ? ex.GetBaseException() : ex); }
+            return done.Task;
         }
 
         internal void Close() { browser.Dispose(); }
@@ -172,11 +184,14 @@ namespace Microsoft.Web.WebView2.Core
             return CoreWebView2WebErrorStatus.Unknown;
         }
 
-        /// <summary>Events are raised on the thread that started the browser (the control's), as WebView2 does.</summary>
-        private void Raise(SendOrPostCallback action)
+        /// <summary>Events are raised on the control's thread, as WebView2 does.</summary>
+        private void Raise(Action action)
         {
-            if (ui != null) ui.Post(action, null);
-            else action(null);
+            Control c = owner;
+            while (c != null && !c.IsHandleCreated) c = c.Parent;
+            try { if (c != null && !c.IsDisposed) { c.BeginInvoke(action); return; } }
+            catch (InvalidOperationException) { }
+            action();
         }
 
         private Dictionary<string, object> Parse(string text) { return json.Deserialize<Dictionary<string, object>>(text); }
@@ -254,7 +269,7 @@ namespace Microsoft.Web.WebView2.Core
                 socket.ConnectAsync(new Uri(page), CancellationToken.None).Wait(15000);
                 if (socket.State != WebSocketState.Open) throw new Exception("Chromium's DevTools did not answer");
                 Task.Run(Receive);
-                Call("Page.enable", "{}").Wait(15000);
+                Wait(Call("Page.enable", "{}"));
             }
             catch (Exception ex)
             {
@@ -272,8 +287,23 @@ namespace Microsoft.Web.WebView2.Core
             }
         }
 
-        /// <summary>Sends one DevTools command; the task ends with the reply's result as JSON, or fails with its error.</summary>
-        internal async Task<string> Call(string method, string parametersJson)
+        internal string Wait(Task<string> reply)
+        {
+            try { if (!reply.Wait(30000)) throw new TimeoutException("the browser did not answer"); }
+            catch (AggregateException ex) { throw ex.GetBaseException(); }
+            return reply.Result;
+        }
+
+        /// <summary>
+        /// Sends one DevTools command; the task ends with the reply's result as JSON, or fails with
+        /// its error. Sent from the thread pool, so no step waits for the caller's thread.
+        /// </summary>
+        internal Task<string> Call(string method, string parametersJson)
+        {
+            return Task.Run(() => Send(method, parametersJson));
+        }
+
+        private async Task<string> Send(string method, string parametersJson)
         {
             var reply = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             int id;
@@ -383,14 +413,15 @@ namespace Microsoft.Web.WebView2.WinForms
         public Color DefaultBackgroundColor { get; set; }
         public double ZoomFactor { get; set; }
 
-        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+        /// <summary>Starts the browser before returning (see CoreWebView2.Answered).</summary>
+        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {
-            if (CoreWebView2 != null) return;
-            if (environment == null) environment = await CoreWebView2Environment.CreateAsync();
-            SynchronizationContext ui = SynchronizationContext.Current;
-            Chromium browser = await Task.Run(() => new Chromium(environment));
-            if (IsDisposed) { browser.Dispose(); throw new ObjectDisposedException(GetType().Name); }
-            CoreWebView2 = new CoreWebView2(browser, ui);
+            return CoreWebView2.Answered(() =>
+            {
+                if (CoreWebView2 == null)
+                    CoreWebView2 = new CoreWebView2(Task.Run(() => new Chromium(environment ?? CoreWebView2Environment.CreateAsync().Result)).Result, this);
+                return true;
+            });
         }
 
         protected override void Dispose(bool disposing)
