@@ -8,7 +8,9 @@
  * NavigationStarting and, at the page's load, NavigationCompleted; scripts for new documents go to
  * Page.addScriptToEvaluateOnNewDocument; DevTools calls pass through and return the reply's result.
  * The WinForms control draws nothing. A Chromium that is missing or does not start fails
- * EnsureCoreWebView2Async. The browser is killed when the control is disposed and at process exit.
+ * EnsureCoreWebView2Async. Disposing the control (or process exit) closes the browser with
+ * Browser.close, which saves its profile; Chromium runs under a small sh that also ends it when its
+ * stdin closes, so it does not outlive this process however that ends.
  */
 using System;
 using System.Collections.Generic;
@@ -231,9 +233,11 @@ namespace Microsoft.Web.WebView2.Core
             Directory.CreateDirectory(dir);
             string portFile = Path.Combine(dir, "DevToolsActivePort");
             File.Delete(portFile);
-            var start = new ProcessStartInfo(env.Executable, Flags + " \"--user-data-dir=" + dir + "\" " + env.Arguments + " about:blank")
+            var start = new ProcessStartInfo("/bin/sh", "-c 'exec 3<&0; \"$0\" \"$@\" </dev/null & c=$!; (read _ <&3; kill $c) >/dev/null 2>&1 & wait $c' \"" + env.Executable + "\" "
+                + Flags + " \"--user-data-dir=" + dir + "\" " + env.Arguments + " about:blank")
             {
                 UseShellExecute = false,
+                RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
@@ -387,9 +391,15 @@ namespace Microsoft.Web.WebView2.Core
         public void Dispose()
         {
             lock (Running) Running.Remove(this);
+            // Browser.close saves the profile (cookies: a sign-in) as a user's closing would;
+            // closing the sh's stdin then ends a Chromium that did not close. The next browser on
+            // this profile waits for that.
+            try { if (!closed) Call("Browser.close", "{}").Wait(3000); } catch { }
             Close();
             try { socket.Abort(); } catch { }
-            try { if (!process.HasExited) process.Kill(); } catch { }
+            try { process.WaitForExit(5000); } catch { }
+            try { process.StandardInput.Close(); } catch { }
+            try { if (!process.WaitForExit(3000)) process.Kill(); } catch { }
         }
     }
 }
