@@ -89,7 +89,8 @@ namespace Microsoft.Web.WebView2.Core
     {
         private readonly Chromium browser;
         private readonly Control owner;
-        private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+        // One serializer a use: replies and events are handled on several threads at once.
+        private static JavaScriptSerializer json { get { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }; } }
 
         internal CoreWebView2(Chromium browser, Control owner)
         {
@@ -218,7 +219,8 @@ namespace Microsoft.Web.WebView2.Core
         private readonly ClientWebSocket socket = new ClientWebSocket();
         private readonly SemaphoreSlim sending = new SemaphoreSlim(1, 1);
         private readonly Dictionary<int, TaskCompletionSource<string>> pending = new Dictionary<int, TaskCompletionSource<string>>();
-        private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+        // One serializer a use: replies and events are handled on several threads at once.
+        private static JavaScriptSerializer json { get { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }; } }
         private readonly StringBuilder errors = new StringBuilder();
         private int nextId;
         private volatile bool closed;
