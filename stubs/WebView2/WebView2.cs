@@ -49,7 +49,8 @@ namespace Microsoft.Web.WebView2.Core
         {
             return Task.FromResult(new CoreWebView2Environment
             {
-                Executable = Path.Combine(string.IsNullOrEmpty(browserExecutableFolder) ? "/usr/bin" : browserExecutableFolder, "chromium"),
+                // As with the runtime, the environment variable names the browser's folder when the app does not.
+                Executable = Path.Combine(browserExecutableFolder ?? Environment.GetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER") ?? "/usr/bin", "chromium"),
                 UserDataFolder = string.IsNullOrEmpty(userDataFolder)
                     ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebView2Data") : userDataFolder,
                 Arguments = options == null ? "" : options.AdditionalBrowserArguments ?? ""
