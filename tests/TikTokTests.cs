@@ -79,8 +79,10 @@ public class TikTokSessionTests
         TikTokBuiltIn r = Reader(statuses);
         var ended = new System.Threading.ManualResetEventSlim(false);
         r.Ended += delegate { ended.Set(); };
-        r.Start();
-        Assert.True(ended.Wait(60000));
+        // No browser in that folder (off Windows the WebView2 stand-in runs Chromium from it).
+        Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", Path.Combine(Path.GetTempPath(), "no-browser-here"));
+        try { r.Start(); Assert.True(ended.Wait(60000)); }
+        finally { Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", null); }
         Assert.Equal(TikTokReadFallback.LaunchFailed, r.Fallback);
         Assert.StartsWith(TikTokReaderPolicy.FailureText(TikTokReadFallback.LaunchFailed), statuses[statuses.Count - 1]);
         Assert.False(r.Alive);
