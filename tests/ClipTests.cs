@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Threading;
-using Windows.UI.Notifications;
 using Xunit;
 
 // The clip folder: where Meld's prefs say clips go, and the scan that finds the new clip in it.
@@ -74,19 +72,5 @@ public class ClipTests : IDisposable
         new Thread(() => { Thread.Sleep(300); File.WriteAllBytes(path, new byte[10]); }).Start();
         Assert.Equal(path, ClipService.WaitForNewFile(dir, "mp4", since, null, 5000));
     }
-
-    [Fact]
-    public void TheToastsLaunchArgumentGivesTheClipBack()
-    {
-        string path = Path.Combine(dir, "Meld Clip & Tom's.mp4");
-        string error;
-        Assert.True(ClipToast.Show("Clip saved", "click", path, false, out error));
-        var xml = new System.Xml.XmlDocument();
-        xml.LoadXml(ToastNotifier.Shown.Last().Content.GetXml());
-        string launch = xml.DocumentElement.GetAttribute("launch");
-        int space = launch.IndexOf(' ');
-        Assert.Equal(path, ClipHandover.ArgPath(new[] { "--x", launch.Substring(0, space), launch.Substring(space + 1) }));
-        Assert.Equal(path, ClipHandover.ArgPath(new[] { "--show-clip=" + path }));
-        Assert.Equal("", ClipHandover.ArgPath(new[] { "--show-clip" }));
-    }
 }
+

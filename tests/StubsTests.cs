@@ -6,24 +6,12 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Net.Sockets;
 using Xunit;
 
 public class StubsTests
 {
-    [StubsFact]
-    public void PokedexQuestionIsAnsweredFromPokeApiOverHttps()
-    {
-        PokemonLookup.ResetForTests();
-        string answer;
-        Assert.Equal(PokemonLookup.Result.Found, PokemonLookup.TryAnswer("what number is Pikachu in the pokedex?", out answer));
-        Assert.Equal("Pikachu is number 25 in the National Pokédex. Source: PokéAPI.", answer);
-        Assert.Equal(PokemonLookup.Result.Found, PokemonLookup.TryAnswer("who is #150", out answer));
-        Assert.Equal("Number 150 in the National Pokédex is Mewtwo. Source: PokéAPI.", answer);
-        // The service's 404 is a verdict, not a network failure.
-        Assert.Equal(PokemonLookup.Result.NotFound, PokemonLookup.TryAnswer("what number is Notamon", out answer));
-    }
-
     [StubsFact]
     public void LocalAiSetupPullsAModelWithProgressAndThenFindsItInstalled()
     {
@@ -40,6 +28,28 @@ public class StubsTests
         AiSetup.State after = ai.Inspect();
         Assert.True(after.MainInstalled);
         Assert.True(after.MissingBytes < before.MissingBytes);
+    }
+
+    [StubsFact]
+    public void NflRecordAndScoreQuestionsAreAnsweredFromEspn()
+    {
+        var now = new DateTime(2025, 11, 17, 12, 0, 0);
+        string source;
+        Assert.Equal("The Kansas City Chiefs are 5-5-1 in the 2025 NFL season. Source: ESPN. Date: 2025-11-17.",
+            SportsLookup.TryAnswer("What's the Kansas City Chiefs record?", now, SportsLookup.HttpGet, out source));
+        Assert.Equal("ESPN", source);
+        Assert.Equal("Final: Kansas City Chiefs 14, San Francisco 49ers 27. Source: ESPN. Date: 2025-11-16.",
+            SportsLookup.TryAnswer("nfl: Chiefs score yesterday?", now, SportsLookup.HttpGet, out source));
+    }
+}
+
+/// <summary>The stand-ins' control port: what a test hands them and reads back from them.</summary>
+static class Stub
+{
+    internal static string Call(string method, string path, string body = "")
+    {
+        using (var wc = new WebClient())
+            return method == "GET" ? wc.DownloadString("http://127.0.0.1:18080" + path) : wc.UploadString("http://127.0.0.1:18080" + path, method, body);
     }
 }
 

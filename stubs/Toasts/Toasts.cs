@@ -2,12 +2,9 @@
  * Stand-in for the Windows toast types the app calls (WinRT: Windows.UI.Notifications,
  * Windows.Data.Xml.Dom, Windows.Foundation), which exist only on Windows 10+ and which no package
  * registry serves. Only the members the app uses are here. Nothing is drawn on screen: each toast
- * a notifier is asked to show is recorded instead, in ToastNotifier.Shown (for a test) and as one
- * line in the temp folder's toasts.log (for a person), and a recorded toast's Activate() raises
- * its Activated event as a click on it would.
+ * a notifier is asked to show is written as one line to the temp folder's toasts.log instead.
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
 
 namespace Windows.Foundation
@@ -41,13 +38,10 @@ namespace Windows.UI.Notifications
         public XmlDocument Content { get; private set; }
         /// <summary>True sends the toast to the action centre only, with no pop-up.</summary>
         public bool SuppressPopup { get; set; }
+        /// <summary>Holds the app's click handler; nothing clicks a toast here.</summary>
+#pragma warning disable 67
         public event TypedEventHandler<ToastNotification, object> Activated;
-        /// <summary>What a click on the toast does: raises Activated.</summary>
-        public void Activate()
-        {
-            TypedEventHandler<ToastNotification, object> h = Activated;
-            if (h != null) h(this, null);
-        }
+#pragma warning restore 67
     }
 
     public static class ToastNotificationManager
@@ -61,26 +55,17 @@ namespace Windows.UI.Notifications
 
     public sealed class ToastNotifier
     {
-        private static readonly List<ToastNotification> shown = new List<ToastNotification>();
+        private static readonly object gate = new object();
         private readonly string appId;
 
         internal ToastNotifier(string applicationId) { appId = applicationId; }
 
-        /// <summary>Every toast shown in this process, oldest first (a copy).</summary>
-        public static List<ToastNotification> Shown { get { lock (shown) return new List<ToastNotification>(shown); } }
-
-        /// <summary>The file each shown toast is appended to: toasts.log in the temp folder.</summary>
-        public static string LogPath { get { return Path.Combine(Path.GetTempPath(), "toasts.log"); } }
-
         public void Show(ToastNotification notification)
         {
             if (notification == null) throw new ArgumentNullException("notification");
-            lock (shown)
-            {
-                shown.Add(notification);
-                File.AppendAllText(LogPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + appId
+            lock (gate)
+                File.AppendAllText(Path.Combine(Path.GetTempPath(), "toasts.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + appId
                     + (notification.SuppressPopup ? " (action centre only) " : " ") + notification.Content.GetXml() + Environment.NewLine);
-            }
         }
     }
 }

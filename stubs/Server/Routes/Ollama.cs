@@ -70,7 +70,6 @@ public static class Ollama
     {
         Store.Resetting += () => Installed.Clear();
         var g = Stub.OnPort(app, Port);
-        g.MapGet("/", () => "Ollama is running");
 
         // A forced status stands for a stopped server: every call fails, the listings too.
         g.MapGet("/api/tags", () => Stub.ForcedStatus("ollama") != 0 ? Stub.Json(Error("stand-in set to fail"), Stub.ForcedStatus("ollama")) : Stub.Json(new
