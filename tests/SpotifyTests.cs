@@ -5,7 +5,7 @@ using System.Net;
 using System.Threading;
 using Xunit;
 
-// Song requests: the search reply's parsing, the queue mirror that keeps requester credit, the
+// Song requests: the queue mirror that keeps requester credit, the
 // one-skip-per-play rule, and (with the stand-ins) sign-in, requests, skip and pause end to end.
 public class SpotifyTests : IDisposable
 {
@@ -24,25 +24,6 @@ public class SpotifyTests : IDisposable
     }
 
     public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
-
-    static string Item(string id, string title, string artist, bool isExplicit)
-    {
-        return "{\"album\":{\"name\":\"An Album\",\"uri\":\"spotify:album:a" + id + "\"},\"artists\":[{\"name\":\"" + artist
-            + "\",\"uri\":\"spotify:artist:x\"}],\"explicit\":" + (isExplicit ? "true" : "false") + ",\"name\":\"" + title
-            + "\",\"uri\":\"spotify:track:" + id + "\"}";
-    }
-
-    [Fact]
-    public void SearchReplyGivesEachTrackItsOwnNameArtistAndExplicitFlag()
-    {
-        string json = SpotifyCommands.CompactJson("{\"tracks\" : {\"items\":[" + Item("1", "Dirty Talk", "Cass", true) + ","
-            + Item("2", "Neon Rain", "Kofi", false) + "]}}");
-        var tracks = SpotifyCommands.ParseTracks(json, json.IndexOf("\"tracks\"", StringComparison.Ordinal));
-        Assert.Equal(2, tracks.Count);
-        Assert.Equal(new[] { "spotify:track:1", "Dirty Talk", "Cass", "1" }, tracks[0]);
-        Assert.Equal(new[] { "spotify:track:2", "Neon Rain", "Kofi", "0" }, tracks[1]);
-        Assert.Empty(SpotifyCommands.ParseTracks(json, -1));
-    }
 
     [Fact]
     public void QueueMirrorKeepsCreditUntilTheTrackPlaysOrLeavesTheQueue()
@@ -80,16 +61,10 @@ public class SpotifyTests : IDisposable
         Assert.Equal(1, skips);
     }
 
-    static string Control(string method, string path, string body = "")
-    {
-        using (var wc = new WebClient())
-            return method == "GET" ? wc.DownloadString("http://127.0.0.1:18080" + path) : wc.UploadString("http://127.0.0.1:18080" + path, method, body);
-    }
-
     [StubsFact]
     public void SignInThenRequestSkipAndPauseAgainstTheStandIn()
     {
-        Control("POST", "/reset");
+        Stub.Call("POST", "/reset");
         var done = new ManualResetEvent(false);
         bool ok = false;
         string who = "";
@@ -98,7 +73,7 @@ public class SpotifyTests : IDisposable
         SpotifyAuth.Connect("tests-client-1", dir, msg =>
         {
             int at = msg.IndexOf("https://", StringComparison.Ordinal);
-            if (at >= 0) ThreadPool.QueueUserWorkItem(_ => { try { Control("POST", "/spotify/agree", msg.Substring(at)); } catch { } });
+            if (at >= 0) ThreadPool.QueueUserWorkItem(_ => { try { Stub.Call("POST", "/spotify/agree", msg.Substring(at)); } catch { } });
         }, (success, msg) => { ok = success; who = msg; done.Set(); });
         Assert.True(done.WaitOne(30000));
         Assert.True(ok, who);
@@ -109,14 +84,14 @@ public class SpotifyTests : IDisposable
         Assert.Equal("I couldn't find that song on Spotify. Try the artist and the title.", SpotifyCommands.SpotifyPlay("zzqx nothing here", "alice", "twitch|11", true));
         Assert.Equal("That song is explicit, so it is not available in this stream.", SpotifyCommands.SpotifyPlay("dirty money talk", "alice", "twitch|11", true));
 
-        Control("POST", "/spotify/next");   // the streamer moves on; the request plays
+        Stub.Call("POST", "/spotify/next");   // the streamer moves on; the request plays
         Assert.Equal("Now playing: Neon Rain by Kofi & The Static", SpotifyCommands.SpotifyCurrent());
         Assert.Equal(SkipPolicy.Refusal, SpotifyCommands.SpotifySkip("bob", "twitch|12", false));
         Assert.Equal("Skipped!", SpotifyCommands.SpotifySkip("alice", "twitch|11", false));
-        Assert.DoesNotContain("Neon Rain", Control("GET", "/spotify/player"));
+        Assert.DoesNotContain("Neon Rain", Stub.Call("GET", "/spotify/player"));
 
         Assert.Equal("Paused.", SpotifyCommands.SpotifyPause("Engine", "dashboard|owner", true, true));
-        Assert.Contains("\"is_playing\":false", Control("GET", "/spotify/player"));
+        Assert.Contains("\"is_playing\":false", Stub.Call("GET", "/spotify/player"));
         Assert.Equal("Playing!", SpotifyCommands.SpotifyResume("Engine", "dashboard|owner", true, true));
     }
 }

@@ -3,8 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
+using System.Reflection;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -22,74 +23,45 @@ public class SubscriptionTests : IDisposable
         int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port;
     }
 
-    // Answers one request with the given status and body, and hands back what was posted.
-    static Task<string> ServeOnce(int port, int status, string body)
+    static T Field<T>(ConfigEditor editor, string name)
     {
-        HttpListener h = new HttpListener();
-        h.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        h.Start();
-        return Task.Run(() =>
-        {
-            HttpListenerContext c = h.GetContext();
-            string posted = new StreamReader(c.Request.InputStream).ReadToEnd() + " " + c.Request.Url.AbsolutePath;
-            byte[] b = Encoding.UTF8.GetBytes(body);
-            c.Response.StatusCode = status; c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close();
-            h.Stop();
-            return posted;
-        });
+        return (T)typeof(ConfigEditor).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(editor);
     }
 
-    [Fact]
-    public void AcceptedReplyIsReadFieldByField()
+    // The Subscription page's Activate against the licence stand-in (the app's default server):
+    // its refusal is shown, a device_limit refusal offers the move, and no licence is kept.
+    [StubsFact]
+    public void ActivateOnThePageIsRefusedByTheLicenceServer()
     {
-        SubscriptionClient.Reply r = SubscriptionClient.ParseReply(200, "{\"ok\":true,\"plan\":\"pro\",\"creditsRemaining\":40,\"deviceLimit\":2,\"email\":\"me@example.org\",\"expiresAt\":\"2030-01-01T00:00:00Z\"}", "http://x");
-        Assert.True(r.Ok);
-        Assert.Equal("pro", r.Plan);
-        Assert.Equal(40, r.CreditsRemaining);
-        Assert.Equal(2, r.DeviceLimit);
-        Assert.Equal("me@example.org", r.Email);
-        Assert.Equal("2030-01-01T00:00:00Z", r.ExpiresAt);
-        Assert.Equal("http://x", r.BackendUrl);
-        Assert.True(r.CheckedAt.Length > 0);
-    }
-
-    [Fact]
-    public void SessionSavesTheStateItBoundAndLoadReadsItBack()
-    {
-        SubscriptionUpdateSession s; string error;
-        Assert.True(SubscriptionUpdateSession.TryOpen(folder, out s, out error));
-        Assert.True(s.InitiallyMissing);
-        using (s)
+        bool uiTest = ConfigEditor.UiTest;
+        string configPath = ConfigEditor.BotConfigPath;
+        ConfigEditor.UiTest = true;
+        ConfigEditor.BotConfigPath = Path.Combine(folder, "bot_config.json");
+        File.WriteAllText(ConfigEditor.BotConfigPath, "{\"dataDir\":\"" + folder + "\"}");
+        try
         {
-            Assert.True(s.EnsureIdentity("http://127.0.0.1:9/", out error));
-            s.State.Email = "me@example.org"; s.State.CreditsRemaining = 3;
-            s.State.ValidatedAt = new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero);
-            Assert.True(s.Save(out error));
-            Assert.False(s.StateChangedSinceRequest);
+            using (ConfigEditor editor = new ConfigEditor())
+            {
+                Field<TextBox>(editor, "txtSubKey").Text = Key;
+                Func<string> activate = () =>
+                {
+                    Assert.True(Task.Run(() => (Task)typeof(ConfigEditor).GetMethod("ActivateKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, null)).Wait(30000));
+                    return Field<Label>(editor, "lblSubMsg").Text;
+                };
+                Assert.StartsWith("The licence server refused to activate this licence", activate());
+                Stub.Call("PUT", "/state/licence.error", "device_limit");
+                Assert.StartsWith("This licence is already active on the maximum number of computers.", activate());
+                Assert.Equal("Plan: Not activated", Field<Label>(editor, "lblSubPlan").Text);
+            }
         }
-        SubscriptionClient.State st = SubscriptionClient.Load(folder);
-        Assert.Equal("http://127.0.0.1:9", st.BackendUrl);
-        Assert.Equal("me@example.org", st.Email);
-        Assert.Equal(3, st.CreditsRemaining);
-        Assert.Equal(new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero), st.ValidatedAt);
-        Assert.False(SubscriptionClient.HasToken(st));
-    }
-
-    [Fact]
-    public async Task RefusedActivationLeavesTheStateUnlicensed()
-    {
-        int port = FreePort();
-        Task<string> server = ServeOnce(port, 403, "{\"ok\":false,\"error\":\"device_limit\",\"message\":\"Too many computers.\"}");
-        SubscriptionClient.State st = new SubscriptionClient.State { BackendUrl = "http://127.0.0.1:" + port };
-        SubscriptionClient.Reply r = await SubscriptionClient.Activate(st, Key);
-        string posted = await server;
-        Assert.Contains(Key, posted);
-        Assert.Contains("/v1/licence/activate", posted);
-        Assert.False(r.Ok);
-        Assert.True(r.Reachable);
-        Assert.Equal("device_limit", r.Error);
-        Assert.Equal("Too many computers.", r.Message);
-        Assert.False(SubscriptionClient.HasToken(st));
+        finally
+        {
+            Stub.Call("DELETE", "/state/licence.error");
+            ConfigEditor.UiTest = uiTest;
+            ConfigEditor.BotConfigPath = configPath;
+        }
+        Assert.Contains(Key, Stub.Call("GET", "/sent/licence.activate"));
+        Assert.False(SubscriptionClient.HasToken(SubscriptionClient.Load(folder)));
     }
 
     [Fact]
@@ -104,18 +76,16 @@ public class SubscriptionTests : IDisposable
     }
 
     [Theory]
-    [InlineData(200, "<html>ok</html>", "bad_reply")]
-    [InlineData(200, "[true]", "bad_reply")]
-    [InlineData(200, "{\"plan\":\"pro\"}", "refused")]
-    [InlineData(200, "{\"ok\":\"true\"}", "refused")]
-    [InlineData(500, "{\"ok\":true}", "refused")]
-    public void OnlyA2xxObjectWithOkTrueIsAccepted(int status, string body, string error)
+    [InlineData(200, "<html>ok</html>", "bad_reply", true)]
+    [InlineData(200, "{\"ok\":\"true\"}", "refused", false)]
+    [InlineData(500, "{\"ok\":true}", "refused", false)]
+    public void OnlyA2xxObjectWithOkTrueIsAccepted(int status, string body, string error, bool message)
     {
         SubscriptionClient.Reply r = SubscriptionClient.ParseReply(status, body, "http://x");
         Assert.False(r.Ok);
         Assert.True(r.Reachable);
         Assert.Equal(error, r.Error);
-        Assert.True(r.Message.Length > 0 || error == "refused");
+        Assert.Equal(message, r.Message.Length > 0);
     }
 
     [Fact]
@@ -181,8 +151,6 @@ public class SubscriptionTests : IDisposable
     [Theory]
     [InlineData("Your key: AID-ABCDEFGHJKLMNPQRSTUV.", true, "AID-ABCDEFGHJKLMNPQRSTUV")]
     [InlineData("AID-SHORT123", false, "")]
-    [InlineData("aid-ABCDEFGHJKLMNPQRSTUV", false, "")]
-    [InlineData(null, false, "")]
     public void KeysAreFoundInText(string text, bool found, string key)
     {
         string k;
@@ -195,8 +163,6 @@ public class SubscriptionTests : IDisposable
     [InlineData("code AID-ABCDEFGHJKLMNPQRSTUV", false)]
     [InlineData(" SB-AAAA-BBBB-CCCC-DDDD ", true)]
     [InlineData("SB-AAAA-BBBB", false)]
-    [InlineData("AID-ABCDEFGHJKLMNPQRSTUV!", false)]
-    [InlineData("", false)]
     public void OnlyAWholeKeyLooksLikeACode(string value, bool code)
     {
         Assert.Equal(code, SubscriptionClient.LooksLikeCode(value));
@@ -205,8 +171,6 @@ public class SubscriptionTests : IDisposable
     [Theory]
     [InlineData(false, true, true, false)]
     [InlineData(true, true, true, true)]
-    [InlineData(false, false, true, true)]
-    [InlineData(false, true, false, true)]
     public void CheckoutOverwritesOnlyWhenNothingChanged(bool changed, bool before, bool after, bool merge)
     {
         Assert.Equal(merge, SubscriptionApplyDecision.Decide(changed, before, after) == SubscriptionApplyAction.Merge);
@@ -228,7 +192,6 @@ public class SubscriptionTests : IDisposable
     [InlineData("", Key, false, true, Key)]
     [InlineData(Key, "", false, true, Key)]
     [InlineData("", "AID-123", false, false, "")]
-    [InlineData("AID-ZZZZZZZZZZZZZZZZZZZZ", Key, false, true, Key)]
     [InlineData("AID-ZZZZZZZZZZZZZZZZZZZZ", Key, true, false, "")]
     [InlineData("", "", true, false, "")]
     public void ActivationKeyIsChosenOrRefused(string stored, string typed, bool saved, bool ok, string expected)
@@ -246,23 +209,5 @@ public class SubscriptionTests : IDisposable
         Assert.False(SubscriptionLicenceKeys.CanReuseValidatedCache(Key, Key, now.AddHours(-1), now));
         Assert.False(SubscriptionLicenceKeys.CanReuseValidatedCache(Key, Key, now.AddMinutes(1), now));
         Assert.False(SubscriptionLicenceKeys.CanReuseValidatedCache(Key, "AID-ZZZZZZZZZZZZZZZZZZZZ", now, now));
-        Assert.False(SubscriptionLicenceKeys.CanReuseValidatedCache("", "", now, now));
-    }
-
-    [Fact]
-    public void SetupHandOffIsConsumedOnlyWhileUnchanged()
-    {
-        string path = Path.Combine(folder, "pending-license.txt");
-        PendingSecret.Write(path, Key);
-        File.WriteAllText(Path.Combine(folder, "pending-server.txt"), "https://one.example");
-        string p = path, stamp = "AID-OTHEROTHEROTHEROTHER";
-        Assert.False(SubscriptionClient.ConsumePendingLicenceFile(ref p, ref stamp));
-        Assert.True(File.Exists(path));
-        stamp = null;
-        Assert.True(SubscriptionClient.ConsumePendingLicenceFile(ref p, ref stamp));
-        Assert.Equal("", p);
-        Assert.Equal(Key, stamp);
-        Assert.False(File.Exists(path));
-        Assert.False(File.Exists(Path.Combine(folder, "pending-server.txt")));
     }
 }

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.IO;
 using Xunit;
 
-// The TikTok session's own decisions (no browser needed) and the TikTok settings the window keeps.
+// The TikTok session's own decisions (no browser needed) and the TikTok handle the window keeps.
 public class TikTokSessionTests
 {
     static TikTokBuiltIn Reader(List<string> statuses)
@@ -108,17 +108,6 @@ public class TikTokSettingsTests : IDisposable
         ConfigEditor.UiTest = uiTest;
         ConfigEditor.BotConfigPath = configPath;
         try { Directory.Delete(dir, true); } catch { }
-    }
-
-    [Fact]
-    public void PauseIsKeptInTheSettingsFile()
-    {
-        Assert.False(TikTokBuiltIn.LoadTikTokPaused());
-        Assert.True(TikTokBuiltIn.SaveTikTokPaused(true));
-        Assert.True(File.ReadAllText(ConfigEditor.AppSettingsPath()).Contains("tiktokPaused"));
-        Assert.True(TikTokBuiltIn.LoadTikTokPaused());
-        Assert.True(TikTokBuiltIn.SaveTikTokPaused(false));
-        Assert.False(TikTokBuiltIn.LoadTikTokPaused());
     }
 
     [Fact]

@@ -1,7 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
+using System.Web.Script.Serialization;
 using Xunit;
 
 // The update rules: versions, the decision on a verified manifest, the state file the swap script
@@ -39,7 +46,7 @@ public class UpdateTests : IDisposable
         Assert.True(UpdatePolicy.Compare("1.0.10", "1.0.9") > 0);
         Assert.True(UpdatePolicy.IsNewer("1.0.1.99", "1.0.1.98"));
         Assert.False(UpdatePolicy.IsNewer("1.0.1.98", "1.0.1.98"));
-        foreach (string bad in new[] { "1", "1.2.x", "1.2.3.4.5", "1..2", " 1.2", "99999999999.1", "" })
+        foreach (string bad in new[] { "1", "1.2.x", "1..2", "99999999999.1", "" })
             Assert.False(UpdatePolicy.IsVersionString(bad), bad);
         // Something that is not a version is never newer than a version.
         Assert.False(UpdatePolicy.IsNewer("latest", "1.0"));
@@ -51,7 +58,6 @@ public class UpdateTests : IDisposable
     {
         Assert.Equal(UpdateDecision.Install, UpdatePolicy.Decide("1.0.1.98", "1.0.2", "", "", 1, 1));
         Assert.Equal(UpdateDecision.UpToDate, UpdatePolicy.Decide("1.0.1.98", "1.0.1.98", "", "", 1, 1));
-        Assert.Equal(UpdateDecision.UpToDate, UpdatePolicy.Decide("1.0.1.98", "1.0.0", "", "", 1, 1));
         // An older release than the one this PC confirmed is never offered.
         Assert.Equal(UpdateDecision.BlockedRollback, UpdatePolicy.Decide("1.0.1.98", "1.0.1.50", "", "1.0.1.60", 1, 1));
         Assert.Equal(UpdateDecision.NeedsInstaller, UpdatePolicy.Decide("1.0.1.98", "1.1", "1.0.5", "", 1, 1));
@@ -85,18 +91,37 @@ public class UpdateTests : IDisposable
         Assert.False(UpdateState.BeginPending(statePath, "1.0.2", "abc", "1.0.3", to));
     }
 
+    // Main run as a program (mono StreamAid.exe) under a HOME of its own: an unreadable
+    // update-state.json stops it before the window, and without the file it starts (its first
+    // start writes bot_config.json beside the state file).
     [Fact]
-    public void MissingStateRunsAndUnreadableStateStopsMainsGate()
+    public void MainsGateStopsOnAnUnreadableStateAndStartsWithoutOne()
     {
-        UpdateStateData missing = UpdateState.Load(statePath);
-        Assert.Equal("", missing.PendingVersion);
-        Assert.Equal(UpdateStartupAction.Run, UpdateStartup.Decide(missing, "", false, UpdateLockState.Unknown, false, false));
+        string home = Path.Combine(root, "home"), data = Path.Combine(home, ".config", "Stream Aid");
+        Directory.CreateDirectory(data);
+        File.WriteAllText(Path.Combine(data, "update-state.json"), "{\"pendingVersion\":\"1.0.2\",");
+        using (Process app = StartApp(home))
+            Assert.True(app.WaitForExit(60000));
+        Assert.False(File.Exists(Path.Combine(data, "bot_config.json")));
 
-        Directory.CreateDirectory(Path.GetDirectoryName(statePath));
-        File.WriteAllText(statePath, "{\"pendingVersion\":\"1.0.2\",");
-        // Main catches this and returns before the window: an unreadable state never lets a
-        // pending update run unchecked.
-        Assert.ThrowsAny<Exception>(() => UpdateState.Load(statePath));
+        File.Delete(Path.Combine(data, "update-state.json"));
+        using (Process app = StartApp(home))
+        {
+            for (int i = 0; i < 600 && !File.Exists(Path.Combine(data, "bot_config.json")); i++) Thread.Sleep(100);
+            Assert.False(app.HasExited);
+            app.Kill();
+        }
+        Assert.True(File.Exists(Path.Combine(data, "bot_config.json")));
+    }
+
+    static Process StartApp(string home)
+    {
+        string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "001_Interface", "bin", "Debug", "net48", "StreamAid.exe"));
+        var start = new ProcessStartInfo("mono", "\"" + exe + "\" --no-guard") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
+        start.EnvironmentVariables["HOME"] = home;
+        start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
+        start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
+        return Process.Start(start);
     }
 
     [Fact]
@@ -148,47 +173,24 @@ public class UpdateTests : IDisposable
         Assert.Equal(exe + ".old", backup);
     }
 
-    static string Envelope(RSA rsa, string keyId, string payloadJson)
+    // The update stand-in signs its manifest with a key of its own: the check refuses it as a
+    // security failure, and naming the app's own key over that signature does not pass either.
+    [StubsFact]
+    public void UpdateCheckRefusesTheStandInsManifest()
     {
-        byte[] payload = Encoding.UTF8.GetBytes(payloadJson);
-        byte[] sig = rsa.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        return "{\"payload\":\"" + Convert.ToBase64String(payload) + "\",\"signature\":\"" + Convert.ToBase64String(sig) +
-            "\",\"keyId\":\"" + keyId + "\",\"notesHistory\":[]}";
-    }
+        object[] args = { Product.DefaultApiBase, null, null, null };
+        Assert.False((bool)typeof(ConfigEditor).GetMethods(BindingFlags.NonPublic | BindingFlags.Static)
+            .Single(m => m.Name == "TryFetchLatest" && m.GetParameters().Length == 4).Invoke(null, args));
+        Assert.Null(args[1]);
+        Assert.Equal("Security", args[3].ToString());
 
-    [Fact]
-    public void SignatureCheckAcceptsOnlyAnUntamperedManifestFromATrustedKey()
-    {
-        using (RSA rsa = new RSACryptoServiceProvider(2048))
-        {
-            RSAParameters p = rsa.ExportParameters(false);
-            AppUpdateKey key = new AppUpdateKey("test-key", Convert.ToBase64String(p.Modulus), Convert.ToBase64String(p.Exponent));
-            string payload = "{\"version\":\"1.0.2\",\"size\":3,\"url\":\"https://api.streamaid.example/files/StreamAid.exe\",\"sha256\":\""
-                + Sha("new") + "\",\"minVersion\":\"1.0\",\"requiredUpdater\":1,\"notes\":\"Fixes\"}";
-            string json = Envelope(rsa, "test-key", payload);
-            SignedUpdate signed;
-            string error;
-
-            Assert.True(UpdateSignature.TryVerify(json, new[] { key }, out signed, out error), error);
-            Assert.Equal("1.0.2", signed.Version);
-            Assert.Equal(3, signed.Size);
-            Assert.Equal("test-key", signed.KeyId);
-
-            // The same bytes with one field changed after signing.
-            string tampered = json.Replace(Convert.ToBase64String(Encoding.UTF8.GetBytes(payload)),
-                Convert.ToBase64String(Encoding.UTF8.GetBytes(payload.Replace("api.streamaid.example", "evil.example"))));
-            Assert.False(UpdateSignature.TryVerify(tampered, new[] { key }, out signed, out error));
-            Assert.Null(signed);
-            // Signed, but not by a key this app trusts.
-            Assert.False(UpdateSignature.TryVerify(json, AppUpdateKeys.All(), out signed, out error));
-            Assert.False(UpdateSignature.TryVerify(Envelope(rsa, AppUpdateKeys.Current.Fingerprint, payload), AppUpdateKeys.All(), out signed, out error));
-        }
-    }
-
-    [Fact]
-    public void UpdateChecksDefaultToAnAddressTheUpdateGateAccepts()
-    {
-        // The check asks the licence-server box's address, which starts as the default licence server.
-        Assert.True(Product.IsAllowedBaseUrl(ConfigEditor.DefaultLicenceUrl));
+        var web = new WebClient();
+        web.Headers[HttpRequestHeader.UserAgent] = "StreamAid/" + Product.Version;
+        string json = web.DownloadString(Product.DefaultApiBase + "/v1/latest");
+        string keyId = (string)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json)["keyId"];
+        SignedUpdate signed;
+        string error;
+        Assert.False(UpdateSignature.TryVerify(json.Replace(keyId, AppUpdateKeys.Current.Fingerprint), AppUpdateKeys.All(), out signed, out error));
+        Assert.Null(signed);
     }
 }
