@@ -112,33 +112,61 @@ public class SetupTests : IDisposable
         typeof(part::Wizard).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { arg });
     }
 
-    // What the wizard's optional pages leave, read the way the app reads it (ConfigEditor.23.cs).
+    // What the wizard's optional pages leave, read by the window's own readers (ConfigEditor.23.cs,
+    // ConfigEditor.16.cs): each hand-off is consumed once, and only while it is unchanged.
     [Fact]
-    public void PendingFilesAreWhatTheAppReads()
+    public void PendingFilesAreReadAndConsumedByTheWindow()
     {
         Call("SavePendingKey", " SB-AAAA-BBBB-CCCC-DDDD ");
         Call("SavePendingSpotify", "client-id-1234");
         Call("SavePendingTikTok", "@someone");
         Call("SavePendingTwitch", true);
+        string value, dir = Setup.DataDir;
+        string tiktok = Path.Combine(dir, "pending-tiktok.txt"), twitch = Path.Combine(dir, "pending-twitch.txt"), licence = Path.Combine(dir, "pending-license.txt");
 
-        string key;
-        Assert.True(PendingSecret.IsProtected(Path.Combine(Setup.DataDir, "pending-license.txt")));
-        Assert.True(PendingSecret.TryRead(Path.Combine(Setup.DataDir, "pending-license.txt"), out key));
-        Assert.Equal("SB-AAAA-BBBB-CCCC-DDDD", key);
-        Assert.Equal(Setup.LicenceServer, Read("pending-server.txt"));
-        Assert.Equal("client-id-1234", Read("pending-spotify.txt"));
-        Assert.Equal("someone", Read("pending-tiktok.txt"));
-        Assert.NotEqual("", Read("pending-twitch.txt"));
+        bool uiTest = ConfigEditor.UiTest;
+        string configPath = ConfigEditor.BotConfigPath;
+        ConfigEditor.UiTest = true;
+        ConfigEditor.BotConfigPath = Path.Combine(dir, "bot_config.json");
+        try
+        {
+            Assert.True(ConfigEditor.TryReadPendingText(tiktok, out value));
+            Assert.True(ConfigEditor.SaveThenConsumePendingFile(tiktok, value, ConfigEditor.SaveTikTokHandle));
+            Assert.Equal("someone", ConfigEditor.LoadTikTokHandle());
+        }
+        finally
+        {
+            ConfigEditor.UiTest = uiTest;
+            ConfigEditor.BotConfigPath = configPath;
+        }
+        Assert.False(File.Exists(tiktok));
+
+        Assert.True(ConfigEditor.TryReadPendingText(Path.Combine(dir, "pending-spotify.txt"), out value));
+        Assert.Equal("client-id-1234", value.Trim());
+
+        Assert.True(ConfigEditor.TryReadPendingText(twitch, out value));
+        Assert.False(ConfigEditor.ConsumePendingOnSuccess(true, twitch, "a marker from another launch"));
+        Assert.True(File.Exists(twitch));
+        Assert.True(ConfigEditor.ConsumePendingOnSuccess(true, twitch, value.Trim()));
+        Assert.False(File.Exists(twitch));
+
+        Assert.True(PendingSecret.IsProtected(licence));
+        Assert.Equal(Setup.LicenceServer, File.ReadAllText(Path.Combine(dir, "pending-server.txt")).Trim());
+        string path = licence, stamp = "AID-OTHEROTHEROTHEROTHER";
+        Assert.False(SubscriptionClient.ConsumePendingLicenceFile(ref path, ref stamp));
+        Assert.True(File.Exists(licence));
+        stamp = null;
+        Assert.True(SubscriptionClient.ConsumePendingLicenceFile(ref path, ref stamp));
+        Assert.Equal("SB-AAAA-BBBB-CCCC-DDDD", stamp);
+        Assert.False(File.Exists(licence));
+        Assert.False(File.Exists(Path.Combine(dir, "pending-server.txt")));
 
         // Unticking Twitch and clearing the TikTok name take the hand-offs back.
+        Call("SavePendingTwitch", true);
+        Call("SavePendingTikTok", "@someone");
         Call("SavePendingTwitch", false);
         Call("SavePendingTikTok", " ");
-        Assert.False(File.Exists(Path.Combine(Setup.DataDir, "pending-twitch.txt")));
-        Assert.False(File.Exists(Path.Combine(Setup.DataDir, "pending-tiktok.txt")));
-    }
-
-    static string Read(string name)
-    {
-        return File.ReadAllText(Path.Combine(Setup.DataDir, name)).Trim().TrimStart('@');
+        Assert.False(File.Exists(twitch));
+        Assert.False(File.Exists(tiktok));
     }
 }
