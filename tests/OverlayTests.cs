@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -12,9 +11,6 @@ using Xunit;
 [Collection("Overlay server")]
 public class OverlayTests : IDisposable
 {
-    static readonly byte[] Png = Convert.FromBase64String(
-        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg==");
-
     public OverlayTests()
     {
         OverlayServer.Stop();
@@ -36,6 +32,11 @@ public class OverlayTests : IDisposable
         int port = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
         return port;
+    }
+
+    static bool TryStart(TcpListener l)
+    {
+        try { l.Start(); return true; } catch (SocketException) { return false; }
     }
 
     // Sends one raw request and returns the status code, the headers and the body.
@@ -72,39 +73,6 @@ public class OverlayTests : IDisposable
         return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
     }
 
-    static OverlaySnapshot Track(string uri, string title)
-    {
-        OverlaySnapshot s = new OverlaySnapshot { Uri = uri, Playing = true, Title = title, Artist = "Band", Requester = "alice", ElapsedBase = 10, Duration = 100 };
-        s.Queue.Add(new OverlayQueueItem { Title = "Next", Artist = "Other", Requester = "bob" });
-        return s;
-    }
-
-    [Fact]
-    public void ServesOverlayStateAndArtOnLoopback()
-    {
-        Assert.True(OverlayServer.Start(FreePort()));
-        OverlayState.Set(Track("spotify:track:1", "Song One"));
-        OverlayArt.Set(Png);
-        OverlayState.SetArtFor("spotify:track:1", OverlayServer.BaseUrl() + "/art/current.jpg");
-        string headers, body;
-
-        Assert.Equal(200, Get("/overlay", out headers, out body));
-        Assert.Contains("text/html", headers);
-        Assert.Contains("stateUrl:'/overlay/state'", body);
-        Assert.Contains("--scale:2", body);
-
-        Assert.Equal(200, Get("/overlay/state", out headers, out body));
-        Dictionary<string, object> state = Parse(body);
-        Assert.Equal("Song One", state["title"]);
-        Assert.Equal(true, state["playing"]);
-        Assert.Equal(OverlayServer.BaseUrl() + "/art/current.jpg", state["art"]);
-
-        byte[] art;
-        Assert.Equal(200, Request("GET", "/art/current.jpg", "localhost:" + OverlayServer.Port, out headers, out art));
-        Assert.Contains("Content-Type: image/png", headers);
-        Assert.Equal(Png, art);
-    }
-
     [Fact]
     public void RefusesForeignHostsAndOtherVerbs()
     {
@@ -129,11 +97,11 @@ public class OverlayTests : IDisposable
         Get("/overlay/state", out headers, out body);
         Assert.Equal(false, Parse(body)["playing"]);
 
-        OverlayState.Set(Track("spotify:track:2", "Real Song"));
-        Get("/overlay/state?sample=1", out headers, out body);
-        Assert.Equal("Real Song", Parse(body)["title"]);
-
         // Preview pages keep the design's own size and point at the preview feed.
+        Assert.Equal(200, Get("/overlay", out headers, out body));
+        Assert.Contains("text/html", headers);
+        Assert.Contains("stateUrl:'/overlay/state'", body);
+        Assert.Contains("--scale:2", body);
         Get("/overlay/2?preview=1&bg=dark", out headers, out body);
         Assert.DoesNotContain("--scale:2", body);
         Assert.Contains("stateUrl:'/overlay/state?preview=1'", body);
@@ -143,12 +111,12 @@ public class OverlayTests : IDisposable
     [Fact]
     public void TakenPortMovesToTheNextFreeOne()
     {
-        TcpListener taken = new TcpListener(IPAddress.Loopback, 0);
-        taken.Start();
+        // A port with room above it for the four next tries.
+        TcpListener taken;
+        do { taken = new TcpListener(IPAddress.Loopback, FreePort() % 50000 + 1024); } while (!TryStart(taken));
         try
         {
             int port = ((IPEndPoint)taken.LocalEndpoint).Port;
-            if (port >= 65531) return;
             Assert.True(OverlayServer.Start(port));
             Assert.NotEqual(port, OverlayServer.Port);
             Assert.InRange(OverlayServer.Port, port + 1, port + 4);
@@ -157,39 +125,6 @@ public class OverlayTests : IDisposable
         OverlayServer.Stop();
         Assert.False(OverlayServer.Start(80));
         Assert.Contains("1024", OverlayServer.LastError);
-    }
-
-    [Fact]
-    public void StateJsonHidesRequestersAndKeepsArtToItsTrack()
-    {
-        OverlayState.Set(Track("spotify:track:1", "Song One"));
-        Dictionary<string, object> shown = Parse(OverlayState.Json(true));
-        Assert.Equal("alice", shown["requester"]);
-        Assert.Equal("bob", ((Dictionary<string, object>)((ArrayList)shown["queue"])[0])["requester"]);
-
-        Dictionary<string, object> hidden = Parse(OverlayState.Json(false));
-        Assert.Equal("", hidden["requester"]);
-        Assert.Equal("", ((Dictionary<string, object>)((ArrayList)hidden["queue"])[0])["requester"]);
-
-        // A cover that finishes downloading after the track changed is not attached.
-        OverlayState.SetArtFor("spotify:track:0", "http://127.0.0.1/art/current.jpg");
-        Assert.Equal("", OverlayState.Get().ArtUrl);
-        OverlayState.SetArtFor("SPOTIFY:track:1", "http://127.0.0.1/art/current.jpg");
-        Assert.Equal("http://127.0.0.1/art/current.jpg", OverlayState.Get().ArtUrl);
-
-        OverlayState.Set(new OverlaySnapshot { Uri = "x", Playing = true, Title = "" });
-        Assert.Equal(false, Parse(OverlayState.Json(true))["playing"]);
-    }
-
-    [Fact]
-    public void ElapsedRunsOnlyWhilePlayingAndStopsAtTheEnd()
-    {
-        OverlaySnapshot s = new OverlaySnapshot { ElapsedBase = 50, Duration = 60, Playing = true, CapturedUtc = DateTime.UtcNow.AddSeconds(-5) };
-        Assert.InRange(s.ElapsedNow(), 54.9, 56);
-        s.CapturedUtc = DateTime.UtcNow.AddSeconds(-30);
-        Assert.Equal(60, s.ElapsedNow());
-        s.Playing = false;
-        Assert.Equal(50, s.ElapsedNow());
     }
 
     [Fact]

@@ -2,11 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Threading;
+using System.Web.Script.Serialization;
 using Xunit;
 
 // Song requests: the queue mirror that keeps requester credit, the
-// one-skip-per-play rule, and (with the stand-ins) sign-in, requests, skip and pause end to end.
+// one-skip-per-play rule, and (with the stand-ins) sign-in, requests, the overlay, skip and pause
+// end to end.
 public class SpotifyTests : IDisposable
 {
     readonly string dir = Path.Combine(Path.GetTempPath(), "spotify-" + Guid.NewGuid().ToString("N"));
@@ -86,6 +89,7 @@ public class SpotifyTests : IDisposable
 
         Stub.Call("POST", "/spotify/next");   // the streamer moves on; the request plays
         Assert.Equal("Now playing: Neon Rain by Kofi & The Static", SpotifyCommands.SpotifyCurrent());
+        Overlay();
         Assert.Equal(SkipPolicy.Refusal, SpotifyCommands.SpotifySkip("bob", "twitch|12", false));
         Assert.Equal("Skipped!", SpotifyCommands.SpotifySkip("alice", "twitch|11", false));
         Assert.DoesNotContain("Neon Rain", Stub.Call("GET", "/spotify/player"));
@@ -93,5 +97,47 @@ public class SpotifyTests : IDisposable
         Assert.Equal("Paused.", SpotifyCommands.SpotifyPause("Engine", "dashboard|owner", true, true));
         Assert.Contains("\"is_playing\":false", Stub.Call("GET", "/spotify/player"));
         Assert.Equal("Playing!", SpotifyCommands.SpotifyResume("Engine", "dashboard|owner", true, true));
+    }
+
+    // The overlay as the window feeds it: its now-playing check reads the player's own snapshot
+    // (SpotifyPlaybackNow), publishes it and fetches the cover from the stand-in's i.scdn.co.
+    void Overlay()
+    {
+        bool uiTest = ConfigEditor.UiTest;
+        string configPath = ConfigEditor.BotConfigPath;
+        ConfigEditor.UiTest = true;
+        ConfigEditor.BotConfigPath = Path.Combine(dir, "bot_config.json");
+        File.WriteAllText(ConfigEditor.BotConfigPath, "{\"dataDir\":\"" + dir + "\"}");
+        OverlayState.Clear();
+        OverlayArt.Clear();
+        Assert.True(OverlayServer.Start(8095));
+        try
+        {
+            using (ConfigEditor editor = new ConfigEditor())
+            {
+                SpotifyCommands.Config = () => cfg;
+                typeof(ConfigEditor).GetMethod("CheckNowPlaying", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, null);
+                for (int i = 0; i < 100 && (OverlayState.Get() == null || OverlayState.Get().ArtUrl.Length == 0); i++) Thread.Sleep(100);
+            }
+            var web = new WebClient();
+            var state = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(web.DownloadString(OverlayServer.BaseUrl() + "/overlay/state?sample=1"));
+            Assert.Equal("Neon Rain", state["title"]);
+            Assert.Equal("alice", state["requester"]);
+            Assert.Equal(true, state["playing"]);
+            Assert.Equal(OverlayServer.BaseUrl() + "/art/current.jpg", state["art"]);
+            Assert.Equal("image/jpeg", OverlayArt.ContentType(web.DownloadData(OverlayServer.BaseUrl() + "/art/current.jpg")));
+            Assert.Equal("", new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(OverlayState.Json(false))["requester"]);
+            // A cover that finishes downloading after the track changed is not attached.
+            OverlayState.SetArtFor("spotify:track:other", "http://127.0.0.1/art/old.jpg");
+            Assert.Equal(OverlayServer.BaseUrl() + "/art/current.jpg", OverlayState.Get().ArtUrl);
+        }
+        finally
+        {
+            OverlayServer.Stop();
+            OverlayState.Clear();
+            OverlayArt.Clear();
+            ConfigEditor.UiTest = uiTest;
+            ConfigEditor.BotConfigPath = configPath;
+        }
     }
 }
