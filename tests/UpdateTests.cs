@@ -101,7 +101,11 @@ public class UpdateTests : IDisposable
         Directory.CreateDirectory(data);
         File.WriteAllText(Path.Combine(data, "update-state.json"), "{\"pendingVersion\":\"1.0.2\",");
         using (Process app = StartApp(home))
-            Assert.True(app.WaitForExit(60000));
+        {
+            bool stopped = app.WaitForExit(60000);
+            if (!stopped) app.Kill();
+            Assert.True(stopped);
+        }
         Assert.False(File.Exists(Path.Combine(data, "bot_config.json")));
 
         File.Delete(Path.Combine(data, "update-state.json"));
