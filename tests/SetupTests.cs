@@ -151,15 +151,9 @@ public class SetupTests : IDisposable
         Assert.False(File.Exists(twitch));
 
         Assert.True(PendingSecret.IsProtected(licence));
+        Assert.True(PendingSecret.TryRead(licence, out value));
+        Assert.Equal("SB-AAAA-BBBB-CCCC-DDDD", value.Trim());
         Assert.Equal(Setup.LicenceServer, File.ReadAllText(Path.Combine(dir, "pending-server.txt")).Trim());
-        string path = licence, stamp = "AID-OTHEROTHEROTHEROTHER";
-        Assert.False(SubscriptionClient.ConsumePendingLicenceFile(ref path, ref stamp));
-        Assert.True(File.Exists(licence));
-        stamp = null;
-        Assert.True(SubscriptionClient.ConsumePendingLicenceFile(ref path, ref stamp));
-        Assert.Equal("SB-AAAA-BBBB-CCCC-DDDD", stamp);
-        Assert.False(File.Exists(licence));
-        Assert.False(File.Exists(Path.Combine(dir, "pending-server.txt")));
 
         // Unticking Twitch and clearing the TikTok name take the hand-offs back.
         Call("SavePendingTwitch", true);

@@ -438,29 +438,6 @@ internal static class SubscriptionClient
         catch { return false; }
     }
 
-    /// <summary>
-    /// Removes setup's licence hand-off (and the server address left beside it) once it has been
-    /// dealt with. A stamp, when given, must still match the file's value; afterwards it holds the
-    /// consumed value and path is cleared.
-    /// </summary>
-    internal static bool ConsumePendingLicenceFile(ref string path, ref string stamp)
-    {
-        if (string.IsNullOrEmpty(path)) return false;
-        string now;
-        PendingSecret.TryRead(path, out now);
-        if (stamp != null && !string.Equals(now.Trim(), stamp.Trim(), StringComparison.Ordinal)) return false;
-        try
-        {
-            File.Delete(path);
-            string server = Path.Combine(Path.GetDirectoryName(path) ?? "", "pending-server.txt");
-            if (File.Exists(server)) File.Delete(server);
-        }
-        catch { return false; }
-        stamp = now.Trim();
-        path = "";
-        return true;
-    }
-
     // ---- the public song link ----
 
     internal static Reply WidgetRegister(State s)
