@@ -411,8 +411,9 @@ internal class CPHInline : Streamer.bot.Plugin.Interface.CPHInline
                 if (twitch || TikTokRulesPolicy.RefusalDue(who, DateTime.UtcNow)) SendReply(DeniedText(gate, twitch), twitch);
                 return true;
             }
-            // A TikTok ask has already passed the reader's own cooldown (TikTokBuiltIn); asking
-            // the shared table again would find that ask and drop it.
+            // A TikTok ask has already passed the reader's own per-viewer cooldown (TikTokBuiltIn)
+            // and arrives here under the reader's handle, so the table would hold every TikTok
+            // viewer to one shared gap.
             string why;
             if (twitch && !ViewerCooldown.Allow(who, DateTime.UtcNow, out why, cfg.ViewerCooldownSeconds)) { BotDiagnostics.Diag(cfg, "cooldown: " + why); return true; }
         }
