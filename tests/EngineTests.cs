@@ -98,7 +98,7 @@ public class EngineTests : IDisposable
         new WebClient().UploadString("http://127.0.0.1:11434/api/pull", "{\"name\":\"gemma4:12b\",\"stream\":false}");
         File.WriteAllText(Path.Combine(dir, "key.json"), "{\"api_key\":\"test-key\"}");
         string provider = "{{\"name\":\"{0}\",\"enabled\":true,\"url\":\"{1}\",\"model\":\"m\",\"secretsFile\":\"key.json\",\"timeoutMs\":5000}}";
-        Config("\"cloudFallbacks\":[" + string.Format(provider, "first", "http://127.0.0.1:" + ClosedPort() + "/v1/chat/completions") + ","
+        Config("\"cloudFallbacks\":[" + string.Format(provider, "first", "http://127.0.0.1:" + Stub.FreePort() + "/v1/chat/completions") + ","
             + string.Format(provider, "second", "https://api.groq.com/openai/v1/chat/completions") + "],"
             + "\"ollama\":{\"enabled\":true,\"url\":\"http://127.0.0.1:11434\",\"numGpu\":0,\"fallbackMode\":\"always\"}");
         try
@@ -121,13 +121,4 @@ public class EngineTests : IDisposable
     }
 
     static object[] JsonRows(string json) { return (object[])new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(json); }
-
-    static int ClosedPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 }

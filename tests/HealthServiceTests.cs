@@ -92,7 +92,7 @@ public class HealthServiceTests : IDisposable
     [Fact]
     public void LocalPassSaysItIsCheckingAndNamesWhatIsOff()
     {
-        Assert.True(OverlayServer.Start(FreePort()));
+        Assert.True(OverlayServer.Start(Stub.FreePort()));
         var c = Capture(new HealthInputs { OllamaOn = true, OllamaUrl = "http://127.0.0.1:11434", OllamaModel = "m", LocalFallbackMode = "always", OverlayOn = true, ClipsOn = true, NoNetwork = true });
         string report;
         var rows = HealthService.BuildLocal(c, out report);
@@ -132,16 +132,7 @@ public class HealthServiceTests : IDisposable
     [Fact]
     public void OverlayProbeReadsTheOverlayPage()
     {
-        Assert.True(OverlayServer.Start(FreePort()));
+        Assert.True(OverlayServer.Start(Stub.FreePort()));
         Assert.Equal(1, Probe(Capture(new HealthInputs { OverlayOn = true }), "Overlay").Level);
-    }
-
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }

@@ -25,15 +25,6 @@ public class OverlayTests : IDisposable
         OverlayArt.Clear();
     }
 
-    static int FreePort()
-    {
-        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     static bool TryStart(TcpListener l)
     {
         try { l.Start(); return true; } catch (SocketException) { return false; }
@@ -76,7 +67,7 @@ public class OverlayTests : IDisposable
     [Fact]
     public void RefusesForeignHostsAndOtherVerbs()
     {
-        Assert.True(OverlayServer.Start(FreePort()));
+        Assert.True(OverlayServer.Start(Stub.FreePort()));
         string headers; byte[] body;
         Assert.Equal(403, Request("GET", "/overlay", "evil.example", out headers, out body));
         Assert.Equal(403, Request("GET", "/overlay", "127.0.0.1:1", out headers, out body));
@@ -90,7 +81,7 @@ public class OverlayTests : IDisposable
     [Fact]
     public void PreviewGetsSampleOnlyWhileNothingPlays()
     {
-        Assert.True(OverlayServer.Start(FreePort()));
+        Assert.True(OverlayServer.Start(Stub.FreePort()));
         string headers, body;
         Get("/overlay/state?preview=1", out headers, out body);
         Assert.Equal("Sample Song", Parse(body)["title"]);
@@ -113,7 +104,7 @@ public class OverlayTests : IDisposable
     {
         // A port with room above it for the four next tries.
         TcpListener taken;
-        do { taken = new TcpListener(IPAddress.Loopback, FreePort() % 50000 + 1024); } while (!TryStart(taken));
+        do { taken = new TcpListener(IPAddress.Loopback, Stub.FreePort() % 50000 + 1024); } while (!TryStart(taken));
         try
         {
             int port = ((IPEndPoint)taken.LocalEndpoint).Port;

@@ -51,6 +51,16 @@ static class Stub
         using (var wc = new WebClient())
             return method == "GET" ? wc.DownloadString("http://127.0.0.1:18080" + path) : wc.UploadString("http://127.0.0.1:18080" + path, method, body);
     }
+
+    /// <summary>A loopback port that was free a moment ago (nothing listens on it now).</summary>
+    internal static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
 }
 
 /// <summary>A fact that is skipped, with the reason, when the stand-ins are not running.</summary>

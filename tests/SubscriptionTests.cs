@@ -17,12 +17,6 @@ public class SubscriptionTests : IDisposable
     public SubscriptionTests() { Directory.CreateDirectory(folder); }
     public void Dispose() { try { Directory.Delete(folder, true); } catch { } }
 
-    static int FreePort()
-    {
-        TcpListener l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port;
-    }
-
     static T Field<T>(ConfigEditor editor, string name)
     {
         return (T)typeof(ConfigEditor).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(editor);
@@ -67,7 +61,7 @@ public class SubscriptionTests : IDisposable
     [Fact]
     public async Task UnreachableServerIsARefusal()
     {
-        SubscriptionClient.State st = new SubscriptionClient.State { BackendUrl = "http://127.0.0.1:" + FreePort() };
+        SubscriptionClient.State st = new SubscriptionClient.State { BackendUrl = "http://127.0.0.1:" + Stub.FreePort() };
         SubscriptionClient.Reply r = await SubscriptionClient.Activate(st, Key);
         Assert.False(r.Ok);
         Assert.False(r.Reachable);
