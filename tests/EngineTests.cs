@@ -120,5 +120,14 @@ public class EngineTests : IDisposable
         finally { Stub.Call("DELETE", "/state/groq.status"); }
     }
 
+    // A provider reply with an unquoted key reads as no answer instead of hanging the reader.
+    [Fact]
+    public void MalformedReplyReadsAsMissing()
+    {
+        var read = System.Threading.Tasks.Task.Run(() => AiJson.JsonStr("{\"choices\":[{message:{content:\"hi\"}}]}", "choices.0.message.content"));
+        Assert.True(read.Wait(5000));
+        Assert.Equal("", read.Result);
+    }
+
     static object[] JsonRows(string json) { return (object[])new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(json); }
 }

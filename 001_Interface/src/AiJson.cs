@@ -88,6 +88,7 @@ internal static JNode ParseValue(string s, ref int i) {
  if (c == 'n') { i += 4; return JNode.Null(); }
  // number
  int start = i; while (i < s.Length && "-+.eE0123456789".IndexOf(s[i]) >= 0) i++;
+ if (i == start) throw new FormatException();
  // Number characters are collected into one run and parsed with the invariant culture; a run that
  // does not parse as a double leaves Num at 0.
  var node = new JNode(); double d; if (double.TryParse(s.Substring(start, i - start), NumberStyles.Float, CultureInfo.InvariantCulture, out d)) node.Num = d;
