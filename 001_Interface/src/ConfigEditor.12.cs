@@ -331,7 +331,7 @@ internal partial class ConfigEditor : Form {
     internal void DashboardPlayPause()
     {
         bool playing = false; try { OverlaySnapshot o = OverlayState.Get(); playing = o != null && o.Playing; } catch { }
-        ThreadPool.QueueUserWorkItem(delegate { try { var bot = new CPHInline(); string msg = playing ? SpotifyCommands.SpotifyPause("Engine", "dashboard|owner", true, true) : SpotifyCommands.SpotifyResume("Engine", "dashboard|owner", true, true); this.BeginInvoke((Action)delegate { SetBarStatus(msg); if (dashboardGrid != null) dashboardGrid.RefreshData(); }); } catch (Exception ex) { this.BeginInvoke((Action)delegate { SetBarStatus("Music control failed: " + ex.Message); }); } });
+        ThreadPool.QueueUserWorkItem(delegate { try { var bot = new CPHInline(); string msg = playing ? SpotifyCommands.SpotifyPause("Engine", "dashboard|owner", true, true) : SpotifyCommands.SpotifyResume("Engine", "dashboard|owner", true, true); this.BeginInvoke((Action)delegate { SetBarStatus(msg); if (dashboardGrid != null) dashboardGrid.RefreshData(); }); } catch (Exception ex) { try { this.BeginInvoke((Action)delegate { SetBarStatus("Music control failed: " + ex.Message); }); } catch { } } });
     }
     internal void DashboardSkip()
     {
