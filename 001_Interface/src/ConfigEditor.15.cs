@@ -646,6 +646,7 @@ internal partial class ConfigEditor : Form
             lblLiveStatus.Text = "Live. The local AI model is refreshed while it is in use.";
             lblLiveStatus.ForeColor = Theme.OkText;
             // Going live warms the model at once instead of waiting for the first timer tick.
+            if (liveTimer != null) liveTimer.Start();
             KeepLocalModelLoaded();
         }
         else
@@ -656,6 +657,7 @@ internal partial class ConfigEditor : Form
             lblLiveStatus.ForeColor = Theme.Muted;
             // Only the offline path also writes to the status bar.
             SetBarStatus("Offline. The local AI model loads when a reply needs it.");
+            if (liveTimer != null) liveTimer.Stop();
         }
     }
 
