@@ -167,10 +167,10 @@ internal partial class ConfigEditor : System.Windows.Forms.Form {
                     panel.AppendText("> Buddy: " + note + Environment.NewLine, CurrentAiStatusTag());
                     panel.ScrollToCaret();
                 }));
-                // The retry sleeps 15 seconds on the pool thread and then calls WarmUpOllama from
-                // that same thread; attempt < 2 allows at most three attempts in total.
+                // The retry sleeps 15 seconds on the pool thread and then posts WarmUpOllama to
+                // the UI thread; attempt < 2 allows at most three attempts in total.
                 if (!loaded && attempt < 2)
-                { System.Threading.Thread.Sleep(15000); WarmUpOllama(attempt + 1); }
+                { System.Threading.Thread.Sleep(15000); BeginInvoke(new Action(delegate { WarmUpOllama(attempt + 1); })); }
             }
             else if (!loaded && attempt < 2)
             { System.Threading.Thread.Sleep(15000); BeginInvoke(new Action(delegate { WarmUpOllama(attempt + 1); })); }
