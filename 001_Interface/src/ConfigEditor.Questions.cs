@@ -138,9 +138,10 @@ internal partial class ConfigEditor : Form
                     foreach (Control c in row.Controls)
                     {
                         // Buttons are placed from the right edge leftwards in control order, each
-                        // 8 pixels left of the one before and never left of 8 pixels.
+                        // 8 pixels left of the one before and never left of 8 pixels. The wide
+                        // label ends 8 pixels short of the row's buttons, which follow it.
                         if (c is Button) { c.Left = Math.Max(8, right - c.Width); right = Math.Max(0, c.Left - 8); }
-                        else if (c is Label && c.Width > 60) c.Width = Math.Max(80, right - c.Width - 8);
+                        else if (c is Label && c.Width > 60) c.Width = Math.Max(80, right - c.Left - 8 - row.Controls.OfType<Button>().Sum(b => b.Width + 8));
                     }
                 }
             }
