@@ -40,6 +40,9 @@ public class StubsTests
         Assert.Equal("ESPN", source);
         Assert.Equal("Final: Kansas City Chiefs 14, San Francisco 49ers 27. Source: ESPN. Date: 2025-11-16.",
             SportsLookup.TryAnswer("nfl: Chiefs score yesterday?", now, SportsLookup.HttpGet, out source));
+        // "win" asks for the game, not the season record; "was" is a word here, not Washington (WAS).
+        Assert.StartsWith("Final: Kansas City Chiefs 14,", SportsLookup.TryAnswer("nfl: did the Chiefs win yesterday?", now, SportsLookup.HttpGet, out source));
+        Assert.StartsWith("Final: Kansas City Chiefs 14,", SportsLookup.TryAnswer("nfl: what was the Chiefs score yesterday?", now, SportsLookup.HttpGet, out source));
     }
 }
 

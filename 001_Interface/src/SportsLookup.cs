@@ -174,7 +174,7 @@ internal static class SportsLookup
     {
         string q = question ?? "";
         bool score = Regex.IsMatch(q, @"\b(score|scores|playing|play|played|game|games|matchup|kickoff|start time|final|result|results|schedule|win|won|lose|lost|beat)\b", RegexOptions.IgnoreCase);
-        bool record = Regex.IsMatch(q, @"\b(record|records|standing|standings|season|wins?|losses?|doing|division|rank|ranked|so far)\b", RegexOptions.IgnoreCase);
+        bool record = Regex.IsMatch(q, @"\b(record|records|standing|standings|season|wins|losses?|doing|division|rank|ranked|so far)\b", RegexOptions.IgnoreCase);
         // When both patterns match, Record wins: "did the Bills win, what's their record" is
         // Record. "wins" matches only the record pattern, because the word boundaries stop "win"
         // from matching inside it.
@@ -190,7 +190,7 @@ internal static class SportsLookup
         // occur in ordinary questions; full names and abbreviations are accepted on their own.
         bool footballContext = Regex.IsMatch(q, @"\b(nfl|football)\b", RegexOptions.IgnoreCase);
         foreach (NflTeam t in Teams)
-            if (Word(q, t.Name) || Word(q, t.Abbr)) return t;
+            if (Word(q, t.Name) || Regex.IsMatch(q, @"\b" + Regex.Escape(t.Abbr) + @"\b")) return t;
         if (footballContext)
         {
             foreach (NflTeam t in Teams)
@@ -252,7 +252,7 @@ internal static class SportsLookup
             if (type.Length > 0 && type != "reg") continue;
             // Games dated after today are skipped, and an event whose date cannot be parsed is
             // skipped too.
-            DateTime evDate; if (!DateTime.TryParse(AiJson.JStr(ev, "date", ""), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out evDate) || evDate.Date > now.Date) continue;
+            DateTime evDate; if (!DateTime.TryParse(AiJson.JStr(ev, "date", ""), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out evDate) || EasternDate(evDate) > now.Date) continue;
             AiJson.JNode comp = AiJson.JGet(ev, "competitions.0");
             if (comp == null) continue;
             string state = AiJson.JStr(comp, "status.type.state", AiJson.JStr(ev, "status.type.state", ""));
@@ -306,7 +306,7 @@ internal static class SportsLookup
             if (comp == null) continue;
             AiJson.JNode me = FindCompetitor(comp, team);
             if (me == null) continue;
-            DateTime evDate; if (!DateTime.TryParse(AiJson.JStr(ev, "date", ""), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out evDate) || evDate.Date != target.Date) { matchedWrongDate = true; continue; }
+            DateTime evDate; if (!DateTime.TryParse(AiJson.JStr(ev, "date", ""), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out evDate) || EasternDate(evDate) != target.Date) { matchedWrongDate = true; continue; }
             AiJson.JNode other = OtherCompetitor(comp, me);
             string opp = other == null ? "their opponent" : AiJson.JStr(other, "team.displayName", "their opponent");
             bool completed = AiJson.JBool(comp, "status.type.completed", AiJson.JBool(ev, "status.type.completed", false));
@@ -336,6 +336,12 @@ internal static class SportsLookup
         // This line runs only when no event in the feed involves the team, so the absence of a
         // game is stated as a sourced fact.
         return "The " + team.Name + " have no NFL game " + (target.Date == now.Date ? "today" : "on " + target.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)) + ". Source: ESPN. Date: " + target.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".";
+    }
+
+    private static DateTime EasternDate(DateTime when)
+    {
+        try { return TimeZoneInfo.ConvertTime(when, TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time")).Date; }
+        catch { return when.Date; }
     }
 
     private static AiJson.JNode FindCompetitor(AiJson.JNode comp, NflTeam team)
