@@ -212,6 +212,8 @@ internal static class SpotifyCommands
                 return "That song is explicit, so it is not available in this stream.";
             // lastPlayedId is read before the mirror is rewritten, so saving the new request keeps
             // the link to the track last announced as playing.
+            lock (QueueMirrorLock)
+            {
             string last = QueueLastPlayedId();
             var requesters = LoadQueueMirror();
             PruneQueueMirror(requesters, pending, nowUri);
@@ -270,6 +272,7 @@ internal static class SpotifyCommands
             pos = requesters.Count;
 
             return SpotifyMessagePolicy.AddedToQueue(pos, user, add, fromTwitch, C.MaxReplyChars);
+            }
         }
         catch (Exception ex) { Diag("spotify play failed: " + ex.Message); return "Spotify could not do that just now. Try again."; }
     }
@@ -757,8 +760,11 @@ internal static class SpotifyCommands
     {
         try
         {
+            lock (QueueMirrorLock)
+            {
             var q = LoadQueueMirror();
             SaveQueueMirror(q, uri ?? "");
+            }
         }
         catch { }
     }
@@ -773,10 +779,13 @@ internal static class SpotifyCommands
             if (token == null) return;
             string json = SpotifyGet("https://api.spotify.com/v1/me/player/queue", token);
             var live = ParseTracks(json, json.IndexOf("\"queue\"", StringComparison.Ordinal));
+            lock (QueueMirrorLock)
+            {
             var q = LoadQueueMirror();
             string last = QueueLastPlayedId();
             PruneQueueMirror(q, live, currentUri);
             SaveQueueMirror(q, last);
+            }
         }
         catch { /* stale rows are pruned on the next command instead */ }
     }
