@@ -85,6 +85,11 @@ internal static class SpotifySecretsStore {
             }
             throw new InvalidOperationException("Spotify secrets migration verification failed.");
         }
+        try {
+            if (File.Exists(backup)) File.Delete(backup);
+        } catch {
+            // best-effort removal once the protected file is verified
+        }
         return roundTrip;
     }
 
