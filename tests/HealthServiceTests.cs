@@ -135,4 +135,14 @@ public class HealthServiceTests : IDisposable
         Assert.True(OverlayServer.Start(Stub.FreePort()));
         Assert.Equal(1, Probe(Capture(new HealthInputs { OverlayOn = true }), "Overlay").Level);
     }
+
+    // The problem report sent to support carries the redacted tail of the app's logs.
+    [Fact]
+    public void ProblemReportKeepsTheTokenOutOfTheLogTail()
+    {
+        File.WriteAllText(Path.Combine(dir, "twitch.log"), "helix call failed, authorization: Bearer abcd1234efgh5678\r\n");
+        string report = editor.BuildProblemReportText();
+        Assert.Contains("authorization=[redacted]", report);
+        Assert.DoesNotContain("abcd1234efgh5678", report);
+    }
 }

@@ -102,7 +102,7 @@ internal static class LogRedaction {
     static string ScrubCredentials(string s) {
         // A key followed by ':' or '=' becomes key=[redacted]; for example, "token: abc1," becomes
         // "token=[redacted],". The value ends at whitespace, a comma or a semicolon.
-        s = Regex.Replace(s, @"(?i)\b(device.?token|access[_-]?token|refresh[_-]?token|token|api[_-]?key|authorization|bearer|password|secret|signing[_-]?key)\b\s*[:=]\s*[^\s,;]+", "$1=" + Redacted);
+        s = Regex.Replace(s, @"(?i)\b(device.?token|access[_-]?token|refresh[_-]?token|token|api[_-]?key|authorization|bearer|password|secret|signing[_-]?key)\b\s*[:=]\s*(?:bearer\s+)?[^\s,;]+", "$1=" + Redacted);
         s = Regex.Replace(s, @"(?i)(bearer\s+)[A-Za-z0-9._~+/=-]{8,}", "$1" + Redacted);
         // Name keys match only when followed by '='.
         s = Regex.Replace(s, @"(?i)\b(user|username|nickname|viewer|handle)\s*=\s*[^\s,;]+", "$1=" + Redacted);
