@@ -1024,7 +1024,9 @@ internal sealed class TwitchChat : ITwitchStatusSource
             var dict = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(File_()));
             access = Unprotect(Convert.ToString(dict["accessToken"]));
             refresh = Unprotect(Convert.ToString(dict["refreshToken"]));
-            expiresAt = DateTime.Parse(Convert.ToString(dict["expiresAt"]));
+            expiresAt = DateTime.Parse(Convert.ToString(dict["expiresAt"]), null,
+                System.Globalization.DateTimeStyles.AssumeUniversal |
+                System.Globalization.DateTimeStyles.AdjustToUniversal);
             scopes = dict.ContainsKey("scopes") ? JoinScopes(dict["scopes"]) : "";
             return access.Length > 0;
         }
@@ -1236,7 +1238,9 @@ internal sealed class TwitchChat : ITwitchStatusSource
                     var d = js.Deserialize<Dictionary<string, object>>(
                         File.ReadAllText(File_()));
                     string a = Unprotect(Convert.ToString(d["accessToken"]));
-                    DateTime e = DateTime.Parse(Convert.ToString(d["expiresAt"]));
+                    DateTime e = DateTime.Parse(Convert.ToString(d["expiresAt"]), null,
+                        System.Globalization.DateTimeStyles.AssumeUniversal |
+                        System.Globalization.DateTimeStyles.AdjustToUniversal);
                     if (a.Length > 0 && a != access && e > DateTime.UtcNow)
                     {
                         access = a;
@@ -1791,6 +1795,8 @@ internal sealed class TwitchChat : ITwitchStatusSource
             // several replies can therefore be in flight at once and finish in any order.
             ThreadPool.QueueUserWorkItem(delegate
             {
+              try
+              {
                 ConfigEditor.BotAnswer a = ask(question, viewer);
                 if (a.Silent)
                 {
@@ -1827,6 +1833,11 @@ internal sealed class TwitchChat : ITwitchStatusSource
                 if (!resp.StartsWith("ERROR")) RememberTwitchSent(resp, a.Reply);
                 log(resp.StartsWith("ERROR") ? "not sent: " + resp :
                     "sent (" + a.Ms + " ms): " + a.Reply);
+              }
+              catch (Exception ex)
+              {
+                log("not sent: " + ex.Message);
+              }
             });
         }
         catch (Exception ex)
