@@ -162,6 +162,11 @@ internal sealed class TwitchWebView2Window : IDisposable
             {
                 // Any exception here, or a browser whose core was never created, gives an empty
                 // title.
+                if (form != null && form.InvokeRequired)
+                    return (string)form.Invoke(new Func<string>(delegate
+                    {
+                        return web != null && web.CoreWebView2 != null ? web.CoreWebView2.DocumentTitle : "";
+                    }));
                 return web != null && web.CoreWebView2 != null ? web.CoreWebView2.DocumentTitle : "";
             }
             catch
