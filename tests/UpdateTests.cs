@@ -132,15 +132,15 @@ public class UpdateTests : IDisposable
     public void PendingRecordFromAFailedUpdateStartsAndStepsBack()
     {
         string from = Sha("old"), to = Sha("new");
-        UpdateStateData d = new UpdateStateData { PendingVersion = "1.0.2", PendingFromSha256 = from, PendingToSha256 = to, PendingAttempts = 1 };
-        // The new build started once and never confirmed: it runs, and recovery puts the old one back.
+        UpdateStateData d = new UpdateStateData { PendingVersion = "1.0.2", PendingFromSha256 = from, PendingToSha256 = to, PendingAttempts = 2 };
+        // The new build started twice and never confirmed: it runs, and recovery puts the old one back.
         Assert.Equal(UpdateStartupAction.Run, UpdateStartup.Decide(d, to, true, UpdateLockState.Absent, false, false));
         Assert.Equal(RecoveryDecision.Recover, UpdateRecovery.Decide(d, "1.0.2", to));
         d.PendingFromSha256 = "";
         Assert.Equal(RecoveryDecision.CannotRecover, UpdateRecovery.Decide(d, "1.0.2", to));
         d.PendingFromSha256 = from;
-        // The first start of the new build carries on; the old build running means the swap never happened.
-        d.PendingAttempts = 0;
+        // One unfinished start of the new build carries on; the old build running means the swap never happened.
+        d.PendingAttempts = 1;
         Assert.Equal(RecoveryDecision.Continue, UpdateRecovery.Decide(d, "1.0.2", to));
         Assert.Equal(RecoveryDecision.None, UpdateRecovery.Decide(d, "1.0.1.98", from));
     }

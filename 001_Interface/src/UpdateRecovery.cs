@@ -28,9 +28,9 @@ internal static class UpdateRecovery
         // A running build older than the pending one is a leftover record as well.
         if (!UpdatePolicy.IsVersionString(runningVersion) || UpdatePolicy.Compare(runningVersion, d.PendingVersion) < 0)
             return RecoveryDecision.None;
-        // With one or more recorded attempts, stepping back needs a valid hash of the build that
-        // was updated from. For example, attempts 1 with that hash gives Recover.
-        if (d.PendingAttempts < 1) return RecoveryDecision.Continue; // first start
+        // With AttemptsBeforeRecovery or more recorded attempts, stepping back needs a valid hash
+        // of the build that was updated from. For example, attempts 2 with that hash gives Recover.
+        if (d.PendingAttempts < AttemptsBeforeRecovery) return RecoveryDecision.Continue; // below the threshold
         if (!UpdateState.IsSha256(d.PendingFromSha256)) return RecoveryDecision.CannotRecover;
         return RecoveryDecision.Recover;
     }
