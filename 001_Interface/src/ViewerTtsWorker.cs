@@ -56,11 +56,11 @@ internal static class ViewerTtsWorker
     {
         while (true)
         {
-            ViewerTtsItem item;
+            ViewerTtsItem item; int clears;
             lock (ViewerTtsLock)
             {
                 while (ViewerTtsQueue.Count == 0) Monitor.Wait(ViewerTtsLock);
-                item = ViewerTtsQueue.Dequeue();
+                item = ViewerTtsQueue.Dequeue(); clears = AnswerSpeechClears;
             }
             string next = item.Text;
             try
@@ -81,7 +81,7 @@ internal static class ViewerTtsWorker
                 string voice;
                 // CurrentIsAnswer tells ClearAnswerSpeech whether the item being spoken is an
                 // answer it may interrupt.
-                lock (ViewerTtsLock) CurrentIsAnswer = item.IsAnswer;
+                lock (ViewerTtsLock) { if (item.IsAnswer && AnswerSpeechClears != clears) continue; CurrentIsAnswer = item.IsAnswer; }
                 // A viewer item's voice is chosen when it is spoken, not when it was queued.
                 voice = item.IsAnswer ? item.Voice : new CPHInline().ViewerVoiceChoice();
                 new CPHInline().SpeakBlocking(next, voice, item.IsAnswer ? "answers" : "viewer");
