@@ -112,8 +112,8 @@ public class SetupTests : IDisposable
         typeof(part::Wizard).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { arg });
     }
 
-    // What the wizard's optional pages leave, read by the window's own readers (ConfigEditor.23.cs,
-    // ConfigEditor.16.cs): each hand-off is consumed once, and only while it is unchanged.
+    // What the wizard's optional pages leave, read by the window's own readers (ConfigEditor.PendingSetup.cs,
+    // ConfigEditor.InstallChores.cs): each hand-off is consumed once, and only while it is unchanged.
     [Fact]
     public void PendingFilesAreReadAndConsumedByTheWindow()
     {

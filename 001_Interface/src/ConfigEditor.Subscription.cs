@@ -1,7 +1,7 @@
 /*
  * The Subscription page's remaining members: reading the saved form (values), choosing and keeping
  * the email that goes with an active licence, the silent status check when the window opens
- * (moved here from ConfigEditor.25.cs, which stays out of the build), and handing a created public song link back to the page.
+ * (moved here from ConfigEditor.SubscriptionActions.cs, which stays out of the build), and handing a created public song link back to the page.
  */
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 /*
  * Stands in for the cloud AI hosts the engine calls: the OpenAI-style chat completions of Groq
  * (https://api.groq.com/openai/v1/chat/completions) and OpenRouter
- * (https://api.openrouter.ai/api/v1/chat/completions), the addresses of ConfigEditor.10.cs, and
+ * (https://api.openrouter.ai/api/v1/chat/completions), the addresses of ConfigEditor.SaveAndNavigation.cs, and
  * Gemini's generateContent (generativelanguage.googleapis.com). No model runs here: the reply is
  * built by Reply from the last user message. A request without a key is refused as the services
  * do. Bodies are recorded on channels groq, openrouter, gemini; PUT /state/<channel>.status on the

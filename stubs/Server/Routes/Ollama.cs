@@ -1,6 +1,6 @@
 /*
  * Stands in for the local AI server, Ollama, on 127.0.0.1:11434 (STUB_OLLAMA_PORT), for the calls
- * OllamaService.cs, AiSetup.cs, ConfigEditor.15.cs and Health.2.cs make: /api/tags (installed
+ * OllamaService.cs, AiSetup.cs, ConfigEditor.Actions.cs and HealthService.cs make: /api/tags (installed
  * models), /api/ps (models loaded in memory), /api/pull (streams progress lines, then the model is
  * installed) and /api/generate (reply built from the prompt by Reply; no model runs here).
  * Nothing is installed at start: the list is what /api/pull pulled. Every generate body is

@@ -1,6 +1,6 @@
 /*
  * Stands in for the product's service host (https://api.service.example): the health page's
- * version check, GET /v1/version (ConfigEditor.13.cs, read by Health.2.cs, which only asks
+ * version check, GET /v1/version (ConfigEditor.HealthTab.cs, read by HealthService.cs, which only asks
  * whether any text came back). It answers {"version":...} with the value of
  * PUT /state/version.latest on the control port, "0.0.0" when unset: it never claims a newer
  * app than anyone set. PUT /state/service.status makes it fail with that status. Each call is

@@ -1,6 +1,6 @@
 /*
  * Stands in for the product's support host (https://api.assistant.example): the anonymous
- * diagnostic of ConfigEditor.12.cs (POST /v1/diagnostic) and the problem report of the Report a
+ * diagnostic of ConfigEditor.DashboardPage.cs (POST /v1/diagnostic) and the problem report of the Report a
  * problem window (POST /v1/report, JSON with the report text in "report"). It accepts a JSON body
  * (a report needs non-empty text) and answers with a reference code made from the body and its
  * sequence number. Bodies are recorded on channels support.diagnostic and support.report; PUT

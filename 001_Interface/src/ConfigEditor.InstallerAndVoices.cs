@@ -476,7 +476,7 @@ internal partial class ConfigEditor : Form {
                 }
             }) { IsBackground = true }.Start();
         }
-#if REPEATED_COPIES // Unwired named copies of the constructor's lambdas (ConfigEditor_tmp.cs); the lambdas are the built copy.
+#if REPEATED_COPIES // Unwired named copies of the constructor's lambdas (ConfigEditor.Constructor.cs); the lambdas are the built copy.
 
     private void OnConfigEditorA(object s, EventArgs e) { OpenConfig(); }
     private void OnConfigEditorB(object s, EventArgs e) { SaveConfig(false); }

@@ -177,7 +177,7 @@ internal partial class ConfigEditor : Form
         };
     }
 
-#if REPEATED_COPIES // A repeat of ResetSettingsScroll (ConfigEditor.3.cs holds the one that is called).
+#if REPEATED_COPIES // A repeat of ResetSettingsScroll (ConfigEditor.NowPlayingAndLayout.cs holds the one that is called).
     private Action ResetSettingsScroll(bool resetVertical)
     {
         return delegate
