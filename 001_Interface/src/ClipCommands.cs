@@ -27,7 +27,7 @@ internal static class ClipCommands {
   // The time is stored before recording, so a failed recording still starts the cooldown; the
   // round-trip "o" format matches the RoundtripKind parse above.
   try { File.WriteAllText(cfg.ClipState, DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture)); } catch { }
-  System.Threading.ThreadPool.QueueUserWorkItem(delegate(object param0) {
+  System.Threading.ThreadPool.QueueUserWorkItem(delegate(object state) {
    ClipResult res = null;
    try { res = ClipService.RecordClip(); } catch { }
    // An exception from RecordClip is treated like a null result and gets the not-saved reply.
