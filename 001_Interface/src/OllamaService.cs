@@ -129,9 +129,9 @@ internal static class OllamaService
                 + "\",\"options\":{\"num_predict\":" + cfg.OllamaMaxPredict
                 + ",\"num_ctx\":" + cfg.OllamaNumCtx
                 + ",\"num_gpu\":" + numGpu + ",\"temperature\":0.2,\"seed\":42}}";
-            int optFail;
+            int status;
             var resp = ModelProviders.HttpPost(cfg.OllamaUrl + "/api/generate", body, "application/json", null, timeoutMs,
-                out optFail);
+                out status);
             // An empty "response" returns null without counting a failure, so only exceptions move
             // the breaker.
             var text = AiJson.JsonStr(resp, "response");
