@@ -87,15 +87,15 @@ internal static class LiveAnswerText {
         } else {
             // Date is cut before Source is tried, since Source's capture would otherwise swallow a
             // trailing Date clause.
-            Match date2 = TrailingDate.Match(text);
-            if (date2.Success) {
-                date = date2.Groups["date"].Value.Trim();
-                text = text.Substring(0, date2.Index).TrimEnd();
+            Match dateTail = TrailingDate.Match(text);
+            if (dateTail.Success) {
+                date = dateTail.Groups["date"].Value.Trim();
+                text = text.Substring(0, dateTail.Index).TrimEnd();
             }
-            Match source2 = TrailingSource.Match(text);
-            if (source2.Success) {
-                source = source2.Groups["source"].Value.Trim();
-                text = text.Substring(0, source2.Index).TrimEnd();
+            Match sourceTail = TrailingSource.Match(text);
+            if (sourceTail.Success) {
+                source = sourceTail.Groups["source"].Value.Trim();
+                text = text.Substring(0, sourceTail.Index).TrimEnd();
             }
         }
         text = StripCitationTail(text);
