@@ -65,13 +65,13 @@ internal static class HealthService
             modelInstalled = !string.IsNullOrEmpty(tagsText) && tagsText.IndexOf(nameNeedle, StringComparison.OrdinalIgnoreCase) >= 0;
             ollamaRunning = !string.IsNullOrEmpty(psText) && psText.IndexOf(nameNeedle, StringComparison.OrdinalIgnoreCase) >= 0;
         }
-        // ranking has three states: null when it was not checked (no network or unlicensed), true
+        // cloudProbeOk has three states: null when it was not checked (no network or unlicensed), true
         // when the cloud version URL answered with text, and false when it answered empty or
         // failed.
-        bool? ranking = null;
-        if (!c.NoNetwork && licensed) ranking = !string.IsNullOrEmpty(Http(c, c.CloudVersionUrl));
+        bool? cloudProbeOk = null;
+        if (!c.NoNetwork && licensed) cloudProbeOk = !string.IsNullOrEmpty(Http(c, c.CloudVersionUrl));
         rows.Add(ToFeatureStatus("AI route", HealthPolicy.AiRoute(licensed, ollamaRunning, c.CloudFailed, c.LocalActive,
-            c.LocalFallbackMode, c.LocalFailureLimit, c.LastEngine, ranking, c.CloudFailedAt, now, modelInstalled, localUsable, !c.NoNetwork)));
+            c.LocalFallbackMode, c.LocalFailureLimit, c.LastEngine, cloudProbeOk, c.CloudFailedAt, now, modelInstalled, localUsable, !c.NoNetwork)));
         rows.Add(ToFeatureStatus("Licence", HealthPolicy.Licence(licensed, c.SubscriptionStatus, c.SubscriptionExpires, c.SubscriptionChecked, now,
             HealthPolicy.SubscriptionRefresh, localUsable)));
         rows.Add(ToFeatureStatus("Credits", HealthPolicy.Credits(licensed, c.SubscriptionCredits, c.SubscriptionChecked, now,
@@ -97,7 +97,7 @@ internal static class HealthService
         // the cloud failure fresh, otherwise level 1.
         if (!string.IsNullOrEmpty(c.LastCloudAttempts))
         {
-            bool cloudFresh = HealthPolicy.CloudFailureIsFresh(c.CloudFailed, c.CloudFailedAt, now, ranking);
+            bool cloudFresh = HealthPolicy.CloudFailureIsFresh(c.CloudFailed, c.CloudFailedAt, now, cloudProbeOk);
             rows.Add(new FeatureStatus { Name = "Last cloud attempts", Level = cloudFresh ? 2 : 1, Text = c.LastCloudAttempts });
         }
         rows.Add(new FeatureStatus { Name = "Persona", Level = c.PersonaOn ? 1 : 0,
@@ -204,10 +204,10 @@ internal static class HealthService
             // installed, and takes the real clock rather than NowUtc.
             list.Add(new HealthProbe { Name = "AI route", Run = delegate()
             {
-                bool? r = new bool?(!string.IsNullOrEmpty(Http(c, c.CloudVersionUrl)));
+                bool? cloudProbeOk = new bool?(!string.IsNullOrEmpty(Http(c, c.CloudVersionUrl)));
                 DateTime nu = DateTime.UtcNow;
                 return ToFeatureStatus("AI route", HealthPolicy.AiRoute(licensed, false, c.CloudFailed, c.LocalActive,
-                    c.LocalFallbackMode, c.LocalFailureLimit, c.LastEngine, r, c.CloudFailedAt, nu, false, localEnabled, false));
+                    c.LocalFallbackMode, c.LocalFailureLimit, c.LastEngine, cloudProbeOk, c.CloudFailedAt, nu, false, localEnabled, false));
             } });
             list.Add(new HealthProbe { Name = "Licence", Run = delegate()
             {
@@ -219,7 +219,7 @@ internal static class HealthService
             } });
         }
         // Without a licence but with usable local AI, the route is judged from the local server
-        // alone. Null is passed for ranking, the failure time and the current time.
+        // alone. Null is passed for the cloud probe, the failure time and the current time.
         if (!licensed && localEnabled)
         {
             list.Add(new HealthProbe { Name = "AI route", Run = delegate()
