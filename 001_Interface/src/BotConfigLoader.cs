@@ -225,11 +225,10 @@ internal static class BotConfigLoader
             {
                 foreach (var m in mutedArr.Arr)
                 {
-                    var mo = m;
-                    if (mo == null) continue;
-                    var viewer = AiJson.JStr(mo, "viewer", "");
+                    if (m == null) continue;
+                    var viewer = AiJson.JStr(m, "viewer", "");
                     if (viewer.Length == 0) continue;
-                    mutedEntries.Add(new ViewerTtsMuteEntry { Viewer = viewer, MutedAt = AiJson.JStr(mo, "mutedAt", "") });
+                    mutedEntries.Add(new ViewerTtsMuteEntry { Viewer = viewer, MutedAt = AiJson.JStr(m, "mutedAt", "") });
                 }
             }
             // This runs even when the key is missing or empty, so the runtime mute list is always

@@ -41,10 +41,9 @@ internal sealed class Cdp : ICdp, System.IDisposable
     {
         // returnByValue asks for the result as a JSON value rather than a remote object handle.
         // awaitPromise makes an expression that yields a promise answer with the settled value.
-        object result = Call("Runtime.evaluate", new Dictionary<string, object> {
+        return Call("Runtime.evaluate", new Dictionary<string, object> {
             {"expression", expression}, {"returnByValue", true}, {"awaitPromise", true}
         });
-        return result;
     }
 
     // Sends one command and returns its result.

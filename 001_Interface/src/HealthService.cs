@@ -204,10 +204,9 @@ internal static class HealthService
             // installed, and takes the real clock rather than NowUtc.
             list.Add(new HealthProbe { Name = "AI route", Run = delegate()
             {
-                bool? cloudProbeOk = new bool?(!string.IsNullOrEmpty(Http(c, c.CloudVersionUrl)));
-                DateTime nu = DateTime.UtcNow;
+                bool? cloudProbeOk = !string.IsNullOrEmpty(Http(c, c.CloudVersionUrl));
                 return ToFeatureStatus("AI route", HealthPolicy.AiRoute(licensed, false, c.CloudFailed, c.LocalActive,
-                    c.LocalFallbackMode, c.LocalFailureLimit, c.LastEngine, cloudProbeOk, c.CloudFailedAt, nu, false, localEnabled, false));
+                    c.LocalFallbackMode, c.LocalFailureLimit, c.LastEngine, cloudProbeOk, c.CloudFailedAt, DateTime.UtcNow, false, localEnabled, false));
             } });
             list.Add(new HealthProbe { Name = "Licence", Run = delegate()
             {
