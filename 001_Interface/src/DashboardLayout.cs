@@ -58,7 +58,7 @@ internal sealed class DashboardWidgetState {
         // Small is 3 wide and Banner takes all 12 columns. Medium, Large and Tall are 6 wide.
         get {
             if (Size == DashboardWidgetSize.Small) return 3;
-            if (Size == DashboardWidgetSize.Banner) return 12;
+            if (Size == DashboardWidgetSize.Banner) return DashboardLayout.GridCols;
             return 6;
         }
     }
