@@ -89,7 +89,7 @@ internal static class HealthService
         // With the network off the page cannot be fetched, so a running overlay that is being set
         // up gets a placeholder working row instead of being judged unreachable.
         if (c.NoNetwork && c.OverlayRunning && overlaySettingUp)
-            rows.Add(new FeatureStatus { Name = "Overlay", Level = 1, Text = "Listening; checking the page..." });
+            rows.Add(new FeatureStatus { Name = "Overlay", Level = HealthPolicy.Ok, Text = "Listening; checking the page..." });
         else
             rows.Add(ToFeatureStatus("Overlay", HealthPolicy.Overlay(c.OverlayRunning, c.OverlayPort, overlayOn, overlaySettingUp, overlayStarting)));
         rows.Add(ToFeatureStatus("Update", HealthPolicy.Update(c.UpdateChecked, c.UpdateResult, now, c.UpdateRefresh)));
@@ -98,12 +98,12 @@ internal static class HealthService
         if (!string.IsNullOrEmpty(c.LastCloudAttempts))
         {
             bool cloudFresh = HealthPolicy.CloudFailureIsFresh(c.CloudFailed, c.CloudFailedAt, now, cloudProbeOk);
-            rows.Add(new FeatureStatus { Name = "Last cloud attempts", Level = cloudFresh ? 2 : 1, Text = c.LastCloudAttempts });
+            rows.Add(new FeatureStatus { Name = "Last cloud attempts", Level = cloudFresh ? HealthPolicy.Warn : HealthPolicy.Ok, Text = c.LastCloudAttempts });
         }
-        rows.Add(new FeatureStatus { Name = "Persona", Level = c.PersonaOn ? 1 : 0,
+        rows.Add(new FeatureStatus { Name = "Persona", Level = c.PersonaOn ? HealthPolicy.Ok : HealthPolicy.Off,
             Text = c.PersonaOn ? "On. Local answers use it; the backend needs its persona-field update before it applies it there."
                                : "Off. Answers use the neutral voice. Turning it on costs about 45% more tokens." });
-        rows.Add(new FeatureStatus { Name = "Viewer memory", Level = 1, Text = c.ViewerMemoryLine ?? "" });
+        rows.Add(new FeatureStatus { Name = "Viewer memory", Level = HealthPolicy.Ok, Text = c.ViewerMemoryLine ?? "" });
 
         // The first true condition wins. For example, if HttpGet answers with an empty string,
         // tagsText is not null and modelInstalled is false, so the row reads "Model not installed"
@@ -111,12 +111,12 @@ internal static class HealthService
         if (c.OllamaOn)
         {
             FeatureStatus lo;
-            if (!localUsable) lo = new FeatureStatus { Name = "Local AI (Ollama)", Level = 0, Text = "Local AI is off. It will not answer; cloud AI is used only." };
-            else if (c.NoNetwork) lo = new FeatureStatus { Name = "Local AI (Ollama)", Level = 2, Text = "Checking the local model..." };
-            else if (tagsText == null) lo = new FeatureStatus { Name = "Local AI (Ollama)", Level = 3, Text = "Not running. Start Ollama, or turn local AI off." };
-            else if ((c.OllamaModel ?? "").Length > 0 && !modelInstalled) lo = new FeatureStatus { Name = "Local AI (Ollama)", Level = 3, Text = "Model not installed: " + (c.OllamaModel ?? "") + "." };
-            else if (ollamaRunning) lo = new FeatureStatus { Name = "Local AI (Ollama)", Level = 1, Text = "Ready. Model is loaded in memory." };
-            else lo = new FeatureStatus { Name = "Local AI (Ollama)", Level = 2, Text = "Installed. It loads the first time someone asks a question." };
+            if (!localUsable) lo = new FeatureStatus { Name = "Local AI (Ollama)", Level = HealthPolicy.Off, Text = "Local AI is off. It will not answer; cloud AI is used only." };
+            else if (c.NoNetwork) lo = new FeatureStatus { Name = "Local AI (Ollama)", Level = HealthPolicy.Warn, Text = "Checking the local model..." };
+            else if (tagsText == null) lo = new FeatureStatus { Name = "Local AI (Ollama)", Level = HealthPolicy.Bad, Text = "Not running. Start Ollama, or turn local AI off." };
+            else if ((c.OllamaModel ?? "").Length > 0 && !modelInstalled) lo = new FeatureStatus { Name = "Local AI (Ollama)", Level = HealthPolicy.Bad, Text = "Model not installed: " + (c.OllamaModel ?? "") + "." };
+            else if (ollamaRunning) lo = new FeatureStatus { Name = "Local AI (Ollama)", Level = HealthPolicy.Ok, Text = "Ready. Model is loaded in memory." };
+            else lo = new FeatureStatus { Name = "Local AI (Ollama)", Level = HealthPolicy.Warn, Text = "Installed. It loads the first time someone asks a question." };
             rows.Add(lo);
         }
         if (c.GroqOn) rows.Add(ProviderHealth(c, "Groq (backup AI)", "groq"));
@@ -125,7 +125,7 @@ internal static class HealthService
 
         if (c.ClipsOn)
         {
-            if (c.NoNetwork) { rows.Add(new FeatureStatus { Name = "Clips (Meld Studio)", Level = 2, Text = "Checking Meld Studio..." }); }
+            if (c.NoNetwork) { rows.Add(new FeatureStatus { Name = "Clips (Meld Studio)", Level = HealthPolicy.Warn, Text = "Checking Meld Studio..." }); }
             else
             {
                 // Port 13376 is handed to the PortOpen callback. The result is also false when the
@@ -134,9 +134,9 @@ internal static class HealthService
                 string fmt = string.IsNullOrEmpty(meld.Format) ? "Meld's own format" : meld.Format;
                 bool folderGood = meld.Folder.Length > 0 && meld.FolderExists;
                 FeatureStatus ci;
-                if (!meldRunning) ci = new FeatureStatus { Name = "Clips (Meld Studio)", Level = 2, Text = "Meld Studio is not running. A clip needs Meld open on this PC." };
-                else if (!folderGood) ci = new FeatureStatus { Name = "Clips (Meld Studio)", Level = 2, Text = "Meld Studio connected, but no clip folder is set (or the folder does not exist). Set one in Meld's settings." };
-                else ci = new FeatureStatus { Name = "Clips (Meld Studio)", Level = 1, Text = "Meld Studio connected. Clips save to " + meld.Folder + " (" + fmt + "). Chat waits up to 20 seconds for the file." };
+                if (!meldRunning) ci = new FeatureStatus { Name = "Clips (Meld Studio)", Level = HealthPolicy.Warn, Text = "Meld Studio is not running. A clip needs Meld open on this PC." };
+                else if (!folderGood) ci = new FeatureStatus { Name = "Clips (Meld Studio)", Level = HealthPolicy.Warn, Text = "Meld Studio connected, but no clip folder is set (or the folder does not exist). Set one in Meld's settings." };
+                else ci = new FeatureStatus { Name = "Clips (Meld Studio)", Level = HealthPolicy.Ok, Text = "Meld Studio connected. Clips save to " + meld.Folder + " (" + fmt + "). Chat waits up to 20 seconds for the file." };
                 // This note is appended whatever level was chosen above, whenever the settings
                 // were read and their clipping switch is off.
                 if (meld.Read && !meld.Enabled) ci.Text += " Meld's own clipping switch reads off; Stream Aid still tries, because that file is often stale.";
@@ -145,10 +145,10 @@ internal static class HealthService
         }
         // The Off rows for clips and local AI are added after this one. So a feature's place in
         // the list depends on whether it is switched on.
-        if (c.TtsOn) rows.Add(new FeatureStatus { Name = "Spoken replies", Level = 1, Text = "On, using a Windows voice." });
-        else rows.Add(new FeatureStatus { Name = "Spoken replies", Level = 0, Text = "Off." });
-        if (!c.ClipsOn) rows.Add(new FeatureStatus { Name = "Clips (Meld Studio)", Level = 0, Text = "Off." });
-        if (!c.OllamaOn) rows.Add(new FeatureStatus { Name = "Local AI (Ollama)", Level = 0, Text = "Off." });
+        if (c.TtsOn) rows.Add(new FeatureStatus { Name = "Spoken replies", Level = HealthPolicy.Ok, Text = "On, using a Windows voice." });
+        else rows.Add(new FeatureStatus { Name = "Spoken replies", Level = HealthPolicy.Off, Text = "Off." });
+        if (!c.ClipsOn) rows.Add(new FeatureStatus { Name = "Clips (Meld Studio)", Level = HealthPolicy.Off, Text = "Off." });
+        if (!c.OllamaOn) rows.Add(new FeatureStatus { Name = "Local AI (Ollama)", Level = HealthPolicy.Off, Text = "Off." });
 
         // Each row becomes one line of the form "Name: word - text", with the level turned into a
         // word by LevelWord. Level 3 on Twitch, for example, gives "Twitch: problem - ...".
@@ -254,16 +254,16 @@ internal static class HealthService
                 string tags = HealthService.Http(c, baseUrl + "/api/tags");
                 // A null tags text means the server gave no answer, so the probe stops before the
                 // ps request.
-                if (tags == null) return new FeatureStatus { Name = "Local AI (Ollama)", Level = 3, Text = "Not running. Start Ollama, or turn it off." };
+                if (tags == null) return new FeatureStatus { Name = "Local AI (Ollama)", Level = HealthPolicy.Bad, Text = "Not running. Start Ollama, or turn it off." };
                 List<string> names = (from Match m in Regex.Matches(tags, "\"name\":\"([^\"]+)\"") select m.Groups[1].Value).ToList();
                 if ((c.OllamaModel ?? "").Length > 0 && !names.Contains(c.OllamaModel ?? ""))
-                    return new FeatureStatus { Name = "Local AI (Ollama)", Level = 3, Text = "Model not installed: " + (c.OllamaModel ?? "") + "." };
+                    return new FeatureStatus { Name = "Local AI (Ollama)", Level = HealthPolicy.Bad, Text = "Model not installed: " + (c.OllamaModel ?? "") + "." };
                 // A null ps text becomes empty so Contains cannot throw. The model then reads as
                 // installed but not loaded.
                 string ps = HealthService.Http(c, baseUrl + "/api/ps") ?? "";
                 if ((c.OllamaModel ?? "").Length > 0 && ps.Contains("\"name\":\"" + (c.OllamaModel ?? "") + "\""))
-                    return new FeatureStatus { Name = "Local AI (Ollama)", Level = 1, Text = "Ready. Model is loaded in memory." };
-                return new FeatureStatus { Name = "Local AI (Ollama)", Level = 2, Text = "Installed. It loads the first time someone asks a question." };
+                    return new FeatureStatus { Name = "Local AI (Ollama)", Level = HealthPolicy.Ok, Text = "Ready. Model is loaded in memory." };
+                return new FeatureStatus { Name = "Local AI (Ollama)", Level = HealthPolicy.Warn, Text = "Installed. It loads the first time someone asks a question." };
             } });
         }
         if (c.ClipsOn)
@@ -276,9 +276,9 @@ internal static class HealthService
                 string fmt = string.IsNullOrEmpty(meld.Format) ? "Meld's own format" : meld.Format;
                 bool folderGood = meld.Folder.Length > 0 && meld.FolderExists;
                 FeatureStatus ci;
-                if (!meldRunning) ci = new FeatureStatus { Name = "Clips (Meld Studio)", Level = 2, Text = "Meld Studio is not running. A clip needs Meld open on this PC." };
-                else if (!folderGood) ci = new FeatureStatus { Name = "Clips (Meld Studio)", Level = 2, Text = "Meld Studio connected, but no clip folder is set (or the folder does not exist). Set one in Meld's settings." };
-                else ci = new FeatureStatus { Name = "Clips (Meld Studio)", Level = 1, Text = "Meld Studio connected. Clips save to " + meld.Folder + " (" + fmt + "). Chat waits up to 20 seconds for the file." };
+                if (!meldRunning) ci = new FeatureStatus { Name = "Clips (Meld Studio)", Level = HealthPolicy.Warn, Text = "Meld Studio is not running. A clip needs Meld open on this PC." };
+                else if (!folderGood) ci = new FeatureStatus { Name = "Clips (Meld Studio)", Level = HealthPolicy.Warn, Text = "Meld Studio connected, but no clip folder is set (or the folder does not exist). Set one in Meld's settings." };
+                else ci = new FeatureStatus { Name = "Clips (Meld Studio)", Level = HealthPolicy.Ok, Text = "Meld Studio connected. Clips save to " + meld.Folder + " (" + fmt + "). Chat waits up to 20 seconds for the file." };
                 if (meld.Read && !meld.Enabled) ci.Text += " Meld's own clipping switch reads off; Stream Aid still tries, because that file is often stale.";
                 return ci;
             } });
@@ -327,16 +327,16 @@ internal static class HealthService
     {
         HealthProviderInput pi = null;
         if (c.Providers != null) foreach (HealthProviderInput x in c.Providers) if (x != null && x.Tag == tag) { pi = x; break; }
-        if (pi == null || !pi.KeyPresent) return new FeatureStatus { Name = name, Level = 3, Text = "No key entered. This optional legacy provider is not configured." };
+        if (pi == null || !pi.KeyPresent) return new FeatureStatus { Name = name, Level = HealthPolicy.Bad, Text = "No key entered. This optional legacy provider is not configured." };
         DateTime now = c.NowUtc == DateTime.MinValue ? DateTime.UtcNow : c.NowUtc;
         // A success within 30 minutes beats a recent failure. With an answer 5 minutes ago and a
         // failure 1 minute ago, the row reads "Working. Last answer 5 min ago." When both are
         // older than 30 minutes it reads "Key saved. Not used yet."
         if (pi.LastOk != DateTime.MinValue && (now - pi.LastOk).TotalMinutes < 30)
-            return new FeatureStatus { Name = name, Level = 1, Text = "Working. Last answer " + AgoShort(now - pi.LastOk) + " ago." };
+            return new FeatureStatus { Name = name, Level = HealthPolicy.Ok, Text = "Working. Last answer " + AgoShort(now - pi.LastOk) + " ago." };
         if (pi.LastFail != DateTime.MinValue && (now - pi.LastFail).TotalMinutes < 30)
-            return new FeatureStatus { Name = name, Level = 2, Text = "Last request failed. It will be retried." };
-        return new FeatureStatus { Name = name, Level = 2, Text = "Key saved. Not used yet." };
+            return new FeatureStatus { Name = name, Level = HealthPolicy.Warn, Text = "Last request failed. It will be retried." };
+        return new FeatureStatus { Name = name, Level = HealthPolicy.Warn, Text = "Key saved. Not used yet." };
     }
 
     internal static FeatureStatus TwitchRow(string account, bool connected, bool sendBroken, bool live = false)
@@ -358,12 +358,12 @@ internal static class HealthService
     internal static FeatureStatus SpotifyRow(bool connected, bool on, bool explicitOn)
     {
         // Spotify is optional: the row is off until song requests are switched on.
-        if (!on) return new FeatureStatus { Name = "Song requests (Spotify)", Level = 0,
+        if (!on) return new FeatureStatus { Name = "Song requests (Spotify)", Level = HealthPolicy.Off,
             Text = connected ? "Song requests are off. Spotify is optional until you switch requests on."
                 : "Not connected (optional). Connect it on Connections." };
-        if (!connected) return new FeatureStatus { Name = "Song requests (Spotify)", Level = 2,
+        if (!connected) return new FeatureStatus { Name = "Song requests (Spotify)", Level = HealthPolicy.Warn,
             Text = "Song requests are on, but Spotify is not connected. Connect it on Connections." };
-        return new FeatureStatus { Name = "Song requests (Spotify)", Level = 1,
+        return new FeatureStatus { Name = "Song requests (Spotify)", Level = HealthPolicy.Ok,
             Text = explicitOn ? "Connected and allowed. Viewers can request songs with " + TriggerCommand.Get() + " play."
                 : "Connected and allowed. Explicit songs are blocked. " + TriggerCommand.Get() + " play works." };
     }
@@ -376,7 +376,7 @@ internal static class HealthService
         return new FeatureStatus
         {
             Name = name,
-            Level = status != null ? status.Level : 0,
+            Level = status != null ? status.Level : HealthPolicy.Off,
             Text = status != null ? status.Text : ""
         };
     }
@@ -399,9 +399,9 @@ internal static class HealthService
     {
         switch (level)
         {
-            case 1: return "working";
-            case 2: return "check";
-            case 3: return "problem";
+            case HealthPolicy.Ok: return "working";
+            case HealthPolicy.Warn: return "check";
+            case HealthPolicy.Bad: return "problem";
             default: return "off";
         }
     }
