@@ -682,10 +682,10 @@ internal partial class ConfigEditor : Form
                 Invoke(new MethodInvoker(delegate
                 {
                     // The protected updater takes over only when it is enabled, the manifest names
-                    // an installer, this copy is below `UpdateFloader.MinVersion`, and staging
+                    // an installer, this copy is below `UpdateFloor.MinVersion`, and staging
                     // succeeds. Otherwise the in-place staging below is used.
                     if (ProtectedUpdater.Enabled && info.Installer != null &&
-                        UpdatePolicy.Compare(runningVersion, UpdateFloader.MinVersion) < 0 &&
+                        UpdatePolicy.Compare(runningVersion, UpdateFloor.MinVersion) < 0 &&
                         ProtectedUpdater.TryStage(info.Installer, info.Version, info.Sha256))
                     {
                         ProtectedUpdater.HandOffWhenUiClosed();

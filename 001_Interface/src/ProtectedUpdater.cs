@@ -1,5 +1,5 @@
 /*
- * The installer route for an update: a copy older than UpdateFloader.MinVersion does not swap
+ * The installer route for an update: a copy older than UpdateFloor.MinVersion does not swap
  * itself in place but hands the release to the signed installer. TryStage downloads the signed
  * installer archive, checks it against its signed size and SHA-256, unpacks it and checks that
  * the program inside is the signed build; HandOffWhenUiClosed starts its setup once the window
