@@ -1701,8 +1701,7 @@ class Wizard : Form
         y = Place(page, chkTwitchNow, y, 0) + 12;
         y = Place(page, Note("You can also do this later on the Platforms tab. TikTok is separate and comes two pages later."), y, 0) + 18;
         y = Place(page, NextLine("Press Next to carry on."), y, 0);
-        Panel wrappedPage = FinishPage(page);
-        return wrappedPage;
+        return FinishPage(page);
     }
 
     // The wizard never holds Twitch OAuth or the like; only pending-twitch.txt.
