@@ -1820,12 +1820,12 @@ internal sealed class TwitchChat : ITwitchStatusSource
 
                 // this.userId is the signed-in account; the local userId above holds the chatter's
                 // id.
-                var payload2 = new Dictionary<string, object> {
+                var replyPayload = new Dictionary<string, object> {
                     { "broadcaster_id", this.userId },
                     { "sender_id", this.userId },
                     { "message", a.Reply }
                 };
-                string json = js.Serialize(payload2);
+                string json = js.Serialize(replyPayload);
                 // As in SendChat, the text is remembered before posting and the id only after
                 // success, so an early echo is still caught.
                 SentReplyGuard.RememberText("twitch", a.Reply);
