@@ -350,14 +350,14 @@ internal class AiSetup
     {
         try
         {
-            string lad = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string pf  = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             string[] cands =
             {
-                Path.Combine(lad, @"Programs\Ollama\ollama app.exe"),
-                Path.Combine(lad, @"Programs\Ollama\ollama.exe"),
-                Path.Combine(pf,  @"Ollama\ollama app.exe"),
-                Path.Combine(pf,  @"Ollama\ollama.exe"),
+                Path.Combine(localAppData, @"Programs\Ollama\ollama app.exe"),
+                Path.Combine(localAppData, @"Programs\Ollama\ollama.exe"),
+                Path.Combine(programFiles, @"Ollama\ollama app.exe"),
+                Path.Combine(programFiles, @"Ollama\ollama.exe"),
             };
             foreach (string c in cands) if (File.Exists(c)) return c;
 
