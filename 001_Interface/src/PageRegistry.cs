@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 
 // Sidebar page registry, plus the registry of health status sources
-// (FeatureStatus lives in FeatureContracts.cs) merged into the Test Health page.
+// (FeatureStatus lives in FeatureStatus.cs) merged into the Test Health page.
 
 internal sealed class UiPage
 {
