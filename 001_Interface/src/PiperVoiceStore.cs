@@ -102,14 +102,14 @@ internal static class PiperVoiceStore
                 // The known size drives the percentages and the final length check, while
                 // integrity comes from the SHA-256 below. Halfway through, p=50 reports 50*20/100
                 // = 10.
-                if (!DownloadFile("https://github.com/rhasspy/piper/releases/download/2023.11.14-2/piper_windows_amd64.zip",
-                                  zip, 22477236L, null, p => Report(progress, p * 20 / 100, "Downloading Piper runtime..."), cancelled)) {
+                if (!DownloadFile(PiperVoiceCatalog.RuntimeUrl,
+                                  zip, PiperVoiceCatalog.RuntimeSize, null, p => Report(progress, p * 20 / 100, "Downloading Piper runtime..."), cancelled)) {
                     error = "Piper runtime download was cancelled or failed."; return false;
                 }
                 if (progress != null) progress(21, "Checking Piper runtime...");
                 // A mismatched archive is deleted, so the next call downloads it again instead of
                 // trusting it.
-                if (!HashEquals(zip, "F3C58906402B24F3A96D92145F58ACBA6D86C9B5DB896D207F78DC80811EFCEA")) {
+                if (!HashEquals(zip, PiperVoiceCatalog.RuntimeSha256)) {
                     try { File.Delete(zip); } catch { }
                     error = "Piper runtime checksum did not match."; return false;
                 }
