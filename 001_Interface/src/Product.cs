@@ -23,7 +23,7 @@ internal static class Product {
     // .NET/WinForms defaults to TLS 1.0 on some clients.
     internal static void EnableModernTls() {
         try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
-        try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)12288; } catch { } // Tls13, if available
+        try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13; } catch { } // if available
     }
     /// <summary>
     /// The install folder sits under the per-user local (non-roaming) profile, while the data
