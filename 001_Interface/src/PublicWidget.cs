@@ -67,10 +67,10 @@ internal static class PublicWidget
                 string p = FilePath(d);
                 if (!File.Exists(p)) return;
                 Dictionary<string, object> saved = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(p, Encoding.UTF8));
-                string uo = Str(saved, "urlProtected");
-                string to = Str(saved, "tokenProtected");
-                if (uo.Length > 0) url = SubscriptionClient.Unprotect(uo);
-                if (to.Length > 0) token = SubscriptionClient.Unprotect(to);
+                string urlProtected = Str(saved, "urlProtected");
+                string tokenProtected = Str(saved, "tokenProtected");
+                if (urlProtected.Length > 0) url = SubscriptionClient.Unprotect(urlProtected);
+                if (tokenProtected.Length > 0) token = SubscriptionClient.Unprotect(tokenProtected);
             }
             catch { url = ""; token = ""; }
         }
