@@ -158,8 +158,7 @@ internal static class PublicWidget
         // Url and Token are checked on the caller's thread, so no work is queued while no link
         // exists.
         if (string.IsNullOrEmpty(Url(dataDir)) || string.IsNullOrEmpty(Token(dataDir))) return;
-        OverlaySnapshot copy = snapshot;
-        ThreadPool.QueueUserWorkItem(delegate { Push(copy, dataDir); });
+        ThreadPool.QueueUserWorkItem(delegate { Push(snapshot, dataDir); });
     }
 
     private static string Token(string dataDir)
