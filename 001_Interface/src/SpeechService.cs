@@ -349,10 +349,9 @@ internal static class SpeechService {
                 return;
             }
             BotDiagnostics.Diag(C, "tts speaking len=" + (t == null ? 0 : t.Length));
-            var body = t;
             // A background thread spares the caller from waiting for playback and does not keep
             // the process alive; SpeakBlocking handles its own exceptions.
-            new Thread(() => SpeakBlocking(bot, body)) { IsBackground = true }.Start();
+            new Thread(() => SpeakBlocking(bot, t)) { IsBackground = true }.Start();
         } catch { }
     }
 
