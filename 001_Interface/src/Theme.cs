@@ -343,7 +343,7 @@ internal static class Theme {
                 child.ForeColor = current.Text;
             }
         }
-        // Repainting the whole subtree matters because Paint handlers such as Card_'s outline read
+        // Repainting the whole subtree matters because Paint handlers such as CardPanel's outline read
         // palette colours at paint time.
         root.Invalidate(true);
     }
@@ -462,14 +462,14 @@ internal static class Theme {
     public static Forms.Label H2(string text) {
         return new Forms.Label { Text = text, Font = Section, ForeColor = Text, AutoSize = true, Margin = new Forms.Padding(0, S8, 0, S8) };
     }
-    public static Forms.Label Body_(string text) {
+    public static Forms.Label BodyLabel(string text) {
         return new Forms.Label { Text = text, Font = Body, ForeColor = Text, AutoSize = true, Margin = new Forms.Padding(0, 0, 0, S8) };
     }
     /// <summary>
     /// AutoSize is off and the height is fixed at 32 px, so the caller must set a width and the
     /// label does not grow to fit longer text.
     /// </summary>
-    public static Forms.Label Helper_(string text) {
+    public static Forms.Label HelperLabel(string text) {
         return new Forms.Label { Text = text, Font = Helper, ForeColor = Muted, AutoSize = false, Height = 32, Margin = new Forms.Padding(0, 0, 0, S8) };
     }
     public static Forms.TextBox Field(int width = 300) {
@@ -501,7 +501,7 @@ internal static class Theme {
     }
 
     // Surface card with a thin outline in the palette's border tone.
-    public static Forms.Panel Card_(string title, int height) {
+    public static Forms.Panel CardPanel(string title, int height) {
         // The default width is 900 and the height comes from the caller. BackColor is fixed at
         // creation and needs ApplyTo to follow a mode switch. The Paint outline reads Border on
         // every paint, so it follows the mode once the card is invalidated.
