@@ -222,7 +222,7 @@ internal sealed class TwitchChat : ITwitchStatusSource
         return d;
     }
 
-    private static string File_()
+    private static string SignInFile()
     {
         // The one JSON file holding the protected tokens, expiry, scopes, account line and avatar;
         // sign-in writes it, and Start, the live check and token recovery read it.
@@ -253,7 +253,7 @@ internal sealed class TwitchChat : ITwitchStatusSource
     public static bool HasSignIn()
     {
         // Only checks that the file exists; its contents can still fail Load.
-        return File.Exists(File_());
+        return File.Exists(SignInFile());
     }
 
     public static string SavedAvatar()
@@ -262,9 +262,9 @@ internal sealed class TwitchChat : ITwitchStatusSource
         {
             // A missing file, unreadable JSON or absent key gives an empty string; only Save
             // writes the avatar key, so a file written by sign-in alone has none.
-            if (!File.Exists(File_())) return "";
+            if (!File.Exists(SignInFile())) return "";
             var dict = new JavaScriptSerializer()
-                .Deserialize<Dictionary<string, object>>(File.ReadAllText(File_()));
+                .Deserialize<Dictionary<string, object>>(File.ReadAllText(SignInFile()));
             return dict != null && dict.ContainsKey("avatar")
                 ? Convert.ToString(dict["avatar"]) : "";
         }
@@ -280,9 +280,9 @@ internal sealed class TwitchChat : ITwitchStatusSource
         {
             // The scopes can be saved as a string or a list; JoinScopes turns either into one
             // space-separated line.
-            if (!File.Exists(File_())) return "";
+            if (!File.Exists(SignInFile())) return "";
             var dict = new JavaScriptSerializer()
-                .Deserialize<Dictionary<string, object>>(File.ReadAllText(File_()));
+                .Deserialize<Dictionary<string, object>>(File.ReadAllText(SignInFile()));
             return dict != null && dict.ContainsKey("scopes")
                 ? JoinScopes(dict["scopes"]) : "";
         }
@@ -556,9 +556,9 @@ internal sealed class TwitchChat : ITwitchStatusSource
     {
         try
         {
-            if (!File.Exists(File_())) return false;
+            if (!File.Exists(SignInFile())) return false;
             var js = new JavaScriptSerializer();
-            var dict = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(File_()));
+            var dict = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(SignInFile()));
             if (dict == null || !dict.ContainsKey("accessToken")) return false;
             string token = Unprotect(Convert.ToString(dict["accessToken"]));
             if (token.Length == 0) return false;
@@ -796,7 +796,7 @@ internal sealed class TwitchChat : ITwitchStatusSource
                         { "account", account }
                     };
                     // UTF8Encoding(false) writes the file without a byte-order mark.
-                    File.WriteAllText(File_(), js.Serialize(save),
+                    File.WriteAllText(SignInFile(), js.Serialize(save),
                         new UTF8Encoding(false));
                     emit("SIGNED:" + (account.Length > 0 ? account : "your Twitch account"));
                     EndSignIn(generation, emit);
@@ -930,7 +930,7 @@ internal sealed class TwitchChat : ITwitchStatusSource
         try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; }
         catch { }
         // With no file there is nothing to load, so Start stops here with a message for the panel.
-        if (!File.Exists(File_()))
+        if (!File.Exists(SignInFile()))
         {
             return "no Twitch sign-in yet. Run host\\twitch-login.exe once.";
         }
@@ -987,7 +987,7 @@ internal sealed class TwitchChat : ITwitchStatusSource
         try
         {
             var dict = new JavaScriptSerializer()
-                .Deserialize<Dictionary<string, object>>(File.ReadAllText(File_()));
+                .Deserialize<Dictionary<string, object>>(File.ReadAllText(SignInFile()));
             string value = dict != null && dict.ContainsKey(key) ? Convert.ToString(dict[key]) : "";
             return key.EndsWith("Token", StringComparison.Ordinal) ? Unprotect(value) : value;
         }
@@ -1021,7 +1021,7 @@ internal sealed class TwitchChat : ITwitchStatusSource
         {
             // A missing key, bad base64, failed decryption or unreadable date makes this return
             // false; an empty access token also counts as failure.
-            var dict = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(File_()));
+            var dict = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(SignInFile()));
             access = Unprotect(Convert.ToString(dict["accessToken"]));
             refresh = Unprotect(Convert.ToString(dict["refreshToken"]));
             expiresAt = DateTime.Parse(Convert.ToString(dict["expiresAt"]), null,
@@ -1048,7 +1048,7 @@ internal sealed class TwitchChat : ITwitchStatusSource
             { "account", KeepAccount() },
             { "avatar", avatarUrl ?? "" }
         };
-        File.WriteAllText(File_(), js.Serialize(save), new UTF8Encoding(false));
+        File.WriteAllText(SignInFile(), js.Serialize(save), new UTF8Encoding(false));
     }
 
     // A refresh response does not repeat which account it is for; keep
@@ -1065,7 +1065,7 @@ internal sealed class TwitchChat : ITwitchStatusSource
         if (!string.IsNullOrEmpty(savedAccount)) return savedAccount;
         try
         {
-            var dict = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(File_()));
+            var dict = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(SignInFile()));
             savedAccount = dict.ContainsKey("account") ? Convert.ToString(dict["account"]) : "";
         }
         catch { savedAccount = ""; }
@@ -1233,10 +1233,10 @@ internal sealed class TwitchChat : ITwitchStatusSource
             {
                 // A token on disk is adopted only when it differs from the current one and has not
                 // expired, so a sign-in made elsewhere takes over without a refresh.
-                if (File.Exists(File_()))
+                if (File.Exists(SignInFile()))
                 {
                     var d = js.Deserialize<Dictionary<string, object>>(
-                        File.ReadAllText(File_()));
+                        File.ReadAllText(SignInFile()));
                     string a = Unprotect(Convert.ToString(d["accessToken"]));
                     DateTime e = DateTime.Parse(Convert.ToString(d["expiresAt"]), null,
                         System.Globalization.DateTimeStyles.AssumeUniversal |
