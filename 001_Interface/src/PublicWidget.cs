@@ -67,10 +67,10 @@ internal static class PublicWidget
                 string p = FilePath(d);
                 if (!File.Exists(p)) return;
                 Dictionary<string, object> saved = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(p, Encoding.UTF8));
-                string uo = Str(saved, "urlProtected");
-                string to = Str(saved, "tokenProtected");
-                if (uo.Length > 0) url = SubscriptionClient.Unprotect(uo);
-                if (to.Length > 0) token = SubscriptionClient.Unprotect(to);
+                string urlProtected = Str(saved, "urlProtected");
+                string tokenProtected = Str(saved, "tokenProtected");
+                if (urlProtected.Length > 0) url = SubscriptionClient.Unprotect(urlProtected);
+                if (tokenProtected.Length > 0) token = SubscriptionClient.Unprotect(tokenProtected);
             }
             catch { url = ""; token = ""; }
         }
@@ -158,8 +158,7 @@ internal static class PublicWidget
         // Url and Token are checked on the caller's thread, so no work is queued while no link
         // exists.
         if (string.IsNullOrEmpty(Url(dataDir)) || string.IsNullOrEmpty(Token(dataDir))) return;
-        OverlaySnapshot copy = snapshot;
-        ThreadPool.QueueUserWorkItem(delegate { Push(copy, dataDir); });
+        ThreadPool.QueueUserWorkItem(delegate { Push(snapshot, dataDir); });
     }
 
     private static string Token(string dataDir)
