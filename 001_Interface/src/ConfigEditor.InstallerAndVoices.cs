@@ -478,24 +478,24 @@ internal partial class ConfigEditor : Form {
         }
 #if REPEATED_COPIES // Unwired named copies of the constructor's lambdas (ConfigEditor.Constructor.cs); the lambdas are the built copy.
 
-    private void OnConfigEditorA(object s, EventArgs e) { OpenConfig(); }
-    private void OnConfigEditorB(object s, EventArgs e) { SaveConfig(false); }
-    private void OnConfigEditorC(object s, EventArgs e) { SaveConfigAs(); }
-    private void OnConfigEditorD(object s, EventArgs e) { Close(); }
-    private void OnConfigEditorE(object s, EventArgs e) { ShowChecklist(); }
-    private void OnConfigEditorF(object s, EventArgs e) { ShowHelp(); }
-    private void OnConfigEditorG(object s, EventArgs e) { ShowGuides(); }
-    private void OnConfigEditorH(object s, EventArgs e) { ShowAiSetupWindow(); }
-    private void OnConfigEditorI(object s, EventArgs e) { ShowWhatsNew(); }
-    private void OnConfigEditorJ(object s, EventArgs e) { CheckForUpdates(); }
-    private void OnConfigEditorK(object s, EventArgs e) { SendFeedback(); }
-    private void OnConfigEditorL(object s, EventArgs e) { CreateDesktopShortcut(); }
-    private void OnConfigEditorM(object s, EventArgs e) { UninstallStreamAid(); }
-    private void OnConfigEditorN(object s, EventArgs e) {
+    private void OnOpenConfigClick(object s, EventArgs e) { OpenConfig(); }
+    private void OnSaveClick(object s, EventArgs e) { SaveConfig(false); }
+    private void OnSaveAsClick(object s, EventArgs e) { SaveConfigAs(); }
+    private void OnExitClick(object s, EventArgs e) { Close(); }
+    private void OnHealthCheckClick(object s, EventArgs e) { ShowChecklist(); }
+    private void OnHowToUseClick(object s, EventArgs e) { ShowHelp(); }
+    private void OnGuidesClick(object s, EventArgs e) { ShowGuides(); }
+    private void OnAiSetupClick(object s, EventArgs e) { ShowAiSetupWindow(); }
+    private void OnWhatsNewClick(object s, EventArgs e) { ShowWhatsNew(); }
+    private void OnCheckForUpdatesClick(object s, EventArgs e) { CheckForUpdates(); }
+    private void OnSendFeedbackClick(object s, EventArgs e) { SendFeedback(); }
+    private void OnCreateDesktopShortcutClick(object s, EventArgs e) { CreateDesktopShortcut(); }
+    private void OnUninstallClick(object s, EventArgs e) { UninstallStreamAid(); }
+    private void OnPageClientSizeChanged(object s, EventArgs e) {
         TabPage page = (TabPage)s;
         if (page.Text == "Settings") RequestSettingsLayout(); else RequestFitTab(page);
     }
-    private void OnConfigEditorO(object s, EventArgs e) {
+    private void OnShownRestoreWindow(object s, EventArgs e) {
         if (UiTest) {
             this.MinimumSize = new Size(900, 560);
             bool open = ReadTestChatPreference();
@@ -541,33 +541,33 @@ internal partial class ConfigEditor : Form {
             BeginInvoke((MethodInvoker)delegate { FitSettingsSection(); });
         }
     }
-    private void OnConfigEditorP(object s, EventArgs e) { StartHealth(); }
-    private void OnConfigEditorQ(object s, EventArgs e) { StartNowPlayingWatch(); }
-    private void OnConfigEditorR(object s, EventArgs e) { StartOverlayServer(); }
-    private void OnConfigEditorS(object s, EventArgs e) {
+    private void OnShownStartHealth(object s, EventArgs e) { StartHealth(); }
+    private void OnShownStartNowPlayingWatch(object s, EventArgs e) { StartNowPlayingWatch(); }
+    private void OnShownStartOverlayServer(object s, EventArgs e) { StartOverlayServer(); }
+    private void OnShownOpenClip(object s, EventArgs e) {
         if (OpenClipOnStart.Length == 0) return;
         string openClip = OpenClipOnStart; OpenClipOnStart = "";
         BeginInvoke((MethodInvoker)delegate { StartClipEditorLoad(openClip); });
     }
-    private void OnConfigEditorT(object s, EventArgs e) { if (LocalFallbackPolicy.ShouldWarmAtStartup(LocalFallbackModeValue(), chkOllamaOn != null && chkOllamaOn.Checked)) WarmUpOllama(); }
-    private void OnConfigEditorU(object s, EventArgs e) { if (!UiTest && LocalFallbackPolicy.ShouldWarmAtStartup(LocalFallbackModeValue(), chkOllamaOn != null && chkOllamaOn.Checked)) liveTimer.Start(); }
-    private void OnConfigEditorV(object s, EventArgs e) { StartTwitchChat(); }
-    private void OnConfigEditorY(object param0, EventArgs param1) {
+    private void OnShownWarmUpOllama(object s, EventArgs e) { if (LocalFallbackPolicy.ShouldWarmAtStartup(LocalFallbackModeValue(), chkOllamaOn != null && chkOllamaOn.Checked)) WarmUpOllama(); }
+    private void OnShownStartLiveTimer(object s, EventArgs e) { if (!UiTest && LocalFallbackPolicy.ShouldWarmAtStartup(LocalFallbackModeValue(), chkOllamaOn != null && chkOllamaOn.Checked)) liveTimer.Start(); }
+    private void OnShownStartTwitchChat(object s, EventArgs e) { StartTwitchChat(); }
+    private void OnResizeFitTab(object param0, EventArgs param1) {
         if (tabs != null && tabs.SelectedTab != null) RequestFitTab(tabs.SelectedTab);
     }
-    private void OnConfigEditorZ(object param0, EventArgs param1) {
+    private void OnResizeBegin(object param0, EventArgs param1) {
         settingsResizing = true; BeginQuestionsResize();
         if (settingsLayoutTimer != null) settingsLayoutTimer.Stop();
     }
-    private void OnConfigEditorAA(object param0, EventArgs param1) {
+    private void OnResizeUpdateTaskbar(object param0, EventArgs param1) {
         TaskbarState.Apply(this, RailStatusLevel("Health"));
     }
-    private void OnConfigEditorAB(object param0, EventArgs param1) {
+    private void OnResizeEnd(object param0, EventArgs param1) {
         settingsResizing = false; EndQuestionsResize();
         if (tabs == null || tabs.SelectedTab == null) return;
         RequestFitTab(tabs.SelectedTab);
     }
-    private void OnConfigEditorAC(object s, FormClosingEventArgs e) {
+    private void OnClosingWarnUnsavedLicence(object s, FormClosingEventArgs e) {
         if (e.Cancel) return;
         if (SaveSubForm(null)) return;
         bool silent = SuppressCloseWarning || e.CloseReason == CloseReason.WindowsShutDown ||
@@ -579,11 +579,11 @@ internal partial class ConfigEditor : Form {
             "Your licence key or email could not be saved. The unsaved details are still shown here; try again before closing the app.\r\n\r\nClose Stream Aid anyway?",
             "OK", "Cancel")) e.Cancel = true;
     }
-    private void OnConfigEditorAD(object s, FormClosingEventArgs e) { SaveWindowState(); }
-    private void OnConfigEditorAE(object s, FormClosingEventArgs e) {
+    private void OnClosingSaveWindowState(object s, FormClosingEventArgs e) { SaveWindowState(); }
+    private void OnClosingSaveConfig(object s, FormClosingEventArgs e) {
         try { if (!e.Cancel) SaveConfig(true); } catch { }
     }
-    private void OnConfigEditorAF(object s, FormClosingEventArgs e) {
+    private void OnClosingWarnLiveChat(object s, FormClosingEventArgs e) {
         try {
             if (e.Cancel || SuppressCloseWarning) return;
             if (e.CloseReason == CloseReason.WindowsShutDown || e.CloseReason == CloseReason.TaskManagerClosing ||
