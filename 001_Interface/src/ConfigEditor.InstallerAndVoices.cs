@@ -552,17 +552,17 @@ internal partial class ConfigEditor : Form {
     private void OnShownWarmUpOllama(object s, EventArgs e) { if (LocalFallbackPolicy.ShouldWarmAtStartup(LocalFallbackModeValue(), chkOllamaOn != null && chkOllamaOn.Checked)) WarmUpOllama(); }
     private void OnShownStartLiveTimer(object s, EventArgs e) { if (!UiTest && LocalFallbackPolicy.ShouldWarmAtStartup(LocalFallbackModeValue(), chkOllamaOn != null && chkOllamaOn.Checked)) liveTimer.Start(); }
     private void OnShownStartTwitchChat(object s, EventArgs e) { StartTwitchChat(); }
-    private void OnResizeFitTab(object param0, EventArgs param1) {
+    private void OnResizeFitTab(object s, EventArgs e) {
         if (tabs != null && tabs.SelectedTab != null) RequestFitTab(tabs.SelectedTab);
     }
-    private void OnResizeBegin(object param0, EventArgs param1) {
+    private void OnResizeBegin(object s, EventArgs e) {
         settingsResizing = true; BeginQuestionsResize();
         if (settingsLayoutTimer != null) settingsLayoutTimer.Stop();
     }
-    private void OnResizeUpdateTaskbar(object param0, EventArgs param1) {
+    private void OnResizeUpdateTaskbar(object s, EventArgs e) {
         TaskbarState.Apply(this, RailStatusLevel("Health"));
     }
-    private void OnResizeEnd(object param0, EventArgs param1) {
+    private void OnResizeEnd(object s, EventArgs e) {
         settingsResizing = false; EndQuestionsResize();
         if (tabs == null || tabs.SelectedTab == null) return;
         RequestFitTab(tabs.SelectedTab);
