@@ -29,7 +29,7 @@ using System.Windows.Forms;
 
 internal partial class ConfigEditor : Form
 {
-    private sealed partial class fc
+    private sealed partial class TestChatDrawer
     {
         /// <summary>
         /// Draws a one-pixel line in the theme's border colour at x = 0, from the top down to p's

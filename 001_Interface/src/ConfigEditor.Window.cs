@@ -219,7 +219,7 @@ internal partial class ConfigEditor : Form
     // ---------- Test Chat drawer ----------
 
     // The closure behind the drawer's handlers: the drawer panel and the window.
-    private sealed partial class fc
+    private sealed partial class TestChatDrawer
     {
         public Panel p;
         public ConfigEditor amj;
@@ -232,7 +232,7 @@ internal partial class ConfigEditor : Form
     /// </summary>
     private Panel BuildTestChatPanel()
     {
-        fc c = new fc();
+        TestChatDrawer c = new TestChatDrawer();
         c.amj = this;
         c.p = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Card, Padding = new Padding(16, 8, 16, 8) };
         c.p.Paint += c.PaintLeftBorder;
