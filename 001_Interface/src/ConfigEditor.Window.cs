@@ -222,7 +222,7 @@ internal partial class ConfigEditor : Form
     private sealed partial class TestChatDrawer
     {
         public Panel p;
-        public ConfigEditor amj;
+        public ConfigEditor owner;
     }
 
     /// <summary>
@@ -233,7 +233,7 @@ internal partial class ConfigEditor : Form
     private Panel BuildTestChatPanel()
     {
         TestChatDrawer c = new TestChatDrawer();
-        c.amj = this;
+        c.owner = this;
         c.p = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Card, Padding = new Padding(16, 8, 16, 8) };
         c.p.Paint += c.PaintLeftBorder;
         testChatPanel = c.p;
