@@ -40,33 +40,33 @@ internal partial class ConfigEditor : Form
             {
                 path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             }
-            string path2 = Path.Combine(path, "mods_auto.txt");
+            string modsFile = Path.Combine(path, "mods_auto.txt");
             List<string> list = new List<string>();
-            if (File.Exists(path2))
+            if (File.Exists(modsFile))
             {
-                string[] array = File.ReadAllLines(path2);
-                foreach (string text in array)
+                string[] lines = File.ReadAllLines(modsFile);
+                foreach (string text in lines)
                 {
-                    string text2 = text.Trim();
+                    string name = text.Trim();
                     // Lines such as "ID:123456" are skipped because the prefix test ignores case.
-                    if (text2.Length == 0 || text2.StartsWith("id:", StringComparison.OrdinalIgnoreCase))
+                    if (name.Length == 0 || name.StartsWith("id:", StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
-                    bool flag = false;
+                    bool duplicate = false;
                     foreach (string item in list)
                     {
                         // A leading @ and letter case are ignored when comparing. For example,
                         // "alice" after "@Alice" counts as a duplicate, so only "@Alice" is shown.
-                        if (string.Equals(item.TrimStart('@'), text2.TrimStart('@'), StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(item.TrimStart('@'), name.TrimStart('@'), StringComparison.OrdinalIgnoreCase))
                         {
-                            flag = true;
+                            duplicate = true;
                             break;
                         }
                     }
-                    if (!flag)
+                    if (!duplicate)
                     {
-                        list.Add(text2);
+                        list.Add(name);
                     }
                 }
             }
@@ -83,17 +83,17 @@ internal partial class ConfigEditor : Form
         int y = 0;
         // StartSection returns through y the offset where the first card goes.
         Panel result = StartSection("General", "The everyday settings. You can leave all of these alone.", "General covers where Stream Aid keeps its files, the streamer name and trigger, who the bot ignores, the reply when nothing answers, persona, and moderators.\r\n\r\nThe interface uses a light theme.", out y);
-        FlowLayoutPanel flowLayoutPanel = AddStackCard(result, y, "Startup", "How Stream Aid starts.");
-        AddCardLine(flowLayoutPanel, "Open Stream Aid from the Start menu or its desktop shortcut. It does not start with Windows.", Theme.Body, Theme.Text);
+        FlowLayoutPanel startupCard = AddStackCard(result, y, "Startup", "How Stream Aid starts.");
+        AddCardLine(startupCard, "Open Stream Aid from the Start menu or its desktop shortcut. It does not start with Windows.", Theme.Body, Theme.Text);
         // Each card is placed 14 pixels below the bottom of the card before it.
-        y = flowLayoutPanel.Bottom + 14;
-        FlowLayoutPanel flowLayoutPanel2 = AddStackCard(result, y, "Stream settings", "The folder, names and wording the bot uses in chat.");
-        AddCardField(flowLayoutPanel2, "Settings folder", ref txtDataDir, browse: true, 480);
+        y = startupCard.Bottom + 14;
+        FlowLayoutPanel streamCard = AddStackCard(result, y, "Stream settings", "The folder, names and wording the bot uses in chat.");
+        AddCardField(streamCard, "Settings folder", ref txtDataDir, browse: true, 480);
         txtDataDir.Text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Stream Aid");
-        AddCardField(flowLayoutPanel2, "Streamer name", ref txtStreamerName, browse: false, 480);
+        AddCardField(streamCard, "Streamer name", ref txtStreamerName, browse: false, 480);
         txtStreamerName.MaxLength = 80;
         txtStreamerName.Text = TwitchDisplayName();
-        Label streamerNameHelp = AddCardLine(flowLayoutPanel2, "Advanced > General > Streamer name: this is the host identity used for questions about you or the streamer. It is separate from the bot name and the AI persona. Stream Aid will not guess if it is blank.", Theme.HelperMain, Theme.Muted);
+        Label streamerNameHelp = AddCardLine(streamCard, "Advanced > General > Streamer name: this is the host identity used for questions about you or the streamer. It is separate from the bot name and the AI persona. Stream Aid will not guess if it is blank.", Theme.HelperMain, Theme.Muted);
         streamerNameHelp.AutoSize = true;
         // A maximum height of 0 leaves height unlimited, so the auto-sized label wraps at 660
         // pixels instead of growing wider.
@@ -105,7 +105,7 @@ internal partial class ConfigEditor : Form
             // colour.
             streamerNameHelp.ForeColor = ((txtStreamerName.Text.Trim().Length > 0) ? Theme.Muted : Theme.StatusWarn);
         };
-        AddCardField(flowLayoutPanel2, "Trigger command", ref txtTriggerCommand, browse: false, 220);
+        AddCardField(streamCard, "Trigger command", ref txtTriggerCommand, browse: false, 220);
         // Limits typing to 12 characters.
         txtTriggerCommand.MaxLength = 12;
         txtTriggerCommand.Text = TriggerCommand.Get();
@@ -123,23 +123,23 @@ internal partial class ConfigEditor : Form
         txtTriggerCommand.Parent?.Controls.Add(btnResetTrigger);
         // Built once from the saved trigger. When the trigger is !ai, it reads "Viewers type: !ai
         // how are you".
-        lblTriggerCommand = AddCardLine(flowLayoutPanel2, "Viewers type: " + TriggerCommand.Get() + " how are you", Theme.HelperMain, Theme.Muted);
+        lblTriggerCommand = AddCardLine(streamCard, "Viewers type: " + TriggerCommand.Get() + " how are you", Theme.HelperMain, Theme.Muted);
         txtTriggerCommand.TextChanged += delegate
         {
             ValidateTriggerCommandUi(txtTriggerCommand);
         };
-        AddCardField(flowLayoutPanel2, "Ignored users", ref txtIgnored, browse: false, 500);
-        Label lbl = AddCardLine(flowLayoutPanel2, "Usernames or bots to ignore, separated by commas (for example nightbot, streamelements).", Theme.HelperMain, Theme.Muted);
-        lbl.AutoSize = true;
-        lbl.MaximumSize = new Size(660, 0);
-        AddCardField(flowLayoutPanel2, "Max reply length", ref txtMaxChars, browse: false, 120);
-        Label lbl2 = AddCardLine(flowLayoutPanel2, "Maximum reply length in characters; 240 is a safe ceiling for Twitch and TikTok.", Theme.HelperMain, Theme.Muted);
-        lbl2.AutoSize = true;
-        lbl2.MaximumSize = new Size(660, 0);
-        AddCardField(flowLayoutPanel2, "Fallback reply", ref txtFallback, browse: false, 500);
-        Label lbl3 = AddCardLine(flowLayoutPanel2, "What the bot says when every AI and lookup fails.", Theme.HelperMain, Theme.Muted);
-        lbl3.AutoSize = true;
-        lbl3.MaximumSize = new Size(660, 0);
+        AddCardField(streamCard, "Ignored users", ref txtIgnored, browse: false, 500);
+        Label ignoredHelp = AddCardLine(streamCard, "Usernames or bots to ignore, separated by commas (for example nightbot, streamelements).", Theme.HelperMain, Theme.Muted);
+        ignoredHelp.AutoSize = true;
+        ignoredHelp.MaximumSize = new Size(660, 0);
+        AddCardField(streamCard, "Max reply length", ref txtMaxChars, browse: false, 120);
+        Label maxCharsHelp = AddCardLine(streamCard, "Maximum reply length in characters; 240 is a safe ceiling for Twitch and TikTok.", Theme.HelperMain, Theme.Muted);
+        maxCharsHelp.AutoSize = true;
+        maxCharsHelp.MaximumSize = new Size(660, 0);
+        AddCardField(streamCard, "Fallback reply", ref txtFallback, browse: false, 500);
+        Label fallbackHelp = AddCardLine(streamCard, "What the bot says when every AI and lookup fails.", Theme.HelperMain, Theme.Muted);
+        fallbackHelp.AutoSize = true;
+        fallbackHelp.MaximumSize = new Size(660, 0);
         chkUsePersona = new CheckBox
         {
             Text = "Use a persona (about 45% more output tokens)",
@@ -148,9 +148,9 @@ internal partial class ConfigEditor : Form
             ForeColor = Theme.Text,
             Margin = new Padding(0, 2, 0, 4)
         };
-        flowLayoutPanel2.Controls.Add(chkUsePersona);
+        streamCard.Controls.Add(chkUsePersona);
         // AddCardField selects the first entry, so the default persona is preselected.
-        AddCardField(flowLayoutPanel2, "Persona", ref cmbPersona, new string[8]
+        AddCardField(streamCard, "Persona", ref cmbPersona, new string[8]
         {
             "Default (friendly helper)",
             "Funny and playful",
@@ -161,7 +161,7 @@ internal partial class ConfigEditor : Form
             "Pirate",
             "Custom (write your own)"
         }, 500);
-        Label personaNote = AddCardLine(flowLayoutPanel2, "Off keeps the neutral voice. On uses the style you choose below.", Theme.HelperMain, Theme.Muted);
+        Label personaNote = AddCardLine(streamCard, "Off keeps the neutral voice. On uses the style you choose below.", Theme.HelperMain, Theme.Muted);
         // Free-text persona box. It starts hidden and sits directly under the persona note.
         txtPersona = new TextBox
         {
@@ -173,7 +173,7 @@ internal partial class ConfigEditor : Form
             Font = Theme.BodyMain,
             Margin = new Padding(0, 2, 0, 4)
         };
-        flowLayoutPanel2.Controls.Add(txtPersona);
+        streamCard.Controls.Add(txtPersona);
         // The chained assignment gives the combo and the text box the checkbox state. A new
         // CheckBox is unchecked, so both start disabled.
         bool enabled = (cmbPersona.Enabled = (txtPersona.Enabled = chkUsePersona.Checked));
@@ -193,8 +193,8 @@ internal partial class ConfigEditor : Form
             // Any change of selection puts the note back to the muted colour.
             personaNote.ForeColor = Theme.Muted;
         };
-        AddCardField(flowLayoutPanel2, "Moderator names are", ref cmbModFormat, new string[2] { "TikTok @handle (recommended - names repeat)", "TikTok username (not unique)" }, 500);
-        Label lblMods = AddCardLine(flowLayoutPanel2, "Moderator names", Theme.Body, Theme.Text);
+        AddCardField(streamCard, "Moderator names are", ref cmbModFormat, new string[2] { "TikTok @handle (recommended - names repeat)", "TikTok username (not unique)" }, 500);
+        Label lblMods = AddCardLine(streamCard, "Moderator names", Theme.Body, Theme.Text);
         txtMods = new TextBox
         {
             Width = 500,
@@ -204,14 +204,14 @@ internal partial class ConfigEditor : Form
             Font = Theme.BodyMain,
             Margin = new Padding(0, 2, 0, 4)
         };
-        flowLayoutPanel2.Controls.Add(txtMods);
+        streamCard.Controls.Add(txtMods);
         // Starts empty; RefreshAutoMods fills it with the recorded moderator names.
-        lblAutoMods = AddCardLine(flowLayoutPanel2, "", Theme.HelperMain, Theme.Muted);
-        AddCardLine(flowLayoutPanel2, "One entry per line. For Twitch, id:123456 matches the numeric user id and survives a rename. TikTok @handles are unique. The automatic list is only a record; it never grants mod commands.", Theme.HelperMain, Theme.Muted);
-        y = flowLayoutPanel2.Bottom + 14;
-        FlowLayoutPanel flowLayoutPanel3 = AddStackCard(result, y, "Appearance", "Stream Aid uses a light interface.");
-        AddCardLine(flowLayoutPanel3, "Theme: Light.", Theme.Body, Theme.Text);
-        AddCardLine(flowLayoutPanel3, "Language: English.", Theme.HelperMain, Theme.Muted);
+        lblAutoMods = AddCardLine(streamCard, "", Theme.HelperMain, Theme.Muted);
+        AddCardLine(streamCard, "One entry per line. For Twitch, id:123456 matches the numeric user id and survives a rename. TikTok @handles are unique. The automatic list is only a record; it never grants mod commands.", Theme.HelperMain, Theme.Muted);
+        y = streamCard.Bottom + 14;
+        FlowLayoutPanel appearanceCard = AddStackCard(result, y, "Appearance", "Stream Aid uses a light interface.");
+        AddCardLine(appearanceCard, "Theme: Light.", Theme.Body, Theme.Text);
+        AddCardLine(appearanceCard, "Language: English.", Theme.HelperMain, Theme.Muted);
         return result;
     }
 
@@ -222,7 +222,7 @@ internal partial class ConfigEditor : Form
     /// </summary>
     private void AddCardField(FlowLayoutPanel card, string label, ref TextBox txt, bool browse, int width)
     {
-        FlowLayoutPanel flowLayoutPanel = new FlowLayoutPanel
+        FlowLayoutPanel row = new FlowLayoutPanel
         {
             FlowDirection = FlowDirection.LeftToRight,
             WrapContents = false,
@@ -230,7 +230,7 @@ internal partial class ConfigEditor : Form
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
             Margin = new Padding(0, 2, 0, 2)
         };
-        flowLayoutPanel.Controls.Add(new Label
+        row.Controls.Add(new Label
         {
             Text = label,
             AutoSize = false,
@@ -251,7 +251,7 @@ internal partial class ConfigEditor : Form
         // The click handler below uses the local t, because C# does not allow a lambda to capture
         // a ref parameter.
         txt = t;
-        flowLayoutPanel.Controls.Add(t);
+        row.Controls.Add(t);
         if (browse)
         {
             Button button = Theme.Secondary("...", 34);
@@ -276,9 +276,9 @@ internal partial class ConfigEditor : Form
                     t.Text = folderBrowserDialog.SelectedPath;
                 }
             };
-            flowLayoutPanel.Controls.Add(button);
+            row.Controls.Add(button);
         }
-        card.Controls.Add(flowLayoutPanel);
+        card.Controls.Add(row);
     }
 
     /// <summary>
@@ -287,7 +287,7 @@ internal partial class ConfigEditor : Form
     /// </summary>
     private void AddCardField(FlowLayoutPanel card, string label, ref ComboBox combo, string[] items, int width)
     {
-        FlowLayoutPanel flowLayoutPanel = new FlowLayoutPanel
+        FlowLayoutPanel row = new FlowLayoutPanel
         {
             FlowDirection = FlowDirection.LeftToRight,
             WrapContents = false,
@@ -295,7 +295,7 @@ internal partial class ConfigEditor : Form
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
             Margin = new Padding(0, 2, 0, 2)
         };
-        flowLayoutPanel.Controls.Add(new Label
+        row.Controls.Add(new Label
         {
             Text = label,
             AutoSize = false,
@@ -323,7 +323,7 @@ internal partial class ConfigEditor : Form
             // the persona note's handler never sees this first selection.
             combo.SelectedIndex = 0;
         }
-        flowLayoutPanel.Controls.Add(combo);
-        card.Controls.Add(flowLayoutPanel);
+        row.Controls.Add(combo);
+        card.Controls.Add(row);
     }
 }
