@@ -176,7 +176,7 @@ internal partial class ConfigEditor : Form
         streamCard.Controls.Add(txtPersona);
         // The chained assignment gives the combo and the text box the checkbox state. A new
         // CheckBox is unchecked, so both start disabled.
-        bool enabled = (cmbPersona.Enabled = (txtPersona.Enabled = chkUsePersona.Checked));
+        cmbPersona.Enabled = txtPersona.Enabled = chkUsePersona.Checked;
         chkUsePersona.CheckedChanged += delegate
         {
             bool @checked = chkUsePersona.Checked;
