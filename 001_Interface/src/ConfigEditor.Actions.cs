@@ -340,7 +340,7 @@ internal partial class ConfigEditor : Form
             // longer hold the link when ShortcutAppId.Set runs on the saved file.
             try { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(sc); } catch { }
             try { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell); } catch { }
-            ShortcutAppId.Set(link, "MellaLor.StreamAid");
+            ShortcutAppId.Set(link, Product.AppUserModelId);
             return true;
         }
         catch { return false; }
