@@ -818,7 +818,7 @@ internal partial class ConfigEditor : Form
     {
         string exe = System.Windows.Forms.Application.ExecutablePath;
         string dir = System.IO.Path.GetDirectoryName(exe);
-        string helper = System.IO.Path.Combine(dir, "finish-update.ps1");
+        string helper = System.IO.Path.Combine(dir, UpdateSwap.ScriptName);
 
         try
         {
@@ -829,7 +829,7 @@ internal partial class ConfigEditor : Form
                 Process.GetCurrentProcess().Id,
                 info.Sha256, oldSha,
                 UpdateState.DefaultPath(),
-                info.Version, 30, 45);
+                info.Version, UpdateSwap.WaitSeconds, UpdateSwap.ConfirmSeconds);
             File.WriteAllText(helper, script, new UTF8Encoding(false));
 
             // PowerShell runs hidden with the profile skipped, in the app's own folder. This copy
@@ -911,7 +911,7 @@ internal partial class ConfigEditor : Form
                     // recorded predecessor hash, and is started hidden before this copy exits with
                     // code 0.
                     string script = UpdateSwap.BuildRestore(exe, backup,
-                        Process.GetCurrentProcess().Id, state.PendingFromSha256, 30);
+                        Process.GetCurrentProcess().Id, state.PendingFromSha256, UpdateSwap.WaitSeconds);
                     File.WriteAllText(helper, script, new UTF8Encoding(false));
 
                     ProcessStartInfo psi = new ProcessStartInfo("powershell.exe",
