@@ -343,7 +343,7 @@ internal partial class ConfigEditor : Form
             req.Method = "GET";
             req.Timeout = timeoutMs;
             req.ReadWriteTimeout = timeoutMs;
-            req.UserAgent = "StreamAid/1.0.1.98";
+            req.UserAgent = "StreamAid/" + Product.Version;
             // Redirects are not followed. A 3xx answer is reported as unreachable, so the manifest
             // is only ever read from the exact URL asked for.
             req.AllowAutoRedirect = false;
@@ -758,7 +758,7 @@ internal partial class ConfigEditor : Form
         // like the manifest fetch. Any status other than 200 throws.
         req.Timeout = 30000;
         req.ReadWriteTimeout = 30000;
-        req.UserAgent = "StreamAid/1.0.1.98";
+        req.UserAgent = "StreamAid/" + Product.Version;
         req.AllowAutoRedirect = false;
         using (System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse())
         {
@@ -873,7 +873,7 @@ internal partial class ConfigEditor : Form
 
         // The decision uses this copy's version string and its own hash, compared against the
         // pending record.
-        RecoveryDecision decision = UpdateRecovery.Decide(state, "1.0.1.98", runningSha);
+        RecoveryDecision decision = UpdateRecovery.Decide(state, Product.Version, runningSha);
 
         // `None` clears the pending record, and `Continue` only counts one more start attempt. Any
         // other result leads to restore or stop.
@@ -952,7 +952,7 @@ internal partial class ConfigEditor : Form
     {
         try
         {
-            string shown = "1.0.1.98";
+            string shown = Product.Version;
             string sha = Sha256Of(System.Windows.Forms.Application.ExecutablePath);
             // Confirms the pending update using the version string and hash of the copy that is
             // actually running. Failures are ignored, so the pending record stays for

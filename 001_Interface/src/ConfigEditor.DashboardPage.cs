@@ -380,7 +380,7 @@ internal partial class ConfigEditor : Form {
     {
         CloudFailureInfo f = new CloudFailureInfo();
         f.Timestamp = DateTime.UtcNow.ToString("o");
-        f.Version = "1.0.1.98";
+        f.Version = Product.Version;
         f.Windows = Environment.OSVersion.VersionString;
         // When Current is null the subscription is loaded with an empty folder path. Any load
         // failure just leaves DeviceId at its default.
@@ -408,7 +408,7 @@ internal partial class ConfigEditor : Form {
     {
         CloudFailureInfo f = new CloudFailureInfo();
         f.Timestamp = DateTime.UtcNow.ToString("o");
-        f.Version = "1.0.1.98";
+        f.Version = Product.Version;
         f.Windows = Environment.OSVersion.VersionString;
         try { f.DeviceId = SubscriptionClient.Load(QuestionsDataFolder()).DeviceId ?? ""; } catch { }
         f.Platform = "Health"; f.Surface = "manual report"; f.Kind = "diagnostic"; f.Provider = "n/a"; f.ErrorClass = "none";
