@@ -41,7 +41,7 @@ internal partial class ConfigEditor : Form
         // The test chat drawer height starts at 220 px; the Shown handler sets it to 220 again and
         // uses it to place the splitter.
         chatWidth = 220;
-        chatHeight = 220;
+        chatHeight = Theme.DrawerHeight;
         chatOpenWidth = 0;
         chatClosedWidth = 0;
         lastViewerTtsGap = 5;
@@ -280,10 +280,10 @@ internal partial class ConfigEditor : Form
                 // window, Left is wa.Left + 360.
                 Left = wa.Left + Math.Max(0, (wa.Width - Width) / 2);
                 Top = wa.Top + Math.Max(0, (wa.Height - Height) / 2);
-                chatHeight = 220;
+                chatHeight = Theme.DrawerHeight;
                 split.Panel2Collapsed = !showChat;
                 if (testPanel != null) testPanel.Visible = showChat;
-                split.Panel2MinSize = 220;
+                split.Panel2MinSize = Theme.DrawerHeight;
                 // The footer is visible only while the chat drawer is collapsed, and this is
                 // re-applied at each point here where the drawer state can change.
                 if (footerBar != null) footerBar.Visible = split.Panel2Collapsed;
@@ -305,7 +305,7 @@ internal partial class ConfigEditor : Form
                         if (footerBar != null) footerBar.Visible = split.Panel2Collapsed;
                         if (!split.Panel2Collapsed)
                         {
-                            split.SplitterDistance = Math.Max(SettingsFieldX, split.Height - (dashboardChatCompact ? 170 : chatHeight));
+                            split.SplitterDistance = Math.Max(SettingsFieldX, split.Height - (dashboardChatCompact ? Theme.DashboardChatHeight : chatHeight));
                             FitDrawerHeight();
                         }
                     }
@@ -395,7 +395,7 @@ internal partial class ConfigEditor : Form
         FormClosed += (s, e) => { try { OverlayServer.Stop(); } catch { } try { ClipHandover.Stop(); } catch { } try { if (overlayPreview != null) overlayPreview.Dispose(); } catch { } };
 
         // Footer: reload, status and chat toggle.
-        footerBar = new Panel { Dock = DockStyle.Bottom, Height = 48, BackColor = Theme.Card };
+        footerBar = new Panel { Dock = DockStyle.Bottom, Height = Theme.FooterHeight, BackColor = Theme.Card };
         footerBar.Paint += (s, e) => { using (Pen p = new Pen(Theme.Border)) e.Graphics.DrawLine(p, 0, 0, footerBar.Width, 0); };
         // The footer grid has a stretching text column and two 110 px button columns. Row 0 (32
         // px) holds the status, Reload and the chat toggle, and row 1 (16 px) holds the feature

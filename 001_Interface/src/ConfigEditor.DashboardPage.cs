@@ -127,10 +127,10 @@ internal partial class ConfigEditor : Form {
         if (testPanel != null) testPanel.Visible = true;
         // Compact mode uses a fixed 170 px. Otherwise chatHeight is clamped to 180..360; for
         // example, a chatHeight of 500 gives 360, and on a 900 px split the distance becomes 540.
-        int target = compact ? 170 : Math.Max(180, Math.Min(360, chatHeight));
+        int target = compact ? Theme.DashboardChatHeight : Math.Max(180, Math.Min(360, chatHeight));
         // The minimum size is set before the distance, so the new distance is checked against the
         // matching limit.
-        split.Panel2MinSize = compact ? 140 : 220;
+        split.Panel2MinSize = compact ? 140 : Theme.DrawerHeight;
         // SplitterDistance throws when the value falls outside the range the panel minimums allow,
         // for example on a very short window. The distance is also kept at least SettingsFieldX.
         try { split.SplitterDistance = Math.Max(SettingsFieldX, split.Height - target); }

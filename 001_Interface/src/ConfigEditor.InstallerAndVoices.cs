@@ -522,10 +522,10 @@ internal partial class ConfigEditor : Form {
             }
             this.Left = wa.Left + Math.Max(0, (wa.Width - this.Width) / 2);
             this.Top = wa.Top + Math.Max(0, (wa.Height - this.Height) / 2);
-            chatHeight = 220;
+            chatHeight = Theme.DrawerHeight;
             split.Panel2Collapsed = !open;
             if (testPanel != null) testPanel.Visible = open;
-            split.Panel2MinSize = 220;
+            split.Panel2MinSize = Theme.DrawerHeight;
             if (footerBar != null) footerBar.Visible = split.Panel2Collapsed;
             if (open) split.SplitterDistance = Math.Max(ConfigEditor.SettingsFieldX, split.Height - chatHeight);
             if (open && tabs.SelectedTab == dashboardTab) SetDashboardChatCompact(true, true);
@@ -535,7 +535,7 @@ internal partial class ConfigEditor : Form {
             BeginInvoke((MethodInvoker)delegate {
                 try {
                     if (footerBar != null) { footerBar.Visible = split.Panel2Collapsed; }
-                    if (!split.Panel2Collapsed) { split.SplitterDistance = Math.Max(ConfigEditor.SettingsFieldX, split.Height - (dashboardChatCompact ? 170 : chatHeight)); FitDrawerHeight(); }
+                    if (!split.Panel2Collapsed) { split.SplitterDistance = Math.Max(ConfigEditor.SettingsFieldX, split.Height - (dashboardChatCompact ? Theme.DashboardChatHeight : chatHeight)); FitDrawerHeight(); }
                 } catch { }
             });
             BeginInvoke((MethodInvoker)delegate { FitSettingsSection(); });

@@ -56,7 +56,7 @@ internal partial class ConfigEditor : Form
                 // Compact mode always uses 170. Otherwise chatHeight is clamped to 180..360, so
                 // 500 gives 360 and 100 gives 180.
                 int wanted = owner.dashboardChatCompact
-                    ? 170
+                    ? Theme.DashboardChatHeight
                     : Math.Max(180, Math.Min(360, owner.chatHeight));
                 // The distance is measured from the top, leaving wanted pixels below, but it is
                 // never less than SettingsFieldX. With a split height of 900 and wanted 360, dist
