@@ -290,12 +290,12 @@ internal partial class ConfigEditor
         Dictionary<string, string[]> parsed;
         string error;
         if (!StandaloneMusicCommands.TryParseEditorConfig(txtStandaloneAliases != null ? txtStandaloneAliases.Text : "", out parsed, out error)) parsed = standaloneAliasesLastValid;
-        string ex = "";
+        string playAlias = "";
         string[] plays;
-        if (parsed != null && parsed.TryGetValue("play", out plays) && plays != null && plays.Length > 0) ex = plays[0];
+        if (parsed != null && parsed.TryGetValue("play", out plays) && plays != null && plays.Length > 0) playAlias = plays[0];
         string trigger = TriggerCommand.Get();
         string text = "Shared AI trigger: " + trigger + " (for example " + trigger + " play <song>). ";
-        text += ex.Length > 0 ? ("Optional standalone command: " + ex + " <song>, without the trigger.") : "Add a name in Play a song to use an optional standalone command.";
+        text += playAlias.Length > 0 ? ("Optional standalone command: " + playAlias + " <song>, without the trigger.") : "Add a name in Play a song to use an optional standalone command.";
         lblStandaloneExamples.Text = text;
     }
 
