@@ -52,7 +52,7 @@ internal partial class ConfigEditor : Form
         chkSpotifyExplicit.Checked = false;
         if (chkStandaloneMusic != null) chkStandaloneMusic.Checked = false;
         if (txtStandaloneAliases != null)
-            txtStandaloneAliases.Text = "play=!play, !song, !sr\r\nqueue=!queue, !queued, !list\r\nskip=!skip, !next\r\ncurrent=!current, !playing\r\nresume=!resume\r\npause=!pause, !stop\r\nvolume=!volume, !vol";
+            txtStandaloneAliases.Text = StandaloneMusicCommands.DefaultsText;
         // Runs after the checkbox and alias text are set, so the standalone-music controls reflect
         // the new values.
         UpdateStandaloneMusicUi();

@@ -240,7 +240,7 @@ internal partial class ConfigEditor
     /// </summary>
     private void ResetStandaloneAliasRows()
     {
-        PopulateStandaloneAliasRows("play=!play, !song, !sr\r\nqueue=!queue, !queued, !list\r\nskip=!skip, !next\r\ncurrent=!current, !playing\r\nresume=!resume\r\npause=!pause, !stop\r\nvolume=!volume, !vol");
+        PopulateStandaloneAliasRows(StandaloneMusicCommands.DefaultsText);
         UpdateStandaloneMusicUi();
     }
 

@@ -436,14 +436,7 @@ internal partial class ConfigEditor : Form
             {
                 // The default holds one line per action, each an action name followed by
                 // comma-separated chat commands.
-                LoadText(txtStandaloneAliases, GetStr(sa, "aliases",
-                    "play=!play, !song, !sr\r\n" +
-                    "queue=!queue, !queued, !list\r\n" +
-                    "skip=!skip, !next\r\n" +
-                    "current=!current, !playing\r\n" +
-                    "resume=!resume\r\n" +
-                    "pause=!pause, !stop\r\n" +
-                    "volume=!volume, !vol"));
+                LoadText(txtStandaloneAliases, GetStr(sa, "aliases", StandaloneMusicCommands.DefaultsText));
             }
             finally { syncingStandaloneRows = oldSyncingRows; }
             PopulateStandaloneAliasRows(txtStandaloneAliases.Text);
