@@ -861,7 +861,7 @@ partial class ConfigEditor
         string body = "What happened:\r\n\r\n\r\nWhat I expected:\r\n\r\n\r\n" +
             "Windows version: " + Environment.OSVersion.VersionString;
         return "mailto:feedback@mail.example?subject=" +
-            Uri.EscapeDataString("Stream Aid feedback") + "&body=" + Uri.EscapeDataString(body);
+            Uri.EscapeDataString(Product.FeedbackSubject) + "&body=" + Uri.EscapeDataString(body);
     }
 
     void SendFeedback()
