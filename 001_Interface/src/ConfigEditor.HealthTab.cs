@@ -309,10 +309,10 @@ internal partial class ConfigEditor : Form
         ctx.OverlayPort = OverlayServer.Port;
         // Built from the loopback address and the server's current port.
         ctx.OverlayUrl = "http://127.0.0.1:" + OverlayServer.Port + "/overlay";
-        DateTime checked_; string result_;
-        ReadUpdateCheck(out checked_, out result_);
-        ctx.UpdateChecked = checked_ == DateTime.MinValue ? (DateTime?)null : checked_;
-        ctx.UpdateResult = result_ ?? "";
+        DateTime updateCheckedUtc; string updateResult;
+        ReadUpdateCheck(out updateCheckedUtc, out updateResult);
+        ctx.UpdateChecked = updateCheckedUtc == DateTime.MinValue ? (DateTime?)null : updateCheckedUtc;
+        ctx.UpdateResult = updateResult ?? "";
         ctx.UpdateRefresh = QuietCheckEvery;
         ctx.PersonaOn = LoadUsePersonaFromFile();
         ctx.ViewerMemoryLine = CPHInline.ViewerMemoryHealthLine();
