@@ -768,7 +768,7 @@ internal partial class ConfigEditor : Form
         // A green row never shows a button, even if its status carries an action. Broken or
         // actionable rows get at least 56 pixels so the 30-pixel button fits.
         bool hasAction = it.Action != null && it.Level != 1;
-        int minHeight = it.Level == 3 || hasAction ? 56 : 32;
+        int minHeight = it.Level == 3 || hasAction ? Theme.ProblemRowHeight : Theme.OkRowHeight;
 
         string glyph = it.Level == 3 ? "✕" : it.Level == 2 ? "▲" : it.Level == 1 ? "✓" : "–";
         row.Row.Width = width;
