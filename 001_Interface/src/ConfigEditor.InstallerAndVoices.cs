@@ -87,11 +87,11 @@ internal partial class ConfigEditor : Form {
                 wc.Headers.Add("User-Agent", "StreamAid-Installer/" + Product.Version);
                 wc.DownloadFile(url, zip);
                 using (WebClient cs = new WebClient()) {
-                    string[] part = cs.DownloadString(baseUrl + "/checksums.txt").Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] lines = cs.DownloadString(baseUrl + "/checksums.txt").Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     string sha = null;
                     bool found = false;
-                    for (int s = 0; s < part.Length; s++) {
-                        string[] tok = part[s].Trim().Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    for (int i = 0; i < lines.Length; i++) {
+                        string[] tok = lines[i].Trim().Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                         if (tok.Length >= 2 && IsInstallerAsset(tok[tok.Length - 1])) { sha = tok[0]; found = true; break; }
                     }
                     if (found) {
