@@ -94,10 +94,9 @@ internal partial class ConfigEditor : Form
             reply.answer = ConfigEditor.AskBot(question, "TestChat", false, true, followUp);
             try
             {
-                var form = owner;
                 if (callback == null)
                     callback = new Action(reply.Show);
-                form.BeginInvoke(callback);
+                owner.BeginInvoke(callback);
             }
             catch { }
         }
@@ -163,10 +162,9 @@ internal partial class ConfigEditor : Form
             if (clearReply) result.cleared = TikTokBuiltIn.ClearProfile(replyDir) && result.cleared;
             try
             {
-                var form = owner;
                 if (callback == null)
                     callback = new Action(result.Show);
-                form.BeginInvoke(callback);
+                owner.BeginInvoke(callback);
             }
             catch { }
         }
@@ -362,12 +360,9 @@ internal partial class ConfigEditor : Form
             download.error = null;
             try
             {
-                string from = url;
-                string to = newExe;
-                long expected = info.Size;
                 if (onProgress == null)
                     onProgress = new Action<int>(download.OnProgress);
-                ConfigEditor.DownloadTo(from, to, expected, onProgress);
+                ConfigEditor.DownloadTo(url, newExe, info.Size, onProgress);
             }
             catch (Exception ex)
             {
@@ -396,10 +391,9 @@ internal partial class ConfigEditor : Form
             }
             try
             {
-                var form = owner;
                 if (onDone == null)
                     onDone = new Action(download.Finish);
-                form.BeginInvoke(onDone);
+                owner.BeginInvoke(onDone);
             }
             catch { }
         }
@@ -428,10 +422,9 @@ internal partial class ConfigEditor : Form
                 call.pct = pct;
                 try
                 {
-                    var form = job.owner;
                     if (callback == null)
                         callback = new Action(call.Run);
-                    form.BeginInvoke(callback);
+                    job.owner.BeginInvoke(callback);
                 }
                 catch { }
             }
@@ -646,10 +639,9 @@ internal partial class ConfigEditor : Form
             notice.foundVersion = latest.Version;
             try
             {
-                var form = owner;
                 if (callback == null)
                     callback = new Action(notice.Show);
-                form.BeginInvoke(callback);
+                owner.BeginInvoke(callback);
             }
             catch { }
         }
@@ -712,12 +704,9 @@ internal partial class ConfigEditor : Form
             install.setup = null;
             try
             {
-                string from = url;
-                string to = zip;
-                long expected = installer.Size;
                 if (onProgress == null)
                     onProgress = new Action<int>(install.OnProgress);
-                UpdateInstaller.Download(from, to, expected, onProgress);
+                UpdateInstaller.Download(url, zip, installer.Size, onProgress);
                 hash = UpdateInstaller.Sha256Of(zip);
                 if (!string.Equals(hash, installer.Sha256, StringComparison.OrdinalIgnoreCase))
                     throw new IOException("The installer did not match the signed fingerprint.");
@@ -731,10 +720,9 @@ internal partial class ConfigEditor : Form
             }
             try
             {
-                var form = owner;
                 if (onDone == null)
                     onDone = new Action(install.Finish);
-                form.BeginInvoke(onDone);
+                owner.BeginInvoke(onDone);
             }
             catch { }
         }
@@ -760,10 +748,9 @@ internal partial class ConfigEditor : Form
                 call.pct = pct;
                 try
                 {
-                    var form = job.owner;
                     if (callback == null)
                         callback = new Action(call.Run);
-                    form.BeginInvoke(callback);
+                    job.owner.BeginInvoke(callback);
                 }
                 catch { }
             }
@@ -866,10 +853,9 @@ internal partial class ConfigEditor : Form
                 // check and BeginInvoke, the exception is swallowed.
                 if (owner.IsDisposed == false)
                 {
-                    var form = owner;
                     if (callback == null)
                         callback = new Action(result.Show);
-                    form.BeginInvoke(callback);
+                    owner.BeginInvoke(callback);
                 }
             }
             catch { }
@@ -886,10 +872,9 @@ internal partial class ConfigEditor : Form
             {
                 if (owner.IsDisposed == false)
                 {
-                    var form = owner;
                     if (callback == null)
                         callback = new Action(call.Run);
-                    form.BeginInvoke(callback);
+                    owner.BeginInvoke(callback);
                 }
             }
             catch { }
