@@ -148,7 +148,7 @@ internal partial class ConfigEditor : Form
         {
             // Malformed JSON throws here. It is reported with section "file", because loadSection
             // has not moved on yet.
-            var root = (Dictionary<string, object>)js.Deserialize<Dictionary<string, object>>(File.ReadAllText(cfgPath));
+            var root = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(cfgPath));
             loadSection = "general"; loadStep = "data folder and reply text";
             LoadText(txtDataDir, GetStr(root, "dataDir", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Stream Aid")));
             LoadText(txtIgnored, string.Join(", ", GetStrs(root, "ignoredUsers")));
