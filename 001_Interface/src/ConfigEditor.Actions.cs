@@ -843,8 +843,7 @@ internal partial class ConfigEditor : Form
                 // Looks for the name as an exact quoted JSON value, ignoring case. Example: a
                 // model named gemma4:12b matches "name":"gemma4:12b" but not a different tag of
                 // the same model.
-                int at = body.IndexOf("\"name\":\"" + model + "\"", StringComparison.OrdinalIgnoreCase);
-                return at >= 0;
+                return body.IndexOf("\"name\":\"" + model + "\"", StringComparison.OrdinalIgnoreCase) >= 0;
             }
         }
         catch { return false; }

@@ -952,12 +952,11 @@ internal partial class ConfigEditor : Form
     {
         try
         {
-            string shown = Product.Version;
             string sha = Sha256Of(System.Windows.Forms.Application.ExecutablePath);
             // Confirms the pending update using the version string and hash of the copy that is
             // actually running. Failures are ignored, so the pending record stays for
             // `CheckPendingRecovery`.
-            UpdateState.ConfirmPending(UpdateState.DefaultPath(), shown, sha);
+            UpdateState.ConfirmPending(UpdateState.DefaultPath(), Product.Version, sha);
         }
         catch { }
     }
