@@ -555,14 +555,14 @@ internal partial class ConfigEditor : Form {
     private void OnResizeFitTab(object s, EventArgs e) {
         if (tabs != null && tabs.SelectedTab != null) RequestFitTab(tabs.SelectedTab);
     }
-    private void OnResizeBegin(object s, EventArgs e) {
+    private void OnResizeBeginPauseLayout(object s, EventArgs e) {
         settingsResizing = true; BeginQuestionsResize();
         if (settingsLayoutTimer != null) settingsLayoutTimer.Stop();
     }
     private void OnResizeUpdateTaskbar(object s, EventArgs e) {
         TaskbarState.Apply(this, RailStatusLevel("Health"));
     }
-    private void OnResizeEnd(object s, EventArgs e) {
+    private void OnResizeEndFitTab(object s, EventArgs e) {
         settingsResizing = false; EndQuestionsResize();
         if (tabs == null || tabs.SelectedTab == null) return;
         RequestFitTab(tabs.SelectedTab);
