@@ -52,7 +52,7 @@ internal partial class ConfigEditor : Form
         chkSpotifyExplicit.Checked = false;
         if (chkStandaloneMusic != null) chkStandaloneMusic.Checked = false;
         if (txtStandaloneAliases != null)
-            txtStandaloneAliases.Text = "play=!play, !song, !sr\r\nqueue=!queue, !queued, !list\r\nskip=!skip, !next\r\ncurrent=!current, !playing\r\nresume=!resume\r\npause=!pause, !stop\r\nvolume=!volume, !vol";
+            txtStandaloneAliases.Text = StandaloneMusicCommands.DefaultsText;
         // Runs after the checkbox and alias text are set, so the standalone-music controls reflect
         // the new values.
         UpdateStandaloneMusicUi();
@@ -340,7 +340,7 @@ internal partial class ConfigEditor : Form
             // longer hold the link when ShortcutAppId.Set runs on the saved file.
             try { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(sc); } catch { }
             try { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell); } catch { }
-            ShortcutAppId.Set(link, "MellaLor.StreamAid");
+            ShortcutAppId.Set(link, Product.AppUserModelId);
             return true;
         }
         catch { return false; }
@@ -843,8 +843,7 @@ internal partial class ConfigEditor : Form
                 // Looks for the name as an exact quoted JSON value, ignoring case. Example: a
                 // model named gemma4:12b matches "name":"gemma4:12b" but not a different tag of
                 // the same model.
-                int at = body.IndexOf("\"name\":\"" + model + "\"", StringComparison.OrdinalIgnoreCase);
-                return at >= 0;
+                return body.IndexOf("\"name\":\"" + model + "\"", StringComparison.OrdinalIgnoreCase) >= 0;
             }
         }
         catch { return false; }

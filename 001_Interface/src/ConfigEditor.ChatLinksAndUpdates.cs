@@ -343,7 +343,7 @@ internal partial class ConfigEditor : Form
             req.Method = "GET";
             req.Timeout = timeoutMs;
             req.ReadWriteTimeout = timeoutMs;
-            req.UserAgent = "StreamAid/1.0.1.98";
+            req.UserAgent = "StreamAid/" + Product.Version;
             // Redirects are not followed. A 3xx answer is reported as unreachable, so the manifest
             // is only ever read from the exact URL asked for.
             req.AllowAutoRedirect = false;
@@ -758,7 +758,7 @@ internal partial class ConfigEditor : Form
         // like the manifest fetch. Any status other than 200 throws.
         req.Timeout = 30000;
         req.ReadWriteTimeout = 30000;
-        req.UserAgent = "StreamAid/1.0.1.98";
+        req.UserAgent = "StreamAid/" + Product.Version;
         req.AllowAutoRedirect = false;
         using (System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse())
         {
@@ -818,7 +818,7 @@ internal partial class ConfigEditor : Form
     {
         string exe = System.Windows.Forms.Application.ExecutablePath;
         string dir = System.IO.Path.GetDirectoryName(exe);
-        string helper = System.IO.Path.Combine(dir, "finish-update.ps1");
+        string helper = System.IO.Path.Combine(dir, UpdateSwap.ScriptName);
 
         try
         {
@@ -829,7 +829,7 @@ internal partial class ConfigEditor : Form
                 Process.GetCurrentProcess().Id,
                 info.Sha256, oldSha,
                 UpdateState.DefaultPath(),
-                info.Version, 30, 45);
+                info.Version, UpdateSwap.WaitSeconds, UpdateSwap.ConfirmSeconds);
             File.WriteAllText(helper, script, new UTF8Encoding(false));
 
             // PowerShell runs hidden with the profile skipped, in the app's own folder. This copy
@@ -873,7 +873,7 @@ internal partial class ConfigEditor : Form
 
         // The decision uses this copy's version string and its own hash, compared against the
         // pending record.
-        RecoveryDecision decision = UpdateRecovery.Decide(state, "1.0.1.98", runningSha);
+        RecoveryDecision decision = UpdateRecovery.Decide(state, Product.Version, runningSha);
 
         // `None` clears the pending record, and `Continue` only counts one more start attempt. Any
         // other result leads to restore or stop.
@@ -911,7 +911,7 @@ internal partial class ConfigEditor : Form
                     // recorded predecessor hash, and is started hidden before this copy exits with
                     // code 0.
                     string script = UpdateSwap.BuildRestore(exe, backup,
-                        Process.GetCurrentProcess().Id, state.PendingFromSha256, 30);
+                        Process.GetCurrentProcess().Id, state.PendingFromSha256, UpdateSwap.WaitSeconds);
                     File.WriteAllText(helper, script, new UTF8Encoding(false));
 
                     ProcessStartInfo psi = new ProcessStartInfo("powershell.exe",
@@ -952,12 +952,11 @@ internal partial class ConfigEditor : Form
     {
         try
         {
-            string shown = "1.0.1.98";
             string sha = Sha256Of(System.Windows.Forms.Application.ExecutablePath);
             // Confirms the pending update using the version string and hash of the copy that is
             // actually running. Failures are ignored, so the pending record stays for
             // `CheckPendingRecovery`.
-            UpdateState.ConfirmPending(UpdateState.DefaultPath(), shown, sha);
+            UpdateState.ConfirmPending(UpdateState.DefaultPath(), Product.Version, sha);
         }
         catch { }
     }

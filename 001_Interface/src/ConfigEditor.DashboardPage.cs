@@ -127,10 +127,10 @@ internal partial class ConfigEditor : Form {
         if (testPanel != null) testPanel.Visible = true;
         // Compact mode uses a fixed 170 px. Otherwise chatHeight is clamped to 180..360; for
         // example, a chatHeight of 500 gives 360, and on a 900 px split the distance becomes 540.
-        int target = compact ? 170 : Math.Max(180, Math.Min(360, chatHeight));
+        int target = compact ? Theme.DashboardChatHeight : Math.Max(180, Math.Min(360, chatHeight));
         // The minimum size is set before the distance, so the new distance is checked against the
         // matching limit.
-        split.Panel2MinSize = compact ? 140 : 220;
+        split.Panel2MinSize = compact ? 140 : Theme.DrawerHeight;
         // SplitterDistance throws when the value falls outside the range the panel minimums allow,
         // for example on a very short window. The distance is also kept at least SettingsFieldX.
         try { split.SplitterDistance = Math.Max(SettingsFieldX, split.Height - target); }
@@ -380,7 +380,7 @@ internal partial class ConfigEditor : Form {
     {
         CloudFailureInfo f = new CloudFailureInfo();
         f.Timestamp = DateTime.UtcNow.ToString("o");
-        f.Version = "1.0.1.98";
+        f.Version = Product.Version;
         f.Windows = Environment.OSVersion.VersionString;
         // When Current is null the subscription is loaded with an empty folder path. Any load
         // failure just leaves DeviceId at its default.
@@ -408,7 +408,7 @@ internal partial class ConfigEditor : Form {
     {
         CloudFailureInfo f = new CloudFailureInfo();
         f.Timestamp = DateTime.UtcNow.ToString("o");
-        f.Version = "1.0.1.98";
+        f.Version = Product.Version;
         f.Windows = Environment.OSVersion.VersionString;
         try { f.DeviceId = SubscriptionClient.Load(QuestionsDataFolder()).DeviceId ?? ""; } catch { }
         f.Platform = "Health"; f.Surface = "manual report"; f.Kind = "diagnostic"; f.Provider = "n/a"; f.ErrorClass = "none";

@@ -29,7 +29,7 @@ using System.Windows.Forms;
 
 internal partial class ConfigEditor : Form
 {
-    private sealed partial class fc
+    private sealed partial class TestChatDrawer
     {
         /// <summary>
         /// Draws a one-pixel line in the theme's border colour at x = 0, from the top down to p's
@@ -52,19 +52,19 @@ internal partial class ConfigEditor : Form
             {
                 // Does nothing while hidden, without a split, at zero height or with the lower
                 // panel collapsed.
-                if (!p.Visible || amj.split == null || amj.split.Height <= 0 || amj.split.Panel2Collapsed) return;
+                if (!p.Visible || owner.split == null || owner.split.Height <= 0 || owner.split.Panel2Collapsed) return;
                 // Compact mode always uses 170. Otherwise chatHeight is clamped to 180..360, so
                 // 500 gives 360 and 100 gives 180.
-                int wanted = amj.dashboardChatCompact
-                    ? 170
-                    : Math.Max(180, Math.Min(360, amj.chatHeight));
+                int wanted = owner.dashboardChatCompact
+                    ? Theme.DashboardChatHeight
+                    : Math.Max(180, Math.Min(360, owner.chatHeight));
                 // The distance is measured from the top, leaving wanted pixels below, but it is
                 // never less than SettingsFieldX. With a split height of 900 and wanted 360, dist
                 // is 540 unless SettingsFieldX is larger.
-                int dist = Math.Max(SettingsFieldX, amj.split.Height - wanted);
+                int dist = Math.Max(SettingsFieldX, owner.split.Height - wanted);
                 // Moves only when the splitter is off by more than 2 pixels, so small rounding
                 // differences do not set the distance again on every resize.
-                if (Math.Abs(amj.split.SplitterDistance - dist) > 2) amj.split.SplitterDistance = dist;
+                if (Math.Abs(owner.split.SplitterDistance - dist) > 2) owner.split.SplitterDistance = dist;
             }
             catch { }
         }
@@ -94,10 +94,9 @@ internal partial class ConfigEditor : Form
             reply.answer = ConfigEditor.AskBot(question, "TestChat", false, true, followUp);
             try
             {
-                var form = owner;
                 if (callback == null)
                     callback = new Action(reply.Show);
-                form.BeginInvoke(callback);
+                owner.BeginInvoke(callback);
             }
             catch { }
         }
@@ -163,10 +162,9 @@ internal partial class ConfigEditor : Form
             if (clearReply) result.cleared = TikTokBuiltIn.ClearProfile(replyDir) && result.cleared;
             try
             {
-                var form = owner;
                 if (callback == null)
                     callback = new Action(result.Show);
-                form.BeginInvoke(callback);
+                owner.BeginInvoke(callback);
             }
             catch { }
         }
@@ -362,12 +360,9 @@ internal partial class ConfigEditor : Form
             download.error = null;
             try
             {
-                string from = url;
-                string to = newExe;
-                long expected = info.Size;
                 if (onProgress == null)
                     onProgress = new Action<int>(download.OnProgress);
-                ConfigEditor.DownloadTo(from, to, expected, onProgress);
+                ConfigEditor.DownloadTo(url, newExe, info.Size, onProgress);
             }
             catch (Exception ex)
             {
@@ -396,10 +391,9 @@ internal partial class ConfigEditor : Form
             }
             try
             {
-                var form = owner;
                 if (onDone == null)
                     onDone = new Action(download.Finish);
-                form.BeginInvoke(onDone);
+                owner.BeginInvoke(onDone);
             }
             catch { }
         }
@@ -428,10 +422,9 @@ internal partial class ConfigEditor : Form
                 call.pct = pct;
                 try
                 {
-                    var form = job.owner;
                     if (callback == null)
                         callback = new Action(call.Run);
-                    form.BeginInvoke(callback);
+                    job.owner.BeginInvoke(callback);
                 }
                 catch { }
             }
@@ -646,10 +639,9 @@ internal partial class ConfigEditor : Form
             notice.foundVersion = latest.Version;
             try
             {
-                var form = owner;
                 if (callback == null)
                     callback = new Action(notice.Show);
-                form.BeginInvoke(callback);
+                owner.BeginInvoke(callback);
             }
             catch { }
         }
@@ -712,12 +704,9 @@ internal partial class ConfigEditor : Form
             install.setup = null;
             try
             {
-                string from = url;
-                string to = zip;
-                long expected = installer.Size;
                 if (onProgress == null)
                     onProgress = new Action<int>(install.OnProgress);
-                UpdateInstaller.Download(from, to, expected, onProgress);
+                UpdateInstaller.Download(url, zip, installer.Size, onProgress);
                 hash = UpdateInstaller.Sha256Of(zip);
                 if (!string.Equals(hash, installer.Sha256, StringComparison.OrdinalIgnoreCase))
                     throw new IOException("The installer did not match the signed fingerprint.");
@@ -731,10 +720,9 @@ internal partial class ConfigEditor : Form
             }
             try
             {
-                var form = owner;
                 if (onDone == null)
                     onDone = new Action(install.Finish);
-                form.BeginInvoke(onDone);
+                owner.BeginInvoke(onDone);
             }
             catch { }
         }
@@ -760,10 +748,9 @@ internal partial class ConfigEditor : Form
                 call.pct = pct;
                 try
                 {
-                    var form = job.owner;
                     if (callback == null)
                         callback = new Action(call.Run);
-                    form.BeginInvoke(callback);
+                    job.owner.BeginInvoke(callback);
                 }
                 catch { }
             }
@@ -866,10 +853,9 @@ internal partial class ConfigEditor : Form
                 // check and BeginInvoke, the exception is swallowed.
                 if (owner.IsDisposed == false)
                 {
-                    var form = owner;
                     if (callback == null)
                         callback = new Action(result.Show);
-                    form.BeginInvoke(callback);
+                    owner.BeginInvoke(callback);
                 }
             }
             catch { }
@@ -886,10 +872,9 @@ internal partial class ConfigEditor : Form
             {
                 if (owner.IsDisposed == false)
                 {
-                    var form = owner;
                     if (callback == null)
                         callback = new Action(call.Run);
-                    form.BeginInvoke(callback);
+                    owner.BeginInvoke(callback);
                 }
             }
             catch { }

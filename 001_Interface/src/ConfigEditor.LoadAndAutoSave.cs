@@ -148,7 +148,7 @@ internal partial class ConfigEditor : Form
         {
             // Malformed JSON throws here. It is reported with section "file", because loadSection
             // has not moved on yet.
-            var root = (Dictionary<string, object>)js.Deserialize<Dictionary<string, object>>(File.ReadAllText(cfgPath));
+            var root = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(cfgPath));
             loadSection = "general"; loadStep = "data folder and reply text";
             LoadText(txtDataDir, GetStr(root, "dataDir", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Stream Aid")));
             LoadText(txtIgnored, string.Join(", ", GetStrs(root, "ignoredUsers")));
@@ -436,14 +436,7 @@ internal partial class ConfigEditor : Form
             {
                 // The default holds one line per action, each an action name followed by
                 // comma-separated chat commands.
-                LoadText(txtStandaloneAliases, GetStr(sa, "aliases",
-                    "play=!play, !song, !sr\r\n" +
-                    "queue=!queue, !queued, !list\r\n" +
-                    "skip=!skip, !next\r\n" +
-                    "current=!current, !playing\r\n" +
-                    "resume=!resume\r\n" +
-                    "pause=!pause, !stop\r\n" +
-                    "volume=!volume, !vol"));
+                LoadText(txtStandaloneAliases, GetStr(sa, "aliases", StandaloneMusicCommands.DefaultsText));
             }
             finally { syncingStandaloneRows = oldSyncingRows; }
             PopulateStandaloneAliasRows(txtStandaloneAliases.Text);

@@ -219,10 +219,10 @@ internal partial class ConfigEditor : Form
     // ---------- Test Chat drawer ----------
 
     // The closure behind the drawer's handlers: the drawer panel and the window.
-    private sealed partial class fc
+    private sealed partial class TestChatDrawer
     {
         public Panel p;
-        public ConfigEditor amj;
+        public ConfigEditor owner;
     }
 
     /// <summary>
@@ -232,8 +232,8 @@ internal partial class ConfigEditor : Form
     /// </summary>
     private Panel BuildTestChatPanel()
     {
-        fc c = new fc();
-        c.amj = this;
+        TestChatDrawer c = new TestChatDrawer();
+        c.owner = this;
         c.p = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Card, Padding = new Padding(16, 8, 16, 8) };
         c.p.Paint += c.PaintLeftBorder;
         testChatPanel = c.p;
