@@ -29,16 +29,16 @@ using System.Windows.Forms;
 
 internal partial class ConfigEditor : Form
 {
-    private sealed partial class fc
+    private sealed partial class TestChatDrawer
     {
         /// <summary>
-        /// Draws a one-pixel line in the theme's border colour at x = 0, from the top down to p's
+        /// Draws a one-pixel line in the theme's border colour at x = 0, from the top down to panel's
         /// height, and disposes the pen after each paint.
         /// </summary>
         public void PaintLeftBorder(object s, PaintEventArgs e)
         {
             using (var pen = new Pen(Theme.Border))
-                e.Graphics.DrawLine(pen, 0, 0, 0, p.Height);
+                e.Graphics.DrawLine(pen, 0, 0, 0, panel.Height);
         }
 
         /// <summary>
@@ -52,19 +52,19 @@ internal partial class ConfigEditor : Form
             {
                 // Does nothing while hidden, without a split, at zero height or with the lower
                 // panel collapsed.
-                if (!p.Visible || amj.split == null || amj.split.Height <= 0 || amj.split.Panel2Collapsed) return;
+                if (!panel.Visible || owner.split == null || owner.split.Height <= 0 || owner.split.Panel2Collapsed) return;
                 // Compact mode always uses 170. Otherwise chatHeight is clamped to 180..360, so
                 // 500 gives 360 and 100 gives 180.
-                int wanted = amj.dashboardChatCompact
+                int wanted = owner.dashboardChatCompact
                     ? 170
-                    : Math.Max(180, Math.Min(360, amj.chatHeight));
+                    : Math.Max(180, Math.Min(360, owner.chatHeight));
                 // The distance is measured from the top, leaving wanted pixels below, but it is
                 // never less than SettingsFieldX. With a split height of 900 and wanted 360, dist
                 // is 540 unless SettingsFieldX is larger.
-                int dist = Math.Max(SettingsFieldX, amj.split.Height - wanted);
+                int dist = Math.Max(SettingsFieldX, owner.split.Height - wanted);
                 // Moves only when the splitter is off by more than 2 pixels, so small rounding
                 // differences do not set the distance again on every resize.
-                if (Math.Abs(amj.split.SplitterDistance - dist) > 2) amj.split.SplitterDistance = dist;
+                if (Math.Abs(owner.split.SplitterDistance - dist) > 2) owner.split.SplitterDistance = dist;
             }
             catch { }
         }

@@ -219,10 +219,10 @@ internal partial class ConfigEditor : Form
     // ---------- Test Chat drawer ----------
 
     // The closure behind the drawer's handlers: the drawer panel and the window.
-    private sealed partial class fc
+    private sealed partial class TestChatDrawer
     {
-        public Panel p;
-        public ConfigEditor amj;
+        public Panel panel;
+        public ConfigEditor owner;
     }
 
     /// <summary>
@@ -232,11 +232,11 @@ internal partial class ConfigEditor : Form
     /// </summary>
     private Panel BuildTestChatPanel()
     {
-        fc c = new fc();
-        c.amj = this;
-        c.p = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Card, Padding = new Padding(16, 8, 16, 8) };
-        c.p.Paint += c.PaintLeftBorder;
-        testChatPanel = c.p;
+        TestChatDrawer c = new TestChatDrawer();
+        c.owner = this;
+        c.panel = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Card, Padding = new Padding(16, 8, 16, 8) };
+        c.panel.Paint += c.PaintLeftBorder;
+        testChatPanel = c.panel;
         testBold = new Font("Segoe UI", 9.5f, FontStyle.Bold);
 
         testChatGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 4, BackColor = Theme.Card, Margin = new Padding(0), Padding = new Padding(0) };
@@ -283,10 +283,10 @@ internal partial class ConfigEditor : Form
         testChatGrid.Controls.Add(lblTestStatus, 0, 3);
         testChatGrid.SetColumnSpan(lblTestStatus, 2);
 
-        c.p.Controls.Add(testChatGrid);
+        c.panel.Controls.Add(testChatGrid);
         // A window resize keeps the drawer at its height; a dragged splitter is left where it is.
         if (split != null) split.SizeChanged += c.KeepChatHeight;
-        return c.p;
+        return c.panel;
     }
 
     // Sends the typed question to the bot on a pool thread; TestChatJob brings the reply back.
