@@ -564,8 +564,8 @@ internal partial class ConfigEditor : Form
         if (settingsHost.ClientSize.Width < SettingsFieldX) return;
         // Always reserve the vertical-scrollbar width so the section width
         // does not flip as the bar comes and goes.
-        int certain = settingsHost.ClientSize.Width - SystemInformation.VerticalScrollBarWidth;
-        FitSection(settingsPages[index], certain);
+        int usableWidth = settingsHost.ClientSize.Width - SystemInformation.VerticalScrollBarWidth;
+        FitSection(settingsPages[index], usableWidth);
         settingsHost.PerformLayout();
         HideSettingsHorizontalScroll();
         ResetSettingsScroll(true);

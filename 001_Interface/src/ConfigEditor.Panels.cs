@@ -319,18 +319,18 @@ partial class ConfigEditor : Form
     void SelectViewerVoiceFromFile()
     {
         if (cmbViewerVoice == null) return;
-        string id2 = ReadViewerVoiceFile(DataFolderNow());
+        string savedId = ReadViewerVoiceFile(DataFolderNow());
         int found = 0;
-        if (!string.IsNullOrEmpty(id2))
+        if (!string.IsNullOrEmpty(savedId))
         {
             // The saved value is tried both as an id, through its display name, and as literal
             // item text. Either form written to the file finds its entry.
-            string disp = VoiceRegistry.DisplayForId(id2);
+            string disp = VoiceRegistry.DisplayForId(savedId);
             for (int i = 1; i < cmbViewerVoice.Items.Count; i++)
             {
                 string item = Convert.ToString(cmbViewerVoice.Items[i]);
                 if (String.Equals(item, disp, StringComparison.OrdinalIgnoreCase)
-                    || String.Equals(item, id2, StringComparison.OrdinalIgnoreCase))
+                    || String.Equals(item, savedId, StringComparison.OrdinalIgnoreCase))
                 { found = i; break; }
             }
         }

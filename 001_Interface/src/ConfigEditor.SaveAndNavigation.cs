@@ -529,16 +529,16 @@ partial class ConfigEditor : Form
         {
             pagePicker.Controls.Clear();
             pagePicker.Visible = true;
-            foreach (var up2 in pages)
+            foreach (var up in pages)
             {
-                if (up2.Page == null) continue;
+                if (up.Page == null) continue;
                 // Each button keeps its page in Tag for the fast-path highlight. Clicking it
                 // selects that page, which fires the tab handler and refreshes the picker again.
-                var b = Theme.Secondary(up2.Title, 128);
+                var b = Theme.Secondary(up.Title, 128);
                 b.Height = 28; b.Margin = new Padding(0, 0, 6, 0);
-                b.Tag = up2.Page;
-                if (up2.Page == tabs.SelectedTab) b.ForeColor = Theme.Accent;
-                b.Click += delegate { tabs.SelectedTab = up2.Page; };
+                b.Tag = up.Page;
+                if (up.Page == tabs.SelectedTab) b.ForeColor = Theme.Accent;
+                b.Click += delegate { tabs.SelectedTab = up.Page; };
                 pagePicker.Controls.Add(b);
             }
             pagePickerGroup = g;
