@@ -162,7 +162,7 @@ partial class ConfigEditor : Form
 
         bool on = chkViewerTtsOn != null && chkViewerTtsOn.Checked;
         bool narrationOn = chkTtsOn != null && chkTtsOn.Checked;
-        int max = numViewerTtsMax != null ? (int)numViewerTtsMax.Value : SettingsFieldX;
+        int max = numViewerTtsMax != null ? (int)numViewerTtsMax.Value : 200;
         int cooldown = numViewerTtsCooldown != null ? (int)numViewerTtsCooldown.Value : 15;
         bool perViewer = chkViewerTtsGlobal != null && chkViewerTtsGlobal.Checked;
         // Pace reads as 0 whenever the per-viewer checkbox is off, matching the zeroed box that

@@ -187,7 +187,7 @@ partial class ConfigEditor : Form
             // A blank or whitespace-only prefix is saved as "."; otherwise the trimmed text is
             // stored.
             vt["prefix"] = txtViewerTtsPrefix != null && txtViewerTtsPrefix.Text.Trim().Length > 0 ? txtViewerTtsPrefix.Text.Trim() : ".";
-            vt["maxChars"] = numViewerTtsMax != null ? (int)numViewerTtsMax.Value : SettingsFieldX;
+            vt["maxChars"] = numViewerTtsMax != null ? (int)numViewerTtsMax.Value : 200;
             vt["globalSeconds"] = numViewerTtsGlobal != null ? (int)numViewerTtsGlobal.Value : 3;
             vt["viewerSeconds"] = numViewerTtsCooldown != null ? (int)numViewerTtsCooldown.Value : 15;
             vt["who"] = ViewerTtsWhoValue();
