@@ -139,7 +139,6 @@ internal partial class ConfigEditor : Form
                 // dispatch; an offline platform simply skips this song.
                 TwitchStatus twitchStatus = ReadTwitchPlatformStatus();
                 TikTokStatus tiktokStatus = ReadTikTokPlatformStatus();
-                var tw = twitch;
                 var send = SendingSession;
                 bool twitchLive = twitchStatus.Connected && twitchStatus.Account.Length > 0
                     && TwitchChat.ChannelIsLive(twitchStatus.Account);
