@@ -831,10 +831,9 @@ internal partial class ConfigEditor
             if (!UiTest) LoadTwitchAvatar();
             // Writes the card and header again from the same status read at the top, matching
             // UpdateTwitchChipOnly.
-            bool twitchState2 = ts.Connected;
             string twitchCardText, twitchCardNote;
             int twitchCardLevel;
-            HealthPolicy.TwitchCard(twitchAccount, twitchState2, ts.SendBroken, out twitchCardText, out twitchCardNote, out twitchCardLevel);
+            HealthPolicy.TwitchCard(twitchAccount, ts.Connected, ts.SendBroken, out twitchCardText, out twitchCardNote, out twitchCardLevel);
             Color twitchCardColor = HealthColour(twitchCardLevel);
             SetStatus(lblCardTwitchDot, lblCardTwitchState, lblCardTwitchValue, twitchCardColor,
                       twitchCardText, twitchCardNote);
