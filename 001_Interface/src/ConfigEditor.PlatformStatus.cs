@@ -726,9 +726,9 @@ internal partial class ConfigEditor
     {
         // A null status leaves the labels as they were, and disposed labels are skipped.
         if (status == null) return;
-        Color ok = HealthColour(status.Level);
-        if (dot != null && !dot.IsDisposed) dot.ForeColor = ok;
-        if (state != null && !state.IsDisposed) { state.Text = status.Text ?? ""; state.ForeColor = ok; }
+        Color colour = HealthColour(status.Level);
+        if (dot != null && !dot.IsDisposed) dot.ForeColor = colour;
+        if (state != null && !state.IsDisposed) { state.Text = status.Text ?? ""; state.ForeColor = colour; }
         if (value != null && !value.IsDisposed) { value.Text = ""; value.Visible = false; }
     }
 
