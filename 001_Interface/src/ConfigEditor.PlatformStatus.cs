@@ -150,7 +150,7 @@ internal partial class ConfigEditor
     }
 
     /// <summary>
-    /// Fits everything in twitchFlow to the usable width: client width minus padding, minus a
+    /// Fits everything in platformsFlow to the usable width: client width minus padding, minus a
     /// vertical scrollbar width whether or not one shows, minus 10. For example, a 1000-pixel
     /// client with 20 pixels of padding and a 17-pixel scrollbar gives 953. Widths below
     /// SettingsFieldX are skipped entirely. Unless the call is forced or platformsLayoutDirty is
@@ -158,8 +158,8 @@ internal partial class ConfigEditor
     /// </summary>
     private void LayoutPlatforms(bool force = false)
     {
-        if (twitchFlow == null || platformsLayouting) return;
-        int avail = twitchFlow.ClientSize.Width - twitchFlow.Padding.Horizontal
+        if (platformsFlow == null || platformsLayouting) return;
+        int avail = platformsFlow.ClientSize.Width - platformsFlow.Padding.Horizontal
                     - SystemInformation.VerticalScrollBarWidth - 10;
         if (avail < SettingsFieldX) return;
         if (!force && !platformsLayoutDirty && avail == platformsLayoutWidth) return;
@@ -168,15 +168,15 @@ internal partial class ConfigEditor
         platformsLayouting = true;
         try
         {
-            twitchFlow.SuspendLayout();
-            try { LayoutSection(twitchFlow, avail); }
-            finally { twitchFlow.ResumeLayout(true); }
+            platformsFlow.SuspendLayout();
+            try { LayoutSection(platformsFlow, avail); }
+            finally { platformsFlow.ResumeLayout(true); }
             // Switching AutoScroll off and on again makes the panel recompute its scroll range
             // once the children have their new widths.
-            if (twitchFlow.HorizontalScroll.Visible)
+            if (platformsFlow.HorizontalScroll.Visible)
             {
-                twitchFlow.AutoScroll = false;
-                twitchFlow.AutoScroll = true;
+                platformsFlow.AutoScroll = false;
+                platformsFlow.AutoScroll = true;
             }
         }
         finally
@@ -773,7 +773,7 @@ internal partial class ConfigEditor
             // The colour follows the same order as the text: warning for broken, OK for connected,
             // muted otherwise.
             lblTwitchState.ForeColor = twitchBroken ? Theme.Warn : (twitchConnected ? Theme.OkText : Theme.Muted);
-            lblTwitchState.Width = Math.Max(SettingsFieldX, twitchFlow.ClientSize.Width - 120);
+            lblTwitchState.Width = Math.Max(SettingsFieldX, platformsFlow.ClientSize.Width - 120);
             // The long state line is shown only while the sign-in code panel is visible; otherwise
             // the hint and the card carry the status.
             lblTwitchState.Visible = pnlTwitchCode != null && pnlTwitchCode.Visible;
@@ -881,7 +881,7 @@ internal partial class ConfigEditor
         UpdateViewerTtsStatus();
         UpdatePlatformCardStatuses();
         // PerformLayout lets the flow panel reflow after the visibility changes above.
-        if (twitchFlow != null) twitchFlow.PerformLayout();
+        if (platformsFlow != null) platformsFlow.PerformLayout();
         }
         catch { /* Status text is best effort; do not crash the config editor when a low-level read fails. */ }
     }

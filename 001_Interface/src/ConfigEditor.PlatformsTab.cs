@@ -23,14 +23,14 @@ partial class ConfigEditor : Form
 {
 TabPage BuildPlatformsTab()
 {
-    // The page is kept in platformsPage and the scrolling panel in twitchFlow, which holds all
-    // three cards despite its name, so other members can reach them after this method returns.
+    // The page is kept in platformsPage and the scrolling panel in platformsFlow, which holds all
+    // three cards, so other members can reach them after this method returns.
     TabPage p = new TabPage("Platforms"); platformsPage = p;
-    twitchFlow = new FlowLayoutPanel {
+    platformsFlow = new FlowLayoutPanel {
         Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false,
         AutoScroll = true, Padding = new Padding(16, 8, 16, 8)
     };
-    p.Controls.Add(twitchFlow);
+    p.Controls.Add(platformsFlow);
     // These nine card labels are created hidden and are never added to any container here. Other
     // code can still assign their text, but nothing in this tab shows it.
     lblCardTikDot = new Label { Visible = false };
@@ -45,7 +45,7 @@ TabPage BuildPlatformsTab()
     // The trigger word is read once while the text is built, so this description keeps the old
     // word if the trigger changes later in the session. The out labels become the card's header
     // dot, state and value.
-    FlowLayoutPanel card1 = AddPlatformCard(twitchFlow, "Twitch", "Connect Twitch chat once; then viewers can ask questions with " + TriggerCommand.Get() + ".", out lblTwitchHeadDot, out lblTwitchHeadState, out lblTwitchHeadValue);
+    FlowLayoutPanel card1 = AddPlatformCard(platformsFlow, "Twitch", "Connect Twitch chat once; then viewers can ask questions with " + TriggerCommand.Get() + ".", out lblTwitchHeadDot, out lblTwitchHeadState, out lblTwitchHeadValue);
     // AddCardRow(card1, null) gives the header row that holds the Connect and Remove buttons,
     // while card1Body below holds everything else.
     FlowLayoutPanel card1Head = AddCardRow(card1, null);
@@ -112,7 +112,7 @@ TabPage BuildPlatformsTab()
     btnTwitchReconnect = new Button { Text = "Reconnect Twitch", Width = 150, Height = 30, Visible = false, Margin = new Padding(0, 0, 0, 4) };
     btnTwitchReconnect.Click += new EventHandler((s, e) => BeginTwitchConnect());
     FlowRow(card1Body, lblTwitchScopeWarning, btnTwitchReconnect);
-    FlowLayoutPanel card2 = AddPlatformCard(twitchFlow, "TikTok", "Sign in to TikTok once; Stream Aid reads chat and can reply when replies are on.", out lblTikHeadDot, out lblTikHeadState, out lblTikHeadValue);
+    FlowLayoutPanel card2 = AddPlatformCard(platformsFlow, "TikTok", "Sign in to TikTok once; Stream Aid reads chat and can reply when replies are on.", out lblTikHeadDot, out lblTikHeadState, out lblTikHeadValue);
     FlowLayoutPanel card2Head = AddCardRow(card2, null);
     FlowLayoutPanel card2Body = SectionBody();
     card2Body.Visible = true;
@@ -445,7 +445,7 @@ TabPage BuildPlatformsTab()
         advArrow.Invalidate();
         LayoutPlatforms(true);
     });
-    FlowLayoutPanel card3 = AddPlatformCard(twitchFlow, "Spotify", "Connect Spotify to let viewers request songs; it is optional until requests are switched on.", out lblSpotifyHeadDot, out lblSpotifyHeadState, out lblSpotifyHeadValue);
+    FlowLayoutPanel card3 = AddPlatformCard(platformsFlow, "Spotify", "Connect Spotify to let viewers request songs; it is optional until requests are switched on.", out lblSpotifyHeadDot, out lblSpotifyHeadState, out lblSpotifyHeadValue);
     FlowLayoutPanel card3Head = AddCardRow(card3, null);
     FlowLayoutPanel card3Body = SectionBody();
     card3Body.Visible = true;
@@ -629,8 +629,8 @@ TabPage BuildPlatformsTab()
     txtSpotifyRequests = new TextBox();
     // A resize, a newly added card or the page being shown again all ask for a layout pass. An
     // added control also marks the layout dirty, so that pass does the full work.
-    twitchFlow.SizeChanged += new EventHandler((s, e) => SchedulePlatformsLayout());
-    twitchFlow.ControlAdded += new ControlEventHandler((s, e) => { platformsLayoutDirty = true; SchedulePlatformsLayout(); });
+    platformsFlow.SizeChanged += new EventHandler((s, e) => SchedulePlatformsLayout());
+    platformsFlow.ControlAdded += new ControlEventHandler((s, e) => { platformsLayoutDirty = true; SchedulePlatformsLayout(); });
     p.VisibleChanged += new EventHandler((s, e) => SchedulePlatformsLayout());
     platformsLayoutDirty = true;
     // This first pass runs before the form is shown. The Shown handler refreshes status and forces

@@ -669,7 +669,7 @@ internal partial class ConfigEditor : Form
     private FlowLayoutPanel spotifyHelp;
     private TextBox txtSpotifyClient;
     private PictureBox pbTwitchAvatar;
-    private FlowLayoutPanel twitchFlow;
+    private FlowLayoutPanel platformsFlow;
     private bool platformsLayouting;
     private bool platformsLayoutDirty;
     private bool platformsLayoutQueued;
