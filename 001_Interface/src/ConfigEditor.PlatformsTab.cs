@@ -45,16 +45,16 @@ TabPage BuildPlatformsTab()
     // The trigger word is read once while the text is built, so this description keeps the old
     // word if the trigger changes later in the session. The out labels become the card's header
     // dot, state and value.
-    FlowLayoutPanel card1 = AddPlatformCard(platformsFlow, "Twitch", "Connect Twitch chat once; then viewers can ask questions with " + TriggerCommand.Get() + ".", out lblTwitchHeadDot, out lblTwitchHeadState, out lblTwitchHeadValue);
-    // AddCardRow(card1, null) gives the header row that holds the Connect and Remove buttons,
-    // while card1Body below holds everything else.
-    FlowLayoutPanel card1Head = AddCardRow(card1, null);
-    FlowLayoutPanel card1Body = SectionBody();
-    card1Body.Visible = true;
-    card1.Controls.Add(card1Body);
+    FlowLayoutPanel twitchCard = AddPlatformCard(platformsFlow, "Twitch", "Connect Twitch chat once; then viewers can ask questions with " + TriggerCommand.Get() + ".", out lblTwitchHeadDot, out lblTwitchHeadState, out lblTwitchHeadValue);
+    // AddCardRow(twitchCard, null) gives the header row that holds the Connect and Remove buttons,
+    // while twitchCardBody below holds everything else.
+    FlowLayoutPanel twitchCardHead = AddCardRow(twitchCard, null);
+    FlowLayoutPanel twitchCardBody = SectionBody();
+    twitchCardBody.Visible = true;
+    twitchCard.Controls.Add(twitchCardBody);
     pbTwitchAvatar = new PictureBox { Width = 48, Height = 48, SizeMode = PictureBoxSizeMode.Zoom, Visible = false, BorderStyle = BorderStyle.FixedSingle };
     lblTwitchState = new Label { AutoSize = false, Height = 48, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, ForeColor = Theme.Muted, Visible = false };
-    FlowRow(card1Body, pbTwitchAvatar, lblTwitchState);
+    FlowRow(twitchCardBody, pbTwitchAvatar, lblTwitchState);
     lblTwitchCode = new Label { Text = "", AutoSize = true, Font = new Font("Consolas", 17, FontStyle.Bold), ForeColor = Theme.InfoText, Margin = new Padding(0, 0, 14, 0) };
     btnTwitchCopy = new Button { Text = "Copy code", Width = 96, Height = 30 };
     // With no device code yet, the click does nothing. Otherwise it puts the same code back on the
@@ -62,21 +62,21 @@ TabPage BuildPlatformsTab()
     btnTwitchCopy.Click += new EventHandler((s, e) => { if (lastTwitchCode.Length == 0) return; CopyCodeToClipboard(); lblTwitchState.Text = "Code " + lastTwitchCode + " copied again."; });
     btnTwitchOpen = new Button { Text = "Open Twitch", Width = 104, Height = 30 };
     btnTwitchOpen.Click += new EventHandler((s, e) => OpenTwitchVerification());
-    pnlTwitchCode = FlowRow(card1Body, lblTwitchCode, btnTwitchCopy, btnTwitchOpen);
+    pnlTwitchCode = FlowRow(twitchCardBody, lblTwitchCode, btnTwitchCopy, btnTwitchOpen);
     pnlTwitchCode.Visible = false;
     // Connect and Remove share the header row. Remove starts hidden, so only one of the two shows
     // until status code swaps them.
     btnTwitchConnect = Theme.Primary("Connect Twitch", 160);
     btnTwitchConnect.Height = 32;
     btnTwitchConnect.Click += new EventHandler(TwitchConnectButtonClicked);
-    card1Head.Controls.Add(btnTwitchConnect);
+    twitchCardHead.Controls.Add(btnTwitchConnect);
     btnTwitchRemove = Theme.Secondary("Remove account", 160);
     btnTwitchRemove.Height = 32;
     btnTwitchRemove.Visible = false;
     btnTwitchRemove.Click += new EventHandler(TwitchRemoveButtonClicked);
-    card1Head.Controls.Add(btnTwitchRemove);
-    lblTwitchHint = FlowText(card1Body, "Sign in once: Twitch opens in Stream Aid's own window and the code is copied to your clipboard, so paste it there.", Theme.Muted);
-    Label twVLabel = new Label { Text = "Who can use " + TriggerCommand.Get() + ":", AutoSize = true, ForeColor = Theme.Text, Margin = new Padding(0, 4, 8, 4) };
+    twitchCardHead.Controls.Add(btnTwitchRemove);
+    lblTwitchHint = FlowText(twitchCardBody, "Sign in once: Twitch opens in Stream Aid's own window and the code is copied to your clipboard, so paste it there.", Theme.Muted);
+    Label twitchWhoLabel = new Label { Text = "Who can use " + TriggerCommand.Get() + ":", AutoSize = true, ForeColor = Theme.Text, Margin = new Padding(0, 4, 8, 4) };
     cmbTwitchWho = new ComboBox { Width = 230, DropDownStyle = ComboBoxStyle.DropDownList, Margin = new Padding(0, 2, 0, 6) };
     cmbTwitchWho.Items.AddRange(new object[] { "Everyone", "Moderators only", "Subscribers only", "Followers only", "VIPs only", "Superfans (subscribers)" });
     cmbTwitchWho.SelectedIndex = 0;
@@ -87,9 +87,9 @@ TabPage BuildPlatformsTab()
         if (cfgPath.Length > 0) SaveConfig(true);
         RefreshPlatformStatus();
     });
-    FlowRow(card1Body, twVLabel, cmbTwitchWho);
-    lblTwitchScopes = FlowText(card1Body, "", Theme.Muted);
-    twitchScopesArrow = DisclosureHeader(card1Body, "Advanced Twitch permissions");
+    FlowRow(twitchCardBody, twitchWhoLabel, cmbTwitchWho);
+    lblTwitchScopes = FlowText(twitchCardBody, "", Theme.Muted);
+    twitchScopesArrow = DisclosureHeader(twitchCardBody, "Advanced Twitch permissions");
     // The disclosure header sits inside its own row, so its Parent is kept to show or hide the
     // whole row later.
     twitchScopesRow = twitchScopesArrow.Parent;
@@ -99,7 +99,7 @@ TabPage BuildPlatformsTab()
         ForeColor = Theme.Muted, Margin = new Padding(0, 2, 0, 4)
     };
     twitchScopesBody.Controls.Add(lblTwitchScopesTechnical);
-    card1Body.Controls.Add(twitchScopesBody);
+    twitchCardBody.Controls.Add(twitchScopesBody);
     // Flips the body, matches the arrow's Open flag to it and repaints the arrow. It then asks for
     // a forced relayout, because the card's height has changed.
     twitchScopesArrow.Click += new EventHandler((s, e) => {
@@ -111,24 +111,24 @@ TabPage BuildPlatformsTab()
     lblTwitchScopeWarning = new Label { AutoSize = false, Height = 22, ForeColor = Theme.Warn, Margin = new Padding(0, 2, 8, 2), Visible = false };
     btnTwitchReconnect = new Button { Text = "Reconnect Twitch", Width = 150, Height = 30, Visible = false, Margin = new Padding(0, 0, 0, 4) };
     btnTwitchReconnect.Click += new EventHandler((s, e) => BeginTwitchConnect());
-    FlowRow(card1Body, lblTwitchScopeWarning, btnTwitchReconnect);
-    FlowLayoutPanel card2 = AddPlatformCard(platformsFlow, "TikTok", "Sign in to TikTok once; Stream Aid reads chat and can reply when replies are on.", out lblTikHeadDot, out lblTikHeadState, out lblTikHeadValue);
-    FlowLayoutPanel card2Head = AddCardRow(card2, null);
-    FlowLayoutPanel card2Body = SectionBody();
-    card2Body.Visible = true;
-    card2.Controls.Add(card2Body);
-    lblTikSetupSteps = FlowText(card2Body,
+    FlowRow(twitchCardBody, lblTwitchScopeWarning, btnTwitchReconnect);
+    FlowLayoutPanel tiktokCard = AddPlatformCard(platformsFlow, "TikTok", "Sign in to TikTok once; Stream Aid reads chat and can reply when replies are on.", out lblTikHeadDot, out lblTikHeadState, out lblTikHeadValue);
+    FlowLayoutPanel tiktokCardHead = AddCardRow(tiktokCard, null);
+    FlowLayoutPanel tiktokCardBody = SectionBody();
+    tiktokCardBody.Visible = true;
+    tiktokCard.Controls.Add(tiktokCardBody);
+    lblTikSetupSteps = FlowText(tiktokCardBody,
         "1. Log in to TikTok.  2. Enter the TikTok username you stream from.  3. When live, press Check now - start if live.",
         Theme.Muted);
     lblTikSetupSteps.MaximumSize = new Size(820, 0);
     btnCheckChat = Theme.Secondary("Check chat login", 150);
     btnCheckChat.Click += new EventHandler((s, e) => CheckChatLogin());
-    card2Head.Controls.Add(btnCheckChat);
+    tiktokCardHead.Controls.Add(btnCheckChat);
     lblTikState = new Label { Visible = false };
     lblTikReply = new Label { Visible = false };
     lblTikLive = new Label { Visible = false };
     lblTikRuleWarning = new Label { Visible = false };
-    FlowLayoutPanel accountGroup = TikGroup(card2Body,
+    FlowLayoutPanel accountGroup = TikGroup(tiktokCardBody,
         "Which live should Stream Aid watch?", null);
     accountGroup.Controls.Add(new Label { Text = "TikTok username", AutoSize = true, Font = Theme.Body,
         ForeColor = Theme.Text, Margin = new Padding(0, 2, 0, 2) });
@@ -209,7 +209,7 @@ TabPage BuildPlatformsTab()
     btnTikCheck = new Button { Text = "Check now - start if live", Width = 220, Height = 34,
         Margin = new Padding(8, 0, 0, 0) };
     btnTikCheck.Click += new EventHandler((s, e) => RunTikTokLiveCheck(true));
-    card2Head.Controls.Add(btnTikConnect);
+    tiktokCardHead.Controls.Add(btnTikConnect);
     btnTikStop = Theme.Secondary("Stop reading", 140);
     btnTikStop.Height = 34;
     btnTikStop.Visible = false;
@@ -222,7 +222,7 @@ TabPage BuildPlatformsTab()
         SetManualTikStatus("Stopped reading" + (who.Length > 0 ? " @" + who : "") + ". Press Start reading TikTok, or Check now - start if live, to start again.", Theme.Muted);
         RefreshPlatformStatus();
     });
-    card2Head.Controls.Add(btnTikStop);
+    tiktokCardHead.Controls.Add(btnTikStop);
     FlowRow(accountGroup, btnTikCheck);
     chkTikPause = new CheckBox { Text = "Pause TikTok", AutoSize = true,
         Checked = TikTokBuiltIn.LoadTikTokPaused(), Margin = new Padding(0) };
@@ -244,7 +244,7 @@ TabPage BuildPlatformsTab()
         RefreshPlatformStatus();
     });
     accountGroup.Controls.Add(chkTikPause);
-    FlowLayoutPanel accountSection = TikGroup(card2Body,
+    FlowLayoutPanel accountSection = TikGroup(tiktokCardBody,
         "Which account should Stream Aid use?", null);
     pbTikAvatar = new PictureBox {
         Width = 30,
@@ -344,7 +344,7 @@ TabPage BuildPlatformsTab()
     Label summaryToggle, summaryGift, summaryText;
     // CardHeader returns an arrow and three summary labels. This section uses only the plain text
     // summary and hides the toggle and gift summaries.
-    Panel advHead = CardHeader(card2Body, "Advanced TikTok settings", out advArrow, out summaryToggle,
+    Panel advHead = CardHeader(tiktokCardBody, "Advanced TikTok settings", out advArrow, out summaryToggle,
         out summaryGift, out summaryText);
     summaryToggle.Visible = false;
     summaryGift.Visible = false;
@@ -353,7 +353,7 @@ TabPage BuildPlatformsTab()
     // advBody.Visible after each toggle.
     advArrow.Open = false;
     advBody = SectionBody();
-    card2Body.Controls.Add(advBody);
+    tiktokCardBody.Controls.Add(advBody);
     FlowLayoutPanel rulesGroup = TikGroup(advBody, "What the bot says when someone cannot use it",
         "Choose who can use the bot, and write what each person sees.");
     cmbTikWho = new ComboBox { Width = 320, DropDownStyle = ComboBoxStyle.DropDownList,
@@ -445,19 +445,19 @@ TabPage BuildPlatformsTab()
         advArrow.Invalidate();
         LayoutPlatforms(true);
     });
-    FlowLayoutPanel card3 = AddPlatformCard(platformsFlow, "Spotify", "Connect Spotify to let viewers request songs; it is optional until requests are switched on.", out lblSpotifyHeadDot, out lblSpotifyHeadState, out lblSpotifyHeadValue);
-    FlowLayoutPanel card3Head = AddCardRow(card3, null);
-    FlowLayoutPanel card3Body = SectionBody();
-    card3Body.Visible = true;
-    card3.Controls.Add(card3Body);
+    FlowLayoutPanel spotifyCard = AddPlatformCard(platformsFlow, "Spotify", "Connect Spotify to let viewers request songs; it is optional until requests are switched on.", out lblSpotifyHeadDot, out lblSpotifyHeadState, out lblSpotifyHeadValue);
+    FlowLayoutPanel spotifyCardHead = AddCardRow(spotifyCard, null);
+    FlowLayoutPanel spotifyCardBody = SectionBody();
+    spotifyCardBody.Visible = true;
+    spotifyCard.Controls.Add(spotifyCardBody);
     // The state label starts as not connected. Status refresh code is expected to update it and to
     // switch the Connect and Remove buttons, since Remove starts hidden.
-    lblSpotifyState = FlowText(card3Body, "Not connected (optional).", Theme.Muted);
-    card3Body.Controls.Add(lblSpotifyWho = new Label { AutoSize = true, ForeColor = Theme.OkText, Margin = new Padding(0, 0, 0, 6) });
-    card3Body.Controls.Add(TikHelper("A Spotify developer Client ID is needed for this. The setup steps are below."));
+    lblSpotifyState = FlowText(spotifyCardBody, "Not connected (optional).", Theme.Muted);
+    spotifyCardBody.Controls.Add(lblSpotifyWho = new Label { AutoSize = true, ForeColor = Theme.OkText, Margin = new Padding(0, 0, 0, 6) });
+    spotifyCardBody.Controls.Add(TikHelper("A Spotify developer Client ID is needed for this. The setup steps are below."));
     txtSpotifyClient = new TextBox { Width = 330 };
-    FlowRow(card3Body, new Label { Text = "Client ID", AutoSize = true, ForeColor = Theme.Text, Width = 60 }, txtSpotifyClient);
-    card3Body.Controls.Add(TikHelper("You only need the Client ID. There is no secret to paste."));
+    FlowRow(spotifyCardBody, new Label { Text = "Client ID", AutoSize = true, ForeColor = Theme.Text, Width = 60 }, txtSpotifyClient);
+    spotifyCardBody.Controls.Add(TikHelper("You only need the Client ID. There is no secret to paste."));
     btnSpotifyConnect = Theme.Primary("Connect Spotify", 150);
     btnSpotifyConnect.Height = 30;
     btnSpotifyConnect.Click += new EventHandler(SpotifyConnectButtonClicked);
@@ -465,17 +465,17 @@ TabPage BuildPlatformsTab()
     btnSpotifyRemove.Height = 30;
     btnSpotifyRemove.Visible = false;
     btnSpotifyRemove.Click += new EventHandler(SpotifyRemoveButtonClicked);
-    card3Head.Controls.Add(btnSpotifyConnect);
-    card3Head.Controls.Add(btnSpotifyRemove);
+    spotifyCardHead.Controls.Add(btnSpotifyConnect);
+    spotifyCardHead.Controls.Add(btnSpotifyRemove);
     // Spotify requests: off by default, and just two plain switches.
     chkSpotifyOn = new CheckBox { Text = "Allow song requests", AutoSize = true, Margin = new Padding(0, 4, 0, 2) };
     chkSpotifyExplicit = new CheckBox { Text = "Allow explicit songs", AutoSize = true, Margin = new Padding(0, 0, 0, 6) };
-    card3Body.Controls.Add(chkSpotifyOn);
-    card3Body.Controls.Add(chkSpotifyExplicit);
+    spotifyCardBody.Controls.Add(chkSpotifyOn);
+    spotifyCardBody.Controls.Add(chkSpotifyExplicit);
     // Skipping. On by default.
     chkSpotifySkipOn = new CheckBox { Text = "Allow skipping", AutoSize = true,
         Checked = true, Margin = new Padding(0, 4, 0, 2) };
-    card3Body.Controls.Add(chkSpotifySkipOn);
+    spotifyCardBody.Controls.Add(chkSpotifySkipOn);
     // Skipping starts on, so the combo starts enabled. Index 1 lets the requester and moderators
     // skip. The checkbox handler below keeps Enabled in step with the switch.
     cmbSpotifySkip = new ComboBox { Width = 420, DropDownStyle = ComboBoxStyle.DropDownList,
@@ -493,12 +493,12 @@ TabPage BuildPlatformsTab()
         ScheduleAutoSave();
     });
     cmbSpotifySkip.SelectedIndexChanged += new EventHandler((s, e) => ScheduleAutoSave());
-    FlowRow(card3Body, new Label { Text = "Who can skip a song", AutoSize = true, Font = Theme.Body,
+    FlowRow(spotifyCardBody, new Label { Text = "Who can skip a song", AutoSize = true, Font = Theme.Body,
         ForeColor = Theme.Text, Margin = new Padding(0, 6, 8, 0) }, cmbSpotifySkip);
 
-    card3Body.Controls.Add(new Label { Text = "Chat command triggers", AutoSize = true,
+    spotifyCardBody.Controls.Add(new Label { Text = "Chat command triggers", AutoSize = true,
         Font = Theme.Section, ForeColor = Theme.Text, Margin = new Padding(0, 14, 0, 2) });
-    FlowText(card3Body, "AI questions start with this word. Enter !jarvis or jarvis; both are saved as !jarvis. The same setting appears in General.", Theme.Muted);
+    FlowText(spotifyCardBody, "AI questions start with this word. Enter !jarvis or jarvis; both are saved as !jarvis. The same setting appears in General.", Theme.Muted);
     // The box allows at most 12 characters and starts with the current trigger. The helper text
     // above says "jarvis" and "!jarvis" are saved in the same form.
     txtSpotifyTrigger = new TextBox { Width = 220, MaxLength = 12, Text = TriggerCommand.Get(),
@@ -509,7 +509,7 @@ TabPage BuildPlatformsTab()
     // Reset only sets the text. The TextChanged handler below then runs the same check as a typed
     // change.
     btnSpotifyResetTrigger.Click += new EventHandler((s, e) => { txtSpotifyTrigger.Text = "!ai"; });
-    FlowRow(card3Body,
+    FlowRow(spotifyCardBody,
         new Label { Text = "AI trigger", AutoSize = true, Font = Theme.Body, ForeColor = Theme.Text,
             Margin = new Padding(0, 6, 8, 0) },
         txtSpotifyTrigger, btnSpotifyResetTrigger);
@@ -518,7 +518,7 @@ TabPage BuildPlatformsTab()
     lblSpotifyTrigger = new Label { AutoSize = true, MaximumSize = new Size(660, 0), Font = Theme.HelperMain,
         ForeColor = Theme.Muted, Margin = new Padding(0, 0, 0, 4),
         Text = "Viewers type: " + TriggerCommand.Get() + " how are you" };
-    card3Body.Controls.Add(lblSpotifyTrigger);
+    spotifyCardBody.Controls.Add(lblSpotifyTrigger);
     // Each edit is checked by ValidateTriggerCommandUi. This method adds no save call here.
     txtSpotifyTrigger.TextChanged += new EventHandler((s, e) => {
         ValidateTriggerCommandUi(txtSpotifyTrigger);
@@ -532,8 +532,8 @@ TabPage BuildPlatformsTab()
         Font = Theme.Body,
         Margin = new Padding(0, 8, 0, 2)
     };
-    card3Body.Controls.Add(chkStandaloneMusic);
-    FlowText(card3Body,
+    spotifyCardBody.Controls.Add(chkStandaloneMusic);
+    FlowText(spotifyCardBody,
         "Off by default. Standalone commands are optional; the shared AI trigger works without them. Choose what viewers type in chat below.", Theme.Muted);
     // This hidden one-pixel box holds all aliases as text: one "action=alias, alias" line per
     // action, joined by CRLF. The per-action rows below are synced into it, and its own handler
@@ -541,7 +541,7 @@ TabPage BuildPlatformsTab()
     txtStandaloneAliases = new TextBox { Width = 1, Height = 1, Visible = false,
         Font = Theme.BodyMain,
         Text = "play=!play, !song, !sr\r\nqueue=!queue, !queued, !list\r\nskip=!skip, !next\r\ncurrent=!current, !playing\r\nresume=!resume\r\npause=!pause, !stop\r\nvolume=!volume, !vol" };
-    lblStandaloneRowHelp = FlowText(card3Body, "Choose what viewers type in chat. Each row is one action. Separate multiple names with commas, for example !play, !song.", Theme.Muted);
+    lblStandaloneRowHelp = FlowText(spotifyCardBody, "Choose what viewers type in chat. Each row is one action. Separate multiple names with commas, for example !play, !song.", Theme.Muted);
     lblStandaloneRowHelp.MaximumSize = new Size(820, 0);
     standaloneRowsPanel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false,
         AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Width = 840,
@@ -581,18 +581,18 @@ TabPage BuildPlatformsTab()
         standaloneAliasErrors[action] = errorLabel;
         standaloneRowsPanel.Controls.Add(errorLabel);
     }
-    card3Body.Controls.Add(standaloneRowsPanel);
-    lblStandaloneExamples = FlowText(card3Body, "", Theme.Muted);
+    spotifyCardBody.Controls.Add(standaloneRowsPanel);
+    lblStandaloneExamples = FlowText(spotifyCardBody, "", Theme.Muted);
     lblStandaloneExamples.MaximumSize = new Size(820, 0);
     btnResetStandalone = Theme.Secondary("Reset aliases", 120);
     btnResetStandalone.Height = 30;
     // Reset starts disabled, like the alias boxes.
     btnResetStandalone.Enabled = false;
     btnResetStandalone.Click += new EventHandler((s, e) => ResetStandaloneAliasRows());
-    FlowRow(card3Body, btnResetStandalone);
+    FlowRow(spotifyCardBody, btnResetStandalone);
     lblStandaloneStatus = new Label { AutoSize = true, MaximumSize = new Size(820, 0), Font = Theme.HelperMain,
         ForeColor = Theme.Muted, Margin = new Padding(0, 2, 0, 6) };
-    card3Body.Controls.Add(lblStandaloneStatus);
+    spotifyCardBody.Controls.Add(lblStandaloneStatus);
     // Turning standalone commands on or off runs the same validation as an edit. It is not saved
     // while any alias row is invalid.
     chkStandaloneMusic.CheckedChanged += new EventHandler((s, e) => { UpdateStandaloneMusicUi(); if (!standaloneRowsInvalid) ScheduleAutoSave(); });
@@ -623,7 +623,7 @@ TabPage BuildPlatformsTab()
     spotifyHelp.Controls.Add(SpotifyStep("3. Copy the app's Client ID and paste it in the Client ID box above. You only need the Client ID. There is no secret to paste."));
     spotifyHelp.Controls.Add(SpotifyStep("4. Press Connect Spotify, then log in to Spotify and press Agree."));
     spotifyHelp.Controls.Add(SpotifyStep("Spotify Premium is needed for playback. Song requests need Spotify."));
-    card3Body.Controls.Add(spotifyHelp);
+    spotifyCardBody.Controls.Add(spotifyHelp);
     // These two boxes are created but not added to any container in this tab.
     txtSpotifySecrets = new TextBox();
     txtSpotifyRequests = new TextBox();
