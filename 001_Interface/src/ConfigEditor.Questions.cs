@@ -766,16 +766,16 @@ internal partial class ConfigEditor : Form
     private void LoadSavedSetup()
     {
         string folder = txtSetupData.Text;
-        bool clean = false;
+        bool explicitSongs = false;
         string setupPath = SetupFilePath();
         // A saved folder overrides the default only when it is not empty.
         string d = ReadSetting(setupPath, "", "settingsFolder");
         if (d.Length > 0) folder = d;
-        string ex = ReadSetting(setupPath, "", "explicitSongs");
+        string explicitText = ReadSetting(setupPath, "", "explicitSongs");
         // Compares to "True" because ReadSetting turns the stored boolean into text.
-        if (ex.Length > 0) clean = ex == "True";
+        if (explicitText.Length > 0) explicitSongs = explicitText == "True";
         txtSetupData.Text = folder;
-        chkSetupExplicit.Checked = clean;
+        chkSetupExplicit.Checked = explicitSongs;
         // The stored client id is read from the secrets file inside the chosen folder.
         txtSetupSpotify.Text = SpotifySecretsStore.ClientId(Path.Combine(folder, "spotify_secrets.json"));
     }
