@@ -63,8 +63,7 @@ internal partial class ConfigEditor : Form
             // before layout runs.
             if (questionsTab != null && questionsTab.IsHandleCreated)
             {
-                Action queued = null;
-                if (queued == null) queued = (Action)delegate() { questionsLayoutQueued = false; LayoutQuestions(); };
+                Action queued = delegate() { questionsLayoutQueued = false; LayoutQuestions(); };
                 BeginInvoke(queued);
                 return;
             }
