@@ -34,8 +34,8 @@ internal partial class ConfigEditor : Form
         string twitch = ""; try { twitch = TwitchAccount(); } catch { }
         // Local AI counts as ready only when PortOpen reports port 11434 open.
         bool ai = false; try { ai = PortOpen(11434); } catch { }
-        bool tt = ReadTikTokPlatformStatus().ActiveReaderExists;
-        string ttHandle = ""; try { ttHandle = LoadTikTokHandle(); } catch { }
+        bool tiktokReading = ReadTikTokPlatformStatus().ActiveReaderExists;
+        string tiktokHandle = ""; try { tiktokHandle = LoadTikTokHandle(); } catch { }
         bool cloud = false;
         // Cloud AI shows as on when the saved subscription state in the questions data folder has
         // a token.
@@ -49,28 +49,28 @@ internal partial class ConfigEditor : Form
             f.Controls.Add(title); f.Controls.Add(help);
             // Running top position shared with the row delegate below; the closure captures it, so
             // each call moves the next row 50 pixels down.
-            int yy = 100;
+            int rowTop = 100;
             // Each row is a status marker, a bold label and a wrapped value; ok picks both the
-            // marker text and the OK or info colour. Four calls starting at 100 leave yy at 300.
+            // marker text and the OK or info colour. Four calls starting at 100 leave rowTop at 300.
             Action<string, bool, string> row = delegate(string label, bool ok, string text)
             {
-                Label dot = new Label { Text = ok ? "O" : "o", Left = 24, Top = yy, Width = 16, Height = 26, ForeColor = ok ? Theme.OkText : Theme.InfoText, Font = Theme.BodyBold };
-                Label l = new Label { Text = label, Left = 44, Top = yy + 5, Width = 100, Height = 24, Font = Theme.BodyBold };
-                Label v = new Label { Text = text, Left = 152, Top = yy + 5, Width = 484, Height = 40, Font = Theme.BodyMain };
+                Label dot = new Label { Text = ok ? "O" : "o", Left = 24, Top = rowTop, Width = 16, Height = 26, ForeColor = ok ? Theme.OkText : Theme.InfoText, Font = Theme.BodyBold };
+                Label l = new Label { Text = label, Left = 44, Top = rowTop + 5, Width = 100, Height = 24, Font = Theme.BodyBold };
+                Label v = new Label { Text = text, Left = 152, Top = rowTop + 5, Width = 484, Height = 40, Font = Theme.BodyMain };
                 f.Controls.Add(dot); f.Controls.Add(l); f.Controls.Add(v);
-                yy += 50;
+                rowTop += 50;
             };
             row("Twitch", twitch.Length > 0, twitch.Length > 0 ? "Connected as " + twitch : "Needs action - connect on Connections");
             row("Local AI", ai, ai ? "Ready, free answers" : "Needs action - open AI setup / repair");
             // TikTok is optional: when it is not connected, a saved handle changes only the
             // wording, never the marker.
-            row("TikTok", tt, tt ? "Connected" : (ttHandle.Length > 0 ? "Optional - not connected" : "Optional - connect if you stream there"));
+            row("TikTok", tiktokReading, tiktokReading ? "Connected" : (tiktokHandle.Length > 0 ? "Optional - not connected" : "Optional - connect if you stream there"));
             row("Cloud AI", cloud, cloud ? "On" : "Optional - free trial or licence");
-            // Placed relative to yy so it follows the rows: with four rows it sits at 312 and the
+            // Placed relative to rowTop so it follows the rows: with four rows it sits at 312 and the
             // health note at 362, above the buttons fixed at 440.
-            Label test = new Label { Text = "Test Chat is a private rehearsal. Nothing you type there is posted to your chat.", Left = 24, Top = yy + 12, Width = 612, Height = 46, Font = Theme.BodyBold, ForeColor = Theme.Text };
+            Label test = new Label { Text = "Test Chat is a private rehearsal. Nothing you type there is posted to your chat.", Left = 24, Top = rowTop + 12, Width = 612, Height = 46, Font = Theme.BodyBold, ForeColor = Theme.Text };
             f.Controls.Add(test);
-            Label health = new Label { Text = "Health shows every check at any time, with a green dot for working and amber for something to look at.", Left = 24, Top = yy + 62, Width = 612, Height = 40, Font = Theme.HelperMain, ForeColor = Theme.Muted };
+            Label health = new Label { Text = "Health shows every check at any time, with a green dot for working and amber for something to look at.", Left = 24, Top = rowTop + 62, Width = 612, Height = 40, Font = Theme.HelperMain, ForeColor = Theme.Muted };
             f.Controls.Add(health);
             Button show = Theme.Primary("Open Health", 140); show.Left = 390; show.Top = 440; show.Height = 34;
             Button close = Theme.Secondary("Close", 100); close.Left = 540; close.Top = 440; close.Height = 34;
