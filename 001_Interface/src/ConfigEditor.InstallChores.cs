@@ -164,7 +164,7 @@ internal partial class ConfigEditor : System.Windows.Forms.Form {
                     string note = loaded
                         ? "Local model active: " + string.Join(", ", models.ToArray())
                         : "Local model not confirmed loaded (attempt " + (attempt + 1) + " of 3).";
-                    panel.AppendText("> Buddy: " + note + Environment.NewLine, CurrentAiStatusTag());
+                    panel.AppendText("> Buddy: " + note + Environment.NewLine, CurrentAiStatusColour());
                     panel.ScrollToCaret();
                 }));
                 // The retry sleeps 15 seconds on the pool thread and then posts WarmUpOllama to

@@ -167,7 +167,7 @@ internal partial class ConfigEditor : Form
     /// The colour the AI console writes the bot's notes in: the state of the AI row in the status
     /// model (error, warning, otherwise the normal text colour).
     /// </summary>
-    private Color CurrentAiStatusTag()
+    private Color CurrentAiStatusColour()
     {
         List<FeatureStatus> current = lastStatuses;
         try { if (Engine != null) current = Engine.StatusSnapshot(); } catch { }
