@@ -73,23 +73,23 @@ partial class ConfigEditor
         enableCard.PerformLayout();
 
         sy = enableCard.Bottom + 14;
-        var ap = AddStackCard(s, sy, "Appearance", "Choose an overlay design.");
+        var appearanceCard = AddStackCard(s, sy, "Appearance", "Choose an overlay design.");
         cmbOverlayDesign = new ComboBox { Width = 300, DropDownStyle = ComboBoxStyle.DropDownList, Font = Theme.Body };
         // The list order matters: ApplyOverlayControls turns index 0 to 2 into design 1 to 3, and
         // OverlayDesignName uses the same numbering.
         cmbOverlayDesign.Items.AddRange(new object[] { "1 - Wide banner", "2 - Disc with text pill",
             "3 - Round disc, text on disc" });
         cmbOverlayDesign.SelectedIndexChanged += delegate { ApplyOverlayControls(); };
-        AddCardRow(ap, new Label { Text = "Design", AutoSize = true, Font = Theme.Body, ForeColor = Theme.Text,
+        AddCardRow(appearanceCard, new Label { Text = "Design", AutoSize = true, Font = Theme.Body, ForeColor = Theme.Text,
             Margin = new Padding(0, 6, 8, 0) }, cmbOverlayDesign);
-        lblOverlayDesign = AddCardLine(ap, "", Theme.HelperMain, Theme.Muted);
+        lblOverlayDesign = AddCardLine(appearanceCard, "", Theme.HelperMain, Theme.Muted);
 
         // The value moves in 0.05 steps from 0.25 to 4.00, and each change is converted from
         // decimal to double for SetScale. The 2.00 is only a starting value.
         numOverlayScale = new NumericUpDown { Width = 90, Minimum = 0.25M, Maximum = 4.00M, DecimalPlaces = 2,
             Increment = 0.05M, Value = 2.00M, Font = Theme.Body };
         numOverlayScale.ValueChanged += delegate { ApplyOverlayControls(); };
-        AddCardRow(ap, new Label { Text = "Scale", AutoSize = true, Font = Theme.Body, ForeColor = Theme.Text,
+        AddCardRow(appearanceCard, new Label { Text = "Scale", AutoSize = true, Font = Theme.Body, ForeColor = Theme.Text,
             Margin = new Padding(0, 6, 8, 0) }, numOverlayScale,
             new Label { Text = "1.00 is the design's own size; 2.00 is twice as large.", AutoSize = true,
                 Font = Theme.HelperMain, ForeColor = Theme.Muted, Margin = new Padding(0, 6, 0, 0) });
@@ -102,19 +102,19 @@ partial class ConfigEditor
         // leaves the box.
         numOverlayPort.ValueChanged += delegate { ScheduleAutoSave(); };
         numOverlayPort.Leave += delegate { ApplyOverlayPort(); };
-        AddCardRow(ap, new Label { Text = "Port", AutoSize = true, Font = Theme.Body, ForeColor = Theme.Text,
+        AddCardRow(appearanceCard, new Label { Text = "Port", AutoSize = true, Font = Theme.Body, ForeColor = Theme.Text,
             Margin = new Padding(0, 6, 8, 0) }, numOverlayPort,
             new Label { Text = "Changing this restarts the overlay; if the port is taken, the next free port is used.",
                 AutoSize = true, Font = Theme.HelperMain, ForeColor = Theme.Muted,
                 Margin = new Padding(0, 6, 0, 0) });
         // UpdateOverlayAddress replaces this line with the port actually serving, which can differ
         // from the box.
-        lblOverlayPortLive = AddCardLine(ap, "Port in use: not running", Theme.HelperMain, Theme.Muted);
+        lblOverlayPortLive = AddCardLine(appearanceCard, "Port in use: not running", Theme.HelperMain, Theme.Muted);
 
         chkOverlayRequester = new CheckBox { Text = "Show who requested the song", AutoSize = true,
             Font = Theme.Body, Margin = new Padding(0, 4, 0, 4) };
         chkOverlayRequester.CheckedChanged += delegate { ApplyOverlayControls(); };
-        ap.Controls.Add(chkOverlayRequester);
+        appearanceCard.Controls.Add(chkOverlayRequester);
 
         cmbOverlayBackground = new ComboBox { Width = 230, DropDownStyle = ComboBoxStyle.DropDownList, Font = Theme.Body };
         // The item order matches OverlayBackgroundValue: 0 is white, 1 is checkerboard, 2 is dark.
@@ -123,12 +123,12 @@ partial class ConfigEditor
         // ApplyOverlayControls.
         cmbOverlayBackground.SelectedIndex = 0;
         cmbOverlayBackground.SelectedIndexChanged += delegate { ApplyOverlayControls(); };
-        AddCardRow(ap, new Label { Text = "Preview background", AutoSize = true, Font = Theme.Body, ForeColor = Theme.Text,
+        AddCardRow(appearanceCard, new Label { Text = "Preview background", AutoSize = true, Font = Theme.Body, ForeColor = Theme.Text,
             Margin = new Padding(0, 6, 8, 0) }, cmbOverlayBackground);
-        ap.PerformLayout();
+        appearanceCard.PerformLayout();
 
-        sy = ap.Bottom + 14;
-        var ua = AddStackCard(s, sy, "Browser source URL",
+        sy = appearanceCard.Bottom + 14;
+        var urlCard = AddStackCard(s, sy, "Browser source URL",
             "Paste this exact local address into Meld Studio or OBS as a Browser source. Stream Aid does not use a different URL scheme.");
         // The text of this box is what copy and open read and what decides whether both buttons
         // are enabled. Empty means the server is not running or the switch is off.
@@ -146,7 +146,7 @@ partial class ConfigEditor
             if (address.Length == 0) { SetBarStatus("The overlay server is not running, so there is no address to open."); return; }
             try { Process.Start(address); } catch (Exception e) { SetBarStatus("Could not open the overlay in a browser: " + e.Message); }
         };
-        AddCardRow(ua, txtOverlayUrl, btnOverlayCopy, btnOverlayOpen);
+        AddCardRow(urlCard, txtOverlayUrl, btnOverlayCopy, btnOverlayOpen);
 
         overlayPreviewFrame = new Panel { Width = 640, Height = 360, BorderStyle = BorderStyle.FixedSingle,
             BackColor = Theme.Card, Margin = new Padding(0, 8, 0, 4) };
@@ -157,18 +157,18 @@ partial class ConfigEditor
         // loads, before the first design finishes drawing.
         try { overlayPreview.DefaultBackgroundColor = Theme.Card; } catch { }
         overlayPreviewFrame.Controls.Add(overlayPreview);
-        ua.Controls.Add(overlayPreviewFrame);
+        urlCard.Controls.Add(overlayPreviewFrame);
         // Only ApplyOverlayEnabledState shows this label. It also serves as the muted "loading"
         // line, with its text and colour swapped.
-        lblOverlayPreviewUnavailable = AddCardLine(ua, "Preview unavailable. The Browser source URL above still works in Meld Studio or OBS.",
+        lblOverlayPreviewUnavailable = AddCardLine(urlCard, "Preview unavailable. The Browser source URL above still works in Meld Studio or OBS.",
             Theme.HelperMain, Theme.WarnText);
         lblOverlayPreviewUnavailable.Visible = false;
-        lblOverlayPreviewCaption = AddCardLine(ua, "Live preview. It shows a sample track while nothing is playing; the real overlay stays hidden until a song starts.",
+        lblOverlayPreviewCaption = AddCardLine(urlCard, "Live preview. It shows a sample track while nothing is playing; the real overlay stays hidden until a song starts.",
             Theme.HelperMain, Theme.Muted);
-        ua.PerformLayout();
+        urlCard.PerformLayout();
 
-        sy = ua.Bottom + 14;
-        var wc = AddStackCard(s, sy, "TikTok LIVE Studio link",
+        sy = urlCard.Bottom + 14;
+        var widgetCard = AddStackCard(s, sy, "TikTok LIVE Studio link",
             "A public, read-only page for LIVE Studio. It shows the current song and the request queue. Meld Studio and OBS should keep using the local address above.");
         txtWidgetUrl = new TextBox { Width = 400, Height = 26, ReadOnly = true, Font = Theme.Body,
             BackColor = Theme.Hover };
@@ -185,16 +185,16 @@ partial class ConfigEditor
             if (lblWidgetStatus != null) lblWidgetStatus.Text = PublicWidget.Status;
             SetBarStatus("The old LIVE Studio link is revoked. Copy a new one when you are ready.");
         };
-        AddCardRow(wc, txtWidgetUrl, btnWidgetCopy, btnWidgetReset);
+        AddCardRow(widgetCard, txtWidgetUrl, btnWidgetCopy, btnWidgetReset);
         // Fills the box with any saved link. An exception leaves it empty, and CopyWidgetLink then
         // creates a link on demand.
         try { txtWidgetUrl.Text = PublicWidget.Url(dataDir); } catch { }
-        lblWidgetStatus = AddCardLine(wc,
+        lblWidgetStatus = AddCardLine(widgetCard,
             "Anyone with this link can view the current song and queue. It stops working when Stream Aid closes or the licence is deactivated.",
             Theme.HelperMain, Theme.Muted);
-        AddCardLine(wc, "Use a 1920x1080 Browser source with a transparent background. The page is HTTPS and read-only. LIVE Studio acceptance is not yet proven by our tests; keep the local link for Meld/OBS.",
+        AddCardLine(widgetCard, "Use a 1920x1080 Browser source with a transparent background. The page is HTTPS and read-only. LIVE Studio acceptance is not yet proven by our tests; keep the local link for Meld/OBS.",
             Theme.HelperMain, Theme.Muted);
-        wc.PerformLayout();
+        widgetCard.PerformLayout();
 
         // Sets every control built above to match the live server state before the page is
         // returned.
