@@ -28,10 +28,10 @@ internal partial class ConfigEditor
             if (schema >= 3) return;
             bool changed = false;
             changed |= RaiseIfOld(root, "budgetMs", new int[] { 12000, 14000, 16000 }, 25000);
-            var oc = GetObj(root, "ollama");
-            changed |= RaiseIfOld(oc, "timeoutMs", new int[] { 8000, 9000 }, 20000);
-            changed |= RaiseIfOld(oc, "cpuTimeoutMs", new int[] { 8000, 14000 }, 30000);
-            changed |= RaiseIfOld(oc, "maxStartMs", new int[] { 7000, 12000 }, 30000);
+            var ollama = GetObj(root, "ollama");
+            changed |= RaiseIfOld(ollama, "timeoutMs", new int[] { 8000, 9000 }, 20000);
+            changed |= RaiseIfOld(ollama, "cpuTimeoutMs", new int[] { 8000, 14000 }, 30000);
+            changed |= RaiseIfOld(ollama, "maxStartMs", new int[] { 7000, 12000 }, 30000);
             var breaker = GetObj(root, "circuitBreaker");
             // This replacement lowers the value, from 120 to 30.
             changed |= RaiseIfOld(breaker, "ollamaSeconds", new int[] { 120 }, 30);
