@@ -113,7 +113,7 @@ partial class ConfigEditor : Form
             c["modFormat"] = cmbModFormat != null && cmbModFormat.SelectedIndex == 1 ? "username" : "handle";
             c["budgetMs"] = 25000;
             // Config format version.
-            c["configSchema"] = 3;
+            c["configSchema"] = ConfigSchema;
 
             Dictionary<string, object> gem = new Dictionary<string, object>();
             gem["enabled"] = chkGeminiOn.Checked;
