@@ -32,13 +32,13 @@ internal partial class ConfigEditor : Form
     private sealed partial class TestChatDrawer
     {
         /// <summary>
-        /// Draws a one-pixel line in the theme's border colour at x = 0, from the top down to p's
+        /// Draws a one-pixel line in the theme's border colour at x = 0, from the top down to panel's
         /// height, and disposes the pen after each paint.
         /// </summary>
         public void PaintLeftBorder(object s, PaintEventArgs e)
         {
             using (var pen = new Pen(Theme.Border))
-                e.Graphics.DrawLine(pen, 0, 0, 0, p.Height);
+                e.Graphics.DrawLine(pen, 0, 0, 0, panel.Height);
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ internal partial class ConfigEditor : Form
             {
                 // Does nothing while hidden, without a split, at zero height or with the lower
                 // panel collapsed.
-                if (!p.Visible || owner.split == null || owner.split.Height <= 0 || owner.split.Panel2Collapsed) return;
+                if (!panel.Visible || owner.split == null || owner.split.Height <= 0 || owner.split.Panel2Collapsed) return;
                 // Compact mode always uses 170. Otherwise chatHeight is clamped to 180..360, so
                 // 500 gives 360 and 100 gives 180.
                 int wanted = owner.dashboardChatCompact

@@ -139,7 +139,6 @@ internal partial class ConfigEditor : Form
                 // dispatch; an offline platform simply skips this song.
                 TwitchStatus twitchStatus = ReadTwitchPlatformStatus();
                 TikTokStatus tiktokStatus = ReadTikTokPlatformStatus();
-                var tw = twitch;
                 var send = SendingSession;
                 bool twitchLive = twitchStatus.Connected && twitchStatus.Account.Length > 0
                     && TwitchChat.ChannelIsLive(twitchStatus.Account);
@@ -564,8 +563,8 @@ internal partial class ConfigEditor : Form
         if (settingsHost.ClientSize.Width < SettingsFieldX) return;
         // Always reserve the vertical-scrollbar width so the section width
         // does not flip as the bar comes and goes.
-        int certain = settingsHost.ClientSize.Width - SystemInformation.VerticalScrollBarWidth;
-        FitSection(settingsPages[index], certain);
+        int usableWidth = settingsHost.ClientSize.Width - SystemInformation.VerticalScrollBarWidth;
+        FitSection(settingsPages[index], usableWidth);
         settingsHost.PerformLayout();
         HideSettingsHorizontalScroll();
         ResetSettingsScroll(true);

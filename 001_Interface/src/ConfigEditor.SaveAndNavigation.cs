@@ -113,7 +113,7 @@ partial class ConfigEditor : Form
             c["modFormat"] = cmbModFormat != null && cmbModFormat.SelectedIndex == 1 ? "username" : "handle";
             c["budgetMs"] = 25000;
             // Config format version.
-            c["configSchema"] = 3;
+            c["configSchema"] = ConfigSchema;
 
             Dictionary<string, object> gem = new Dictionary<string, object>();
             gem["enabled"] = chkGeminiOn.Checked;
@@ -187,7 +187,7 @@ partial class ConfigEditor : Form
             // A blank or whitespace-only prefix is saved as "."; otherwise the trimmed text is
             // stored.
             vt["prefix"] = txtViewerTtsPrefix != null && txtViewerTtsPrefix.Text.Trim().Length > 0 ? txtViewerTtsPrefix.Text.Trim() : ".";
-            vt["maxChars"] = numViewerTtsMax != null ? (int)numViewerTtsMax.Value : SettingsFieldX;
+            vt["maxChars"] = numViewerTtsMax != null ? (int)numViewerTtsMax.Value : 200;
             vt["globalSeconds"] = numViewerTtsGlobal != null ? (int)numViewerTtsGlobal.Value : 3;
             vt["viewerSeconds"] = numViewerTtsCooldown != null ? (int)numViewerTtsCooldown.Value : 15;
             vt["who"] = ViewerTtsWhoValue();
@@ -529,16 +529,16 @@ partial class ConfigEditor : Form
         {
             pagePicker.Controls.Clear();
             pagePicker.Visible = true;
-            foreach (var up2 in pages)
+            foreach (var up in pages)
             {
-                if (up2.Page == null) continue;
+                if (up.Page == null) continue;
                 // Each button keeps its page in Tag for the fast-path highlight. Clicking it
                 // selects that page, which fires the tab handler and refreshes the picker again.
-                var b = Theme.Secondary(up2.Title, 128);
+                var b = Theme.Secondary(up.Title, 128);
                 b.Height = 28; b.Margin = new Padding(0, 0, 6, 0);
-                b.Tag = up2.Page;
-                if (up2.Page == tabs.SelectedTab) b.ForeColor = Theme.Accent;
-                b.Click += delegate { tabs.SelectedTab = up2.Page; };
+                b.Tag = up.Page;
+                if (up.Page == tabs.SelectedTab) b.ForeColor = Theme.Accent;
+                b.Click += delegate { tabs.SelectedTab = up.Page; };
                 pagePicker.Controls.Add(b);
             }
             pagePickerGroup = g;
