@@ -120,7 +120,7 @@ public class UpdateTests : IDisposable
 
     static Process StartApp(string home)
     {
-        string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "001_Interface", "bin", "Debug", "net48", "StreamAid.exe"));
+        string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "StreamAid", "bin", "Debug", "net48", "StreamAid.exe"));
         var start = new ProcessStartInfo("mono", "\"" + exe + "\" --no-guard") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
         start.EnvironmentVariables["HOME"] = home;
         start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");

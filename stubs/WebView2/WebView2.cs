@@ -1,6 +1,6 @@
 /*
  * Stands in for the WebView2 runtime (the browser engine behind Microsoft.Web.WebView2), which does
- * not exist off Windows. Not part of the product: Interface.csproj uses it only off Windows, with
+ * not exist off Windows. Not part of the product: StreamAid.csproj uses it only off Windows, with
  * only the members the app calls.
  * Each CoreWebView2 starts one headless Debian Chromium (/usr/bin/chromium, apt package chromium) on
  * the user-data folder the app gives it, DevTools on 127.0.0.1 only (port 0, read back from
