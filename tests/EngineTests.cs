@@ -122,11 +122,11 @@ public class EngineTests : IDisposable
 
     // A provider reply with an unquoted key reads as no answer instead of hanging the reader.
     [Fact]
-    public void MalformedReplyReadsAsMissing()
+    public async System.Threading.Tasks.Task MalformedReplyReadsAsMissing()
     {
         var read = System.Threading.Tasks.Task.Run(() => AiJson.JsonStr("{\"choices\":[{message:{content:\"hi\"}}]}", "choices.0.message.content"));
-        Assert.True(read.Wait(5000));
-        Assert.Equal("", read.Result);
+        Assert.Same(read, await System.Threading.Tasks.Task.WhenAny(read, System.Threading.Tasks.Task.Delay(5000)));
+        Assert.Equal("", await read);
     }
 
     static object[] JsonRows(string json) { return (object[])new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(json); }
