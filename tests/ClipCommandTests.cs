@@ -55,8 +55,14 @@ public class ClipCommandTests : IDisposable
         string clip = Directory.GetFiles(Path.Combine(dir, "Clips")).Single();
         Assert.Contains(Path.GetFileName(clip), reply);
 
-        // The toast (a line in toasts.log) carries the clip back to a --show-clip launch.
-        string line = File.ReadAllLines(Path.Combine(Path.GetTempPath(), "toasts.log")).Last();
+        // The toast (a line in toasts.log, written by the result hook after the reply) carries the
+        // clip back to a --show-clip launch.
+        string line = "";
+        for (int i = 0; i < 50 && !line.Contains(Path.GetFileName(clip)); i++)
+        {
+            try { line = File.ReadAllLines(Path.Combine(Path.GetTempPath(), "toasts.log")).Last(); } catch (IOException) { }
+            if (!line.Contains(Path.GetFileName(clip))) Thread.Sleep(100);
+        }
         var xml = new System.Xml.XmlDocument();
         xml.LoadXml(line.Substring(line.IndexOf('<')));
         string launch = xml.DocumentElement.GetAttribute("launch");
