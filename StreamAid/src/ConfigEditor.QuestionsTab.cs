@@ -568,7 +568,7 @@ internal partial class ConfigEditor : Form
         // Switching pages decides which host holds the shared editor controls. Choosing the asked
         // page also runs LayoutQuestions straight away.
         outer.SelectedIndexChanged += delegate {
-            if (outer.SelectedTab == questionsAnswersTab) MoveFaqEditorToFaqPage();
+            if (outer.SelectedTab == questionsAnswersTab) MoveFaqEditorToQuestions();
             else if (outer.SelectedTab == asked) { MoveFaqEditorToQuestions(); LayoutQuestions(); }
         };
         questionsTab.VisibleChanged += delegate { if (questionsTab.Visible) ScheduleQuestionsLayout(); };
