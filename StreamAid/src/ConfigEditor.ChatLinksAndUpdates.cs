@@ -888,7 +888,7 @@ internal partial class ConfigEditor : Form
         else
         {
             string dir = System.IO.Path.GetDirectoryName(exe);
-            string backup = System.IO.Path.Combine(dir, "StreamAid.exe.old");
+            string backup = exe + ".old";
 
             if (decision == RecoveryDecision.CannotRecover)
             {
