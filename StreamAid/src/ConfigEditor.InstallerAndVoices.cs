@@ -98,7 +98,7 @@ internal partial class ConfigEditor : Form {
                         using (System.Security.Cryptography.SHA256 h = System.Security.Cryptography.SHA256.Create())
                         using (FileStream fs = new FileStream(zip, FileMode.Open, FileAccess.Read, FileShare.Read)) {
                             string actual = BitConverter.ToString(h.ComputeHash(fs)).Replace("-", "");
-                            verified = string.Equals(actual, sha, StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+                            verified = string.Equals(actual, sha, StringComparison.OrdinalIgnoreCase) && string.Equals(actual, inst.Sha256, StringComparison.OrdinalIgnoreCase) ? 1 : 0;
                             if (verified == 0) failure = "The downloaded installer does not match the signed release, so it was not run.";
                         }
                     }
@@ -309,10 +309,8 @@ internal partial class ConfigEditor : Form {
                 Invoke((MethodInvoker)delegate {
                     if (ok) {
                         SetPiperStatus((forViewer ? "Viewer TTS voice" : "Answer voice") + " ready. " + pv.Display + " can answer with no internet connection.", false, 100);
-                        if (speakAfter) {
-                            SavePiperChoice(dir, pv, forViewer);
-                            SpeakPiperSample(pv, forViewer ? "viewer" : "answers");
-                        }
+                        SavePiperChoice(dir, pv, forViewer);
+                        if (speakAfter) SpeakPiperSample(pv, forViewer ? "viewer" : "answers");
                     } else if (piperCancel) {
                         SetPiperStatus("Download cancelled. Nothing changed, and the Windows voice still works.", false, 0);
                     } else {
@@ -456,8 +454,8 @@ internal partial class ConfigEditor : Form {
         internal static void SpeakSample(string voice) { SpeakSample(voice, 0, 100, ""); }
 
         // With rate and volume it mirrors the pool: rate is clamped to the SAPI range,
-        // volume to 0-100.
-        internal static void SpeakSample(string voice, int rate, int volume, string output) {
+        // volume to 0-100. A given text is spoken in place of the sample line.
+        internal static void SpeakSample(string voice, int rate, int volume, string output, string text = "Sample. This is the voice Stream Aid uses to answer chat.") {
             new Thread(delegate() {
                 object sp = null;
                 try {
@@ -470,7 +468,7 @@ internal partial class ConfigEditor : Form {
                     SelectVoice(t, sp, voice);
                     t.InvokeMember("Rate", System.Reflection.BindingFlags.SetProperty, null, sp, new object[] { ClampRate(rate) });
                     t.InvokeMember("Volume", System.Reflection.BindingFlags.SetProperty, null, sp, new object[] { ClampVolume(volume) });
-                    t.InvokeMember("Speak", System.Reflection.BindingFlags.InvokeMethod, null, sp, new object[] { "Sample. This is the voice Stream Aid uses to answer chat." });
+                    t.InvokeMember("Speak", System.Reflection.BindingFlags.InvokeMethod, null, sp, new object[] { text });
                 } catch (Exception e) {
                     MessageBox.Show("Could not play that voice: " + e.Message, "Voice", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }

@@ -163,7 +163,7 @@ internal sealed class WindowsVoiceEngine : IVoiceEngine {
     }
 
     public bool Speak(VoiceDescriptor voice, string text, VoiceOptions options) {
-        ConfigEditor.SpeakSample(voice.Id, options.Rate, options.Volume, options.Output);
+        ConfigEditor.SpeakSample(voice.Id, options.Rate, options.Volume, options.Output, text);
         return true;
     }
 }
