@@ -57,11 +57,11 @@ public class ClipCommandTests : IDisposable
 
         // The toast (a line in toasts.log, written by the result hook after the reply) carries the
         // clip back to a --show-clip launch.
-        string line = "";
+        string toasts = Path.Combine(Path.GetTempPath(), "toasts.log"), line = "";
         for (int i = 0; i < 50 && !line.Contains(Path.GetFileName(clip)); i++)
         {
-            try { line = File.ReadAllLines(Path.Combine(Path.GetTempPath(), "toasts.log")).Last(); } catch (IOException) { }
-            if (!line.Contains(Path.GetFileName(clip))) Thread.Sleep(100);
+            Thread.Sleep(100);
+            try { line = File.ReadAllLines(toasts).LastOrDefault() ?? ""; } catch (IOException) { }
         }
         var xml = new System.Xml.XmlDocument();
         xml.LoadXml(line.Substring(line.IndexOf('<')));

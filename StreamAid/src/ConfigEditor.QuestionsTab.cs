@@ -565,8 +565,9 @@ internal partial class ConfigEditor : Form
         // A resize of the answers flow only schedules a layout, so repeated size events do not
         // each run a full layout.
         faqQuestionsAnswersFlow.ClientSizeChanged += delegate { ScheduleQuestionsLayout(); };
-        // Switching pages decides which host holds the shared editor controls. Choosing the asked
-        // page also runs LayoutQuestions straight away.
+        // Either page keeps the shared editor controls on the answers page's flow (the FAQ answers
+        // page takes them while it is chosen). Choosing the asked page also runs LayoutQuestions
+        // straight away.
         outer.SelectedIndexChanged += delegate {
             if (outer.SelectedTab == questionsAnswersTab) MoveFaqEditorToQuestions();
             else if (outer.SelectedTab == asked) { MoveFaqEditorToQuestions(); LayoutQuestions(); }
